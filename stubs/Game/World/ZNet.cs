@@ -1,0 +1,109 @@
+// Stand-in for the game (not the real game): the network session of a local single-player world: its session id,
+// the synced clock, the server flag, the reference point objects load around and the simulation distance.
+using System;
+using UnityEngine;
+
+public class ZNet : MonoBehaviour
+{
+    public static ZNet instance
+    {
+        get { return s_instance; }
+    }
+
+    private static ZNet s_instance;
+
+    // What the server syncs about how far objects are simulated: NearSimulationDistance zones around the
+    // reference zone, the whole square in classic mode or the circle otherwise.
+    public struct SimulationDistance
+    {
+        public int NearSimulationDistance;
+        public bool IsClassic;
+    }
+
+    internal long m_sessionID = 1L;
+    internal double m_netTime;
+    internal int m_nearSimulationDistance = 2;
+    internal bool m_classicSimulation;
+    internal bool m_isServer = true;
+    // Used while there is no local player.
+    internal Vector3 m_referencePosition;
+
+    private void Awake()
+    {
+        s_instance = this;
+        new ZDOMan(m_sessionID);
+    }
+
+    private void Update()
+    {
+        m_netTime += Time.deltaTime;
+    }
+
+    private void OnDestroy()
+    {
+        if (s_instance == this) s_instance = null;
+    }
+
+    public Vector3 GetReferencePosition()
+    {
+        Player player = Player.m_localPlayer;
+        return player != null ? player.transform.position : m_referencePosition;
+    }
+
+    public SimulationDistance GetSyncedSimulationDistance()
+    {
+        return new SimulationDistance { NearSimulationDistance = m_nearSimulationDistance, IsClassic = m_classicSimulation };
+    }
+
+    internal double GetTimeSeconds()
+    {
+        return m_netTime;
+    }
+
+    internal DateTime GetTime()
+    {
+        return new DateTime(2000, 1, 1).AddSeconds(m_netTime);
+    }
+
+    internal void SetNetTime(double seconds)
+    {
+        m_netTime = seconds;
+    }
+
+    internal bool IsServer()
+    {
+        return m_isServer;
+    }
+
+    internal long GetUID()
+    {
+        return m_sessionID;
+    }
+
+    // Zone arithmetic shared with ZoneSystem and ZNetScene: 64 m zones centred on multiples of 64.
+    internal const float ZoneSize = 64f;
+
+    internal static Vector2i GetZone(Vector3 point)
+    {
+        return new Vector2i(Mathf.FloorToInt((point.x + ZoneSize / 2f) / ZoneSize),
+            Mathf.FloorToInt((point.z + ZoneSize / 2f) / ZoneSize));
+    }
+
+    // Whether a point's zone lies in the simulated area around the reference zone.
+    internal bool InSimulatedArea(Vector3 point)
+    {
+        Vector2i c = GetZone(GetReferencePosition());
+        Vector2i z = GetZone(point);
+        int dx = z.x - c.x, dz = z.y - c.y;
+        int near = m_nearSimulationDistance;
+        if (Math.Max(Math.Abs(dx), Math.Abs(dz)) > near) return false;
+        if (m_classicSimulation) return true;
+        float r = near * ZoneSize + ZoneSize / 2f;
+        return (dx * ZoneSize) * (dx * ZoneSize) + (dz * ZoneSize) * (dz * ZoneSize) < r * r;
+    }
+
+    internal static void Reset()
+    {
+        s_instance = null;
+    }
+}

@@ -1,0 +1,122 @@
+// Stand-in for the game (not the real game): the world's zones: ground height from the heightmaps, solid height
+// from physics, the sea level (with a water surface collider on the "Water" layer), which zones are loaded,
+// and the world's global keys.
+using System.Collections.Generic;
+using UnityEngine;
+
+public enum GlobalKeys
+{
+    NoCraftCost,
+    NoSupportLoss
+}
+
+public class ZoneSystem : MonoBehaviour
+{
+    public static ZoneSystem instance
+    {
+        get { return s_instance; }
+    }
+
+    private static ZoneSystem s_instance;
+
+    // The sea level; far below any ground (no sea) until the world's builder sets it.
+    public float m_waterLevel = -1000f;
+
+    private readonly HashSet<GlobalKeys> m_globalKeys = new HashSet<GlobalKeys>();
+    private GameObject m_water;
+    private float m_waterBuiltAt = float.NaN;
+
+    // Half the side of the square water surface around the origin.
+    private const float WaterExtent = 10000f;
+
+    private void Awake()
+    {
+        s_instance = this;
+        WorldReset.Hook();
+        UpdateWater();
+    }
+
+    private void Update()
+    {
+        UpdateWater();
+    }
+
+    private void OnDestroy()
+    {
+        if (s_instance == this) s_instance = null;
+    }
+
+    // Keeps the water surface collider at the sea level.
+    private void UpdateWater()
+    {
+        if (m_water != null && m_waterBuiltAt == m_waterLevel) return;
+        if (m_water == null)
+        {
+            m_water = new GameObject("WaterSurface");
+            m_water.layer = LayerMask.NameToLayer("Water");
+            BoxCollider box = m_water.AddComponent<BoxCollider>();
+            box.size = new Vector3(WaterExtent * 2f, 0.1f, WaterExtent * 2f);
+        }
+        m_water.transform.position = new Vector3(0f, m_waterLevel - 0.05f, 0f);
+        m_waterBuiltAt = m_waterLevel;
+    }
+
+    public bool GetGlobalKey(GlobalKeys key)
+    {
+        return m_globalKeys.Contains(key);
+    }
+
+    internal void SetGlobalKey(GlobalKeys key)
+    {
+        m_globalKeys.Add(key);
+    }
+
+    internal void RemoveGlobalKey(GlobalKeys key)
+    {
+        m_globalKeys.Remove(key);
+    }
+
+    // The terrain's height under a point (its y is ignored); false where no heightmap covers it.
+    public bool GetGroundHeight(Vector3 p, out float height)
+    {
+        Heightmap hm = Heightmap.FindHeightmap(p);
+        if (hm != null && hm.GetHeight(p, out height)) return true;
+        height = 0f;
+        return false;
+    }
+
+    internal float GetGroundHeight(Vector3 p)
+    {
+        return GetGroundHeight(p, out float height) ? height : 0f;
+    }
+
+    // The highest solid surface under a point: a ray down from high above onto the solid layers
+    // (terrain, pieces, static objects); false when nothing is there.
+    internal bool GetSolidHeight(Vector3 p, out float height)
+    {
+        int mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
+        Vector3 from = new Vector3(p.x, p.y + 1000f, p.z);
+        if (Physics.Raycast(from, Vector3.down, out RaycastHit hit, 2000f, mask, QueryTriggerInteraction.Ignore))
+        {
+            height = hit.point.y;
+            return true;
+        }
+        return GetGroundHeight(p, out height);
+    }
+
+    public bool IsZoneLoaded(Vector3 point)
+    {
+        ZNet net = ZNet.instance;
+        return net == null || net.InSimulatedArea(point);
+    }
+
+    internal static Vector2i GetZone(Vector3 point)
+    {
+        return ZNet.GetZone(point);
+    }
+
+    internal static void Reset()
+    {
+        s_instance = null;
+    }
+}
