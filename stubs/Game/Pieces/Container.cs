@@ -122,6 +122,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public string GetHoverText()
     {
         Inventory inv = GetInventory();
-        return m_name + (inv.NrOfItems() == 0 ? " ( $piece_container_empty )" : " (" + inv.NrOfItems() + "/" + (inv.GetWidth() * inv.GetHeight()) + ")");
+        return Localization.instance.Localize(m_name + (inv.NrOfItems() == 0 ? " ( $piece_container_empty )" : " (" + inv.NrOfItems() + "/" + (inv.GetWidth() * inv.GetHeight()) + ")"));
     }
 }

@@ -141,7 +141,7 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 
     public string GetHoverText()
     {
-        return m_name;
+        return Localization.instance.Localize(m_name);
     }
 }
 

@@ -1,0 +1,161 @@
+/*
+ * The example's small stand-in world, built the way the game's scene would hold it: flat ground, the
+ * game's singletons, item and piece prefabs, the local player with a few items, two chests with a
+ * sign above each, a workbench, a bit of floor and wall, and a portal. The tests build the same world.
+ *
+ * Layout (y is up; the ground is flat at y = 0 from -64 to 64 in x and z):
+ *   player "Ragnar" (id 1001)       (0, 0, 0), facing +z
+ *   chest with sign "Building"      chest (1.5, 0, 1.5), sign (1.5, 1.5, 1.5): Wood x30, Stone x20
+ *   chest with sign "Food"          chest (-4, 0, 4), sign (-4, 1.5, 4): Resin x10, CookedMeat x3
+ *   workbench                       (-3, 0, -2)
+ *   floor and wall                  floors (6, 0, 6) and (8, 0, 6), wall (6, 0.2, 6.9) standing on the first floor
+ *   portal tagged "home"            (-6, 0, 6)
+ */
+using System.Collections.Generic;
+using UnityEngine;
+
+public static class ExampleWorld
+{
+    public static void Build()
+    {
+        // The game's singletons, the networked ones first: every networked object needs them.
+        var main = new GameObject("_GameMain");
+        main.AddComponent<ZNet>();
+        main.AddComponent<ZNetScene>();
+        main.AddComponent<ZoneSystem>();
+        main.AddComponent<Pathfinding>();
+        EnvMan env = main.AddComponent<EnvMan>();
+        env.AddEnvironment(new EnvMan.EnvEntry { m_name = "Clear" });
+        env.SetEnvironment("Clear");
+        env.SetTimeOfDay(1, 0.4f);
+        main.AddComponent<ObjectDB>();
+        main.AddComponent<Game>().SetPlayerProfile(new PlayerProfile("Ragnar", 1001L));
+        main.AddComponent<InventoryGui>();
+
+        Heightmap.Create(Vector3.zero, 128, 1f, (x, z) => 0f);
+
+        // Items.
+        GameObject wood = ItemPrefab("Wood", "Wood", ItemDrop.ItemData.ItemType.Material, 50, 2f);
+        GameObject stone = ItemPrefab("Stone", "Stone", ItemDrop.ItemData.ItemType.Material, 50, 2f);
+        GameObject resin = ItemPrefab("Resin", "Resin", ItemDrop.ItemData.ItemType.Material, 50, 0.3f);
+        GameObject meat = ItemPrefab("CookedMeat", "Cooked meat", ItemDrop.ItemData.ItemType.Consumable, 20, 1f);
+        ItemDrop.ItemData.SharedData food = meat.GetComponent<ItemDrop>().m_itemData.m_shared;
+        food.m_food = 30f;
+        food.m_foodStamina = 10f;
+        food.m_foodBurnTime = 1200f;
+        GameObject axe = ItemPrefab("AxeStone", "Stone axe", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 2f);
+        ItemDrop.ItemData.SharedData axeData = axe.GetComponent<ItemDrop>().m_itemData.m_shared;
+        axeData.m_useDurability = true;
+        axeData.m_attack.m_attackAnimation = "swing_axe";
+        axeData.m_damages.m_chop = 15f;
+        GameObject hammer = ItemPrefab("Hammer", "Hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f);
+        hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_useDurability = true;
+
+        // Pieces: what the hammer builds, and the rest of what stands in the world.
+        GameObject floor = PiecePrefab("wood_floor", "Wood floor", new Vector3(2f, 0.2f, 2f), wood, 2);
+        GameObject wall = PiecePrefab("wood_wall", "Wood wall", new Vector3(2f, 2f, 0.2f), wood, 2);
+        GameObject bench = PiecePrefab("piece_workbench", "Workbench", new Vector3(1.5f, 1f, 1f), wood, 10);
+        CraftingStation station = bench.AddComponent<CraftingStation>();
+        station.m_name = "$piece_workbench";
+        Localization.instance.AddWord("piece_workbench", "Workbench");
+        GameObject chest = PiecePrefab("piece_chest_wood", "Chest", new Vector3(1f, 0.8f, 0.6f), wood, 10);
+        Container box = chest.AddComponent<Container>();
+        box.m_name = "Chest";
+        box.m_width = 5;
+        box.m_height = 2;
+        GameObject sign = NetPrefab("sign");
+        sign.AddComponent<Piece>().m_name = "Sign";
+        sign.AddComponent<Sign>();
+        GameObject portal = NetPrefab("portal_wood");
+        portal.AddComponent<Piece>().m_name = "Portal";
+        portal.AddComponent<TeleportWorld>();
+
+        var table = StandInHost.NewPrefab("_HammerPieceTable").AddComponent<PieceTable>();
+        table.m_pieces = new List<GameObject> { floor, wall, bench, chest };
+        hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
+        AddRecipe(axe, station, wood, 5);
+        AddRecipe(hammer, station, wood, 3);
+
+        // The local player, with a worn axe in hand.
+        GameObject playerPrefab = NetPrefab("Player");
+        playerPrefab.layer = LayerMask.NameToLayer("character");
+        playerPrefab.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
+        playerPrefab.AddComponent<Player>();
+        Player player = Object.Instantiate(playerPrefab, Vector3.zero, Quaternion.identity).GetComponent<Player>();
+        Inventory inv = player.GetInventory();
+        inv.AddItem(wood, 20);
+        inv.AddItem(stone, 10);
+        inv.AddItem(meat, 5);
+        ItemDrop.ItemData axeItem = inv.AddItem(axe, 1);
+        axeItem.m_durability = 60f;
+        player.EquipItem(axeItem);
+        inv.AddItem(hammer, 1).m_durability = 80f;
+
+        PlaceChest(chest, sign, new Vector3(1.5f, 0f, 1.5f), "Building", (wood, 30), (stone, 20));
+        PlaceChest(chest, sign, new Vector3(-4f, 0f, 4f), "Food", (resin, 10), (meat, 3));
+        Object.Instantiate(bench, new Vector3(-3f, 0f, -2f), Quaternion.identity);
+        Object.Instantiate(floor, new Vector3(6f, 0f, 6f), Quaternion.identity);
+        Object.Instantiate(floor, new Vector3(8f, 0f, 6f), Quaternion.identity);
+        Object.Instantiate(wall, new Vector3(6f, 0.2f, 6.9f), Quaternion.identity);
+        Object.Instantiate(portal, new Vector3(-6f, 0f, 6f), Quaternion.identity).GetComponent<TeleportWorld>().SetText("home");
+    }
+
+    // A networked prefab, registered with the scene by name.
+    private static GameObject NetPrefab(string name)
+    {
+        GameObject go = StandInHost.NewPrefab(name);
+        go.AddComponent<ZNetView>();
+        ZNetScene.instance.m_prefabs.Add(go);
+        return go;
+    }
+
+    // An item prefab, in the scene and in ObjectDB; its name is a $token with the English word registered.
+    private static GameObject ItemPrefab(string prefab, string english, ItemDrop.ItemData.ItemType type, int maxStack, float weight)
+    {
+        GameObject go = NetPrefab(prefab);
+        ItemDrop.ItemData data = go.AddComponent<ItemDrop>().m_itemData;
+        data.m_dropPrefab = go;
+        data.m_shared.m_name = "$item_" + prefab.ToLowerInvariant();
+        data.m_shared.m_itemType = type;
+        data.m_shared.m_maxStackSize = maxStack;
+        data.m_shared.m_weight = weight;
+        Localization.instance.AddWord(data.m_shared.m_name, english);
+        ObjectDB.instance.m_items.Add(go);
+        return go;
+    }
+
+    // A wooden building piece with a solid box of the given size standing on its position.
+    private static GameObject PiecePrefab(string prefab, string name, Vector3 size, GameObject material, int amount)
+    {
+        GameObject go = NetPrefab(prefab);
+        go.layer = LayerMask.NameToLayer("piece");
+        BoxCollider solid = go.AddComponent<BoxCollider>();
+        solid.size = size;
+        solid.center = new Vector3(0f, size.y / 2f, 0f);
+        Piece piece = go.AddComponent<Piece>();
+        piece.m_name = name;
+        piece.m_category = Piece.PieceCategory.Building;
+        piece.m_resources = new[] { new Piece.Requirement { m_resItem = material.GetComponent<ItemDrop>(), m_amount = amount } };
+        go.AddComponent<WearNTear>();
+        return go;
+    }
+
+    private static void AddRecipe(GameObject item, CraftingStation station, GameObject material, int amount)
+    {
+        ObjectDB.instance.m_recipes.Add(new Recipe
+        {
+            name = "Recipe_" + item.name,
+            m_item = item.GetComponent<ItemDrop>(),
+            m_craftingStation = station,
+            m_resources = new[] { new Piece.Requirement { m_resItem = material.GetComponent<ItemDrop>(), m_amount = amount } },
+        });
+    }
+
+    // A chest holding the items, with a sign 1.5 m above it.
+    private static void PlaceChest(GameObject chest, GameObject sign, Vector3 at, string label, params (GameObject item, int amount)[] items)
+    {
+        Inventory inv = Object.Instantiate(chest, at, Quaternion.identity).GetComponent<Container>().GetInventory();
+        foreach (var (item, amount) in items) inv.AddItem(item, amount);
+        Object.Instantiate(sign, at + Vector3.up * 1.5f, Quaternion.identity).GetComponent<Sign>().SetText(label);
+    }
+}
