@@ -1,0 +1,146 @@
+/*
+ * The tests' host: the example's stand-in world with the plugin loaded as BepInEx would load it, a
+ * frame loop on a thread of its own, and MCP calls over real HTTP to the running plugin. Fresh gives
+ * each test a new world; OnMain runs test code on the frame thread, between two frames.
+ */
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Runtime.ExceptionServices;
+using System.Text;
+using System.Threading;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ValheimMCP.Tests
+{
+    public static class GameHost
+    {
+        private static readonly HttpClient Http = new HttpClient();
+        private static readonly ConcurrentQueue<Action> Work = new ConcurrentQueue<Action>();
+        private static Thread _frames;
+        private static int _port;
+        private static long _frameCount;
+
+        // The HTTP status of the last Rpc or Call.
+        public static int LastStatus { get; private set; }
+
+        // A new example world with the plugin freshly loaded; the first call also sets up the config
+        // (a free port) and starts the frame thread.
+        public static void Fresh()
+        {
+            if (_frames == null) Init();
+            OnMain(() =>
+            {
+                if (Chainloader.ManagerObject != null) UnityEngine.Object.DestroyImmediate(Chainloader.ManagerObject);
+                StandInHost.Reset();
+                Chainloader.Reset();
+                ExampleWorld.Build();
+                Chainloader.Start(typeof(Plugin));
+            });
+            Frames(3);
+        }
+
+        private static void Init()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            _port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "mcp-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Paths.ConfigPath);
+            File.WriteAllText(Path.Combine(Paths.ConfigPath, PluginInfo.Guid + ".cfg"), "[Server]\nPort = " + _port + "\n");
+            _frames = new Thread(FrameLoop) { IsBackground = true, Name = "frames" };
+            _frames.Start();
+        }
+
+        private static void FrameLoop()
+        {
+            while (true)
+            {
+                while (Work.TryDequeue(out Action a)) a();
+                StandInHost.Frame();
+                Interlocked.Increment(ref _frameCount);
+                Thread.Sleep(2);
+            }
+        }
+
+        public static T OnMain<T>(Func<T> f)
+        {
+            T result = default;
+            Exception error = null;
+            var done = new ManualResetEventSlim();
+            Work.Enqueue(() =>
+            {
+                try { result = f(); }
+                catch (Exception e) { error = e; }
+                done.Set();
+            });
+            if (!done.Wait(30000)) throw new TimeoutException("the frame thread did not run the work");
+            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+            return result;
+        }
+
+        public static void OnMain(Action a)
+        {
+            OnMain(() => { a(); return 0; });
+        }
+
+        // Waits until n more frames have run.
+        public static void Frames(int n)
+        {
+            long until = Interlocked.Read(ref _frameCount) + n;
+            while (Interlocked.Read(ref _frameCount) < until) Thread.Sleep(1);
+        }
+
+        // A JSON-RPC message posted to /mcp; the raw HTTP body comes back.
+        public static string Rpc(string body, string accept = null)
+        {
+            var req = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:" + _port + McpServer.Path)
+            {
+                Content = new StringContent(body, Encoding.UTF8, "application/json"),
+            };
+            // The plugin's listener is restarted by every Fresh: no connection outlives a request.
+            req.Headers.ConnectionClose = true;
+            if (accept != null) req.Headers.Add("Accept", accept);
+            HttpResponseMessage resp = Http.Send(req);
+            LastStatus = (int)resp.StatusCode;
+            return resp.Content.ReadAsStringAsync().Result;
+        }
+
+        // tools/call: the tool's own JSON, checked to be flagged isError exactly when its ok is false.
+        public static string Call(string tool, string argsJson = "{}")
+        {
+            string body = Rpc("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/call\",\"params\":{\"name\":"
+                + Json.Str(tool) + ",\"arguments\":" + argsJson + "}}");
+            var result = Parse(body)["result"] as Dictionary<string, object>;
+            Assert.True(result != null, body);
+            var content = (Dictionary<string, object>)((List<object>)result["content"])[0];
+            string text = (string)content["text"];
+            Assert.Equal(!(bool)Parse(text)["ok"], (bool)result["isError"]);
+            return text;
+        }
+
+        public static Dictionary<string, object> Parse(string json)
+        {
+            return MiniJson.Parse(json) as Dictionary<string, object>;
+        }
+    }
+
+    // A test on a fresh example world.
+    public abstract class WorldTest
+    {
+        protected WorldTest()
+        {
+            GameHost.Fresh();
+        }
+    }
+}
