@@ -203,7 +203,7 @@ namespace ValheimMCP
                     // On success ResolveBuild has set job.Tool and job.Piece. On failure Finish is
                     // called directly instead of FinishBuild, so no body is stored and Build
                     // returns the error.
-                    job.Error = ResolveBuild(job, player);
+                    job.Error = ResolveBuild(job.Request.Piece, player, out job.Tool, out job.Piece);
                     if (job.Error != null)
                     {
                         Finish(job, "error");
@@ -596,12 +596,13 @@ namespace ValheimMCP
         /// Resolves the tool and the piece by prefab name from every carried
         /// item that has build pieces, preferring an equipped tool. On failure
         /// lists what the carried tools offer, so one casing miss does not end
-        /// a session.
+        /// a session. Planting.Resolve finds its seed piece the same way.
         /// </summary>
-        private static string ResolveBuild(BuildJob job, Player p)
+        internal static string ResolveBuild(string want, Player p, out ItemDrop.ItemData found, out Piece foundPiece)
         {
             // The requested name is matched to prefab names without regard to case.
-            string want = job.Request.Piece;
+            found = null;
+            foundPiece = null;
             // Ordinal sorting removes names that appear on more than one tool and keeps the
             // suggestion lists in a stable order.
             SortedSet<string> carried = new SortedSet<string>(StringComparer.Ordinal);
@@ -618,14 +619,14 @@ namespace ValheimMCP
                     if (piece == null) continue;
                     // The first match is kept unless a later one is on an equipped tool; once an
                     // equipped match is held, later unequipped matches do not replace it.
-                    if (job.Tool == null || p.IsItemEquiped(tool))
+                    if (found == null || p.IsItemEquiped(tool))
                     {
-                        job.Tool = tool;
-                        job.Piece = piece;
+                        found = tool;
+                        foundPiece = piece;
                     }
                 }
             }
-            if (job.Piece != null) return null;
+            if (foundPiece != null) return null;
             // An empty set means no carried item has a piece table.
             if (carried.Count == 0)
                 return "no carried tool builds anything (carry a hammer, hoe or cultivator)";

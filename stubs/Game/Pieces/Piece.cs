@@ -40,7 +40,7 @@ public class Piece : MonoBehaviour
     // The station that must be in range to build, repair or remove it; null for none.
     internal CraftingStation m_craftingStation;
     // Placed only on cultivated ground (crops).
-    internal bool m_cultivatedGroundOnly;
+    public bool m_cultivatedGroundOnly;
 
     private ZNetView m_nview;
 

@@ -227,7 +227,7 @@ public class Heightmap : MonoBehaviour
     }
 
     // The upward surface normal at a point's x and z.
-    internal Vector3 GetNormal(Vector3 worldPos)
+    public Vector3 GetNormal(Vector3 worldPos)
     {
         Vector3 o = Origin;
         float fx = (worldPos.x - o.x) / m_scale;
@@ -250,7 +250,7 @@ public class Heightmap : MonoBehaviour
     }
 
     // Whether the ground at a point was cultivated (judged at its nearest vertex).
-    internal static bool IsCultivated(Vector3 worldPos)
+    public static bool IsCultivated(Vector3 worldPos)
     {
         Heightmap hm = FindHeightmap(worldPos);
         if (hm == null) return false;
