@@ -1,15 +1,16 @@
 /*
  * The example's small stand-in world, built the way the game's scene would hold it: flat ground, the
  * game's singletons, item and piece prefabs, the local player with a few items, two chests with a
- * sign above each, a workbench, a bit of floor and wall, and a portal. The tests build the same world.
+ * sign above each, a workbench, a bit of floor and wall, a door and a portal. The tests build the same world.
  *
  * Layout (y is up; the ground is flat at y = 0 from -64 to 64 in x and z):
  *   player "Ragnar" (id 1001)       (0, 0, 0), facing +z
  *   chest with sign "Building"      chest (1.5, 0, 1.5), sign (1.5, 1.5, 1.5): Wood x30, Stone x20
  *   chest with sign "Food"          chest (-4, 0, 4), sign (-4, 1.5, 4): Resin x10, CookedMeat x3
  *   workbench                       (-3, 0, -2)
+ *   door (closed)                   (0, 0, -2), behind the player and within reach
  *   floor and wall                  floors (6, 0, 6) and (8, 0, 6), wall (6, 0.2, 6.9) standing on the first floor
- *   portal tagged "home"            (-6, 0, 6)
+ *   portal tagged "home"            (-2.5, 0, 1.5), within reach
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -66,8 +67,9 @@ public static class ExampleWorld
         GameObject sign = NetPrefab("sign");
         sign.AddComponent<Piece>().m_name = "Sign";
         sign.AddComponent<Sign>();
-        GameObject portal = NetPrefab("portal_wood");
-        portal.AddComponent<Piece>().m_name = "Portal";
+        GameObject door = PiecePrefab("wood_door", "Wood door", new Vector3(1.2f, 2f, 0.2f), wood, 4);
+        door.AddComponent<Door>().m_doorObject = door;
+        GameObject portal = PiecePrefab("portal_wood", "Portal", new Vector3(2f, 2.5f, 0.4f), wood, 20);
         portal.AddComponent<TeleportWorld>();
 
         var table = StandInHost.NewPrefab("_HammerPieceTable").AddComponent<PieceTable>();
@@ -97,7 +99,8 @@ public static class ExampleWorld
         Object.Instantiate(floor, new Vector3(6f, 0f, 6f), Quaternion.identity);
         Object.Instantiate(floor, new Vector3(8f, 0f, 6f), Quaternion.identity);
         Object.Instantiate(wall, new Vector3(6f, 0.2f, 6.9f), Quaternion.identity);
-        Object.Instantiate(portal, new Vector3(-6f, 0f, 6f), Quaternion.identity).GetComponent<TeleportWorld>().SetText("home");
+        Object.Instantiate(door, new Vector3(0f, 0f, -2f), Quaternion.identity);
+        Object.Instantiate(portal, new Vector3(-2.5f, 0f, 1.5f), Quaternion.identity).GetComponent<TeleportWorld>().SetText("home");
     }
 
     // A networked prefab, registered with the scene by name.
