@@ -489,7 +489,7 @@ namespace ValheimMCP
                 quality = copy.m_quality + 1;
                 times = 1;
             }
-            List<CraftNeed> all = CraftOptions.Needs(p, job.Recipe, quality, job.Station, StationLoad.Sources(p), new Dictionary<string, int>(StringComparer.Ordinal));
+            List<CraftNeed> all = CraftOptions.Needs(p, job.Recipe, quality, job.Station, StationLoad.Sources(p, null), new Dictionary<string, int>(StringComparer.Ordinal));
             // A multi craft scales every need by the multi-craft amount.
             if (job.Multi) all = CraftOptionsCore.Multiplied(all, MultiTimes(job));
             int deficit;

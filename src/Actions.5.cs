@@ -452,7 +452,7 @@ namespace ValheimMCP
         }
 
         /// <summary>One failure reply, with the station the aim resolved to attached whenever there is one.</summary>
-        private static string LoadError(string error, string message, string detail, LoadJob job = null, string extra = null)
+        private static string LoadError(string error, string message, string detail = null, LoadJob job = null, string extra = null)
         {
             // The error, message and detail keys are always written, whatever their values.
             var sb = new StringBuilder().Append("{\"ok\":false,\"error\":").Append(Json.Str(error))

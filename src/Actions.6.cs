@@ -478,7 +478,7 @@ namespace ValheimMCP
         /// <summary>
         /// A gui_open error built once and shared by every caller.
         /// </summary>
-        static readonly string GuiOpenError = Interaction.Err("gui_open", "close the inventory window first");
+        static readonly string GuiOpenError = Interaction.Err("gui_open", GuiOpenDetail);
 
         static readonly AccessTools.FieldRef<Player, int> PlaceRotationRef =
             AccessTools.FieldRefAccess<Player, int>("m_placeRotation");
@@ -670,6 +670,7 @@ namespace ValheimMCP
             /// </summary>
             public long LastJumpMs = -100000L;
             public bool Levels;
+            public override bool WatchesInput { get { return true; } }
 
             /// <summary>
             /// The height to level at: the last waypoint of a full path that has waypoints,

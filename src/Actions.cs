@@ -17,6 +17,7 @@ using UnityEngine;
 
 namespace ValheimMCP
 {
+    [HarmonyPatch]
     internal static partial class Actions
     {
         // What the current job is doing, in the player's language. Single
@@ -79,10 +80,10 @@ namespace ValheimMCP
             if (job is BuildJob bj)
                 return (bj.Request.DryRun ? Lang.T("checking ", "revisando ") : Lang.T("building ", "construyendo "))
                     + bj.Request.Piece + " " + Math.Min(bj.Index + 1, bj.Request.Targets.Count) + Of + bj.Request.Targets.Count;
-            // Steps ordered before Sail count as still walking in, so this comparison depends on
-            // the enum's order.
+            // Steps ordered before WaitStart count as still walking in, so this comparison depends
+            // on the enum's order.
             if (job is PortalJob pt)
-                return (pt.Step < PortalStep.Sail ? Lang.T("walking into portal ", "entrando al portal ") : Lang.T("travelling through portal ", "viajando por el portal ")) + pt.Tag;
+                return (pt.Step < PortalStep.WaitStart ? Lang.T("walking into portal ", "entrando al portal ") : Lang.T("travelling through portal ", "viajando por el portal ")) + pt.Tag;
             if (job is ControlJob cj)
             {
                 // Primary and secondary attack share one wording; any action other than those and

@@ -397,7 +397,7 @@ namespace ValheimMCP
         /// Every failure shares this shape: ok false, a short error code, and a detail. Callers
         /// pass the detail as null where the code says enough, as for dead or not_in_game.
         /// </summary>
-        public static string Err(string error, string detail) =>
+        public static string Err(string error, string detail = null) =>
             "{\"ok\":false,\"error\":" + Json.Str(error) + ",\"detail\":" + Json.Str(detail) + "}";
     }
 }

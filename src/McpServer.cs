@@ -41,6 +41,7 @@ namespace ValheimMCP
         static McpServer()
         {
             AddWorldTools();
+            AddAgentTools();
         }
 
         // M: runs inside MainThreadDispatcher.RunBlocking.
@@ -220,8 +221,9 @@ namespace ValheimMCP
         }
 
         // Stops what the agent started; notifications/cancelled and the cancel tool end here.
-        private static void Cancel()
+        private static bool Cancel()
         {
+            return Actions.Cancel();
         }
 
         // ===== Arguments =====

@@ -93,7 +93,7 @@ public class Humanoid : Character
         return m_equipped.TryGetValue(Slot.Left, out ItemDrop.ItemData i) ? i : null;
     }
 
-    internal ItemDrop.ItemData GetCurrentWeapon()
+    public ItemDrop.ItemData GetCurrentWeapon()
     {
         ItemDrop.ItemData right = GetRightItem();
         if (right != null && right.IsWeapon()) return right;
@@ -209,7 +209,7 @@ public class Humanoid : Character
     }
 
     // Starts a swing of the current weapon toward where the character looks.
-    internal virtual bool StartAttack(Character target, bool secondaryAttack)
+    public virtual bool StartAttack(Character target, bool secondaryAttack)
     {
         if (InAttack() || InDodge() || IsDead() || IsAttached() || IsTeleporting()) return false;
         ItemDrop.ItemData weapon = GetCurrentWeapon();

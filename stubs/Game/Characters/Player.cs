@@ -516,7 +516,7 @@ public partial class Player : Humanoid
         DestroyPlacementGhost();
     }
 
-    internal override bool StartAttack(Character target, bool secondaryAttack)
+    public override bool StartAttack(Character target, bool secondaryAttack)
     {
         if (InPlaceMode()) return false;
         return base.StartAttack(target, secondaryAttack);
