@@ -8,7 +8,7 @@
  *   chest with sign "Building"      chest (1.5, 0, 1.5), sign (1.5, 1.5, 1.5): Wood x30, Stone x20
  *   chest with sign "Food"          chest (-4, 0, 4), sign (-4, 1.5, 4): Resin x10, CookedMeat x3
  *   workbench                       (-3, 0, -2)
- *   door (closed)                   (0, 0, -2), behind the player and within reach
+ *   door (closed)                   (0, 0, -1.5), behind the player, within reach open or shut
  *   floor and wall                  floors (6, 0, 6) and (8, 0, 6), wall (6, 0.2, 6.9) standing on the first floor
  *   portal tagged "home"            (-2.5, 0, 1.5), within reach
  */
@@ -99,7 +99,7 @@ public static class ExampleWorld
         Object.Instantiate(floor, new Vector3(6f, 0f, 6f), Quaternion.identity);
         Object.Instantiate(floor, new Vector3(8f, 0f, 6f), Quaternion.identity);
         Object.Instantiate(wall, new Vector3(6f, 0.2f, 6.9f), Quaternion.identity);
-        Object.Instantiate(door, new Vector3(0f, 0f, -2f), Quaternion.identity);
+        Object.Instantiate(door, new Vector3(0f, 0f, -1.5f), Quaternion.identity);
         Object.Instantiate(portal, new Vector3(-2.5f, 0f, 1.5f), Quaternion.identity).GetComponent<TeleportWorld>().SetText("home");
     }
 

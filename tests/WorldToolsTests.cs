@@ -93,7 +93,7 @@ namespace ValheimMCP.Tests
         [Fact]
         public void InteractTarget()
         {
-            var r = GameHost.Parse(GameHost.Call("interact_target", "{\"point\":{\"x\":0,\"y\":0,\"z\":-2}}"));
+            var r = GameHost.Parse(GameHost.Call("interact_target", "{\"point\":{\"x\":0,\"y\":0,\"z\":-1.5}}"));
             Assert.Equal(true, r["accepted"]);
             Assert.Equal("Door (open)", r["hover"]);
             Assert.True(GameHost.OnMain(() => Find<Door>().IsOpen()));
@@ -162,9 +162,9 @@ namespace ValheimMCP.Tests
             Assert.Equal("signs must hold 1 to 50 entries", Error("set_signs", "{\"signs\":[]}"));
             Assert.Equal("not_found", Error("interact_target", "{\"id\":\"9:999\"}"));
             Assert.Equal("too_long", Error("set_portal_tag", "{\"point\":{\"x\":-2.5,\"y\":0,\"z\":1.5},\"tag\":\"elevenchars\"}"));
-            // The player's reach: the door is 2 m from the start, not from 20 m away.
+            // The player's reach: the door is 1.5 m from the start, not from 20 m away.
             GameHost.OnMain(() => Player.m_localPlayer.transform.position = new Vector3(20f, 0f, 20f));
-            Assert.Equal("too_far", Error("interact_target", "{\"point\":{\"x\":0,\"y\":0,\"z\":-2}}"));
+            Assert.Equal("too_far", Error("interact_target", "{\"point\":{\"x\":0,\"y\":0,\"z\":-1.5}}"));
         }
     }
 }
