@@ -1,7 +1,8 @@
 /*
  * The example's small stand-in world, built the way the game's scene would hold it: flat ground, the
  * game's singletons, item and piece prefabs, the local player with a few items, two chests with a
- * sign above each, a workbench, a bit of floor and wall, a door and a portal. The tests build the same world.
+ * sign above each, a workbench, a bit of floor and wall, a door, a portal and a tilled patch to sow. The
+ * tests build the same world.
  *
  * Layout (y is up; the ground is flat at y = 0 from -64 to 64 in x and z):
  *   player "Ragnar" (id 1001)       (0, 0, 0), facing +z
@@ -11,6 +12,7 @@
  *   door (closed)                   (0, 0, -1.5), behind the player, within reach open or shut
  *   floor and wall                  floors (6, 0, 6) and (8, 0, 6), wall (6, 0.2, 6.9) standing on the first floor
  *   portal tagged "home"            (-2.5, 0, 1.5), within reach
+ *   tilled patch                    radius 2 about (4, 0, -4); the player's cultivator sows carrot seeds there
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -51,6 +53,9 @@ public static class ExampleWorld
         axeData.m_damages.m_chop = 15f;
         GameObject hammer = ItemPrefab("Hammer", "Hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f);
         hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_useDurability = true;
+        GameObject seeds = ItemPrefab("CarrotSeeds", "Carrot seeds", ItemDrop.ItemData.ItemType.Material, 100, 0.1f);
+        GameObject cultivator = ItemPrefab("Cultivator", "Cultivator", ItemDrop.ItemData.ItemType.Tool, 1, 2f);
+        cultivator.GetComponent<ItemDrop>().m_itemData.m_shared.m_useDurability = true;
 
         // Pieces: what the hammer builds, and the rest of what stands in the world.
         GameObject floor = PiecePrefab("wood_floor", "Wood floor", new Vector3(2f, 0.2f, 2f), wood, 2);
@@ -75,6 +80,16 @@ public static class ExampleWorld
         var table = StandInHost.NewPrefab("_HammerPieceTable").AddComponent<PieceTable>();
         table.m_pieces = new List<GameObject> { floor, wall, bench, chest };
         hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
+        // What the cultivator sows: a sapling that needs tilled ground and half a metre of room.
+        GameObject sapling = NetPrefab("sapling_carrot");
+        Piece sown = sapling.AddComponent<Piece>();
+        sown.m_name = "Carrot sapling";
+        sown.m_cultivatedGroundOnly = true;
+        sown.m_resources = new[] { new Piece.Requirement { m_resItem = seeds.GetComponent<ItemDrop>(), m_amount = 1 } };
+        sapling.AddComponent<Plant>().m_growRadius = 0.5f;
+        var sowTable = StandInHost.NewPrefab("_CultivatorPieceTable").AddComponent<PieceTable>();
+        sowTable.m_pieces = new List<GameObject> { sapling };
+        cultivator.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = sowTable;
         AddRecipe(axe, station, wood, 5);
         AddRecipe(hammer, station, wood, 3);
 
@@ -92,6 +107,8 @@ public static class ExampleWorld
         axeItem.m_durability = 60f;
         player.EquipItem(axeItem);
         inv.AddItem(hammer, 1).m_durability = 80f;
+        inv.AddItem(seeds, 20);
+        inv.AddItem(cultivator, 1).m_durability = 80f;
 
         PlaceChest(chest, sign, new Vector3(1.5f, 0f, 1.5f), "Building", (wood, 30), (stone, 20));
         PlaceChest(chest, sign, new Vector3(-4f, 0f, 4f), "Food", (resin, 10), (meat, 3));
@@ -101,6 +118,7 @@ public static class ExampleWorld
         Object.Instantiate(wall, new Vector3(6f, 0.2f, 6.9f), Quaternion.identity);
         Object.Instantiate(door, new Vector3(0f, 0f, -1.5f), Quaternion.identity);
         Object.Instantiate(portal, new Vector3(-2.5f, 0f, 1.5f), Quaternion.identity).GetComponent<TeleportWorld>().SetText("home");
+        TerrainComp.ApplyToAll(new Vector3(4f, 0f, -4f), new TerrainOp.Settings { m_cultivate = true, m_paintRadius = 2f });
     }
 
     // A networked prefab, registered with the scene by name.
