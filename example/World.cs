@@ -108,7 +108,7 @@ public static class ExampleWorld
         player.EquipItem(axeItem);
         inv.AddItem(hammer, 1).m_durability = 80f;
         inv.AddItem(seeds, 20);
-        inv.AddItem(cultivator, 1).m_durability = 80f;
+        inv.AddItem(cultivator, 1);
 
         PlaceChest(chest, sign, new Vector3(1.5f, 0f, 1.5f), "Building", (wood, 30), (stone, 20));
         PlaceChest(chest, sign, new Vector3(-4f, 0f, 4f), "Food", (resin, 10), (meat, 3));
