@@ -1,0 +1,125 @@
+/*
+ * Issue 4's agent jobs through tools/call on the example's world with the frame loop running: one
+ * test per job, then the rules they rest on: busy while a job runs, a job the game never ticked
+ * lets go of the agent, the human's own input stops a job that watches it, and a full container
+ * stops a transfer.
+ */
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using UnityEngine;
+using Xunit;
+
+namespace ValheimMCP.Tests
+{
+    public class ActionsTests : WorldTest
+    {
+        private static Dictionary<string, object> Call(string tool, string args) => GameHost.Parse(GameHost.Call(tool, args));
+
+        private static Vector3 PlayerAt() => GameHost.OnMain(() => Player.m_localPlayer.transform.position);
+
+        // The Building chest at (1.5, 0, 1.5), by the id get_containers gives it.
+        private static Container Building(out string id)
+        {
+            Container c = GameHost.OnMain(() => System.Array.Find(Object.FindObjectsByType<Container>(FindObjectsSortMode.None),
+                x => x.transform.position == new Vector3(1.5f, 0f, 1.5f)));
+            id = GameHost.OnMain(() => Containers.Id(Containers.NetView(c).GetZDO()));
+            return c;
+        }
+
+        // A walk started on its own thread, far enough to still be under way while the test acts.
+        private static Task<string> LongWalk()
+        {
+            Task<string> walk = Task.Run(() => GameHost.Call("move_to", "{\"x\":40,\"z\":0}"));
+            while (!(bool)Call("agent_status", "{}")["busy"]) Thread.Sleep(20);
+            return walk;
+        }
+
+        [Fact]
+        public void MoveTo()
+        {
+            var r = Call("move_to", "{\"x\":6,\"z\":-2,\"stopDistance\":0.5}");
+            Assert.Equal("arrived", r["stopped"]);
+            Vector3 at = PlayerAt();
+            Assert.True(new Vector2(at.x - 6f, at.z + 2f).magnitude <= 0.5f, at.ToString());
+        }
+
+        [Fact]
+        public void Swing()
+        {
+            var r = Call("swing", "{\"count\":2}");
+            Assert.Equal("completed", r["stopped"]);
+            Assert.Equal(2.0, r["started"]);
+            // Each swing costs the axe's attack stamina, read from the player as the last one starts.
+            Assert.True((double)r["stamina"] < 50.0, r["stamina"].ToString());
+        }
+
+        [Fact]
+        public void Control()
+        {
+            var r = Call("control", "{\"action\":\"jump\"}");
+            Assert.Equal("completed", r["stopped"]);
+            Assert.Equal(true, r["sawJump"]);
+            Assert.StartsWith("unknown action", (string)Call("control", "{\"action\":\"fly\"}")["error"]);
+        }
+
+        [Fact]
+        public void TransferItems()
+        {
+            Container chest = Building(out string id);
+            var r = Call("transfer_items", "{\"from\":\"player\",\"to\":\"" + id + "\",\"items\":[\"wood\"],\"amount\":5}");
+            Assert.Equal("completed", r["stopped"]);
+            Assert.Equal(5.0, ((Dictionary<string, object>)((List<object>)r["moved"])[0])["amount"]);
+            Assert.Equal(35, GameHost.OnMain(() => chest.GetInventory().CountItems("$item_wood")));
+            Assert.Equal(15, GameHost.OnMain(() => Player.m_localPlayer.GetInventory().CountItems("$item_wood")));
+            Assert.Equal("not_loaded", Call("transfer_items", "{\"from\":\"9:9\",\"to\":\"player\"}")["error"]);
+        }
+
+        [Fact]
+        public void StatusBusyAndCancel()
+        {
+            Assert.Equal(false, Call("agent_status", "{}")["busy"]);
+            Task<string> walk = LongWalk();
+            Assert.StartsWith("walking to 40, 0", (string)Call("agent_status", "{}")["doing"]);
+            Assert.Equal("busy", Call("swing", "{}")["error"]);
+            Assert.Equal(true, Call("cancel", "{}")["cancelled"]);
+            Assert.Equal("cancelled", GameHost.Parse(walk.Result)["stopped"]);
+            Assert.Equal(false, Call("cancel", "{}")["cancelled"]);
+        }
+
+        [Fact]
+        public void JobTheGameNeverTickedLetsGo()
+        {
+            var frozen = new ManualResetEventSlim();
+            Task freeze = Task.Run(() => GameHost.OnMain(() => { frozen.Set(); Thread.Sleep(5000); }));
+            frozen.Wait();
+            Assert.Equal("timed out waiting for the game to tick", Call("control", "{\"action\":\"jump\",\"holdMs\":0}")["error"]);
+            freeze.Wait();
+            Assert.Equal("completed", Call("swing", "{}")["stopped"]);
+        }
+
+        [Fact]
+        public void HumanInputStopsAWalk()
+        {
+            Task<string> walk = LongWalk();
+            GameHost.OnMain(() => ZInput.Press("Backward"));
+            try { Assert.Equal("human_input", GameHost.Parse(walk.Result)["stopped"]); }
+            finally { GameHost.OnMain(() => ZInput.Release("Backward")); }
+        }
+
+        [Fact]
+        public void TransferIntoAFullContainerStops()
+        {
+            Container chest = Building(out string id);
+            GameHost.OnMain(() =>
+            {
+                Inventory inv = chest.GetInventory();
+                inv.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 20);
+                while (inv.GetEmptySlots() > 0) inv.AddItem(ObjectDB.instance.GetItemPrefab("Stone"), 50);
+            });
+            var r = Call("transfer_items", "{\"from\":\"player\",\"to\":\"" + id + "\",\"items\":[\"Wood\"]}");
+            Assert.Equal("target_full", r["stopped"]);
+            Assert.Empty((List<object>)r["moved"]);
+        }
+    }
+}
