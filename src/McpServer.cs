@@ -188,6 +188,12 @@ namespace ValheimMCP
             {
                 return Json.Error(e.Message);
             }
+            catch (Exception e)
+            {
+                // A fault inside a tool still answers this request, flagged as an error.
+                Plugin.Log.LogError("[ValheimMCP] tool " + tool.Name + " threw: " + e);
+                return Json.Error(e.Message);
+            }
         }
 
         // The tool's answer as MCP content: JSON as text, flagged as an error when ok is false;
