@@ -175,7 +175,7 @@ namespace ValheimMCP
         private static bool Bind()
         {
             if (_armAt != null) return true;
-            if (!Chainloader.PluginInfos.TryGetValue(PreciseDropGuid, out PluginInfo info)
+            if (!Chainloader.PluginInfos.TryGetValue(PreciseDropGuid, out BepInEx.PluginInfo info)
                 || info.Instance == null) return false;
             Type api = info.Instance.GetType().Assembly.GetType("PreciseDrop.DropApi");
             MethodInfo arm = api?.GetMethod("ArmAt", new[] { typeof(float), typeof(float), typeof(float) });

@@ -42,6 +42,7 @@ namespace ValheimMCP
         {
             AddWorldTools();
             AddAgentTools();
+            AddMapTools();
         }
 
         // M: runs inside MainThreadDispatcher.RunBlocking.
@@ -197,10 +198,12 @@ namespace ValheimMCP
         }
 
         // The tool's answer as MCP content: JSON as text, flagged as an error when ok is false;
-        // PNG bytes as an image.
+        // PNG bytes as an image; a console command's result as JSON.
         private static string Content(object result)
         {
             if (result is RenderResult rr) result = rr.Png != null ? (object)rr.Png : Json.Error(rr.Error);
+            if (result is CommandResult cr)
+                result = "{\"ok\":" + (cr.Ok ? "true" : "false") + ",\"error\":" + Json.Str(cr.Error) + ",\"output\":" + Json.Array(cr.Output) + "}";
             if (result is byte[] png)
                 return "{\"content\":[{\"type\":\"image\",\"mimeType\":\"image/png\",\"data\":\""
                     + Convert.ToBase64String(png) + "\"}],\"isError\":false}";

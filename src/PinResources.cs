@@ -42,7 +42,7 @@ namespace ValheimMCP
         private static bool Bind()
         {
             if (_query != null) return true;
-            PluginInfo info;
+            BepInEx.PluginInfo info;
             // A missing plugin entry and an entry without a live instance both count as not
             // installed.
             if (!Chainloader.PluginInfos.TryGetValue(ResourcePinsGuid, out info) || info.Instance == null)

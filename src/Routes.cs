@@ -126,7 +126,7 @@ namespace ValheimMCP
             if (_list != null)
                 return true;
 
-            PluginInfo info;
+            BepInEx.PluginInfo info;
             // A registered plugin without a live instance counts as absent, so the tools report
             // NotInstalled.
             if (!Chainloader.PluginInfos.TryGetValue(RouteLinesGuid, out info) || info.Instance == null)

@@ -1,6 +1,7 @@
 // Stand-in for the game (not the real game): an item lying in the world (ItemDrop) and the item data
 // it carries (ItemData with its per-prefab SharedData).
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class ItemDrop : MonoBehaviour, Hoverable, Interactable
@@ -112,6 +113,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     }
 
     // Puts a copy of the item, with the given amount, into the world as a new drop of its prefab.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     internal static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
         if (item.m_dropPrefab == null) return null;

@@ -37,6 +37,12 @@ public class Terminal : MonoBehaviour
 
     public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
 
+    // The one command every terminal knows: it lists the registered commands.
+    private static readonly ConsoleCommand s_help = new ConsoleCommand("help", "lists the commands", args =>
+    {
+        foreach (ConsoleCommand c in commands.Values) args.Context.AddString(c.Command + " - " + c.Description);
+    });
+
     public int m_maxLines = 200;
 
     protected readonly List<string> m_chatBuffer = new List<string>();
