@@ -18,7 +18,9 @@ public static class Program
         using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; stop.Set(); });
 
         ExampleWorld.Build();
-        Chainloader.Start(typeof(ValheimMCP.Plugin));
+        // The optional add-on mods load with the plugin, as BepInEx loads every plugin it finds.
+        Chainloader.Start(typeof(ValheimMCP.Plugin), typeof(RouteLines.RouteLinesPlugin), typeof(ResourcePins.ResourcePinsPlugin),
+            typeof(BallisticLock.BallisticLockPlugin), typeof(PreciseDrop.PreciseDropPlugin));
         while (!stop.IsSet)
         {
             StandInHost.Frame();

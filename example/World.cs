@@ -1,8 +1,8 @@
 /*
  * The example's small stand-in world, built the way the game's scene would hold it: flat ground, the
  * game's singletons, item and piece prefabs, the local player with a few items, two chests with a
- * sign above each, a workbench, a bit of floor and wall, a door, a portal and a tilled patch to sow. The
- * tests build the same world.
+ * sign above each, a workbench, a bit of floor and wall, a door, a portal, a tilled patch to sow, a wolf,
+ * a stone to pick up and the camera. The tests build the same world.
  *
  * Layout (y is up; the ground is flat at y = 0 from -64 to 64 in x and z):
  *   player "Ragnar" (id 1001)       (0, 0, 0), facing +z
@@ -13,6 +13,9 @@
  *   floor and wall                  floors (6, 0, 6) and (8, 0, 6), wall (6, 0.2, 6.9) standing on the first floor
  *   portal tagged "home"            (-2.5, 0, 1.5), within reach
  *   tilled patch                    radius 2 about (4, 0, -4); the player's cultivator sows carrot seeds there
+ *   wolf, hostile, eats cooked meat (10, 0, -6)
+ *   loose stone to pick up          (-8, 0, -8)
+ *   camera                          (0, 2, -4), looking at the player
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -34,6 +37,8 @@ public static class ExampleWorld
         main.AddComponent<ObjectDB>();
         main.AddComponent<Game>().SetPlayerProfile(new PlayerProfile("Ragnar", 1001L));
         main.AddComponent<InventoryGui>();
+        main.AddComponent<Minimap>();
+        main.AddComponent<Chat>();
 
         Heightmap.Create(Vector3.zero, 128, 1f, (x, z) => 0f);
 
@@ -119,6 +124,21 @@ public static class ExampleWorld
         Object.Instantiate(door, new Vector3(0f, 0f, -1.5f), Quaternion.identity);
         Object.Instantiate(portal, new Vector3(-2.5f, 0f, 1.5f), Quaternion.identity).GetComponent<TeleportWorld>().SetText("home");
         TerrainComp.ApplyToAll(new Vector3(4f, 0f, -4f), new TerrainOp.Settings { m_cultivate = true, m_paintRadius = 2f });
+
+        GameObject wolf = NetPrefab("Wolf");
+        wolf.layer = LayerMask.NameToLayer("character");
+        wolf.AddComponent<CapsuleCollider>().center = new Vector3(0f, 0.5f, 0f);
+        wolf.AddComponent<Character>().m_name = "Wolf";
+        wolf.AddComponent<MonsterAI>().m_consumeItems.Add(meat.GetComponent<ItemDrop>());
+        wolf.AddComponent<Tameable>();
+        Object.Instantiate(wolf, new Vector3(10f, 0f, -6f), Quaternion.identity);
+        GameObject loose = NetPrefab("Pickable_Stone");
+        loose.AddComponent<Pickable>().m_itemPrefab = stone;
+        Object.Instantiate(loose, new Vector3(-8f, 0f, -8f), Quaternion.identity);
+
+        var eye = new GameObject("_GameCamera") { tag = "MainCamera" };
+        eye.transform.position = new Vector3(0f, 2f, -4f);
+        eye.AddComponent<Camera>();
     }
 
     // A networked prefab, registered with the scene by name.

@@ -1,6 +1,6 @@
 // Stands in for the optional ResourcePins mod (not the real mod): a BepInEx plugin that finds the
 // world's resources. Its ResourceApi has the method the plugin's PinResources binds by reflection:
-// the pickables, trees and rocks loaded within a radius of a point, nearest first, as JSON.
+// the unpicked pickables, trees and rocks loaded within a radius of a point, nearest first, as JSON.
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
@@ -26,7 +26,7 @@ namespace ResourcePins
                 string name = Utils.GetPrefabName(c.gameObject);
                 Vector3 p = c.transform.position;
                 float d = Utils.DistanceXZ(centre, p);
-                if (d > radius || (filter.Length > 0 && name.IndexOf(filter, System.StringComparison.OrdinalIgnoreCase) < 0)) return;
+                if (d > radius || (c is Pickable pk && pk.GetPicked()) || (filter.Length > 0 && name.IndexOf(filter, System.StringComparison.OrdinalIgnoreCase) < 0)) return;
                 found.Add(new KeyValuePair<float, string>(d, "{\"name\":\"" + name + "\",\"kind\":\"" + kind + "\",\"x\":" + N(p.x)
                     + ",\"y\":" + N(p.y) + ",\"z\":" + N(p.z) + ",\"distance\":" + N(d) + "}"));
             }
