@@ -11,6 +11,14 @@ using UnityEngine;
 
 public static class Program
 {
+    // The plugin and the optional add-on mods beside it, loaded together as BepInEx loads every
+    // plugin it finds.
+    public static readonly Type[] Plugins =
+    {
+        typeof(ValheimMCP.Plugin), typeof(RouteLines.RouteLinesPlugin), typeof(ResourcePins.ResourcePinsPlugin),
+        typeof(BallisticLock.BallisticLockPlugin), typeof(PreciseDrop.PreciseDropPlugin),
+    };
+
     public static void Main()
     {
         var stop = new ManualResetEventSlim();
@@ -18,9 +26,7 @@ public static class Program
         using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; stop.Set(); });
 
         ExampleWorld.Build();
-        // The optional add-on mods load with the plugin, as BepInEx loads every plugin it finds.
-        Chainloader.Start(typeof(ValheimMCP.Plugin), typeof(RouteLines.RouteLinesPlugin), typeof(ResourcePins.ResourcePinsPlugin),
-            typeof(BallisticLock.BallisticLockPlugin), typeof(PreciseDrop.PreciseDropPlugin));
+        Chainloader.Start(Plugins);
         while (!stop.IsSet)
         {
             StandInHost.Frame();

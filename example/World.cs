@@ -10,7 +10,8 @@
  *   chest with sign "Food"          chest (-4, 0, 4), sign (-4, 1.5, 4): Resin x10, CookedMeat x3
  *   workbench                       (-3, 0, -2)
  *   door (closed)                   (0, 0, -1.5), behind the player, within reach open or shut
- *   floor and wall                  floors (6, 0, 6) and (8, 0, 6), wall (6, 0.2, 6.9) standing on the first floor
+ *   floor and wall                  floors (6, 0, 6) and (8, 0, 6), wall (6, 0.2, 6.9) standing on the first floor,
+ *                                   a second wall (6, 2.2, 6.9) held up by the first alone
  *   portal tagged "home"            (-2.5, 0, 1.5), within reach
  *   tilled patch                    radius 2 about (4, 0, -4); the player's cultivator sows carrot seeds there
  *   wolf, hostile, eats cooked meat (10, 0, -6)
@@ -121,6 +122,7 @@ public static class ExampleWorld
         Object.Instantiate(floor, new Vector3(6f, 0f, 6f), Quaternion.identity);
         Object.Instantiate(floor, new Vector3(8f, 0f, 6f), Quaternion.identity);
         Object.Instantiate(wall, new Vector3(6f, 0.2f, 6.9f), Quaternion.identity);
+        Object.Instantiate(wall, new Vector3(6f, 2.2f, 6.9f), Quaternion.identity);
         Object.Instantiate(door, new Vector3(0f, 0f, -1.5f), Quaternion.identity);
         Object.Instantiate(portal, new Vector3(-2.5f, 0f, 1.5f), Quaternion.identity).GetComponent<TeleportWorld>().SetText("home");
         TerrainComp.ApplyToAll(new Vector3(4f, 0f, -4f), new TerrainOp.Settings { m_cultivate = true, m_paintRadius = 2f });

@@ -44,7 +44,7 @@ namespace ValheimMCP.Tests
                 StandInHost.Reset();
                 Chainloader.Reset();
                 ExampleWorld.Build();
-                Chainloader.Start(typeof(Plugin));
+                Chainloader.Start(Program.Plugins);
             });
             Frames(3);
         }
