@@ -142,5 +142,12 @@ namespace ValheimMCP.Tests
         {
             GameHost.Fresh();
         }
+
+        // Reading a tool's parsed JSON: the list under a key, the object at an index or under a key.
+        protected static List<object> L(Dictionary<string, object> d, string key) => (List<object>)d[key];
+
+        protected static Dictionary<string, object> At(List<object> l, int i) => (Dictionary<string, object>)l[i];
+
+        protected static Dictionary<string, object> O(Dictionary<string, object> d, string key) => (Dictionary<string, object>)d[key];
     }
 }

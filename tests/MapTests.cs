@@ -15,10 +15,6 @@ namespace ValheimMCP.Tests
     {
         private static string Error(string json) => (string)GameHost.Parse(json)["error"];
 
-        private static List<object> L(Dictionary<string, object> d, string key) => (List<object>)d[key];
-
-        private static Dictionary<string, object> At(List<object> l, int i) => (Dictionary<string, object>)l[i];
-
         private static Character Wolf() => GameHost.OnMain(() => Character.GetAllCharacters().Find(c => c.m_name == "Wolf"));
 
         [Fact]
@@ -70,7 +66,7 @@ namespace ValheimMCP.Tests
         {
             Character wolf = Wolf();
             var r = GameHost.Parse(GameHost.Call("drop_item", "{\"item\":\"CookedMeat\",\"target\":\"" + GameHost.OnMain(() => wolf.GetZDOID().ToString()) + "\"}"));
-            Assert.Equal(true, ((Dictionary<string, object>)r["target"])["willEat"]);
+            Assert.Equal(true, O(r, "target")["willEat"]);
             GameHost.Frames(3);
             Assert.False(GameHost.OnMain(() => wolf.GetComponent<Tameable>().IsHungry()));
         }
@@ -88,8 +84,8 @@ namespace ValheimMCP.Tests
         [Fact]
         public void ScreenshotIsAPngOfTheCameraView()
         {
-            var result = (Dictionary<string, object>)GameHost.Parse(GameHost.Rpc(
-                "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/call\",\"params\":{\"name\":\"screenshot\",\"arguments\":{}}}"))["result"];
+            var result = O(GameHost.Parse(GameHost.Rpc(
+                "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/call\",\"params\":{\"name\":\"screenshot\",\"arguments\":{}}}")), "result");
             var image = At(L(result, "content"), 0);
             Assert.Equal("image/png", image["mimeType"]);
             byte[] png = Convert.FromBase64String((string)image["data"]);
@@ -102,10 +98,9 @@ namespace ValheimMCP.Tests
         [Fact]
         public void RoutesAreDrawnListedAndCleared()
         {
-            var route = (Dictionary<string, object>)GameHost.Parse(GameHost.Call("draw_route",
-                "{\"name\":\"to mine\",\"points\":[[0,0],[3,4],[3,10]]}"))["route"];
+            var route = O(GameHost.Parse(GameHost.Call("draw_route", "{\"name\":\"to mine\",\"points\":[[0,0],[3,4],[3,10]]}")), "route");
             Assert.Equal(11.0, route["length"]);
-            Assert.Equal(10.0, ((Dictionary<string, object>)route["end"])["z"]);
+            Assert.Equal(10.0, O(route, "end")["z"]);
             Assert.Single(L(GameHost.Parse(GameHost.Call("list_routes")), "routes"));
             Assert.Equal("a route needs at least two points", Error(GameHost.Call("draw_route", "{\"name\":\"x\",\"points\":[[0,0]]}")));
             Assert.Equal("nope", L(GameHost.Parse(GameHost.Call("clear_routes", "{\"name\":\"nope\"}")), "notFound")[0]);
@@ -138,10 +133,10 @@ namespace ValheimMCP.Tests
         {
             Character wolf = Wolf();
             string id = GameHost.OnMain(() => wolf.GetZDOID().ToString());
-            var state = (Dictionary<string, object>)GameHost.Parse(GameHost.Call("lock_target", "{\"id\":\"" + id + "\"}"))["state"];
+            var state = O(GameHost.Parse(GameHost.Call("lock_target", "{\"id\":\"" + id + "\"}")), "state");
             Assert.Equal("Wolf", state["name"]);
             GameHost.Call("release_target");
-            Assert.Equal(false, ((Dictionary<string, object>)GameHost.Parse(GameHost.Call("target_state"))["state"])["locked"]);
+            Assert.Equal(false, (O(GameHost.Parse(GameHost.Call("target_state")), "state"))["locked"]);
             GameHost.OnMain(() => wolf.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 1000f } }));
             GameHost.Frames(2);
             Assert.Equal("no creature with that id loaded", Error(GameHost.Call("lock_target", "{\"id\":\"" + id + "\"}")));

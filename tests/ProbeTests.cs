@@ -10,12 +10,6 @@ namespace ValheimMCP.Tests
 {
     public class ProbeTests : WorldTest
     {
-        private static List<object> L(Dictionary<string, object> d, string key) => (List<object>)d[key];
-
-        private static Dictionary<string, object> At(List<object> l, int i) => (Dictionary<string, object>)l[i];
-
-        private static Dictionary<string, object> O(Dictionary<string, object> d, string key) => (Dictionary<string, object>)d[key];
-
         [Fact]
         public void ThreatsAndTheLastHit()
         {
