@@ -2,7 +2,7 @@
  * The example's small stand-in world, built the way the game's scene would hold it: flat ground, the
  * game's singletons, item and piece prefabs, the local player with a few items, two chests with a
  * sign above each, a workbench, a bit of floor and wall, a door, a portal, a tilled patch to sow, a wolf,
- * a stone to pick up and the camera. The tests build the same world.
+ * a stone to pick up, the camera and the HUD. The tests build the same world.
  *
  * Layout (y is up; the ground is flat at y = 0 from -64 to 64 in x and z):
  *   player "Ragnar" (id 1001)       (0, 0, 0), facing +z
@@ -40,6 +40,11 @@ public static class ExampleWorld
         main.AddComponent<InventoryGui>();
         main.AddComponent<Minimap>();
         main.AddComponent<Chat>();
+        // The HUD: its canvas holds the message centre text, and the agent's status line beside it.
+        var hud = new GameObject("_Hud");
+        hud.AddComponent<Canvas>();
+        hud.AddComponent<Hud>();
+        hud.AddComponent<MessageHud>();
 
         Heightmap.Create(Vector3.zero, 128, 1f, (x, z) => 0f);
 

@@ -35,6 +35,10 @@ namespace ValheimMCP.Tests
             return walk;
         }
 
+        // The status line the HUD draws at the top of the screen.
+        private static string HudLine() => GameHost.OnMain(() => System.Array.Find(
+            Object.FindObjectsByType<TMPro.TMP_Text>(FindObjectsSortMode.None), t => t.name == "valheimmcp_agent_status").text);
+
         [Fact]
         public void MoveTo()
         {
@@ -76,14 +80,18 @@ namespace ValheimMCP.Tests
         }
 
         [Fact]
-        public void StatusBusyAndCancel()
+        public void StatusHudBusyAndCancel()
         {
             Assert.Equal(false, Call("agent_status", "{}")["busy"]);
             Task<string> walk = LongWalk();
             Assert.StartsWith("walking to 40, 0", (string)Call("agent_status", "{}")["doing"]);
+            GameHost.Frames(2);
+            Assert.StartsWith("Agent: walking to 40, 0", HudLine());
             Assert.Equal("busy", Call("swing", "{}")["error"]);
             Assert.Equal(true, Call("cancel", "{}")["cancelled"]);
             Assert.Equal("cancelled", GameHost.Parse(walk.Result)["stopped"]);
+            GameHost.Frames(2);
+            Assert.Equal("Agent: cancelled by the agent", HudLine());
             Assert.Equal(false, Call("cancel", "{}")["cancelled"]);
         }
 
@@ -91,7 +99,7 @@ namespace ValheimMCP.Tests
         public void JobTheGameNeverTickedLetsGo()
         {
             var frozen = new ManualResetEventSlim();
-            Task freeze = Task.Run(() => GameHost.OnMain(() => { frozen.Set(); Thread.Sleep(5000); }));
+            Task freeze = Task.Run(() => GameHost.OnMain(() => { frozen.Set(); Thread.Sleep(8000); }));
             frozen.Wait();
             Assert.Equal("timed out waiting for the game to tick", Call("control", "{\"action\":\"jump\",\"holdMs\":0}")["error"]);
             freeze.Wait();
