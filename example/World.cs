@@ -1,14 +1,18 @@
 /*
  * The example's small stand-in world, built the way the game's scene would hold it: flat ground, the
- * game's singletons, item and piece prefabs, the local player with a few items, two chests with a
- * sign above each, a workbench, a bit of floor and wall, a door, a portal, a tilled patch to sow, a wolf,
+ * game's singletons, item and piece prefabs (each item with its icon in one atlas), the local player
+ * with a few items, a worn axe and a guardian power, three chests with a sign above each, a workbench
+ * with two recipes, a smelter, a bit of floor and wall, a door, a portal, a tilled patch to sow, a wolf,
  * a stone to pick up, the camera and the HUD. The tests build the same world.
  *
  * Layout (y is up; the ground is flat at y = 0 from -64 to 64 in x and z):
  *   player "Ragnar" (id 1001)       (0, 0, 0), facing +z
  *   chest with sign "Building"      chest (1.5, 0, 1.5), sign (1.5, 1.5, 1.5): Wood x30, Stone x20
  *   chest with sign "Food"          chest (-4, 0, 4), sign (-4, 1.5, 4): Resin x10, CookedMeat x3
- *   workbench                       (-3, 0, -2)
+ *   chest with sign "Smelting"      chest (2.5, 0, 3.5), sign (2.5, 1.5, 3.5): CopperOre x10, Coal x10
+ *   smelter (CopperOre to Copper)   (0, 0, 3.5); its ore, fuel and empty switches at eye height 2.35 m
+ *                                   in front of the player, who aims at the ore switch
+ *   workbench (AxeStone, Hammer)    (-3, 0, -2)
  *   door (closed)                   (0, 0, -1.5), behind the player, within reach open or shut
  *   floor and wall                  floors (6, 0, 6) and (8, 0, 6), wall (6, 0.2, 6.9) standing on the first floor,
  *                                   a second wall (6, 2.2, 6.9) held up by the first alone
@@ -47,6 +51,7 @@ public static class ExampleWorld
         hud.AddComponent<MessageHud>();
 
         Heightmap.Create(Vector3.zero, 128, 1f, (x, z) => 0f);
+        s_icons = new Texture2D(IconCells * IconSize, IconSize, TextureFormat.RGBA32, false);
 
         // Items.
         GameObject wood = ItemPrefab("Wood", "Wood", ItemDrop.ItemData.ItemType.Material, 50, 2f);
@@ -67,6 +72,9 @@ public static class ExampleWorld
         GameObject seeds = ItemPrefab("CarrotSeeds", "Carrot seeds", ItemDrop.ItemData.ItemType.Material, 100, 0.1f);
         GameObject cultivator = ItemPrefab("Cultivator", "Cultivator", ItemDrop.ItemData.ItemType.Tool, 1, 2f);
         cultivator.GetComponent<ItemDrop>().m_itemData.m_shared.m_useDurability = true;
+        GameObject ore = ItemPrefab("CopperOre", "Copper ore", ItemDrop.ItemData.ItemType.Material, 30, 10f);
+        GameObject coal = ItemPrefab("Coal", "Coal", ItemDrop.ItemData.ItemType.Material, 50, 2f);
+        GameObject copper = ItemPrefab("Copper", "Copper", ItemDrop.ItemData.ItemType.Material, 30, 10f);
 
         // Pieces: what the hammer builds, and the rest of what stands in the world.
         GameObject floor = PiecePrefab("wood_floor", "Wood floor", new Vector3(2f, 0.2f, 2f), wood, 2);
@@ -74,6 +82,7 @@ public static class ExampleWorld
         GameObject bench = PiecePrefab("piece_workbench", "Workbench", new Vector3(1.5f, 1f, 1f), wood, 10);
         CraftingStation station = bench.AddComponent<CraftingStation>();
         station.m_name = "$piece_workbench";
+        station.m_hasCraftTab = true;
         Localization.instance.AddWord("piece_workbench", "Workbench");
         GameObject chest = PiecePrefab("piece_chest_wood", "Chest", new Vector3(1f, 0.8f, 0.6f), wood, 10);
         Container box = chest.AddComponent<Container>();
@@ -87,6 +96,16 @@ public static class ExampleWorld
         door.AddComponent<Door>().m_doorObject = door;
         GameObject portal = PiecePrefab("portal_wood", "Portal", new Vector3(2f, 2.5f, 0.4f), wood, 20);
         portal.AddComponent<TeleportWorld>();
+        GameObject smelterPiece = PiecePrefab("smelter", "Smelter", new Vector3(1.5f, 1.8f, 1.5f), stone, 20);
+        Smelter smelter = smelterPiece.AddComponent<Smelter>();
+        smelter.m_name = "$piece_smelter";
+        Localization.instance.AddWord("piece_smelter", "Smelter");
+        smelter.m_fuelItem = coal.GetComponent<ItemDrop>();
+        smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ore.GetComponent<ItemDrop>(), m_to = copper.GetComponent<ItemDrop>() });
+        smelter.m_secPerProduct = 3f;
+        smelter.m_addOreSwitch = SwitchOn(smelterPiece, new Vector3(0f, 1.6f, -0.95f));
+        smelter.m_addWoodSwitch = SwitchOn(smelterPiece, new Vector3(0.45f, 1.6f, -0.95f));
+        smelter.m_emptyOreSwitch = SwitchOn(smelterPiece, new Vector3(-0.45f, 1.6f, -0.95f));
 
         var table = StandInHost.NewPrefab("_HammerPieceTable").AddComponent<PieceTable>();
         table.m_pieces = new List<GameObject> { floor, wall, bench, chest };
@@ -104,7 +123,7 @@ public static class ExampleWorld
         AddRecipe(axe, station, wood, 5);
         AddRecipe(hammer, station, wood, 3);
 
-        // The local player, with a worn axe in hand.
+        // The local player, with a worn axe in hand and a guardian power chosen.
         GameObject playerPrefab = NetPrefab("Player");
         playerPrefab.layer = LayerMask.NameToLayer("character");
         playerPrefab.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
@@ -120,9 +139,13 @@ public static class ExampleWorld
         inv.AddItem(hammer, 1).m_durability = 80f;
         inv.AddItem(seeds, 20);
         inv.AddItem(cultivator, 1);
+        player.SetGuardianPower(new StatusEffect { name = "GP_Swift", m_name = "$se_swift", m_cooldown = 600f });
+        Localization.instance.AddWord("se_swift", "Swift");
 
         PlaceChest(chest, sign, new Vector3(1.5f, 0f, 1.5f), "Building", (wood, 30), (stone, 20));
         PlaceChest(chest, sign, new Vector3(-4f, 0f, 4f), "Food", (resin, 10), (meat, 3));
+        PlaceChest(chest, sign, new Vector3(2.5f, 0f, 3.5f), "Smelting", (ore, 10), (coal, 10));
+        Object.Instantiate(smelterPiece, new Vector3(0f, 0f, 3.5f), Quaternion.identity);
         Object.Instantiate(bench, new Vector3(-3f, 0f, -2f), Quaternion.identity);
         Object.Instantiate(floor, new Vector3(6f, 0f, 6f), Quaternion.identity);
         Object.Instantiate(floor, new Vector3(8f, 0f, 6f), Quaternion.identity);
@@ -148,6 +171,10 @@ public static class ExampleWorld
         eye.AddComponent<Camera>();
     }
 
+    // The item icons: one cell of a single colour per item, side by side in one atlas.
+    private const int IconCells = 16, IconSize = 8;
+    private static Texture2D s_icons;
+
     // A networked prefab, registered with the scene by name.
     private static GameObject NetPrefab(string name)
     {
@@ -168,6 +195,11 @@ public static class ExampleWorld
         data.m_shared.m_maxStackSize = maxStack;
         data.m_shared.m_weight = weight;
         Localization.instance.AddWord(data.m_shared.m_name, english);
+        int cell = ObjectDB.instance.m_items.Count;
+        var colour = new Color32((byte)(cell * 40), (byte)(255 - cell * 25), (byte)(cell * 90), 255);
+        for (int x = 0; x < IconSize; x++)
+            for (int y = 0; y < IconSize; y++) s_icons.SetPixel(cell * IconSize + x, y, colour);
+        data.m_shared.m_icons = new[] { Sprite.Create(s_icons, new Rect(cell * IconSize, 0f, IconSize, IconSize)) };
         ObjectDB.instance.m_items.Add(go);
         return go;
     }
@@ -186,6 +218,17 @@ public static class ExampleWorld
         piece.m_resources = new[] { new Piece.Requirement { m_resItem = material.GetComponent<ItemDrop>(), m_amount = amount } };
         go.AddComponent<WearNTear>();
         return go;
+    }
+
+    // A switch of a station: a small box at the local point, under the station's prefab.
+    private static Switch SwitchOn(GameObject station, Vector3 at)
+    {
+        var go = new GameObject("switch");
+        go.transform.SetParent(station.transform, false);
+        go.transform.localPosition = at;
+        go.layer = LayerMask.NameToLayer("piece");
+        go.AddComponent<BoxCollider>().size = new Vector3(0.4f, 0.4f, 0.4f);
+        return go.AddComponent<Switch>();
     }
 
     private static void AddRecipe(GameObject item, CraftingStation station, GameObject material, int amount)

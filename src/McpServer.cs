@@ -43,6 +43,7 @@ namespace ValheimMCP
             AddWorldTools();
             AddAgentTools();
             AddMapTools();
+            AddStationTools();
         }
 
         // M: runs inside MainThreadDispatcher.RunBlocking.

@@ -242,9 +242,10 @@ public class Smelter : MonoBehaviour, ISwitchOwner
 
     string ISwitchOwner.OnSwitchHover(Switch sw)
     {
-        if (sw == m_addOreSwitch) return m_name + " ore " + GetQueueSize() + "/" + m_maxOre;
-        if (sw == m_addWoodSwitch) return m_name + " fuel " + Mathf.CeilToInt(GetFuel()) + "/" + m_maxFuel;
-        if (sw == m_emptyOreSwitch) return m_name + " empty";
-        return m_name;
+        string name = Localization.instance.Localize(m_name);
+        if (sw == m_addOreSwitch) return name + " ore " + GetQueueSize() + "/" + m_maxOre;
+        if (sw == m_addWoodSwitch) return name + " fuel " + Mathf.CeilToInt(GetFuel()) + "/" + m_maxFuel;
+        if (sw == m_emptyOreSwitch) return name + " empty";
+        return name;
     }
 }
