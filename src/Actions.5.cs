@@ -45,7 +45,7 @@ namespace ValheimMCP
                             moved += (int)dbl;
                     }
                 }
-                // target_full is how move_inventory reports a full inventory, not a full source.
+                // target_full is how transfer_items reports a full inventory, not a full source.
                 if (status.TryGetValue("stopped", out object s) && s as string == "target_full")
                     job.InventoryFull = true;
             }

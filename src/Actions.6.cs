@@ -638,7 +638,7 @@ namespace ValheimMCP
 
         /// <summary>
         /// The walk record. It holds the target, the optional waypoint route and path, the replan
-        /// bookkeeping and the jump state.
+        /// bookkeeping and the jump state. A walk of its own stops when the human takes the controls.
         /// </summary>
         sealed class MoveJob : Job
         {
