@@ -2,8 +2,8 @@
  * The example's small stand-in world, built the way the game's scene would hold it: flat ground, the
  * game's singletons, item and piece prefabs (each item with its icon in one atlas), the local player
  * with a few items, a worn axe and a guardian power, three chests with a sign above each, a workbench
- * with two recipes, a smelter, a bit of floor and wall, a door, a portal, a tilled patch to sow, a wolf,
- * a stone to pick up, the camera and the HUD. The tests build the same world.
+ * with two recipes, a smelter, a bit of floor and wall, a door, two portals, a tilled patch to sow,
+ * raspberry bushes, a wolf, a stone to pick up, the camera and the HUD. The tests build the same world.
  *
  * Layout (y is up; the ground is flat at y = 0 from -64 to 64 in x and z):
  *   player "Ragnar" (id 1001)       (0, 0, 0), facing +z
@@ -14,9 +14,11 @@
  *                                   in front of the player, who aims at the ore switch
  *   workbench (AxeStone, Hammer)    (-3, 0, -2)
  *   door (closed)                   (0, 0, -1.5), behind the player, within reach open or shut
- *   floor and wall                  floors (6, 0, 6) and (8, 0, 6), wall (6, 0.2, 6.9) standing on the first floor,
+ *   floor and wall                  floors (6, 0, 6) and (8, 0, 6) with a snap point at each corner, the second
+ *                                   worn to 40 %; wall (6, 0.2, 6.9) standing on the first floor,
  *                                   a second wall (6, 2.2, 6.9) held up by the first alone
- *   portal tagged "home"            (-2.5, 0, 1.5), within reach
+ *   portal tagged "home"            (-2.5, 0, 1.5), within reach; its twin, also "home", at (30, 0, 30)
+ *   raspberry bushes                (-6, 0, -5), (-7, 0, -6.5), (-5.5, 0, -7.5)
  *   tilled patch                    radius 2 about (4, 0, -4); the player's cultivator sows carrot seeds there
  *   wolf, hostile, eats cooked meat (10, 0, -6)
  *   loose stone to pick up          (-8, 0, -8)
@@ -75,9 +77,18 @@ public static class ExampleWorld
         GameObject ore = ItemPrefab("CopperOre", "Copper ore", ItemDrop.ItemData.ItemType.Material, 30, 10f);
         GameObject coal = ItemPrefab("Coal", "Coal", ItemDrop.ItemData.ItemType.Material, 50, 2f);
         GameObject copper = ItemPrefab("Copper", "Copper", ItemDrop.ItemData.ItemType.Material, 30, 10f);
+        GameObject raspberry = ItemPrefab("Raspberry", "Raspberries", ItemDrop.ItemData.ItemType.Consumable, 50, 0.1f);
 
         // Pieces: what the hammer builds, and the rest of what stands in the world.
         GameObject floor = PiecePrefab("wood_floor", "Wood floor", new Vector3(2f, 0.2f, 2f), wood, 2);
+        // The floor's corners are its snap points, counted round from (-1, -1): a floor connects to another by one of them.
+        foreach (Vector3 corner in new[] { new Vector3(-1f, 0f, -1f), new Vector3(1f, 0f, -1f), new Vector3(1f, 0f, 1f), new Vector3(-1f, 0f, 1f) })
+        {
+            GameObject snap = StandInHost.NewPrefab("snappoint");
+            snap.tag = "snappoint";
+            snap.transform.SetParent(floor.transform, false);
+            snap.transform.localPosition = corner;
+        }
         GameObject wall = PiecePrefab("wood_wall", "Wood wall", new Vector3(2f, 2f, 0.2f), wood, 2);
         GameObject bench = PiecePrefab("piece_workbench", "Workbench", new Vector3(1.5f, 1f, 1f), wood, 10);
         CraftingStation station = bench.AddComponent<CraftingStation>();
@@ -106,9 +117,26 @@ public static class ExampleWorld
         smelter.m_addOreSwitch = SwitchOn(smelterPiece, new Vector3(0f, 1.6f, -0.95f));
         smelter.m_addWoodSwitch = SwitchOn(smelterPiece, new Vector3(0.45f, 1.6f, -0.95f));
         smelter.m_emptyOreSwitch = SwitchOn(smelterPiece, new Vector3(-0.45f, 1.6f, -0.95f));
+        // The aperture: a trigger deeper than the frame, so walking up to the frame steps into it.
+        GameObject aperture = StandInHost.NewPrefab("trigger");
+        aperture.layer = LayerMask.NameToLayer("Ignore Raycast");
+        aperture.transform.SetParent(portal.transform, false);
+        BoxCollider inside = aperture.AddComponent<BoxCollider>();
+        inside.isTrigger = true;
+        inside.size = new Vector3(1.6f, 2f, 2f);
+        inside.center = new Vector3(0f, 1f, 0f);
+        aperture.AddComponent<TeleportWorldTrigger>();
+        // The hammer's repair entry, and a bush to pick raspberries from.
+        GameObject repair = StandInHost.NewPrefab("Repair");
+        repair.AddComponent<Piece>().m_repairPiece = true;
+        GameObject bush = NetPrefab("RaspberryBush");
+        BoxCollider leaves = bush.AddComponent<BoxCollider>();
+        leaves.size = new Vector3(0.8f, 1f, 0.8f);
+        leaves.center = new Vector3(0f, 0.5f, 0f);
+        bush.AddComponent<Pickable>().m_itemPrefab = raspberry;
 
         var table = StandInHost.NewPrefab("_HammerPieceTable").AddComponent<PieceTable>();
-        table.m_pieces = new List<GameObject> { floor, wall, bench, chest };
+        table.m_pieces = new List<GameObject> { floor, wall, bench, chest, repair };
         hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
         // What the cultivator sows: a sapling that needs tilled ground and half a metre of room.
         GameObject sapling = NetPrefab("sapling_carrot");
@@ -148,11 +176,14 @@ public static class ExampleWorld
         Object.Instantiate(smelterPiece, new Vector3(0f, 0f, 3.5f), Quaternion.identity);
         Object.Instantiate(bench, new Vector3(-3f, 0f, -2f), Quaternion.identity);
         Object.Instantiate(floor, new Vector3(6f, 0f, 6f), Quaternion.identity);
-        Object.Instantiate(floor, new Vector3(8f, 0f, 6f), Quaternion.identity);
+        Object.Instantiate(floor, new Vector3(8f, 0f, 6f), Quaternion.identity).GetComponent<WearNTear>().ApplyDamage(60f);
         Object.Instantiate(wall, new Vector3(6f, 0.2f, 6.9f), Quaternion.identity);
         Object.Instantiate(wall, new Vector3(6f, 2.2f, 6.9f), Quaternion.identity);
         Object.Instantiate(door, new Vector3(0f, 0f, -1.5f), Quaternion.identity);
         Object.Instantiate(portal, new Vector3(-2.5f, 0f, 1.5f), Quaternion.identity).GetComponent<TeleportWorld>().SetText("home");
+        Object.Instantiate(portal, new Vector3(30f, 0f, 30f), Quaternion.identity).GetComponent<TeleportWorld>().SetText("home");
+        foreach (Vector3 at in new[] { new Vector3(-6f, 0f, -5f), new Vector3(-7f, 0f, -6.5f), new Vector3(-5.5f, 0f, -7.5f) })
+            Object.Instantiate(bush, at, Quaternion.identity);
         TerrainComp.ApplyToAll(new Vector3(4f, 0f, -4f), new TerrainOp.Settings { m_cultivate = true, m_paintRadius = 2f });
 
         GameObject wolf = NetPrefab("Wolf");

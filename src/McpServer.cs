@@ -44,6 +44,7 @@ namespace ValheimMCP
             AddAgentTools();
             AddMapTools();
             AddStationTools();
+            AddWorkTools();
         }
 
         // M: runs inside MainThreadDispatcher.RunBlocking.
