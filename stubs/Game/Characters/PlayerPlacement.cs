@@ -1,7 +1,8 @@
 // Stand-in for the game (not the real game): the player's build mode (part of Player). With a tool
 // that has build pieces in hand, each frame UpdatePlacement moves the placement ghost to where the
 // eye's ray meets the world (PieceRayTest), snaps it to nearby pieces (FindClosestSnapPoints),
-// judges the spot, and on an Attack press places the piece (PlacePiece).
+// judges the spot, and on an Attack press places the piece (PlacePiece), or, with the repair entry
+// selected, repairs the piece the eye is on.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -106,8 +107,12 @@ public partial class Player
         }
         UpdatePlacementGhost(false);
         if (!takeInput) return;
-        // The press is asked for only once the tool is ready again.
-        if (Time.time - m_lastToolUseTime > m_placeDelay && ZInput.GetButtonDown("Attack")) TryPlacePiece();
+        // The press is asked for only once the tool is ready again. The repair entry repairs the
+        // hovered piece; every other entry is placed.
+        if (Time.time - m_lastToolUseTime <= m_placeDelay || !ZInput.GetButtonDown("Attack")) return;
+        Piece selected = GetSelectedPiece();
+        if (selected != null && selected.m_repairPiece) Repair(GetRightItem(), selected);
+        else TryPlacePiece();
     }
 
     private bool TryPlacePiece()
