@@ -627,11 +627,9 @@ namespace ValheimMCP
                 if (job.Collect)
                     action = new StationAction
                     {
-                        // The empty switch hands out the finished products with the ore still
-                        // queued, so either one waiting is something to collect.
                         Name = "empty", Part = smelter.m_emptyOreSwitch,
-                        Level = () => smelter.GetQueueSize() + zdo.GetInt(ZDOVars.s_spawnAmount),
-                        Blocked = () => smelter.m_queued <= 0 && zdo.GetInt(ZDOVars.s_spawnAmount) <= 0 ? "nothing_ready" : null
+                        Level = () => smelter.GetQueueSize(),
+                        Blocked = () => smelter.m_queued <= 0 ? "nothing_ready" : null
                     };
                 else if (job.Fuel)
                     action = new StationAction

@@ -86,12 +86,12 @@ namespace ValheimMCP.Tests
         [Fact]
         public void CollectStation()
         {
-            // The smelter has worked through its ore: two bars wait, nothing is queued.
+            // Two ore wait in the queue of a smelter without fuel: the empty switch gives them back.
             ZDO zdo = SmelterZdo();
-            GameHost.OnMain(() => { zdo.Set(ZDOVars.s_spawnOre, "Copper"); zdo.Set(ZDOVars.s_spawnAmount, 2); });
+            GameHost.OnMain(() => { zdo.Set("item0", "CopperOre"); zdo.Set("item1", "CopperOre"); zdo.Set(ZDOVars.s_queued, 2); });
             var r = GameHost.Parse(GameHost.Call("collect_station", "{" + AtSmelter + "}"));
             Assert.Equal("completed", r["stopped"]);
-            Assert.Equal(2, Carried("Copper"));
+            Assert.Equal(2, Carried("CopperOre"));
             Assert.Equal("nothing_ready", GameHost.Parse(GameHost.Call("collect_station", "{" + AtSmelter + "}"))["stopped"]);
         }
 

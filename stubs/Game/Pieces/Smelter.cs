@@ -1,7 +1,7 @@
 // Stand-in for the game (not the real game): a smelter, kiln or similar (Smelter): ore goes into a queue kept in its
 // ZDO (s_queued and "item0".."itemN"), fuel into s_fuel; while it has both (and a roof when it needs one) it turns
-// one ore into its product every m_secPerProduct seconds, burning m_fuelPerProduct fuel. Products wait in the ZDO
-// (s_spawnOre, s_spawnAmount) until the empty switch hands them out together with any ore still queued.
+// one ore into its product every m_secPerProduct seconds, burning m_fuelPerProduct fuel. Each product is counted in
+// the ZDO (s_spawnOre, s_spawnAmount) and drops out of the output at once; the empty switch gives back the ore queued.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -132,6 +132,7 @@ public class Smelter : MonoBehaviour, ISwitchOwner
             HandOutProcessed(null);
         zdo.Set(ZDOVars.s_spawnOre, name);
         zdo.Set(ZDOVars.s_spawnAmount, zdo.GetInt(ZDOVars.s_spawnAmount, 0) + 1);
+        HandOutProcessed(null);
     }
 
     private Vector3 OutputPosition()
