@@ -75,7 +75,9 @@ namespace UnityEngine.AI
     {
         internal const float CellSize = 0.5f;
         private const float ScanTop = 10000f;
-        private const int MaxExpanded = 200000;
+        // The search gives up after this many cells and answers the partial path toward the target, so an
+        // unreachable target costs a bounded time on the main thread.
+        private const int MaxExpanded = 16384;
 
         private static readonly Dictionary<int, NavMeshBuildSettings> s_settings = new Dictionary<int, NavMeshBuildSettings>();
         // Raw surfaces per column, and walkable surfaces per agent and column; valid for one physics state and frame.
