@@ -735,7 +735,7 @@ namespace ValheimMCP
 
         // ===== Typed field readers =====
 
-        private static string Str(Dictionary<string, object> d, string key)
+        internal static string Str(Dictionary<string, object> d, string key)
         {
             object v;
             // Returns null both for a missing key and for a value that is not a string, so callers
@@ -743,7 +743,7 @@ namespace ValheimMCP
             return d.TryGetValue(key, out v) ? v as string : null;
         }
 
-        private static bool Num(Dictionary<string, object> d, string key, out double v)
+        internal static bool Num(Dictionary<string, object> d, string key, out double v)
         {
             v = 0; object o;
             // Only values held as double are accepted, NaN and infinities are rejected, and v is 0
@@ -752,7 +752,7 @@ namespace ValheimMCP
             v = (double)o; return true;
         }
 
-        private static bool Int(Dictionary<string, object> d, string key, out int v)
+        internal static bool Int(Dictionary<string, object> d, string key, out int v)
         {
             v = 0; double x;
             // Accepts whole-valued doubles within int range: 3.0 gives 3, while 3.5 or 3e10 fail

@@ -31,12 +31,13 @@ namespace ValheimMCP
                 a => Actions.Build(BuildArgs(a)));
             W("sow_seeds", "Plants seeds with a carried cultivator. mode: field (default; grows over the cultivated ground around x, z up to radius), circle or square (size in metres), rows (rows x cols), or points ([[x, z], ...]). "
                 + "x, z default to where the player stands; angle (degrees) defaults to the crops' or the plot's own axis; spacing and rowSpacing default to what the plant needs; count caps the spots. "
-                + "dryRun plans and judges each spot without planting; timeoutMs default " + WorkDefaultTimeoutMs + ".",
+                + "dryRun plans and judges each spot without planting; preview does the dry run and shows a ghost at each spot that would take a seed; timeoutMs default " + WorkDefaultTimeoutMs + ".",
                 Schema("piece*:string", "mode:string", "points:number[][]", "x:number", "z:number", "angle:number", "spacing:number", "rowSpacing:number",
-                    "radius:number", "size:number", "rows:integer", "cols:integer", "count:integer", "dryRun:boolean", "timeoutMs:integer"),
+                    "radius:number", "size:number", "rows:integer", "cols:integer", "count:integer", "dryRun:boolean", "preview:boolean", "timeoutMs:integer"),
                 a =>
                 {
                     PlantRequest req = SowArgs(a);
+                    if (req.Preview) return PlanPreview.PreviewSow(req);
                     if (!req.DryRun) return Actions.Plant(req);
                     if (!MainThreadDispatcher.RunBlocking(() => Planting.DryRun(req, out PlantPlan _), MainThreadMs, out string json, out Exception ex))
                         return Json.Error(NoTick);
@@ -117,7 +118,7 @@ namespace ValheimMCP
                 Piece = Str(a, "piece", true), Mode = Str(a, "mode"), X = Num(a, "x", float.NaN), Z = Num(a, "z", float.NaN),
                 Angle = Num(a, "angle", float.NaN), Spacing = Num(a, "spacing", float.NaN), RowSpacing = Num(a, "rowSpacing", float.NaN),
                 Radius = Num(a, "radius", 0f), Size = Num(a, "size", 0f), Rows = Int(a, "rows", 0), Cols = Int(a, "cols", 0),
-                Count = Int(a, "count", 0), DryRun = Bool(a, "dryRun", false), TimeoutMs = WorkTimeout(a),
+                Count = Int(a, "count", 0), DryRun = Bool(a, "dryRun", false), Preview = Bool(a, "preview", false), TimeoutMs = WorkTimeout(a),
             };
             foreach (object o in List(a, "points") ?? new List<object>())
             {

@@ -45,6 +45,7 @@ namespace ValheimMCP
             AddMapTools();
             AddStationTools();
             AddWorkTools();
+            AddPlanTools();
         }
 
         // M: runs inside MainThreadDispatcher.RunBlocking.
@@ -234,6 +235,7 @@ namespace ValheimMCP
         // Stops what the agent started; notifications/cancelled and the cancel tool end here.
         private static bool Cancel()
         {
+            Blueprint.Cancel();
             return Actions.Cancel();
         }
 
