@@ -48,6 +48,8 @@ namespace ValheimMCP
                 a =>
                 {
                     List<string> ids = Strings(a, "ids");
+                    // With one of x and z alone the distances would all be NaN and pass the radius.
+                    if (a.ContainsKey("x") != a.ContainsKey("z")) throw new ArgumentException("give x and z together");
                     return Actions.Harvest(new HarvestRequest
                     {
                         Ids = ids, X = Num(a, "x", float.NaN), Z = Num(a, "z", float.NaN),

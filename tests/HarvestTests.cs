@@ -30,6 +30,7 @@ namespace ValheimMCP.Tests
             Assert.Equal("not_found", At(L(r, "results"), 0)["result"]);
             Assert.Equal("picked", At(L(r, "results"), 1)["result"]);
             Assert.Equal("missing argument: max", GameHost.Parse(GameHost.Call("harvest", "{\"radius\":20}"))["error"]);
+            Assert.Equal("give x and z together", GameHost.Parse(GameHost.Call("harvest", "{\"x\":-6,\"radius\":1,\"max\":3}"))["error"]);
         }
 
         [Fact]
