@@ -98,11 +98,15 @@ namespace ValheimMCP.Tests
         [Fact]
         public void JobTheGameNeverTickedLetsGo()
         {
+            // The frame thread stays frozen until the call has answered.
             var frozen = new ManualResetEventSlim();
-            Task freeze = Task.Run(() => GameHost.OnMain(() => { frozen.Set(); Thread.Sleep(8000); }));
+            var thaw = new ManualResetEventSlim();
+            Task freeze = Task.Run(() => GameHost.OnMain(() => { frozen.Set(); thaw.Wait(20000); }));
             frozen.Wait();
-            Assert.Equal("timed out waiting for the game to tick", Call("control", "{\"action\":\"jump\",\"holdMs\":0}")["error"]);
+            string error = (string)Call("control", "{\"action\":\"jump\",\"holdMs\":0}")["error"];
+            thaw.Set();
             freeze.Wait();
+            Assert.Equal("timed out waiting for the game to tick", error);
             Assert.Equal("completed", Call("swing", "{}")["stopped"]);
         }
 
