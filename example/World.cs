@@ -3,9 +3,10 @@
  * game's singletons, item and piece prefabs (each item with its icon in one atlas), the local player
  * with a few items, a worn axe and a guardian power, three chests with a sign above each, a workbench
  * with two recipes, a smelter, a bit of floor and wall, a door, two portals, a tilled patch to sow,
- * raspberry bushes, a wolf, a stone to pick up, the camera and the HUD. The tests build the same world.
+ * raspberry bushes, a wolf, a stone to pick up, a mound to level, a walled shelter, the camera and the
+ * HUD. The tests build the same world.
  *
- * Layout (y is up; the ground is flat at y = 0 from -64 to 64 in x and z):
+ * Layout (y is up; the ground is flat at y = 0 from -64 to 64 in x and z, but for the mound):
  *   player "Ragnar" (id 1001)       (0, 0, 0), facing +z
  *   chest with sign "Building"      chest (1.5, 0, 1.5), sign (1.5, 1.5, 1.5): Wood x30, Stone x20
  *   chest with sign "Food"          chest (-4, 0, 4), sign (-4, 1.5, 4): Resin x10, CookedMeat x3
@@ -23,6 +24,8 @@
  *   wolf, hostile, eats cooked meat (10, 0, -6)
  *   loose stone to pick up          (-8, 0, -8)
  *   camera                          (0, 2, -4), looking at the player
+ *   mound                           1.5 m high, radius 3 about (14, 0, 0); the player's hoe and pickaxe level it
+ *   shelter                         wood walls all round the square (16, -24) to (24, -16), nothing inside
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -52,7 +55,7 @@ public static class ExampleWorld
         hud.AddComponent<Hud>();
         hud.AddComponent<MessageHud>();
 
-        Heightmap.Create(Vector3.zero, 128, 1f, (x, z) => 0f);
+        Heightmap.Create(Vector3.zero, 128, 1f, Ground);
         s_icons = new Texture2D(IconCells * IconSize, IconSize, TextureFormat.RGBA32, false);
 
         // Items.
@@ -200,6 +203,63 @@ public static class ExampleWorld
         var eye = new GameObject("_GameCamera") { tag = "MainCamera" };
         eye.transform.position = new Vector3(0f, 2f, -4f);
         eye.AddComponent<Camera>();
+        Groundwork(inv, stone, wall);
+    }
+
+    // The generated ground: flat at 0 but for a round mound 1.5 m high and 3 m in radius about (14, 0).
+    private static float Ground(float x, float z)
+    {
+        float d = Mathf.Sqrt((x - 14f) * (x - 14f) + z * z);
+        return d < 3f ? 0.75f * (1f + Mathf.Cos(Mathf.PI * d / 3f)) : 0f;
+    }
+
+    // What works the ground, carried by the player: a hoe whose level piece flattens the ground around it to
+    // the height it is placed at and whose raise piece heaps stone on it, and a pickaxe whose stroke digs the
+    // ground it strikes. And the shelter: wood walls all round an 8 m square.
+    private static void Groundwork(Inventory inv, GameObject stone, GameObject wall)
+    {
+        GameObject level = NetPrefab("mud_road_v2");
+        level.AddComponent<Piece>().m_name = "Level ground";
+        TerrainOp.Settings flat = level.AddComponent<TerrainOp>().m_settings;
+        flat.m_level = true;
+        flat.m_levelRadius = 2f;
+        GameObject raise = NetPrefab("raise_v2");
+        raise.AddComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = stone.GetComponent<ItemDrop>(), m_amount = 2 } };
+        raise.GetComponent<Piece>().m_name = "Raise ground";
+        TerrainOp.Settings heap = raise.AddComponent<TerrainOp>().m_settings;
+        heap.m_raise = true;
+        heap.m_raiseDelta = 0.5f;
+        GameObject hoe = ItemPrefab("Hoe", "Hoe", ItemDrop.ItemData.ItemType.Tool, 1, 2f);
+        var table = StandInHost.NewPrefab("_HoePieceTable").AddComponent<PieceTable>();
+        table.m_pieces = new List<GameObject> { level, raise };
+        hoe.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
+
+        GameObject dig = NetPrefab("digg_v3");
+        TerrainOp.Settings cut = dig.AddComponent<TerrainOp>().m_settings;
+        cut.m_raise = true;
+        cut.m_raiseRadius = 1.5f;
+        cut.m_raiseDelta = -0.5f;
+        cut.m_raisePower = 0.5f;
+        GameObject pickaxe = ItemPrefab("PickaxeAntler", "Antler pickaxe", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1, 2f);
+        ItemDrop.ItemData.SharedData pick = pickaxe.GetComponent<ItemDrop>().m_itemData.m_shared;
+        pick.m_spawnOnHitTerrain = dig;
+        pick.m_attack.m_attackAnimation = "swing_pickaxe";
+        pick.m_attack.m_attackType = Attack.AttackType.Vertical;
+        pick.m_attack.m_attackRange = 1.8f;
+        pick.m_attack.m_attackAngle = 120f;
+        pick.m_attack.m_attackRayWidth = 0.2f;
+        pick.m_attack.m_hitPointtype = Attack.HitPointType.First;
+        pick.m_attack.m_pickaxeSpecial = true;
+        inv.AddItem(hoe, 1);
+        inv.AddItem(pickaxe, 1);
+
+        for (int i = -3; i <= 3; i += 2)
+        {
+            Object.Instantiate(wall, new Vector3(20f + i, 0f, -16f), Quaternion.identity);
+            Object.Instantiate(wall, new Vector3(20f + i, 0f, -24f), Quaternion.identity);
+            Object.Instantiate(wall, new Vector3(16f, 0f, -20f + i), Quaternion.Euler(0f, 90f, 0f));
+            Object.Instantiate(wall, new Vector3(24f, 0f, -20f + i), Quaternion.Euler(0f, 90f, 0f));
+        }
     }
 
     // The item icons: one cell of a single colour per item, side by side in one atlas.

@@ -32,7 +32,7 @@ namespace ValheimMCP
                 a => Actions.TransferItems(Str(a, "from", true), Str(a, "to", true), Strings(a, "items"), Int(a, "amount", 0)));
             M("agent_status", "Whether the agent is running a job, and what it is doing.",
                 Schema(), a => Actions.Status());
-            // Jobs and level_area bring their own cancels in here when they join the build.
+            // Jobs brings its own cancel in here when it joins the build.
             W("cancel", "Stops the agent's running job; it ends as cancelled.",
                 Schema(), a => "{\"ok\":true,\"cancelled\":" + (Cancel() ? "true" : "false") + "}");
         }

@@ -46,6 +46,7 @@ namespace ValheimMCP
             AddStationTools();
             AddWorkTools();
             AddPlanTools();
+            AddTerrainTools();
         }
 
         // M: runs inside MainThreadDispatcher.RunBlocking.
@@ -236,6 +237,7 @@ namespace ValheimMCP
         private static bool Cancel()
         {
             Blueprint.Cancel();
+            TerrainLevel.Cancel();
             return Actions.Cancel();
         }
 

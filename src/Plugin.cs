@@ -1,8 +1,8 @@
 /*
  * The BepInEx plugin: Awake sets the log, reads the config, applies the Harmony patches and starts
  * the MCP server; Update, once per frame on the main thread, runs the work the server queued for
- * the main thread, ticks the agent's job and draws its status line; OnDestroy stops the server and
- * takes the patches out.
+ * the main thread, ticks the agent's job and the safe-spot check and draws the status line;
+ * OnDestroy stops the server and takes the patches out.
  */
 using BepInEx;
 using BepInEx.Logging;
@@ -31,6 +31,7 @@ namespace ValheimMCP
             // The agent's job ticks after the queued main-thread work, and the HUD after the job,
             // so a line that tells why a job ended shows in the frame it ended.
             Actions.Tick();
+            SafeSpot.Tick();
             AgentHud.Update();
         }
 

@@ -1,7 +1,9 @@
 // Stand-in for the engine (not the real engine): the navigation mesh, answered from the ground Physics sees: a grid of
 // 0.5 m columns whose walkable surfaces are found by downward rays (upward faces no steeper than the agent's slope, with
 // room for the agent's radius and height), linked to the neighbouring column's surface when the rise is within a step
-// (or within the slope on sloped ground); paths are A* over that grid, pulled straight where the grid allows.
+// (or within the slope on sloped ground); paths are A* over that grid, pulled straight where the grid allows. The grid
+// is kept until the solid world changes, with the connected parts of each agent's grid, so a goal out of reach is
+// known as such without searching the whole grid.
 using System;
 using System.Collections.Generic;
 
@@ -80,10 +82,13 @@ namespace UnityEngine.AI
         private const int MaxExpanded = 16384;
 
         private static readonly Dictionary<int, NavMeshBuildSettings> s_settings = new Dictionary<int, NavMeshBuildSettings>();
-        // Raw surfaces per column, and walkable surfaces per agent and column; valid for one physics state and frame.
+        // Raw surfaces per column, walkable surfaces per agent and column, and the part of its grid each node of an agent
+        // belongs to; valid while the solid colliders stay as they are.
         private static readonly Dictionary<long, Surface[]> s_surfaces = new Dictionary<long, Surface[]>();
         private static readonly Dictionary<int, Dictionary<long, Surface[]>> s_walkable = new Dictionary<int, Dictionary<long, Surface[]>>();
-        private static int s_cacheStamp = -1, s_cacheFrame = -1;
+        private static readonly Dictionary<int, Dictionary<Node, int>> s_parts = new Dictionary<int, Dictionary<Node, int>>();
+        private static int s_cacheStamp = -1, s_nextPart;
+        private static long s_cacheShape;
         private static readonly RaycastHit[] s_hits = new RaycastHit[64];
 
         private struct Surface
@@ -106,6 +111,8 @@ namespace UnityEngine.AI
             SetSettings(new NavMeshBuildSettings { agentTypeID = 0, agentRadius = 0.5f, agentHeight = 2f, agentSlope = 45f, agentClimb = 0.75f });
             s_surfaces.Clear();
             s_walkable.Clear();
+            s_parts.Clear();
+            s_cacheStamp = -1;
         }
 
         private static int s_nextAgentTypeId = 1;
@@ -124,6 +131,7 @@ namespace UnityEngine.AI
         {
             s_settings[settings.agentTypeID] = settings;
             s_walkable.Remove(settings.agentTypeID);
+            s_parts.Remove(settings.agentTypeID);
         }
 
         // The layers that carry and block walking.
@@ -173,8 +181,18 @@ namespace UnityEngine.AI
             Node startNode, goalNode = default;
             if (!NodeAt(agent, start, out startNode)) return false;
             if (goalOnMesh && !NodeAt(agent, goal, out goalNode)) goalOnMesh = false;
+            // A goal off the mesh or in another part of it is out of reach: the path goes to the node of the start's
+            // part nearest the target.
+            Dictionary<Node, int> parts;
+            int part = Part(agent, startNode, out parts);
+            if (!goalOnMesh || !parts.TryGetValue(goalNode, out int goalPart) || goalPart != part)
+            {
+                goalOnMesh = false;
+                goalNode = NearestIn(parts, part, targetPosition);
+            }
 
-            List<Node> cells = Search(agent, startNode, goalOnMesh, goalNode, goalOnMesh ? goal : targetPosition, out bool reached);
+            List<Node> cells = Search(agent, startNode, true, goalNode, goalNode.Position, out bool reached);
+            reached &= goalOnMesh;
             List<Vector3> points = new List<Vector3>();
             foreach (Node c in cells) points.Add(c.Position);
             points[0] = start;
@@ -209,15 +227,19 @@ namespace UnityEngine.AI
         }
 
         private static int Cell(float v) { return (int)Math.Floor(v / CellSize); }
-        private static long Key(int x, int z) { return ((long)x << 32) ^ (uint)z; }
+        private static long Key(int x, int z) { return (long)x * 1000003L + z; }
 
         private static void CheckCache()
         {
-            if (s_cacheStamp == Physics.Stamp && s_cacheFrame == Time.frameCount) return;
+            if (s_cacheStamp == Physics.Stamp) return;
+            s_cacheStamp = Physics.Stamp;
+            // Characters walking about change the physics state but not the solid world.
+            long shape = Physics.ShapeSignature(SolidMask);
+            if (shape == s_cacheShape) return;
+            s_cacheShape = shape;
             s_surfaces.Clear();
             s_walkable.Clear();
-            s_cacheStamp = Physics.Stamp;
-            s_cacheFrame = Time.frameCount;
+            s_parts.Clear();
         }
 
         // Every upward-facing surface a ray straight down through the column's centre meets, highest first.
@@ -395,6 +417,51 @@ namespace UnityEngine.AI
             else if (!Step(agent, from, x, z, CellSize, out k, out to)) return false;
             next = new Node { X = x, Z = z, K = k, Y = to.Y };
             return true;
+        }
+
+        // The connected part of the agent's grid that holds the node, numbered by flooding it the first time it is asked.
+        private static int Part(NavMeshBuildSettings agent, Node node, out Dictionary<Node, int> parts)
+        {
+            CheckCache();
+            if (!s_parts.TryGetValue(agent.agentTypeID, out parts))
+            {
+                parts = new Dictionary<Node, int>();
+                s_parts[agent.agentTypeID] = parts;
+            }
+            if (parts.TryGetValue(node, out int part)) return part;
+            part = ++s_nextPart;
+            Queue<Node> queue = new Queue<Node>();
+            parts[node] = part;
+            queue.Enqueue(node);
+            while (queue.Count > 0)
+            {
+                Node n = queue.Dequeue();
+                for (int dir = 0; dir < 8; dir++)
+                {
+                    if (!Move(agent, n, dir, out Node m) || parts.ContainsKey(m)) continue;
+                    parts[m] = part;
+                    queue.Enqueue(m);
+                }
+            }
+            return part;
+        }
+
+        // The node of the part nearest the target.
+        private static Node NearestIn(Dictionary<Node, int> parts, int part, Vector3 target)
+        {
+            Node best = default;
+            float bestDistance = float.PositiveInfinity;
+            foreach (KeyValuePair<Node, int> e in parts)
+            {
+                if (e.Value != part) continue;
+                float d = Vector3.Distance(e.Key.Position, target);
+                if (d < bestDistance)
+                {
+                    bestDistance = d;
+                    best = e.Key;
+                }
+            }
+            return best;
         }
 
         // A* from start; the node list ends at the goal when reached, else at the explored node nearest 'target'.

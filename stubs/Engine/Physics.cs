@@ -93,25 +93,48 @@ namespace UnityEngine
 
         internal static void MarkChanged() { s_stamp++; }
 
+        // Counts the colliders added and removed and the surfaces reshaped in place (terrain edits).
+        private static int s_shapeStamp;
+
+        // A collider's surface changed without its transform moving.
+        internal static void MarkShapesChanged()
+        {
+            s_shapeStamp++;
+            s_stamp++;
+        }
+
+        // A value that changes whenever a collider the mask sees comes, goes, moves or is reshaped: what is
+        // derived from the solid world alone (a navmesh) stays valid while it holds.
+        internal static long ShapeSignature(int layerMask)
+        {
+            long h = s_shapeStamp;
+            foreach (Collider c in Visible(layerMask, QueryTriggerInteraction.Ignore))
+            {
+                Bounds b = c.CachedBounds;
+                h = (h * 31 + b.center.GetHashCode()) * 31 + b.extents.GetHashCode();
+            }
+            return h;
+        }
+
         // Whether queries with QueryTriggerInteraction.UseGlobal hit triggers.
         internal static bool queriesHitTriggers = true;
 
         internal static void Register(Collider c)
         {
             if (!s_colliders.Contains(c)) s_colliders.Add(c);
-            MarkChanged();
+            MarkShapesChanged();
         }
 
         internal static void Unregister(Collider c)
         {
             s_colliders.Remove(c);
-            MarkChanged();
+            MarkShapesChanged();
         }
 
         internal static void ResetState()
         {
             s_colliders.Clear();
-            MarkChanged();
+            MarkShapesChanged();
             Array.Clear(s_ignoreCollision, 0, s_ignoreCollision.Length);
             queriesHitTriggers = true;
         }

@@ -200,7 +200,7 @@ public class Heightmap : MonoBehaviour
             if (h > m_maxHeight) m_maxHeight = h;
         }
         // Physics and the navmesh cache collider bounds and ground until something changes.
-        Physics.MarkChanged();
+        Physics.MarkShapesChanged();
     }
 
     // The world height of the surface at a point's x and z; false outside this heightmap.
