@@ -31,7 +31,7 @@ namespace ValheimMCP
         public bool Pickaxe = true;
         public int MaxSwings = 300;
         public string Mode = "level";
-        // Terrain that must survive untouched: {x, z, radius} in metres, XZ.
+        // Terrain that must survive untouched: {x, z, minY}, the vertex nearest x, z kept at or above minY.
         public readonly List<float[]> Protect = new List<float[]>();
         // Per-cell target heightfield: {x, z, y} samples.
         public readonly List<float[]> Goals = new List<float[]>();
