@@ -104,14 +104,13 @@ namespace ValheimMCP.Tests
             Assert.Equal(true, s["route"]);
             Call("check_safe_spot");
             // On level ground no wall cuts the spot off; the plan says so once it is computed.
-            Dictionary<string, object> plan;
-            do
+            Dictionary<string, object> plan = null;
+            for (int i = 0; i < 300 && (plan == null || (string)plan["reason"] == "computing"); i++)
             {
                 Thread.Sleep(100);
                 s = Call("safe_spot_state");
                 plan = Obj(s["cutPlan"]);
             }
-            while ((string)plan["status"] == "unknown" && (string)plan["reason"] == "computing");
             Assert.Equal("reachable", Obj(s["last"])["verdict"]);
             Assert.Equal("level_ground", plan["reason"]);
             Call("safe_spot_set", "{\"route\":false,\"cut\":false}");
