@@ -181,17 +181,23 @@ namespace UnityEngine.AI
             Node startNode, goalNode = default;
             if (!NodeAt(agent, start, out startNode)) return false;
             if (goalOnMesh && !NodeAt(agent, goal, out goalNode)) goalOnMesh = false;
-            // A goal off the mesh or in another part of it is out of reach: the path goes to the node of the start's
-            // part nearest the target.
-            Dictionary<Node, int> parts;
-            int part = Part(agent, startNode, out parts);
-            if (!goalOnMesh || !parts.TryGetValue(goalNode, out int goalPart) || goalPart != part)
+            // Once the part of the grid the start lies in is known, a goal off the mesh or outside that part is out of
+            // reach at once: the path goes to the node of the part nearest the target. Otherwise the search finds out,
+            // and a search that fails numbers the start's part for the queries after it.
+            Dictionary<Node, int> parts = Parts(agent);
+            bool known = parts.TryGetValue(startNode, out int part);
+            bool toGoal = goalOnMesh;
+            Vector3 aim = goalOnMesh ? goal : targetPosition;
+            if (known && !(goalOnMesh && parts.TryGetValue(goalNode, out int goalPart) && goalPart == part))
             {
                 goalOnMesh = false;
+                toGoal = true;
                 goalNode = NearestIn(parts, part, targetPosition);
+                aim = goalNode.Position;
             }
 
-            List<Node> cells = Search(agent, startNode, true, goalNode, goalNode.Position, out bool reached);
+            List<Node> cells = Search(agent, startNode, toGoal, goalNode, aim, out bool reached);
+            if (!reached && !known) Number(agent, startNode, parts);
             reached &= goalOnMesh;
             List<Vector3> points = new List<Vector3>();
             foreach (Node c in cells) points.Add(c.Position);
@@ -419,17 +425,22 @@ namespace UnityEngine.AI
             return true;
         }
 
-        // The connected part of the agent's grid that holds the node, numbered by flooding it the first time it is asked.
-        private static int Part(NavMeshBuildSettings agent, Node node, out Dictionary<Node, int> parts)
+        // The numbered parts of the agent's grid: each node's part.
+        private static Dictionary<Node, int> Parts(NavMeshBuildSettings agent)
         {
             CheckCache();
-            if (!s_parts.TryGetValue(agent.agentTypeID, out parts))
+            if (!s_parts.TryGetValue(agent.agentTypeID, out Dictionary<Node, int> parts))
             {
                 parts = new Dictionary<Node, int>();
                 s_parts[agent.agentTypeID] = parts;
             }
-            if (parts.TryGetValue(node, out int part)) return part;
-            part = ++s_nextPart;
+            return parts;
+        }
+
+        // Numbers the connected part of the grid that holds the node, flooding it.
+        private static void Number(NavMeshBuildSettings agent, Node node, Dictionary<Node, int> parts)
+        {
+            int part = ++s_nextPart;
             Queue<Node> queue = new Queue<Node>();
             parts[node] = part;
             queue.Enqueue(node);
@@ -443,7 +454,6 @@ namespace UnityEngine.AI
                     queue.Enqueue(m);
                 }
             }
-            return part;
         }
 
         // The node of the part nearest the target.
