@@ -611,30 +611,11 @@ namespace ValheimMCP
                 placed += n;
                 lastPass.Placed(n);
                 string bdetail;
-                string bstop = TmpStop(body, out bdetail);
+                string bstop = TerrainLevel.Stop(body, out bdetail);
                 if (bstop != null) { stopped = bstop; detail = bdetail; break; }
                 if (stopped != null) break;
             }
             return Reply(plan, state, dryRun, stopped, detail, failures, lastPass.Current, placed, sw);
-        }
-
-        private static string TmpStop(string body, out string detail)
-        {
-            detail = null;
-            var o = MiniJson.Parse(body) as Dictionary<string, object>;
-            if (o == null) { detail = body; return "error"; }
-            object okRaw;
-            if (!(o.TryGetValue("ok", out okRaw) && okRaw is bool && (bool)okRaw))
-            {
-                object err;
-                detail = o.TryGetValue("error", out err) ? err as string : body;
-                return detail == "busy" ? "busy" : "error";
-            }
-            object stop;
-            string stopped = o.TryGetValue("stopped", out stop) ? stop as string : null;
-            if (stopped == null || stopped == "completed") return null;
-            if (stopped.StartsWith("error: ", StringComparison.Ordinal)) { detail = stopped.Substring(7); return "error"; }
-            return stopped;
         }
 
         private static bool AllDone(Plan plan, State state)

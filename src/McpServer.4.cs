@@ -32,8 +32,7 @@ namespace ValheimMCP
                 a => Actions.TransferItems(Str(a, "from", true), Str(a, "to", true), Strings(a, "items"), Int(a, "amount", 0)));
             M("agent_status", "Whether the agent is running a job, and what it is doing.",
                 Schema(), a => Actions.Status());
-            // Jobs brings its own cancel in here when it joins the build.
-            W("cancel", "Stops the agent's running job; it ends as cancelled.",
+            W("cancel", "Stops the agent's running job, and a running level_area, build_plan or run_job; each ends as cancelled.",
                 Schema(), a => "{\"ok\":true,\"cancelled\":" + (Cancel() ? "true" : "false") + "}");
         }
     }

@@ -14,7 +14,6 @@ namespace ValheimMCP
     {
         private const int PlanMaxDistance = 30;
         private const float PlanSnapTolerance = 0.05f;
-        private const int PlanTimeoutMs = 600000;
 
         private static void AddPlanTools()
         {
@@ -26,7 +25,7 @@ namespace ValheimMCP
                     "snapTolerance:number", "timeoutMs:integer"),
                 a => Blueprint.BuildPlan(Str(a, "name"), Obj(a, "plan"), Bool(a, "dryRun", false), Int(a, "maxPieces", 0), Bool(a, "support", true),
                     Num(a, "maxDistance", PlanMaxDistance), Num(a, "snapTolerance", PlanSnapTolerance),
-                    Math.Min(Int(a, "timeoutMs", PlanTimeoutMs), PlanTimeoutMs)));
+                    Math.Min(Int(a, "timeoutMs", Jobs.MaxTimeoutMs), Jobs.MaxTimeoutMs)));
             W("preview_plan", "Shows a plan (name, or the plan itself as plan) as see-through ghosts where its pieces would stand, tinted by whether each would stand; "
                 + "onlyRemaining leaves out pieces placed or already standing. color: \"#RRGGBB\", a colour name or \"none\", or {ready, unsupported}. Replaces any preview shown.",
                 Schema("name:string", "plan:object", "onlyRemaining:boolean", "color:string"),
@@ -39,6 +38,13 @@ namespace ValheimMCP
                 });
             W("clear_preview", "Removes the preview ghosts; kind \"plan\" or \"sow\" removes only a preview of that kind.",
                 Schema("kind:string"), a => PlanPreview.Clear(Str(a, "kind")));
+            W("run_job", "Runs a saved job (name, a file in " + Jobs.JobsDir + ") from where its state file says: levelling, plan building, sign and removal steps in phase order. "
+                + "Halts at an owner step until a call with confirm; maxSteps caps the steps run (0: no cap); dryRun lists what would run; timeoutMs default " + Jobs.MaxTimeoutMs + ". One job runs at a time.",
+                Schema("name*:string", "confirm:boolean", "maxSteps:integer", "dryRun:boolean", "timeoutMs:integer"),
+                a => Jobs.RunJob(Str(a, "name", true), Bool(a, "confirm", false), Int(a, "maxSteps", 0), Bool(a, "dryRun", false),
+                    Int(a, "timeoutMs", Jobs.MaxTimeoutMs)));
+            W("job_status", "A job's steps and progress (name), the running job, or without a name the saved jobs.",
+                Schema("name:string"), a => Jobs.Status(Str(a, "name")));
         }
 
         private static Dictionary<string, object> Obj(Dictionary<string, object> a, string key)

@@ -236,6 +236,7 @@ namespace ValheimMCP
         // Stops what the agent started; notifications/cancelled and the cancel tool end here.
         private static bool Cancel()
         {
+            Jobs.Cancel();
             Blueprint.Cancel();
             TerrainLevel.Cancel();
             return Actions.Cancel();

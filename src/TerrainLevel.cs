@@ -248,7 +248,7 @@ namespace ValheimMCP
         }
 
         // The stop reason of a job's JSON reply: null when it completed.
-        private static string Stop(string body, out string detail)
+        internal static string Stop(string body, out string detail)
         {
             // Reads a job reply from the Actions calls. An unparsable body becomes "error" with
             // the raw body as detail. An ok other than true gives "busy" or "error". A stopped
