@@ -478,7 +478,7 @@ namespace ValheimMCP
         /// <summary>
         /// A gui_open error built once and shared by every caller.
         /// </summary>
-        static readonly string GuiOpenError = Interaction.Err("gui_open", GuiOpenDetail);
+        static readonly string GuiOpenError = Interaction.Err("gui_open", "close the inventory window first");
 
         static readonly AccessTools.FieldRef<Player, int> PlaceRotationRef =
             AccessTools.FieldRefAccess<Player, int>("m_placeRotation");

@@ -10,7 +10,7 @@ namespace ValheimMCP
 {
     internal static partial class McpServer
     {
-        private const int MoveDefaultTimeoutMs = 60000, MoveMaxTimeoutMs = 600000;
+        private const int MoveDefaultTimeoutMs = 60000;
 
         private static void AddAgentTools()
         {
@@ -19,8 +19,8 @@ namespace ValheimMCP
                 + "timeoutMs default " + MoveDefaultTimeoutMs + ". Stops as arrived, stuck, blocked, path_end, timeout, human_input, cancelled or dead.",
                 Schema("x*:number", "z*:number", "y:number", "stopDistance:number", "run:boolean", "timeoutMs:integer", "label:string"),
                 a => Actions.MoveTo(Num(a, "x"), Num(a, "z"), Num(a, "stopDistance", Actions.MoveDefaultStopDistance), Bool(a, "run", false),
-                    Math.Min(Int(a, "timeoutMs", MoveDefaultTimeoutMs), MoveMaxTimeoutMs), Str(a, "label"),
-                    a.ContainsKey("y") ? Num(a, "y") : (float?)null));
+                    Math.Min(Int(a, "timeoutMs", MoveDefaultTimeoutMs), WorkMaxTimeoutMs), Str(a, "label"),
+                    Maybe(Num(a, "y", float.NaN))));
             W("swing", "Swings the weapon in hand count times (default 1); secondary uses its secondary attack; yaw in degrees turns the player first. Answers once the last swing has started.",
                 Schema("count:integer", "secondary:boolean", "yaw:number"),
                 a => Actions.Swing(Int(a, "count", 1), Bool(a, "secondary", false), Num(a, "yaw", float.NaN)));

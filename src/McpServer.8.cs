@@ -13,18 +13,17 @@ namespace ValheimMCP
     internal static partial class McpServer
     {
         private const int PlanMaxDistance = 30;
-        private const float PlanSnapTolerance = 0.05f;
 
         private static void AddPlanTools()
         {
             W("build_plan", "Builds a plan's pieces with a carried build tool: the plan file name (in " + Blueprint.PlansDir + ") or the plan itself as plan. "
                 + "Places the pieces that can go now, then those snapped to them, and keeps their placed poses in the plan's state file, so a later call goes on where this one stopped. "
                 + "dryRun checks without placing; maxPieces caps the pieces placed (0: no cap); support (default true) holds back a piece that would not stand; "
-                + "maxDistance (default " + PlanMaxDistance + " m) refuses pieces farther from the player; timeoutMs default " + 600000 + ". One plan runs at a time.",
+                + "maxDistance (default " + PlanMaxDistance + " m) refuses pieces farther from the player; timeoutMs default " + Jobs.MaxTimeoutMs + ". One plan runs at a time.",
                 Schema("name:string", "plan:object", "dryRun:boolean", "maxPieces:integer", "support:boolean", "maxDistance:number",
                     "snapTolerance:number", "timeoutMs:integer"),
                 a => Blueprint.BuildPlan(Str(a, "name"), Obj(a, "plan"), Bool(a, "dryRun", false), Int(a, "maxPieces", 0), Bool(a, "support", true),
-                    Num(a, "maxDistance", PlanMaxDistance), Num(a, "snapTolerance", PlanSnapTolerance),
+                    Num(a, "maxDistance", PlanMaxDistance), Num(a, "snapTolerance", BuildSnapTolerance),
                     Math.Min(Int(a, "timeoutMs", Jobs.MaxTimeoutMs), Jobs.MaxTimeoutMs)));
             W("preview_plan", "Shows a plan (name, or the plan itself as plan) as see-through ghosts where its pieces would stand, tinted by whether each would stand; "
                 + "onlyRemaining leaves out pieces placed or already standing. color: \"#RRGGBB\", a colour name or \"none\", or {ready, unsupported}. Replaces any preview shown.",

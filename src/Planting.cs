@@ -89,7 +89,7 @@ namespace ValheimMCP
         /// </summary>
         private const float NeighbourReach = 5f;
         /// <summary>
-        /// A roof this far above a spot keeps the sun off it, as the plant's own check finds.
+        /// A roof this far above a spot keeps the sun off it.
         /// </summary>
         private const float SunReach = 20f;
         /// <summary>
