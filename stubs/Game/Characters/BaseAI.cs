@@ -55,19 +55,9 @@ public class BaseAI : MonoBehaviour
         return m_alerted;
     }
 
-    internal void SetAlerted(bool alerted)
-    {
-        m_alerted = alerted;
-    }
-
     public Character GetTargetCreature()
     {
         return m_targetCreature;
-    }
-
-    internal void SetTargetCreature(Character target)
-    {
-        m_targetCreature = target;
     }
 
     public bool IsAggravatable()

@@ -9,8 +9,7 @@ public class Character : MonoBehaviour, IDamageable
     {
         Players,
         Animals,
-        Monsters,
-        Boss
+        Monsters
     }
 
     private static readonly List<Character> s_characters = new List<Character>();
@@ -70,7 +69,6 @@ public class Character : MonoBehaviour, IDamageable
     private int m_level = 1;
     private bool m_tamed;
     internal bool m_inInterior;
-    private float m_lastDamagedTime = float.NegativeInfinity;
 
     protected virtual void Awake()
     {
@@ -169,11 +167,6 @@ public class Character : MonoBehaviour, IDamageable
         return m_eye != null ? m_eye.position : transform.position + Vector3.up * EyeHeight;
     }
 
-    public Vector3 GetLookDir()
-    {
-        return m_lookDir;
-    }
-
     // Points the character's view; the body turns toward it when attacking or with FaceLookDirection.
     public void SetLookDir(Vector3 dir, float transitionTime = 0f)
     {
@@ -222,19 +215,9 @@ public class Character : MonoBehaviour, IDamageable
         return m_tamed;
     }
 
-    internal void SetTamed(bool tamed)
-    {
-        m_tamed = tamed;
-    }
-
     public int GetLevel()
     {
         return m_level;
-    }
-
-    internal void SetLevel(int level)
-    {
-        m_level = Mathf.Max(1, level);
     }
 
     public float GetHealth()
@@ -263,11 +246,6 @@ public class Character : MonoBehaviour, IDamageable
         return m_currentHealth <= 0f;
     }
 
-    internal float GetLastDamagedTime()
-    {
-        return m_lastDamagedTime;
-    }
-
     // Takes a hit: the damage, lowered or raised by this character's modifiers, comes off its health.
     public void Damage(HitData hit)
     {
@@ -275,7 +253,6 @@ public class Character : MonoBehaviour, IDamageable
         float damage = m_damageModifiers.Apply(hit.m_damage);
         if (IsBlocking()) damage *= 0.5f;
         m_currentHealth = Mathf.Max(0f, m_currentHealth - damage);
-        m_lastDamagedTime = Time.time;
         OnDamaged(hit);
         BaseAI ai = GetBaseAI();
         if (ai != null) ai.OnDamaged(hit.GetAttacker());
@@ -362,11 +339,6 @@ public class Character : MonoBehaviour, IDamageable
     }
 
     public virtual bool IsAttached()
-    {
-        return false;
-    }
-
-    public virtual bool IsEncumbered()
     {
         return false;
     }

@@ -67,11 +67,6 @@ public class PlayerProfile
         m_stats.TryGetValue(stat, out float v);
         m_stats[stat] = v + amount;
     }
-
-    internal float GetStat(PlayerStatType stat)
-    {
-        return m_stats.TryGetValue(stat, out float v) ? v : 0f;
-    }
 }
 
 // Player statistics, counted by number.

@@ -21,9 +21,4 @@ public class Hud : MonoBehaviour
     {
         return m_visible;
     }
-
-    internal void SetVisible(bool visible)
-    {
-        m_visible = visible;
-    }
 }

@@ -21,11 +21,6 @@ public class Inventory
         m_height = height;
     }
 
-    internal string GetName()
-    {
-        return m_name;
-    }
-
     public int GetWidth()
     {
         return m_width;
@@ -82,11 +77,6 @@ public class Inventory
         foreach (ItemDrop.ItemData item in m_inventory)
             if (item.m_gridPos.x == x && item.m_gridPos.y == y) return item;
         return null;
-    }
-
-    public bool HaveItem(string name)
-    {
-        return GetItem(name) != null;
     }
 
     // The first item with this name token.

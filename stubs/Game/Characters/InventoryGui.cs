@@ -65,16 +65,6 @@ public class InventoryGui : MonoBehaviour
         if (Player.m_localPlayer != null) Player.m_localPlayer.SetCraftingStation(null);
     }
 
-    internal bool IsContainerOpen()
-    {
-        return m_visible && m_currentContainer != null;
-    }
-
-    internal Container GetCurrentContainer()
-    {
-        return m_visible ? m_currentContainer : null;
-    }
-
     private void Update()
     {
         if (!m_visible) return;

@@ -53,11 +53,6 @@ public class MessageHud : MonoBehaviour
         }
     }
 
-    internal List<string> GetTopLeftMessages()
-    {
-        return m_topLeft;
-    }
-
     private void Update()
     {
         if (m_centerTimer <= 0f) return;

@@ -109,11 +109,6 @@ public partial class Player : Humanoid
         if (m_localPlayer == this) m_localPlayer = null;
     }
 
-    internal static void SetLocalPlayer(Player player)
-    {
-        m_localPlayer = player;
-    }
-
     public string GetPlayerName()
     {
         return m_playerName;
@@ -122,12 +117,6 @@ public partial class Player : Humanoid
     internal long GetPlayerID()
     {
         return m_playerID;
-    }
-
-    internal void SetPlayerID(long id, string name)
-    {
-        m_playerID = id;
-        m_playerName = name;
     }
 
     protected override float SwimDepth()
@@ -373,7 +362,7 @@ public partial class Player : Humanoid
         return m_maxCarryWeight;
     }
 
-    public override bool IsEncumbered()
+    public bool IsEncumbered()
     {
         return m_inventory != null && m_inventory.GetTotalWeight() > m_maxCarryWeight;
     }
@@ -381,11 +370,6 @@ public partial class Player : Humanoid
     public bool IsSleeping()
     {
         return m_sleeping;
-    }
-
-    internal void SetSleeping(bool sleeping)
-    {
-        m_sleeping = sleeping;
     }
 
     public override bool IsAttached()
@@ -569,11 +553,6 @@ public partial class Player : Humanoid
         return m_uniques.TryGetValue(key, out value);
     }
 
-    internal void AddUniqueKeyValue(string key, string value)
-    {
-        m_uniques[key] = value;
-    }
-
     // Crafting.
 
     public CraftingStation GetCurrentCraftingStation()
@@ -694,11 +673,6 @@ public partial class Player : Humanoid
         return m_pvp;
     }
 
-    internal void SetPVP(bool enabled)
-    {
-        m_pvp = enabled;
-    }
-
     public bool CanSwitchPVP()
     {
         return !IsDead();
@@ -707,11 +681,6 @@ public partial class Player : Humanoid
     public void AddNoise(float range)
     {
         m_noiseRange = Mathf.Max(m_noiseRange, range);
-    }
-
-    internal float GetNoiseRange()
-    {
-        return m_noiseRange;
     }
 
     // Whether an alerted creature has this player as its target.
@@ -727,10 +696,5 @@ public partial class Player : Humanoid
     public bool NoCostCheat()
     {
         return m_noPlacementCost;
-    }
-
-    internal void SetNoPlacementCost(bool value)
-    {
-        m_noPlacementCost = value;
     }
 }

@@ -82,9 +82,4 @@ public class Skills : MonoBehaviour
             s.m_level = Mathf.Min(100f, s.m_level + 1f);
         }
     }
-
-    internal void SetSkillLevel(SkillType type, float level)
-    {
-        GetSkill(type).m_level = Mathf.Clamp(level, 0f, 100f);
-    }
 }

@@ -90,12 +90,6 @@ public class SEMan
         return copy;
     }
 
-    internal bool RemoveStatusEffect(int nameHash)
-    {
-        StatusEffect se = GetStatusEffect(nameHash);
-        return se != null && m_statusEffects.Remove(se);
-    }
-
     internal void Update(float dt)
     {
         foreach (StatusEffect se in m_statusEffects) se.m_time += dt;

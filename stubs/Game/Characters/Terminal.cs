@@ -55,11 +55,6 @@ public class Terminal : MonoBehaviour
         while (m_chatBuffer.Count > m_maxLines) m_chatBuffer.RemoveAt(0);
     }
 
-    internal List<string> GetLines()
-    {
-        return m_chatBuffer;
-    }
-
     // Runs a line as a registered command: its first word names the command, the rest are its
     // arguments. Unknown commands are reported in the output unless silentFail.
     public bool TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)

@@ -8,16 +8,13 @@ public class ZInput
 {
     private static readonly HashSet<string> s_held = new HashSet<string>();
     private static readonly Dictionary<string, int> s_downFrame = new Dictionary<string, int>();
-    private static readonly Dictionary<string, int> s_upFrame = new Dictionary<string, int>();
-    private static readonly Dictionary<string, int> s_tapFrame = new Dictionary<string, int>();
     // A test may press from its own thread while the frame loop reads.
     private static readonly object s_lock = new object();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool GetButton(string name)
     {
-        int now = Time.frameCount;
-        lock (s_lock) return s_held.Contains(name) || (s_tapFrame.TryGetValue(name, out int frame) && frame == now);
+        lock (s_lock) return s_held.Contains(name);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -27,12 +24,6 @@ public class ZInput
         lock (s_lock) return s_downFrame.TryGetValue(name, out int frame) && frame == now;
     }
 
-    public static bool GetButtonUp(string name)
-    {
-        int now = Time.frameCount;
-        lock (s_lock) return s_upFrame.TryGetValue(name, out int frame) && frame == now;
-    }
-
     // Holds a button down from the next frame on; that frame also sees it go down.
     internal static void Press(string name)
     {
@@ -40,23 +31,10 @@ public class ZInput
         lock (s_lock) if (s_held.Add(name)) s_downFrame[name] = now + 1;
     }
 
-    // Lets a button go; the next frame sees it come up.
+    // Lets a button go.
     internal static void Release(string name)
     {
-        int now = Time.frameCount;
-        lock (s_lock) if (s_held.Remove(name)) s_upFrame[name] = now + 1;
-    }
-
-    // A press held for exactly the next frame: down and held then, up the frame after.
-    internal static void Tap(string name)
-    {
-        int now = Time.frameCount;
-        lock (s_lock)
-        {
-            s_tapFrame[name] = now + 1;
-            s_downFrame[name] = now + 1;
-            s_upFrame[name] = now + 2;
-        }
+        lock (s_lock) s_held.Remove(name);
     }
 
     internal static void ReleaseAll()
@@ -65,8 +43,6 @@ public class ZInput
         {
             s_held.Clear();
             s_downFrame.Clear();
-            s_upFrame.Clear();
-            s_tapFrame.Clear();
         }
     }
 }

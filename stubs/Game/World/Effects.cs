@@ -31,12 +31,6 @@ public class MaterialMan
         props[nameID] = value;
     }
 
-    internal bool TryGetValue(GameObject go, int nameID, out Color value)
-    {
-        value = default;
-        return go != null && m_colors.TryGetValue(go, out var props) && props.TryGetValue(nameID, out value);
-    }
-
     internal static void Reset()
     {
         s_instance = null;

@@ -115,12 +115,6 @@ public class EnvMan : MonoBehaviour
         return m_windIntensity;
     }
 
-    internal void SetWind(Vector3 dir, float intensity)
-    {
-        m_windDir = dir.sqrMagnitude > 0f ? dir.normalized : m_windDir;
-        m_windIntensity = Mathf.Clamp01(intensity);
-    }
-
     internal static void Reset()
     {
         s_instance = null;

@@ -77,11 +77,6 @@ public class Heightmap : MonoBehaviour
         get { return m_maxHeight; }
     }
 
-    internal static IEnumerable<Heightmap> All
-    {
-        get { return s_heightmaps; }
-    }
-
     public static Heightmap FindHeightmap(Vector3 point)
     {
         foreach (Heightmap hm in s_heightmaps)
@@ -153,13 +148,6 @@ public class Heightmap : MonoBehaviour
         for (int z = 0; z <= m_width; z++)
             for (int x = 0; x <= m_width; x++)
                 m_heights[z * Stride + x] = heightAt(o.x + x * m_scale, o.z + z * m_scale) - o.y;
-        Rebuild();
-    }
-
-    internal void SetBaseHeight(int x, int z, float worldHeight)
-    {
-        EnsureGrid();
-        m_heights[z * Stride + x] = worldHeight - transform.position.y;
         Rebuild();
     }
 

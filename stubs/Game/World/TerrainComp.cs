@@ -15,7 +15,6 @@ public class TerrainComp : MonoBehaviour
     private int m_width;
     private float[] m_levelDelta;
     private float[] m_smoothDelta;
-    private bool[] m_modifiedHeight;
     private bool[] m_cultivated;
     private Heightmap m_hmap;
 
@@ -27,7 +26,6 @@ public class TerrainComp : MonoBehaviour
         m_width = hmap.m_width;
         m_levelDelta = new float[count];
         m_smoothDelta = new float[count];
-        m_modifiedHeight = new bool[count];
         m_cultivated = new bool[count];
     }
 
@@ -41,11 +39,6 @@ public class TerrainComp : MonoBehaviour
     {
         if (m_levelDelta == null || index < 0 || index >= m_levelDelta.Length) return 0f;
         return Mathf.Clamp(m_levelDelta[index] + m_smoothDelta[index], -MaxDelta, MaxDelta);
-    }
-
-    internal bool IsModified(int index)
-    {
-        return m_modifiedHeight != null && index >= 0 && index < m_modifiedHeight.Length && m_modifiedHeight[index];
     }
 
     internal bool IsCultivated(int index)
@@ -120,7 +113,6 @@ public class TerrainComp : MonoBehaviour
                     float next = cur + (mean - cur) * w;
                     float total = Mathf.Clamp(next - BaseWorld(x, z), -MaxDelta, MaxDelta);
                     m_smoothDelta[i] = Mathf.Clamp(total - m_levelDelta[i], -MaxSmooth, MaxSmooth);
-                    m_modifiedHeight[i] = true;
                 });
                 hm.Rebuild();
             }
@@ -142,7 +134,6 @@ public class TerrainComp : MonoBehaviour
     {
         float total = Mathf.Clamp(worldHeight - BaseWorld(x, z), -MaxDelta, MaxDelta);
         m_levelDelta[index] = total - m_smoothDelta[index];
-        m_modifiedHeight[index] = true;
     }
 
     // Every vertex within radius of pos in x and z, with its index, grid position and distance.

@@ -41,28 +41,14 @@ public struct Vector2i : System.IEquatable<Vector2i>
         return x == other.x && y == other.y;
     }
 
-    public override bool Equals(object obj)
-    {
-        return obj is Vector2i other && Equals(other);
-    }
-
-    public override int GetHashCode()
-    {
-        return x * 73856093 ^ y * 19349663;
-    }
-
     public static bool operator ==(Vector2i a, Vector2i b)
     {
         return a.Equals(b);
     }
 
+    // The language asks for it beside ==.
     public static bool operator !=(Vector2i a, Vector2i b)
     {
         return !a.Equals(b);
-    }
-
-    public override string ToString()
-    {
-        return "(" + x + ", " + y + ")";
     }
 }

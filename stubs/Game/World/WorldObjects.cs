@@ -6,16 +6,6 @@ public class Vagon : MonoBehaviour
 {
     private Character m_attachedTo;
 
-    internal void AttachTo(Character character)
-    {
-        m_attachedTo = character;
-    }
-
-    internal void Detach()
-    {
-        m_attachedTo = null;
-    }
-
     public bool IsAttached()
     {
         return m_attachedTo != null;

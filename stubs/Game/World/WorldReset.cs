@@ -24,7 +24,6 @@ internal static class WorldReset
         Pathfinding.Reset();
         EnvMan.Reset();
         Location.Reset();
-        Floating.Reset();
         MaterialMan.Reset();
     }
 }

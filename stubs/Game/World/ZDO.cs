@@ -18,10 +18,6 @@ public class ZDO
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
-    private readonly Dictionary<int, Vector3> m_vecs = new Dictionary<int, Vector3>();
-    private readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
-    private readonly Dictionary<int, byte[]> m_bytes = new Dictionary<int, byte[]>();
-
     internal ZDO(ZDOID uid, int prefab, Vector3 position, long owner)
     {
         m_uid = uid;
@@ -48,12 +44,6 @@ public class ZDO
     public int GetPrefab()
     {
         return m_prefab;
-    }
-
-    internal void SetPrefab(int prefab)
-    {
-        m_prefab = prefab;
-        m_dataRevision++;
     }
 
     public Vector3 GetPosition()
@@ -83,11 +73,6 @@ public class ZDO
     public bool HasOwner()
     {
         return m_owner != 0L;
-    }
-
-    internal long GetOwner()
-    {
-        return m_owner;
     }
 
     internal void SetOwner(long owner)
@@ -154,36 +139,6 @@ public class ZDO
         return GetBool(name.GetStableHashCode(), defaultValue);
     }
 
-    internal Vector3 GetVec3(int hash, Vector3 defaultValue)
-    {
-        return m_vecs.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
-    }
-
-    internal Vector3 GetVec3(string name, Vector3 defaultValue)
-    {
-        return GetVec3(name.GetStableHashCode(), defaultValue);
-    }
-
-    internal Quaternion GetQuaternion(int hash, Quaternion defaultValue)
-    {
-        return m_quats.TryGetValue(hash, out Quaternion v) ? v : defaultValue;
-    }
-
-    internal Quaternion GetQuaternion(string name, Quaternion defaultValue)
-    {
-        return GetQuaternion(name.GetStableHashCode(), defaultValue);
-    }
-
-    internal byte[] GetByteArray(int hash, byte[] defaultValue = null)
-    {
-        return m_bytes.TryGetValue(hash, out byte[] v) ? v : defaultValue;
-    }
-
-    internal byte[] GetByteArray(string name, byte[] defaultValue = null)
-    {
-        return GetByteArray(name.GetStableHashCode(), defaultValue);
-    }
-
     internal void Set(int hash, int value)
     {
         if (m_ints.TryGetValue(hash, out int old) && old == value) return;
@@ -242,54 +197,6 @@ public class ZDO
         Set(name.GetStableHashCode(), value);
     }
 
-    internal void Set(int hash, Vector3 value)
-    {
-        if (m_vecs.TryGetValue(hash, out Vector3 old) && old == value) return;
-        m_vecs[hash] = value;
-        m_dataRevision++;
-    }
-
-    internal void Set(string name, Vector3 value)
-    {
-        Set(name.GetStableHashCode(), value);
-    }
-
-    internal void Set(int hash, Quaternion value)
-    {
-        if (m_quats.TryGetValue(hash, out Quaternion old) && old == value) return;
-        m_quats[hash] = value;
-        m_dataRevision++;
-    }
-
-    internal void Set(string name, Quaternion value)
-    {
-        Set(name.GetStableHashCode(), value);
-    }
-
-    internal void Set(int hash, byte[] value)
-    {
-        m_bytes[hash] = value;
-        m_dataRevision++;
-    }
-
-    internal void Set(string name, byte[] value)
-    {
-        Set(name.GetStableHashCode(), value);
-    }
-
-    // Removes a stored value of any kind under this key.
-    internal void Remove(int hash)
-    {
-        bool removed = m_ints.Remove(hash) | m_floats.Remove(hash) | m_longs.Remove(hash) | m_strings.Remove(hash)
-            | m_vecs.Remove(hash) | m_quats.Remove(hash) | m_bytes.Remove(hash);
-        if (removed) m_dataRevision++;
-    }
-
-    internal void Remove(string name)
-    {
-        Remove(name.GetStableHashCode());
-    }
-
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type)
     {
         return ZDOExtraData.GetConnectionZDOID(m_uid, type);
@@ -299,10 +206,5 @@ public class ZDO
     {
         ZDOExtraData.SetConnection(m_uid, type, target);
         m_dataRevision++;
-    }
-
-    public override string ToString()
-    {
-        return m_uid.ToString();
     }
 }

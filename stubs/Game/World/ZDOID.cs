@@ -14,16 +14,6 @@ public struct ZDOID : IEquatable<ZDOID>
         m_id = id;
     }
 
-    internal long UserID
-    {
-        get { return m_userID; }
-    }
-
-    internal uint ID
-    {
-        get { return m_id; }
-    }
-
     internal bool IsNone()
     {
         return m_userID == 0L && m_id == 0u;

@@ -50,11 +50,6 @@ public class ZDOMan
         zdo.Invalidate();
     }
 
-    internal IEnumerable<ZDO> GetAllZDOs()
-    {
-        return m_objectsByID.Values;
-    }
-
     internal static void Reset()
     {
         s_instance = null;

@@ -13,10 +13,4 @@ public static class ZDOVars
     public static readonly int s_inUse = "inUse".GetStableHashCode();
     public static readonly int s_spawnOre = "spawnOre".GetStableHashCode();
     public static readonly int s_spawnAmount = "spawnAmount".GetStableHashCode();
-    // Keys the stand-in's own objects use.
-    internal static readonly int s_creator = "creator".GetStableHashCode();
-    internal static readonly int s_tag = "tag".GetStableHashCode();
-    internal static readonly int s_support = "support".GetStableHashCode();
-    internal static readonly int s_state = "state".GetStableHashCode();
-    internal static readonly int s_enabled = "enabled".GetStableHashCode();
 }

@@ -1,5 +1,5 @@
 // Stand-in for the game (not the real game): the network session of a local single-player world: its session id,
-// the synced clock, the server flag, the reference point objects load around and the simulation distance.
+// the synced clock, the reference point objects load around and the simulation distance.
 using System;
 using UnityEngine;
 
@@ -24,7 +24,6 @@ public class ZNet : MonoBehaviour
     internal double m_netTime;
     internal int m_nearSimulationDistance = 2;
     internal bool m_classicSimulation;
-    internal bool m_isServer = true;
     // Used while there is no local player.
     internal Vector3 m_referencePosition;
 
@@ -60,30 +59,15 @@ public class ZNet : MonoBehaviour
         return m_netTime;
     }
 
-    internal DateTime GetTime()
-    {
-        return new DateTime(2000, 1, 1).AddSeconds(m_netTime);
-    }
-
     internal void SetNetTime(double seconds)
     {
         m_netTime = seconds;
     }
 
-    internal bool IsServer()
-    {
-        return m_isServer;
-    }
+    // Zone arithmetic: 64 m zones centred on multiples of 64.
+    private const float ZoneSize = 64f;
 
-    internal long GetUID()
-    {
-        return m_sessionID;
-    }
-
-    // Zone arithmetic shared with ZoneSystem and ZNetScene: 64 m zones centred on multiples of 64.
-    internal const float ZoneSize = 64f;
-
-    internal static Vector2i GetZone(Vector3 point)
+    private static Vector2i GetZone(Vector3 point)
     {
         return new Vector2i(Mathf.FloorToInt((point.x + ZoneSize / 2f) / ZoneSize),
             Mathf.FloorToInt((point.z + ZoneSize / 2f) / ZoneSize));

@@ -78,11 +78,6 @@ public class ZNetScene : MonoBehaviour
         m_unloaded.Remove(zdo);
     }
 
-    internal IEnumerable<ZNetView> GetInstances()
-    {
-        return m_instances.Values;
-    }
-
     // Removes a networked object for good: its ZDO too.
     internal void Destroy(GameObject go)
     {

@@ -1,8 +1,5 @@
 // Stand-in for the game (not the real game): the network view on an object: it creates the object's ZDO when the
-// object wakes, registers it with ZNetScene, keeps the ZDO's position up to date while this session owns it,
-// and runs RPCs as plain local calls.
-using System;
-using System.Collections.Generic;
+// object wakes, registers it with ZNetScene and keeps the ZDO's position up to date while this session owns it.
 using UnityEngine;
 
 public class ZNetView : MonoBehaviour
@@ -11,13 +8,11 @@ public class ZNetView : MonoBehaviour
     public static bool m_forceDisableInit;
 
     private ZDO m_zdo;
-    private Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
     private void Awake()
     {
-        // A clone starts with the fields of its original: give it its own.
+        // A clone starts with the fields of its original: give it its own ZDO.
         m_zdo = null;
-        m_functions = new Dictionary<int, Delegate>();
         if (m_forceDisableInit || ZDOMan.instance == null) return;
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
         m_zdo.SetRotation(transform.rotation);
@@ -65,40 +60,5 @@ public class ZNetView : MonoBehaviour
     internal void ClaimOwnership()
     {
         if (IsValid() && ZDOMan.instance != null) m_zdo.SetOwner(ZDOMan.instance.GetSessionID());
-    }
-
-    internal void Register(string name, Action<long> f)
-    {
-        m_functions[name.GetStableHashCode()] = f;
-    }
-
-    internal void Register<T>(string name, Action<long, T> f)
-    {
-        m_functions[name.GetStableHashCode()] = f;
-    }
-
-    internal void Register<T, U>(string name, Action<long, T, U> f)
-    {
-        m_functions[name.GetStableHashCode()] = f;
-    }
-
-    internal void Register<T, U, V>(string name, Action<long, T, U, V> f)
-    {
-        m_functions[name.GetStableHashCode()] = f;
-    }
-
-    // Every RPC is delivered at once to this object's handler, with this session as the sender.
-    internal void InvokeRPC(string method, params object[] parameters)
-    {
-        if (!m_functions.TryGetValue(method.GetStableHashCode(), out Delegate f)) return;
-        object[] args = new object[parameters.Length + 1];
-        args[0] = ZDOMan.instance != null ? ZDOMan.instance.GetSessionID() : 0L;
-        Array.Copy(parameters, 0, args, 1, parameters.Length);
-        f.DynamicInvoke(args);
-    }
-
-    internal void InvokeRPC(long target, string method, params object[] parameters)
-    {
-        InvokeRPC(method, parameters);
     }
 }

@@ -1,6 +1,5 @@
-// Stand-in for the game (not the real game): the world's zones: ground height from the heightmaps, solid height
-// from physics, the sea level (with a water surface collider on the "Water" layer), which zones are loaded,
-// and the world's global keys.
+// Stand-in for the game (not the real game): the world's zones: ground height from the heightmaps, the sea level
+// (with a water surface collider on the "Water" layer), which zones are loaded, and the world's global keys.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -66,16 +65,6 @@ public class ZoneSystem : MonoBehaviour
         return m_globalKeys.Contains(key);
     }
 
-    internal void SetGlobalKey(GlobalKeys key)
-    {
-        m_globalKeys.Add(key);
-    }
-
-    internal void RemoveGlobalKey(GlobalKeys key)
-    {
-        m_globalKeys.Remove(key);
-    }
-
     // The terrain's height under a point (its y is ignored); false where no heightmap covers it.
     public bool GetGroundHeight(Vector3 p, out float height)
     {
@@ -85,34 +74,10 @@ public class ZoneSystem : MonoBehaviour
         return false;
     }
 
-    internal float GetGroundHeight(Vector3 p)
-    {
-        return GetGroundHeight(p, out float height) ? height : 0f;
-    }
-
-    // The highest solid surface under a point: a ray down from high above onto the solid layers
-    // (terrain, pieces, static objects); false when nothing is there.
-    internal bool GetSolidHeight(Vector3 p, out float height)
-    {
-        int mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
-        Vector3 from = new Vector3(p.x, p.y + 1000f, p.z);
-        if (Physics.Raycast(from, Vector3.down, out RaycastHit hit, 2000f, mask, QueryTriggerInteraction.Ignore))
-        {
-            height = hit.point.y;
-            return true;
-        }
-        return GetGroundHeight(p, out height);
-    }
-
     public bool IsZoneLoaded(Vector3 point)
     {
         ZNet net = ZNet.instance;
         return net == null || net.InSimulatedArea(point);
-    }
-
-    internal static Vector2i GetZone(Vector3 point)
-    {
-        return ZNet.GetZone(point);
     }
 
     internal static void Reset()
