@@ -9,14 +9,7 @@ public class Humanoid : Character
     internal enum Slot
     {
         None,
-        Right,
-        Left,
-        Helmet,
-        Chest,
-        Legs,
-        Shoulder,
-        Utility,
-        Ammo
+        Right
     }
 
     internal int m_inventoryWidth = 8;
@@ -88,18 +81,9 @@ public class Humanoid : Character
         return m_equipped.TryGetValue(Slot.Right, out ItemDrop.ItemData i) ? i : null;
     }
 
-    internal ItemDrop.ItemData GetLeftItem()
-    {
-        return m_equipped.TryGetValue(Slot.Left, out ItemDrop.ItemData i) ? i : null;
-    }
-
     public ItemDrop.ItemData GetCurrentWeapon()
     {
-        ItemDrop.ItemData right = GetRightItem();
-        if (right != null && right.IsWeapon()) return right;
-        ItemDrop.ItemData left = GetLeftItem();
-        if (left != null && left.IsWeapon()) return left;
-        return right ?? m_unarmedWeapon;
+        return GetRightItem() ?? m_unarmedWeapon;
     }
 
     public bool IsItemEquiped(ItemDrop.ItemData item)
@@ -107,8 +91,7 @@ public class Humanoid : Character
         return item != null && m_equipped.ContainsValue(item);
     }
 
-    // Puts an inventory item in its slot, taking off what was there; a two-handed item also frees
-    // the other hand.
+    // Puts an inventory item in its slot, taking off what was there.
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null || !m_inventory.ContainsItem(item) || IsDead()) return false;
@@ -117,12 +100,6 @@ public class Humanoid : Character
         if (slot == Slot.None) return false;
         if (item.m_shared.m_useDurability && item.m_durability <= 0f) return false;
         if (m_equipped.TryGetValue(slot, out ItemDrop.ItemData old)) UnequipItem(old, triggerEquipEffects);
-        ItemDrop.ItemData right = GetRightItem();
-        if (slot == Slot.Left && right != null && right.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon)
-            UnequipItem(right, triggerEquipEffects);
-        ItemDrop.ItemData left = GetLeftItem();
-        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon && left != null)
-            UnequipItem(left, triggerEquipEffects);
         m_equipped[slot] = item;
         item.m_equipped = true;
         OnEquipmentChanged();
@@ -191,7 +168,7 @@ public class Humanoid : Character
     }
 
     // Plays the interact animation toward the thing used.
-    private void DoInteractAnimation(GameObject target)
+    protected void DoInteractAnimation(GameObject target)
     {
         if (target != null)
         {

@@ -130,20 +130,10 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     {
         public enum ItemType
         {
-            None,
             Material,
             Consumable,
             OneHandedWeapon,
             TwoHandedWeapon,
-            Bow,
-            Shield,
-            Helmet,
-            Chest,
-            Legs,
-            Shoulder,
-            Utility,
-            Ammo,
-            Torch,
             Tool,
             Trophy,
             Misc
@@ -151,8 +141,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
         public enum AiTarget
         {
-            Enemy,
-            Friend
+            Enemy
         }
 
         public int m_stack = 1;
@@ -205,8 +194,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             {
                 case ItemType.OneHandedWeapon:
                 case ItemType.TwoHandedWeapon:
-                case ItemType.Bow:
-                case ItemType.Torch:
                     return true;
                 default:
                     return false;
@@ -230,18 +217,8 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             {
                 case ItemType.OneHandedWeapon:
                 case ItemType.TwoHandedWeapon:
-                case ItemType.Torch:
                 case ItemType.Tool:
                     return Humanoid.Slot.Right;
-                case ItemType.Bow:
-                case ItemType.Shield:
-                    return Humanoid.Slot.Left;
-                case ItemType.Helmet: return Humanoid.Slot.Helmet;
-                case ItemType.Chest: return Humanoid.Slot.Chest;
-                case ItemType.Legs: return Humanoid.Slot.Legs;
-                case ItemType.Shoulder: return Humanoid.Slot.Shoulder;
-                case ItemType.Utility: return Humanoid.Slot.Utility;
-                case ItemType.Ammo: return Humanoid.Slot.Ammo;
                 default: return Humanoid.Slot.None;
             }
         }

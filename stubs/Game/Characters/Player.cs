@@ -253,16 +253,7 @@ public partial class Player : Humanoid
         Interactable target = go.GetComponentInParent<Interactable>();
         if (target == null) return;
         m_lastHoverInteractTime = Time.time;
-        if (target.Interact(this, hold, alt)) DoInteractAnimationOn(((MonoBehaviour)target).gameObject);
-    }
-
-    private void DoInteractAnimationOn(GameObject go)
-    {
-        Vector3 to = go.transform.position - transform.position;
-        to.y = 0f;
-        if (to.sqrMagnitude > 1e-4f) transform.rotation = Quaternion.LookRotation(to.normalized);
-        ZSyncAnimation zanim = GetComponent<ZSyncAnimation>();
-        if (zanim != null) zanim.SetTrigger("interact");
+        if (target.Interact(this, hold, alt)) DoInteractAnimation(((MonoBehaviour)target).gameObject);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -246,36 +246,10 @@ public class CookingStation : MonoBehaviour, Interactable, Hoverable, ISwitchOwn
         return false;
     }
 
-    private bool AddFuel(Humanoid user, ItemDrop.ItemData item)
-    {
-        if (!m_useFuel || m_fuelItem == null || user == null) return false;
-        if (item != null && !StationSupport.Is(item, m_fuelItem))
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_wrongitem");
-            return false;
-        }
-        float fuel = m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f);
-        if (fuel > m_maxFuel - 1)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
-            return false;
-        }
-        if (item == null) item = StationSupport.Find(user.GetInventory(), m_fuelItem);
-        if (item == null)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + StationSupport.ItemName(m_fuelItem));
-            return false;
-        }
-        if (!StationSupport.Own(m_nview) || !StationSupport.TakeOne(user, item)) return false;
-        m_nview.GetZDO().Set(ZDOVars.s_fuel, fuel + 1f);
-        user.Message(MessageHud.MessageType.Center, "$msg_added " + item.m_shared.m_name);
-        return true;
-    }
-
     bool ISwitchOwner.OnSwitchUse(Switch sw, Humanoid user, ItemDrop.ItemData item)
     {
         if (StationSupport.Zdo(this, ref m_nview) == null) return false;
-        if (sw == m_addFuelSwitch) return AddFuel(user, item);
+        if (sw == m_addFuelSwitch) return m_useFuel && StationSupport.AddFuel(user, item, m_fuelItem, m_nview, m_maxFuel);
         if (sw == m_addFoodSwitch) return item != null ? UseItem(user, item) : Interact(user, false, false);
         return false;
     }

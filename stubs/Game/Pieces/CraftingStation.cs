@@ -81,7 +81,7 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
         {
             if (ext.m_craftingStation == null || ext.m_craftingStation.m_name != m_name) continue;
             if (Vector3.Distance(ext.transform.position, transform.position) > ext.m_maxStationDistance) continue;
-            kinds.Add(StationSupport.PrefabName(ext.gameObject));
+            kinds.Add(Utils.GetPrefabName(ext.gameObject));
         }
         return 1 + kinds.Count;
     }
@@ -99,7 +99,7 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
         {
             float cover;
             bool underRoof;
-            StationSupport.CoverAt(m_roofCheckPoint.position, out cover, out underRoof);
+            Cover.GetCoverForPoint(m_roofCheckPoint.position, out cover, out underRoof);
             if (!underRoof)
             {
                 if (showMessage && player != null) player.Message(MessageHud.MessageType.Center, "$msg_stationneedroof");

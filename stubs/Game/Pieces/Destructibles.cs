@@ -4,7 +4,7 @@
 // damage counts as the thing's damage modifiers say, and at zero health it breaks into its drops (a tree into its log).
 using UnityEngine;
 
-public enum DestructibleType { None, Default, Tree, Character }
+public enum DestructibleType { Default, Tree }
 
 // The shared hit rule of the breakables.
 internal static class Breakables

@@ -45,7 +45,7 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     {
         float cover;
         bool underRoof;
-        StationSupport.CoverAt((m_roofCheckPoint != null ? m_roofCheckPoint : transform).position, out cover, out underRoof);
+        Cover.GetCoverForPoint((m_roofCheckPoint != null ? m_roofCheckPoint : transform).position, out cover, out underRoof);
         return !underRoof || cover < 0.7f;
     }
 

@@ -70,7 +70,7 @@ public class Fireplace : MonoBehaviour, Interactable, Hoverable
             m_coverTimer = 2f;
             float cover;
             bool underRoof;
-            StationSupport.CoverAt(transform.position + Vector3.up * m_coverCheckOffset, out cover, out underRoof);
+            Cover.GetCoverForPoint(transform.position + Vector3.up * m_coverCheckOffset, out cover, out underRoof);
             m_low = EnvMan.IsWet() && !underRoof;
         }
         bool burning = IsBurning();

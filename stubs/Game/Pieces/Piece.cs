@@ -6,7 +6,7 @@ using UnityEngine;
 
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc, Crafting, Building, Furniture, Feasts }
+    public enum PieceCategory { Misc, Building }
 
     // One item the piece (or a recipe) costs.
     [Serializable]

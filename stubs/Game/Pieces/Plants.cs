@@ -10,7 +10,6 @@ public class Plant : MonoBehaviour
 
     private static readonly List<Plant> s_all = new List<Plant>();
 
-    public string m_name = "Plant";
     // The room it needs: no other plant nearer than this.
     public float m_growRadius = 0.5f;
     internal float m_growTime = 60f;

@@ -1,6 +1,5 @@
-// Stand-in for the game (not the real game): a ward (PrivateArea): while enabled it keeps everyone but its builder and
-// the players it permits from building, opening and changing things within m_radius. Its state lives in its ZDO
-// ("enabled", and the permitted ids under "permitted" / "pu_id<i>").
+// Stand-in for the game (not the real game): a ward (PrivateArea): while enabled it keeps everyone but its builder
+// from building, opening and changing things within m_radius. Whether it is enabled lives in its ZDO ("enabled").
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -30,7 +29,7 @@ public class PrivateArea : MonoBehaviour, Interactable, Hoverable
     }
 
     // Whether the local player may act at the point: false when an enabled ward reaching it (widened by radius) is not
-    // the player's own or does not permit them. flash and wardCheck only change how a refusal is shown.
+    // the player's own. flash and wardCheck only change how a refusal is shown.
     public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
     {
         long id = StationSupport.LocalPlayerId();
@@ -62,24 +61,9 @@ public class PrivateArea : MonoBehaviour, Interactable, Hoverable
         return m_piece != null ? m_piece.GetCreator() : 0L;
     }
 
-    internal bool HaveAccess(long playerID)
+    private bool HaveAccess(long playerID)
     {
-        if (playerID != 0L && Creator() == playerID) return true;
-        ZDO zdo = StationSupport.Zdo(this, ref m_nview);
-        if (zdo == null) return false;
-        int n = zdo.GetInt("permitted", 0);
-        for (int i = 0; i < n; i++)
-            if (zdo.GetLong("pu_id" + i, 0L) == playerID) return true;
-        return false;
-    }
-
-    internal void AddPermitted(long playerID)
-    {
-        ZDO zdo = StationSupport.Zdo(this, ref m_nview);
-        if (zdo == null || HaveAccess(playerID) || !StationSupport.Own(m_nview)) return;
-        int n = zdo.GetInt("permitted", 0);
-        zdo.Set("pu_id" + n, playerID);
-        zdo.Set("permitted", n + 1);
+        return playerID != 0L && Creator() == playerID;
     }
 
     // Its builder switches it on and off; anyone else is refused.

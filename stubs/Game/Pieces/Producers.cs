@@ -29,7 +29,7 @@ public class Beehive : MonoBehaviour, Interactable, Hoverable
             m_coverTimer = 5f;
             float cover;
             bool underRoof;
-            StationSupport.CoverAt((m_coverPoint != null ? m_coverPoint : transform).position, out cover, out underRoof);
+            Cover.GetCoverForPoint((m_coverPoint != null ? m_coverPoint : transform).position, out cover, out underRoof);
             m_tooCovered = cover > m_maxCover;
         }
         if (m_tooCovered) return;
@@ -147,7 +147,7 @@ public class Windmill : MonoBehaviour
     private void UpdateCover()
     {
         bool underRoof;
-        StationSupport.CoverAt((m_propeller != null ? m_propeller : transform).position, out m_cover, out underRoof);
+        Cover.GetCoverForPoint((m_propeller != null ? m_propeller : transform).position, out m_cover, out underRoof);
     }
 
     // The share of full speed it grinds at: the open share of its propeller times how far the wind is above its minimum.

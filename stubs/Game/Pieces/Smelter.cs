@@ -70,7 +70,7 @@ public class Smelter : MonoBehaviour, ISwitchOwner
         {
             float cover;
             bool underRoof;
-            StationSupport.CoverAt((m_roofCheckPoint != null ? m_roofCheckPoint : transform).position, out cover, out underRoof);
+            Cover.GetCoverForPoint((m_roofCheckPoint != null ? m_roofCheckPoint : transform).position, out cover, out underRoof);
             if (!underRoof) return false;
         }
         return true;
@@ -185,31 +185,6 @@ public class Smelter : MonoBehaviour, ISwitchOwner
         return true;
     }
 
-    private bool OnAddFuel(Humanoid user, ItemDrop.ItemData item)
-    {
-        if (m_fuelItem == null || user == null) return false;
-        if (item != null && !StationSupport.Is(item, m_fuelItem))
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_wrongitem");
-            return false;
-        }
-        if (GetFuel() > m_maxFuel - 1)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
-            return false;
-        }
-        if (item == null) item = StationSupport.Find(user.GetInventory(), m_fuelItem);
-        if (item == null)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + StationSupport.ItemName(m_fuelItem));
-            return false;
-        }
-        if (!StationSupport.Own(m_nview) || !StationSupport.TakeOne(user, item)) return false;
-        m_nview.GetZDO().Set(ZDOVars.s_fuel, GetFuel() + 1f);
-        user.Message(MessageHud.MessageType.Center, "$msg_added " + item.m_shared.m_name);
-        return true;
-    }
-
     // Hands out the finished products and gives back the ore still queued.
     private bool OnEmpty(Humanoid user)
     {
@@ -236,7 +211,7 @@ public class Smelter : MonoBehaviour, ISwitchOwner
     {
         if (StationSupport.Zdo(this, ref m_nview) == null) return false;
         if (sw == m_addOreSwitch) return OnAddOre(user, item);
-        if (sw == m_addWoodSwitch) return OnAddFuel(user, item);
+        if (sw == m_addWoodSwitch) return StationSupport.AddFuel(user, item, m_fuelItem, m_nview, m_maxFuel);
         if (sw == m_emptyOreSwitch) return item == null && OnEmpty(user);
         return false;
     }

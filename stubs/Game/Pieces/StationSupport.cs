@@ -26,15 +26,6 @@ internal static class StationSupport
         return view.IsOwner();
     }
 
-    // The prefab name behind an instance name ("wood(Clone)" -> "wood").
-    internal static string PrefabName(GameObject go)
-    {
-        if (go == null) return "";
-        string n = go.name;
-        int i = n.IndexOf("(Clone)", StringComparison.Ordinal);
-        return (i >= 0 ? n.Substring(0, i) : n).Trim();
-    }
-
     // The shared (display token) name of an item prefab, or "" for a prefab without an ItemDrop.
     internal static string ItemName(ItemDrop drop)
     {
@@ -106,6 +97,33 @@ internal static class StationSupport
         return inv.RemoveItem(item, 1);
     }
 
+    // Adds one unit of fuel (ZDO s_fuel) to a station from the item used, or from the user's inventory when none is.
+    internal static bool AddFuel(Humanoid user, ItemDrop.ItemData item, ItemDrop fuelItem, ZNetView view, float maxFuel)
+    {
+        if (fuelItem == null || user == null) return false;
+        if (item != null && !Is(item, fuelItem))
+        {
+            user.Message(MessageHud.MessageType.Center, "$msg_wrongitem");
+            return false;
+        }
+        float fuel = view.GetZDO().GetFloat(ZDOVars.s_fuel, 0f);
+        if (fuel > maxFuel - 1)
+        {
+            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
+            return false;
+        }
+        if (item == null) item = Find(user.GetInventory(), fuelItem);
+        if (item == null)
+        {
+            user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + ItemName(fuelItem));
+            return false;
+        }
+        if (!Own(view) || !TakeOne(user, item)) return false;
+        view.GetZDO().Set(ZDOVars.s_fuel, fuel + 1f);
+        user.Message(MessageHud.MessageType.Center, "$msg_added " + item.m_shared.m_name);
+        return true;
+    }
+
     // Removes a networked object (its ZDO with it) or, without a net view, the plain object.
     internal static void DestroyObject(GameObject go)
     {
@@ -119,11 +137,5 @@ internal static class StationSupport
     {
         Player p = Player.m_localPlayer;
         return p != null ? p.GetPlayerID() : 0L;
-    }
-
-    // Cover at a point from the world's cover test: the share of blocked rays and whether a roof is above.
-    internal static void CoverAt(Vector3 point, out float cover, out bool underRoof)
-    {
-        Cover.GetCoverForPoint(point, out cover, out underRoof);
     }
 }

@@ -8,7 +8,7 @@ using UnityEngine;
 
 public class WearNTear : MonoBehaviour, IDamageable
 {
-    public enum MaterialType { Wood, Stone, Iron, HardWood }
+    public enum MaterialType { Wood }
 
     // One box of the piece, as a centre, an orientation and half-extents (already padded for the overlap query).
     private struct BoundData
@@ -151,25 +151,14 @@ public class WearNTear : MonoBehaviour, IDamageable
         return Mathf.Clamp01((support - min) / (max * 0.5f - min));
     }
 
-    // Per material: the support of a grounded piece, the least it stands on, and the share of support lost per metre
-    // sideways and straight down.
+    // The material's support of a grounded piece, the least it stands on, and the share of support lost per metre
+    // sideways and straight down (the stand-in builds in wood alone).
     private void GetMaterialProperties(out float maxSupport, out float minSupport, out float horizontalLoss, out float verticalLoss)
     {
-        switch (m_materialType)
-        {
-            case MaterialType.Stone:
-                maxSupport = 1000f; minSupport = 100f; horizontalLoss = 0.8f; verticalLoss = 0.1f;
-                return;
-            case MaterialType.Iron:
-                maxSupport = 1500f; minSupport = 20f; horizontalLoss = 0.08f; verticalLoss = 0.04f;
-                return;
-            case MaterialType.HardWood:
-                maxSupport = 140f; minSupport = 10f; horizontalLoss = 0.15f; verticalLoss = 0.08f;
-                return;
-            default:
-                maxSupport = 100f; minSupport = 10f; horizontalLoss = 0.2f; verticalLoss = 0.1f;
-                return;
-        }
+        maxSupport = 100f;
+        minSupport = 10f;
+        horizontalLoss = 0.2f;
+        verticalLoss = 0.1f;
     }
 
     // The centre of mass in the world.

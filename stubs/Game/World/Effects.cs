@@ -10,11 +10,7 @@ public class MaterialMan
     {
         get
         {
-            if (s_instance == null)
-            {
-                s_instance = new MaterialMan();
-                WorldReset.Hook();
-            }
+            if (s_instance == null) s_instance = new MaterialMan();
             return s_instance;
         }
     }

@@ -34,7 +34,6 @@ public class EnvMan : MonoBehaviour
     private void Awake()
     {
         s_instance = this;
-        WorldReset.Hook();
         m_environments = new List<EnvEntry>();
     }
 

@@ -34,7 +34,6 @@ public class Heightmap : MonoBehaviour
         m_heights = m_heights != null && m_heights.Length == VertexCount ? (float[])m_heights.Clone() : new float[VertexCount];
         m_effective = null;
         s_heightmaps.Add(this);
-        WorldReset.Hook();
         gameObject.layer = LayerMask.NameToLayer("terrain");
         m_collider = GetComponent<HeightmapCollider>();
         if (m_collider == null) m_collider = gameObject.AddComponent<HeightmapCollider>();

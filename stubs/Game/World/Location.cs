@@ -13,7 +13,6 @@ public class Location : MonoBehaviour
     private void Awake()
     {
         s_allLocations.Add(this);
-        WorldReset.Hook();
     }
 
     private void OnDestroy()

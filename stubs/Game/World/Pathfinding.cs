@@ -57,7 +57,6 @@ public class Pathfinding : MonoBehaviour
     private void Awake()
     {
         s_instance = this;
-        WorldReset.Hook();
         m_agentSettings = new List<AgentSettings>();
         m_tiles = new Dictionary<Vector3Int, NavMeshTile>();
         m_path = new NavMeshPath();

@@ -1,15 +1,12 @@
 // Stand-in for the game (not the real game): clears the world's static registries when the stand-in host resets.
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 internal static class WorldReset
 {
-    private static bool s_hooked;
-
-    // Called by every registry when it first holds something; subscribes once.
+    [ModuleInitializer]
     internal static void Hook()
     {
-        if (s_hooked) return;
-        s_hooked = true;
         StandInHost.Resetting += Clear;
     }
 

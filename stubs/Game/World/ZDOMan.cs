@@ -19,7 +19,6 @@ public class ZDOMan
     {
         m_sessionID = sessionID;
         s_instance = this;
-        WorldReset.Hook();
     }
 
     internal long GetSessionID()

@@ -24,7 +24,6 @@ public class ZNetScene : MonoBehaviour
     {
         s_instance = this;
         m_instances = new Dictionary<ZDO, ZNetView>();
-        WorldReset.Hook();
     }
 
     private void OnDestroy()

@@ -31,7 +31,6 @@ public class ZoneSystem : MonoBehaviour
     private void Awake()
     {
         s_instance = this;
-        WorldReset.Hook();
         UpdateWater();
     }
 
