@@ -27,7 +27,6 @@ internal static class CharactersReset
         Game.m_durabilityRate = 1f;
         Game.m_worldLevel = 0;
         Localization.instance.Clear();
-        Localization.instance.SetLanguage("English");
         ZInput.ReleaseAll();
     }
 }

@@ -20,7 +20,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         // A clone shares the prefab's ItemData by reference until it gets its own copy here.
         m_itemData = m_itemData != null ? m_itemData.Clone() : new ItemData();
         if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
-            m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(PrefabName(gameObject.name));
+            m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject));
         m_nview = GetComponent<ZNetView>();
         m_spawnTime = Time.time;
         s_instances.Add(this);
@@ -29,12 +29,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     private void OnDestroy()
     {
         s_instances.Remove(this);
-    }
-
-    internal static string PrefabName(string name)
-    {
-        int i = name.IndexOf("(Clone)", System.StringComparison.Ordinal);
-        return (i >= 0 ? name.Substring(0, i) : name).Trim();
     }
 
     internal static List<ItemDrop> Instances

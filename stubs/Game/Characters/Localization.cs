@@ -9,7 +9,7 @@ public class Localization
     private static readonly object s_lock = new object();
 
     private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
-    private string m_language = "English";
+    private readonly string m_language = "English";
 
     public static Localization instance
     {
@@ -26,11 +26,6 @@ public class Localization
     public string GetSelectedLanguage()
     {
         return m_language;
-    }
-
-    internal void SetLanguage(string language)
-    {
-        m_language = language;
     }
 
     // Registers the word for a token (given with or without its $).

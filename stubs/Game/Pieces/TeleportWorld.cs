@@ -139,15 +139,9 @@ public class TeleportWorldTrigger : MonoBehaviour
         if (m_teleportWorld == null) return;
         Collider col = GetComponent<Collider>();
         Vector3 at = player.transform.position + Vector3.up * 0.5f;
-        bool inside = col != null ? Inside(col.bounds, at) : Vector3.Distance(transform.position, at) < 1f;
+        bool inside = col != null ? col.bounds.Contains(at) : Vector3.Distance(transform.position, at) < 1f;
         if (inside && !m_playerInside && !player.IsTeleporting() && Time.time - TeleportWorld.s_lastTeleportTime > 2f)
             m_teleportWorld.Teleport(player);
         m_playerInside = inside;
-    }
-
-    private static bool Inside(Bounds b, Vector3 p)
-    {
-        Vector3 lo = b.min, hi = b.max;
-        return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
     }
 }

@@ -7,11 +7,7 @@ public static class Utils
     // An object's prefab name: its name without the "(Clone)" (or any other bracketed) suffix.
     public static string GetPrefabName(GameObject gameObject)
     {
-        return GetPrefabName(gameObject.name);
-    }
-
-    internal static string GetPrefabName(string name)
-    {
+        string name = gameObject.name;
         if (name == null) return "";
         int cut = name.IndexOf('(');
         return (cut >= 0 ? name.Substring(0, cut) : name).TrimEnd();
