@@ -24,7 +24,7 @@ public class Humanoid : Character
     protected override void Awake()
     {
         base.Awake();
-        m_inventory = new Inventory(m_name, m_inventoryWidth, m_inventoryHeight);
+        m_inventory = new Inventory(m_inventoryWidth, m_inventoryHeight);
         m_inventory.m_onChanged = OnInventoryChanged;
         m_equipped.Clear();
         m_currentAttack = null;

@@ -6,7 +6,6 @@ using UnityEngine;
 
 public class Inventory
 {
-    private readonly string m_name;
     private readonly int m_width;
     private readonly int m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
@@ -14,9 +13,8 @@ public class Inventory
     // Called after every change of the contents.
     public Action m_onChanged;
 
-    internal Inventory(string name, int width, int height)
+    internal Inventory(int width, int height)
     {
-        m_name = name;
         m_width = width;
         m_height = height;
     }

@@ -46,7 +46,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     {
         if (m_inventory == null)
         {
-            m_inventory = new Inventory(m_name, m_width, m_height);
+            m_inventory = new Inventory(m_width, m_height);
             m_inventory.m_onChanged += OnContainerChanged;
         }
         return m_inventory;

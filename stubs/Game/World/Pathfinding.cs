@@ -34,7 +34,6 @@ public class Pathfinding : MonoBehaviour
 
     private class NavMeshTile
     {
-        public Vector3Int m_tile;
         public int m_queuedFrame;
         public NavMeshDataInstance m_instance;
     }
@@ -118,7 +117,7 @@ public class Pathfinding : MonoBehaviour
     {
         if (!m_tiles.TryGetValue(tileID, out NavMeshTile tile))
         {
-            tile = new NavMeshTile { m_tile = tileID, m_queuedFrame = Time.frameCount };
+            tile = new NavMeshTile { m_queuedFrame = Time.frameCount };
             m_tiles[tileID] = tile;
             m_queued.Add(tile);
         }
