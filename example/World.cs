@@ -71,12 +71,10 @@ public static class ExampleWorld
         ItemDrop.ItemData.SharedData axeData = axe.GetComponent<ItemDrop>().m_itemData.m_shared;
         axeData.m_useDurability = true;
         axeData.m_attack.m_attackAnimation = "swing_axe";
-        axeData.m_damages.m_chop = 15f;
         GameObject hammer = ItemPrefab("Hammer", "Hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f);
         hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_useDurability = true;
         GameObject seeds = ItemPrefab("CarrotSeeds", "Carrot seeds", ItemDrop.ItemData.ItemType.Material, 100, 0.1f);
         GameObject cultivator = ItemPrefab("Cultivator", "Cultivator", ItemDrop.ItemData.ItemType.Tool, 1, 2f);
-        cultivator.GetComponent<ItemDrop>().m_itemData.m_shared.m_useDurability = true;
         GameObject ore = ItemPrefab("CopperOre", "Copper ore", ItemDrop.ItemData.ItemType.Material, 30, 10f);
         GameObject coal = ItemPrefab("Coal", "Coal", ItemDrop.ItemData.ItemType.Material, 50, 2f);
         GameObject copper = ItemPrefab("Copper", "Copper", ItemDrop.ItemData.ItemType.Material, 30, 10f);
@@ -116,7 +114,6 @@ public static class ExampleWorld
         Localization.instance.AddWord("piece_smelter", "Smelter");
         smelter.m_fuelItem = coal.GetComponent<ItemDrop>();
         smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ore.GetComponent<ItemDrop>(), m_to = copper.GetComponent<ItemDrop>() });
-        smelter.m_secPerProduct = 3f;
         smelter.m_addOreSwitch = SwitchOn(smelterPiece, new Vector3(0f, 1.6f, -0.95f));
         smelter.m_addWoodSwitch = SwitchOn(smelterPiece, new Vector3(0.45f, 1.6f, -0.95f));
         smelter.m_emptyOreSwitch = SwitchOn(smelterPiece, new Vector3(-0.45f, 1.6f, -0.95f));
@@ -139,7 +136,7 @@ public static class ExampleWorld
         bush.AddComponent<Pickable>().m_itemPrefab = raspberry;
 
         var table = StandInHost.NewPrefab("_HammerPieceTable").AddComponent<PieceTable>();
-        table.m_pieces = new List<GameObject> { floor, wall, bench, chest, repair };
+        table.m_pieces = new List<GameObject> { floor, repair };
         hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
         // What the cultivator sows: a sapling that needs tilled ground and half a metre of room.
         GameObject sapling = NetPrefab("sapling_carrot");
@@ -175,7 +172,7 @@ public static class ExampleWorld
 
         PlaceChest(chest, sign, new Vector3(1.5f, 0f, 1.5f), "Building", (wood, 30), (stone, 20));
         PlaceChest(chest, sign, new Vector3(-4f, 0f, 4f), "Food", (resin, 10), (meat, 3));
-        PlaceChest(chest, sign, new Vector3(2.5f, 0f, 3.5f), "Smelting", (ore, 10), (coal, 10));
+        PlaceChest(chest, sign, new Vector3(2.5f, 0f, 3.5f), "Smelting", (ore, 10));
         Object.Instantiate(smelterPiece, new Vector3(0f, 0f, 3.5f), Quaternion.identity);
         Object.Instantiate(bench, new Vector3(-3f, 0f, -2f), Quaternion.identity);
         Object.Instantiate(floor, new Vector3(6f, 0f, 6f), Quaternion.identity);
@@ -203,7 +200,7 @@ public static class ExampleWorld
         var eye = new GameObject("_GameCamera") { tag = "MainCamera" };
         eye.transform.position = new Vector3(0f, 2f, -4f);
         eye.AddComponent<Camera>();
-        Groundwork(inv, stone, wall);
+        Groundwork(inv, wall);
     }
 
     // The generated ground: flat at 0 but for a round mound 1.5 m high and 3 m in radius about (14, 0).
@@ -214,24 +211,18 @@ public static class ExampleWorld
     }
 
     // What works the ground, carried by the player: a hoe whose level piece flattens the ground around it to
-    // the height it is placed at and whose raise piece heaps stone on it, and a pickaxe whose stroke digs the
-    // ground it strikes. And the shelter: wood walls all round an 8 m square.
-    private static void Groundwork(Inventory inv, GameObject stone, GameObject wall)
+    // the height it is placed at, and a pickaxe whose stroke digs the ground it strikes. And the shelter: wood
+    // walls all round an 8 m square.
+    private static void Groundwork(Inventory inv, GameObject wall)
     {
         GameObject level = NetPrefab("mud_road_v2");
         level.AddComponent<Piece>().m_name = "Level ground";
         TerrainOp.Settings flat = level.AddComponent<TerrainOp>().m_settings;
         flat.m_level = true;
         flat.m_levelRadius = 2f;
-        GameObject raise = NetPrefab("raise_v2");
-        raise.AddComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = stone.GetComponent<ItemDrop>(), m_amount = 2 } };
-        raise.GetComponent<Piece>().m_name = "Raise ground";
-        TerrainOp.Settings heap = raise.AddComponent<TerrainOp>().m_settings;
-        heap.m_raise = true;
-        heap.m_raiseDelta = 0.5f;
         GameObject hoe = ItemPrefab("Hoe", "Hoe", ItemDrop.ItemData.ItemType.Tool, 1, 2f);
         var table = StandInHost.NewPrefab("_HoePieceTable").AddComponent<PieceTable>();
-        table.m_pieces = new List<GameObject> { level, raise };
+        table.m_pieces = new List<GameObject> { level };
         hoe.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
 
         GameObject dig = NetPrefab("digg_v3");

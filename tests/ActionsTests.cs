@@ -14,8 +14,6 @@ namespace ValheimMCP.Tests
 {
     public class ActionsTests : WorldTest
     {
-        private static Dictionary<string, object> Call(string tool, string args) => GameHost.Parse(GameHost.Call(tool, args));
-
         private static Vector3 PlayerAt() => GameHost.OnMain(() => Player.m_localPlayer.transform.position);
 
         // The Building chest at (1.5, 0, 1.5), by the id get_containers gives it.
@@ -31,7 +29,7 @@ namespace ValheimMCP.Tests
         private static Task<string> LongWalk()
         {
             Task<string> walk = Task.Run(() => GameHost.Call("move_to", "{\"x\":40,\"z\":0}"));
-            while (!(bool)Call("agent_status", "{}")["busy"]) Thread.Sleep(20);
+            GameHost.UntilBusy();
             return walk;
         }
 
@@ -75,24 +73,24 @@ namespace ValheimMCP.Tests
             Assert.Equal("completed", r["stopped"]);
             Assert.Equal(5.0, ((Dictionary<string, object>)((List<object>)r["moved"])[0])["amount"]);
             Assert.Equal(35, GameHost.OnMain(() => chest.GetInventory().CountItems("$item_wood")));
-            Assert.Equal(15, GameHost.OnMain(() => Player.m_localPlayer.GetInventory().CountItems("$item_wood")));
+            Assert.Equal(15, Carried("Wood"));
             Assert.Equal("not_loaded", Call("transfer_items", "{\"from\":\"9:9\",\"to\":\"player\"}")["error"]);
         }
 
         [Fact]
         public void StatusHudBusyAndCancel()
         {
-            Assert.Equal(false, Call("agent_status", "{}")["busy"]);
+            Assert.Equal(false, Call("agent_status")["busy"]);
             Task<string> walk = LongWalk();
-            Assert.StartsWith("walking to 40, 0", (string)Call("agent_status", "{}")["doing"]);
+            Assert.StartsWith("walking to 40, 0", (string)Call("agent_status")["doing"]);
             GameHost.Frames(2);
             Assert.StartsWith("Agent: walking to 40, 0", HudLine());
-            Assert.Equal("busy", Call("swing", "{}")["error"]);
-            Assert.Equal(true, Call("cancel", "{}")["cancelled"]);
+            Assert.Equal("busy", Call("swing")["error"]);
+            Assert.Equal(true, Call("cancel")["cancelled"]);
             Assert.Equal("cancelled", GameHost.Parse(walk.Result)["stopped"]);
             GameHost.Frames(2);
             Assert.Equal("Agent: cancelled by the agent", HudLine());
-            Assert.Equal(false, Call("cancel", "{}")["cancelled"]);
+            Assert.Equal(false, Call("cancel")["cancelled"]);
         }
 
         [Fact]
@@ -102,12 +100,12 @@ namespace ValheimMCP.Tests
             var frozen = new ManualResetEventSlim();
             var thaw = new ManualResetEventSlim();
             Task freeze = Task.Run(() => GameHost.OnMain(() => { frozen.Set(); thaw.Wait(20000); }));
-            frozen.Wait();
+            Assert.True(frozen.Wait(30000));
             string error = (string)Call("control", "{\"action\":\"jump\",\"holdMs\":0}")["error"];
             thaw.Set();
             freeze.Wait();
             Assert.Equal("timed out waiting for the game to tick", error);
-            Assert.Equal("completed", Call("swing", "{}")["stopped"]);
+            Assert.Equal("completed", Call("swing")["stopped"]);
         }
 
         [Fact]

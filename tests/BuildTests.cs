@@ -10,18 +10,6 @@ namespace ValheimMCP.Tests
 {
     public class BuildTests : WorldTest
     {
-        private static int Carried(string item) => GameHost.OnMain(() => Player.m_localPlayer.GetInventory().CountItems("$item_" + item));
-
-        // The placed pieces whose position lies within 0.1 m of the point.
-        private static List<string> PiecesAt(float x, float y, float z) => GameHost.OnMain(() =>
-        {
-            var near = new List<Piece>();
-            Piece.GetAllPiecesInRadius(new Vector3(x, y, z), 0.1f, near);
-            return near.ConvertAll(p => Interaction.PrefabOf(p.gameObject));
-        });
-
-        private static void StandAt(float x, float z) => GameHost.OnMain(() => Player.m_localPlayer.transform.position = new Vector3(x, 0f, z));
-
         [Fact]
         public void Build()
         {
@@ -29,9 +17,9 @@ namespace ValheimMCP.Tests
             Assert.Equal("completed", r["stopped"]);
             Assert.Equal("placed", At(L(r, "targets"), 1)["result"]);
             Assert.Equal(90.0, At(L(r, "targets"), 1)["placedYaw"]);
-            Assert.Equal(new List<string> { "wood_floor" }, PiecesAt(2f, 0f, -4f));
-            Assert.Equal(new List<string> { "wood_floor" }, PiecesAt(4f, 0f, -4f));
-            Assert.Equal(16, Carried("wood"));
+            Assert.Equal(new List<string> { "wood_floor" }, PiecesAt(2f, -4f));
+            Assert.Equal(new List<string> { "wood_floor" }, PiecesAt(4f, -4f));
+            Assert.Equal(16, Carried("Wood"));
         }
 
         [Fact]
@@ -42,7 +30,7 @@ namespace ValheimMCP.Tests
                 "{\"piece\":\"wood_floor\",\"targets\":[{\"targetPiece\":{\"x\":6,\"y\":0,\"z\":6},\"targetSnap\":1,\"anchorSnap\":2}]}")), "targets"), 0);
             Assert.Equal("placed", t["result"]);
             Assert.Equal("wood_floor", t["targetPieceName"]);
-            Assert.Equal(new List<string> { "wood_floor" }, PiecesAt(6f, 0f, 4f));
+            Assert.Equal(new List<string> { "wood_floor" }, PiecesAt(6f, 4f));
         }
 
         [Fact]
@@ -57,7 +45,7 @@ namespace ValheimMCP.Tests
             r = GameHost.Parse(GameHost.Call("build", "{\"piece\":\"wood_floor\",\"dryRun\":true,\"targets\":[{\"x\":1,\"z\":-4},{\"x\":20,\"z\":-4}]}"));
             Assert.Equal("ok", At(L(r, "targets"), 0)["result"]);
             Assert.Equal("out_of_reach", At(L(r, "targets"), 1)["result"]);
-            Assert.Empty(PiecesAt(1f, 0f, -4f));
+            Assert.Empty(PiecesAt(1f, -4f));
             // Out of wood, nothing more is placed.
             GameHost.OnMain(() => Player.m_localPlayer.GetInventory().RemoveItem("$item_wood", 20));
             r = GameHost.Parse(GameHost.Call("build", "{\"piece\":\"wood_floor\",\"targets\":[{\"x\":1,\"z\":-4}]}"));
@@ -76,21 +64,54 @@ namespace ValheimMCP.Tests
             var r = GameHost.Parse(GameHost.Call("sow_seeds", "{\"piece\":\"sapling_carrot\",\"mode\":\"rows\",\"rows\":2,\"cols\":2,\"x\":4,\"z\":-4,\"angle\":0}"));
             Assert.Equal("completed", r["stopped"]);
             Assert.Equal(4.0, r["planted"]);
-            Assert.Equal(16, Carried("carrotseeds"));
-            Assert.Equal(new List<string> { "sapling_carrot" }, PiecesAt(3.745f, 0f, -4.255f));
+            Assert.Equal(16, Carried("CarrotSeeds"));
+            Assert.Equal(new List<string> { "sapling_carrot" }, PiecesAt(3.745f, -4.255f));
         }
 
         [Fact]
-        public void SowRefusesSpotsTooClose()
+        public void SowDryRunJudgesEachSpotByThePlantsNeeds()
         {
             StandAt(2f, -2f);
-            GameHost.Call("sow_seeds", "{\"piece\":\"sapling_carrot\",\"mode\":\"points\",\"points\":[[4,-4]]}");
-            // Inside the planted carrot's radius; too close to the spot before it; fine; untilled.
-            var r = GameHost.Parse(GameHost.Call("sow_seeds",
-                "{\"piece\":\"sapling_carrot\",\"mode\":\"points\",\"points\":[[4.3,-4],[4.5,-4],[5.2,-4],[0,-6]],\"dryRun\":true}"));
-            var results = ((List<object>)r["targets"]).ConvertAll(t => ((Dictionary<string, object>)t)["result"]);
-            Assert.Equal(new List<object> { "crowds_neighbor", "too_close_to_planned", "ok", "not_cultivated" }, results);
-            Assert.Equal(19, Carried("carrotseeds"));
+            GameHost.OnMain(() =>
+            {
+                // A sapling already standing on the patch, and a roof 2 m over another spot.
+                Object.Instantiate(ZNetScene.instance.GetPrefab("sapling_carrot"), new Vector3(5f, 0f, -3f), Quaternion.identity);
+                new GameObject("roof").AddComponent<BoxCollider>().transform.position = new Vector3(2.5f, 2f, -5f);
+            });
+            var targets = L(Call("sow_seeds", "{\"piece\":\"sapling_carrot\",\"mode\":\"points\",\"dryRun\":true,"
+                + "\"points\":[[4,-4],[4.3,-4],[5.3,-3],[2.5,-5],[0,3],[500,500]]}"), "targets");
+            Assert.Equal(new List<object> { "ok", "too_close_to_planned", "crowds_neighbor", "no_sun", "not_cultivated", "no_ground" },
+                targets.ConvertAll(t => ((Dictionary<string, object>)t)["result"]));
+            Assert.Equal(0.5, At(targets, 1)["limit"]);
+            Assert.Equal("occupied", At(targets, 2)["cause"]);
+            Assert.Equal(20, Carried("CarrotSeeds"));
+        }
+
+        [Fact]
+        public void SowFieldGrowsOverTilledGroundAlongTheCrops()
+        {
+            const string Field = "{\"piece\":\"sapling_carrot\",\"dryRun\":true,\"x\":4.5,\"z\":-4";
+            Assert.Contains("not cultivated", (string)Call("sow_seeds", "{\"piece\":\"sapling_carrot\",\"dryRun\":true,\"x\":0,\"z\":0}")["error"]);
+            // Nine crops a metre apart on a lattice turned 30 degrees.
+            GameHost.OnMain(() =>
+            {
+                for (int r = -1; r <= 1; r++)
+                    for (int c = -1; c <= 1; c++)
+                    {
+                        SowLattice.Point(4f, -4f, 30f, 1f, r, c, out float x, out float z);
+                        Object.Instantiate(ZNetScene.instance.GetPrefab("sapling_carrot"), new Vector3(x, 0f, z), Quaternion.identity);
+                    }
+            });
+            var capped = Call("sow_seeds", Field + ",\"count\":3}");
+            Assert.Equal(true, capped["capped"]);
+            Assert.Equal(3, L(capped, "targets").Count);
+            var all = Call("sow_seeds", Field + "}");
+            Assert.Equal("crops", all["axis"]);
+            Assert.Equal(30.0, (double)all["angle"], 1);
+            // Every cell lies on the patch: tilled within 2 m, judged at the nearest 1 m vertex.
+            foreach (Dictionary<string, object> t in L(all, "targets"))
+                Assert.True(System.Math.Sqrt(System.Math.Pow((double)t["x"] - 4, 2) + System.Math.Pow((double)t["z"] + 4, 2)) < 2.8, t["x"] + ", " + t["z"]);
+            Assert.True(L(all, "targets").Count > 3);
         }
 
         [Fact]
@@ -109,8 +130,8 @@ namespace ValheimMCP.Tests
             var r = GameHost.Parse(GameHost.Call("remove_piece", "{\"point\":{\"x\":0,\"y\":0,\"z\":-1.5},\"pickup\":true}"));
             Assert.Equal("removed", r["result"]);
             Assert.Equal("use", At(L(r, "picked"), 0)["by"]);
-            Assert.Empty(PiecesAt(0f, 0f, -1.5f));
-            Assert.Equal(24, Carried("wood"));
+            Assert.Empty(PiecesAt(0f, -1.5f));
+            Assert.Equal(24, Carried("Wood"));
         }
 
         [Fact]
@@ -119,7 +140,7 @@ namespace ValheimMCP.Tests
             // Out of reach, a chest that still holds items, and something that is not a piece.
             Assert.Equal("too_far", GameHost.Parse(GameHost.Call("repair_piece", "{\"point\":{\"x\":8,\"y\":0,\"z\":6}}"))["error"]);
             Assert.Equal("cannot_remove_now", GameHost.Parse(GameHost.Call("remove_piece", "{\"point\":{\"x\":1.5,\"y\":0,\"z\":1.5}}"))["error"]);
-            Assert.Equal(new List<string> { "piece_chest_wood" }, PiecesAt(1.5f, 0f, 1.5f));
+            Assert.Equal(new List<string> { "piece_chest_wood" }, PiecesAt(1.5f, 1.5f));
             Assert.Equal("not_found", GameHost.Parse(GameHost.Call("remove_piece", "{\"point\":{\"x\":-6,\"y\":0,\"z\":-5}}"))["error"]);
         }
     }

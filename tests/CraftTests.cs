@@ -16,9 +16,7 @@ namespace ValheimMCP.Tests
         private static CraftingStation Workbench() => Object.FindObjectsByType<CraftingStation>(FindObjectsSortMode.None)[0];
 
         // The player steps up to the workbench, within its use distance.
-        private static void AtBench() => GameHost.OnMain(() => Player.m_localPlayer.transform.position = new Vector3(-3f, 0f, -0.8f));
-
-        private static int Carried(string item) => GameHost.OnMain(() => Player.m_localPlayer.GetInventory().CountItems("$item_" + item.ToLowerInvariant()));
+        private static void AtBench() => StandAt(-3f, -0.8f);
 
         [Fact]
         public void Craft()

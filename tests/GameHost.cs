@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -98,7 +99,20 @@ namespace ValheimMCP.Tests
         public static void Frames(int n)
         {
             long until = Interlocked.Read(ref _frameCount) + n;
-            while (Interlocked.Read(ref _frameCount) < until) Thread.Sleep(1);
+            Until(() => Interlocked.Read(ref _frameCount) >= until, "the frame loop stopped");
+        }
+
+        // Waits until the agent runs a job, so that a call started on another thread is under way.
+        public static void UntilBusy()
+        {
+            Until(() => (bool)Parse(Call("agent_status"))["busy"], "the agent never became busy");
+        }
+
+        // Polls until done, for 30 s at the most.
+        private static void Until(Func<bool> done, string failure)
+        {
+            for (var watch = Stopwatch.StartNew(); !done(); Thread.Sleep(2))
+                if (watch.ElapsedMilliseconds > 30000) throw new TimeoutException(failure);
         }
 
         // A JSON-RPC message posted to /mcp; the raw HTTP body comes back.
@@ -149,5 +163,22 @@ namespace ValheimMCP.Tests
         protected static Dictionary<string, object> At(List<object> l, int i) => (Dictionary<string, object>)l[i];
 
         protected static Dictionary<string, object> O(Dictionary<string, object> d, string key) => (Dictionary<string, object>)d[key];
+
+        // A tool's parsed JSON.
+        protected static Dictionary<string, object> Call(string tool, string args = "{}") => GameHost.Parse(GameHost.Call(tool, args));
+
+        // How many of an example item the player carries.
+        protected static int Carried(string prefab) =>
+            GameHost.OnMain(() => Player.m_localPlayer.GetInventory().CountItems("$item_" + prefab.ToLowerInvariant()));
+
+        // The prefab names of the placed pieces within 0.1 m of the point on the ground.
+        protected static List<string> PiecesAt(float x, float z) => GameHost.OnMain(() =>
+        {
+            var near = new List<Piece>();
+            Piece.GetAllPiecesInRadius(new Vector3(x, 0f, z), 0.1f, near);
+            return near.ConvertAll(p => Interaction.PrefabOf(p.gameObject));
+        });
+
+        protected static void StandAt(float x, float z) => GameHost.OnMain(() => Player.m_localPlayer.transform.position = new Vector3(x, 0f, z));
     }
 }

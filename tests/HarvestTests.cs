@@ -19,7 +19,7 @@ namespace ValheimMCP.Tests
             // Nearest first from the player, then from each bush in turn.
             Assert.Equal(-6.0, At(L(r, "results"), 0)["x"]);
             Assert.Equal(-7.0, At(L(r, "results"), 1)["x"]);
-            Assert.Equal(2, GameHost.OnMain(() => Player.m_localPlayer.GetInventory().CountItems("$item_raspberry")));
+            Assert.Equal(2, Carried("Raspberry"));
         }
 
         [Fact]

@@ -43,8 +43,8 @@ namespace ValheimMCP.Tests
             Assert.Equal("completed", r["stopped"]);
             Assert.Equal(new List<object> { "level", "floor", "sign", "unfloor" }, Ran(r));
             // The removal found floor b where the plan's state file says it was placed.
-            Assert.Equal(new List<string> { "wood_floor" }, PlanTests.PiecesAt(2f, -4f));
-            Assert.Empty(PlanTests.PiecesAt(4f, -4f));
+            Assert.Equal(new List<string> { "wood_floor" }, PiecesAt(2f, -4f));
+            Assert.Empty(PiecesAt(4f, -4f));
             Assert.Single(L(GameHost.Parse(GameHost.Call("get_signs", "{\"radius\":30,\"contains\":\"Tools\"}")), "signs"));
             r = GameHost.Parse(GameHost.Call("job_status", "{\"name\":\"hut\"}"));
             Assert.Equal(4.0, r["done"]);
@@ -58,7 +58,7 @@ namespace ValheimMCP.Tests
             PlanTests.WritePlan("far", "{\"pieces\":[{\"id\":\"f\",\"prefab\":\"wood_floor\",\"x\":-20,\"z\":-20}]}");
             WriteJob("far", "[{\"n\":1,\"steps\":[{\"id\":\"f\",\"kind\":\"build_plan\",\"plan\":\"far\"}]}]");
             Task<string> run = Task.Run(() => GameHost.Call("run_job", "{\"name\":\"far\"}"));
-            Task.Delay(300).Wait();
+            GameHost.UntilBusy();
             var s = GameHost.Parse(GameHost.Call("job_status"));
             Assert.Equal(true, s["running"]);
             Assert.Equal("f", ((Dictionary<string, object>)s["current"])["id"]);
@@ -75,7 +75,7 @@ namespace ValheimMCP.Tests
             Assert.Equal("waiting_owner", r["stopped"]);
             Assert.Equal("Is the site clear?", r["message"]);
             Assert.Empty(Ran(r));
-            Assert.Empty(PlanTests.PiecesAt(2f, -4f));
+            Assert.Empty(PiecesAt(2f, -4f));
             r = GameHost.Parse(GameHost.Call("run_job", "{\"name\":\"owned\",\"confirm\":true}"));
             Assert.Equal("completed", r["stopped"]);
             Assert.Equal(new List<object> { "floor" }, Ran(r));
@@ -94,8 +94,8 @@ namespace ValheimMCP.Tests
             PlanTests.WritePlan("floors", PlanTests.Floors.Replace("]}", ",{\"id\":\"c\",\"prefab\":\"wood_floor\",\"target\":\"b\",\"targetSnap\":1,\"anchorSnap\":0}]}"));
             r = GameHost.Parse(GameHost.Call("run_job", "{\"name\":\"hut\"}"));
             Assert.Equal(new List<object> { "floor" }, Ran(r));
-            Assert.Equal(new List<string> { "wood_floor" }, PlanTests.PiecesAt(6f, -4f));
-            Assert.Equal(new List<string> { "wood_floor" }, PlanTests.PiecesAt(2f, -4f));
+            Assert.Equal(new List<string> { "wood_floor" }, PiecesAt(6f, -4f));
+            Assert.Equal(new List<string> { "wood_floor" }, PiecesAt(2f, -4f));
         }
     }
 }

@@ -58,7 +58,7 @@ namespace ValheimMCP.Tests
             Assert.Equal(new Vector3(2f, 0.1f, 3f), at);
             // More than the stack drops the whole stack.
             Assert.Equal(7.0, GameHost.Parse(GameHost.Call("drop_item", "{\"item\":\"Stone\",\"amount\":50,\"x\":-2,\"z\":3}"))["amount"]);
-            Assert.Equal(0, GameHost.OnMain(() => Player.m_localPlayer.GetInventory().CountItems("$item_stone")));
+            Assert.Equal(0, Carried("Stone"));
         }
 
         [Fact]

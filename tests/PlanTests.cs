@@ -25,13 +25,6 @@ namespace ValheimMCP.Tests
 
         internal static void WritePlan(string name, string json) => File.WriteAllText(Path.Combine(Blueprint.PlansDir, name + ".json"), json);
 
-        internal static List<string> PiecesAt(float x, float z) => GameHost.OnMain(() =>
-        {
-            var near = new List<Piece>();
-            Piece.GetAllPiecesInRadius(new Vector3(x, 0f, z), 0.1f, near);
-            return near.ConvertAll(p => Interaction.PrefabOf(p.gameObject));
-        });
-
         private static Dictionary<string, object> Row(Dictionary<string, object> r, int i) => (Dictionary<string, object>)((List<object>)r["pieces"])[i];
 
         [Fact]
@@ -73,7 +66,7 @@ namespace ValheimMCP.Tests
         [Fact]
         public void SowPreview()
         {
-            GameHost.OnMain(() => Player.m_localPlayer.transform.position = new Vector3(2f, 0f, -2f));
+            StandAt(2f, -2f);
             var r = GameHost.Parse(GameHost.Call("sow_seeds", "{\"piece\":\"sapling_carrot\",\"mode\":\"points\",\"points\":[[4,-4],[0,-6]],\"preview\":true}"));
             Assert.Equal(1.0, ((Dictionary<string, object>)r["preview"])["shown"]);
             Assert.Equal("sow", GameHost.Parse(GameHost.Call("clear_preview", "{\"kind\":\"sow\"}"))["kind"]);
@@ -101,7 +94,7 @@ namespace ValheimMCP.Tests
             // Far enough that the walk keeps the first run busy.
             WritePlan("far", "{\"pieces\":[{\"id\":\"f\",\"prefab\":\"wood_floor\",\"x\":-20,\"z\":-20}]}");
             Task<string> first = Task.Run(() => GameHost.Call("build_plan", "{\"name\":\"far\"}"));
-            Task.Delay(300).Wait();
+            GameHost.UntilBusy();
             Assert.StartsWith("a plan is already running", GameHost.Parse(GameHost.Call("build_plan", "{\"name\":\"far\"}"))["error"] as string);
             GameHost.Call("cancel");
             Assert.Equal("cancelled", GameHost.Parse(first.Result)["stopped"]);

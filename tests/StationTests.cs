@@ -32,8 +32,6 @@ namespace ValheimMCP.Tests
         private static void Carry(string item, int amount) =>
             GameHost.OnMain(() => Player.m_localPlayer.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), amount));
 
-        private static int Carried(string item) => GameHost.OnMain(() => StationLoad.CountOf(Player.m_localPlayer.GetInventory(), item));
-
         [Fact]
         public void LoadStation()
         {

@@ -14,10 +14,6 @@ namespace ValheimMCP.Tests
 {
     public class TerrainTests : WorldTest
     {
-        private static Dictionary<string, object> Call(string tool, string args = "{}") => GameHost.Parse(GameHost.Call(tool, args));
-
-        private static Dictionary<string, object> Obj(object o) => (Dictionary<string, object>)o;
-
         // The mound's square, 4 m a side about its top at (14, 0), as sense_terrain reads it.
         private static List<object> Heights() => (List<object>)Call("sense_terrain", "{\"x\":14,\"z\":0,\"size\":4}")["height"];
 
@@ -36,9 +32,9 @@ namespace ValheimMCP.Tests
         {
             var r = Call("level_area", "{\"x1\":12,\"z1\":-2,\"x2\":16,\"z2\":2,\"y\":0,\"tolerance\":0.1}");
             Assert.Equal("completed", r["stopped"]);
-            var ops = Obj(r["ops"]);
+            var ops = O(r, "ops");
             Assert.True((double)ops["level"] > 0 && (double)ops["pickaxe"] > 0, GameHost.Call("agent_status"));
-            Assert.Equal(25.0, Obj(r["after"])["within"]);
+            Assert.Equal(25.0, O(r, "after")["within"]);
             // A second measure sees the ground where the job left it.
             foreach (object h in Heights()) Assert.True((double)h <= 0.1, h.ToString());
         }
@@ -47,8 +43,8 @@ namespace ValheimMCP.Tests
         public void ProtectedPointIsLeftAlone()
         {
             var r = Call("level_area", "{\"x1\":16,\"z1\":2,\"x2\":12,\"z2\":-2,\"y\":0,\"tolerance\":0.1,\"pickaxe\":false,\"protect\":[[14,0,1.5]]}");
-            Assert.Equal(0.0, Obj(r["protected"])["belowMin"]);
-            Assert.True((double)Obj(r["ops"])["level"] > 0);
+            Assert.Equal(0.0, O(r, "protected")["belowMin"]);
+            Assert.True((double)O(r, "ops")["level"] > 0);
             List<object> h = Heights();
             Assert.Equal(1.5, h[12]);
             Assert.Equal(0.0, h[1]);
@@ -71,7 +67,7 @@ namespace ValheimMCP.Tests
         {
             const string Args = "{\"x1\":12,\"z1\":-2,\"x2\":16,\"z2\":2,\"y\":0}";
             Task<string> first = Task.Run(() => GameHost.Call("level_area", Args));
-            while (!(bool)Call("agent_status")["busy"]) Thread.Sleep(20);
+            GameHost.UntilBusy();
             string second = GameHost.Call("level_area", Args);
             string cancel = GameHost.Call("cancel");
             Assert.True(first.Wait(30000), second + cancel);
@@ -84,16 +80,16 @@ namespace ValheimMCP.Tests
         {
             var r = Call("check_safe_spot");
             Assert.Equal("reachable", r["verdict"]);
-            Assert.Equal("Humanoid", Obj(((List<object>)r["reachers"])[0])["agent"]);
+            Assert.Equal("Humanoid", At(L(r, "reachers"), 0)["agent"]);
         }
 
         [Fact]
         public void SpotWalledOffOnAllSidesIsSafe()
         {
-            GameHost.OnMain(() => Player.m_localPlayer.transform.position = new Vector3(20f, 0f, -20f));
+            StandAt(20f, -20f);
             var r = Call("check_safe_spot");
             Assert.Equal("safe", r["verdict"]);
-            Assert.Equal("no_path", Obj(((List<object>)r["agents"])[0])["status"]);
+            Assert.Equal("no_path", At(L(r, "agents"), 0)["status"]);
         }
 
         [Fact]
@@ -109,9 +105,9 @@ namespace ValheimMCP.Tests
             {
                 Thread.Sleep(100);
                 s = Call("safe_spot_state");
-                plan = Obj(s["cutPlan"]);
+                plan = O(s, "cutPlan");
             }
-            Assert.Equal("reachable", Obj(s["last"])["verdict"]);
+            Assert.Equal("reachable", O(s, "last")["verdict"]);
             Assert.Equal("level_ground", plan["reason"]);
             Call("safe_spot_set", "{\"route\":false,\"cut\":false}");
         }

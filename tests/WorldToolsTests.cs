@@ -10,8 +10,6 @@ namespace ValheimMCP.Tests
 {
     public class WorldToolsTests : WorldTest
     {
-        private static Dictionary<string, object> At(object list, int i) => (Dictionary<string, object>)((List<object>)list)[i];
-
         private static T Find<T>() where T : UnityEngine.Object => Object.FindObjectsByType<T>(FindObjectsSortMode.None)[0];
 
         [Fact]
@@ -20,7 +18,7 @@ namespace ValheimMCP.Tests
             var p = GameHost.Parse(GameHost.Call("get_player"));
             Assert.Equal("Ragnar", p["name"]);
             Assert.Equal(77.0, p["carryWeight"]);
-            Assert.Equal("AxeStone", At(p["equipped"], 0)["prefab"]);
+            Assert.Equal("AxeStone", At(L(p, "equipped"), 0)["prefab"]);
         }
 
         [Fact]
@@ -28,7 +26,7 @@ namespace ValheimMCP.Tests
         {
             var inv = GameHost.Parse(GameHost.Call("get_inventory"));
             Assert.Equal(9.0, inv["slotsUsed"]);
-            var axe = At(inv["items"], 3);
+            var axe = At(L(inv, "items"), 3);
             Assert.Equal("AxeStone", axe["prefab"]);
             Assert.Equal(60.0, axe["durability"]);
             Assert.Equal(true, axe["equipped"]);
@@ -58,9 +56,9 @@ namespace ValheimMCP.Tests
         {
             var c = GameHost.Parse(GameHost.Call("get_containers", "{\"item\":\"resin\"}"));
             Assert.Equal(1.0, c["count"]);
-            var chest = At(c["containers"], 0);
+            var chest = At(L(c, "containers"), 0);
             Assert.Equal("Food", chest["sign"]);
-            Assert.Equal(10.0, At(chest["items"], 0)["stack"]);
+            Assert.Equal(10.0, At(L(chest, "items"), 0)["stack"]);
         }
 
         [Fact]
@@ -68,7 +66,7 @@ namespace ValheimMCP.Tests
         {
             var s = GameHost.Parse(GameHost.Call("get_signs", "{\"contains\":\"build\"}"));
             Assert.Equal(1.0, s["count"]);
-            Assert.Equal("Building", At(s["signs"], 0)["text"]);
+            Assert.Equal("Building", At(L(s, "signs"), 0)["text"]);
         }
 
         [Fact]
@@ -82,12 +80,12 @@ namespace ValheimMCP.Tests
         [Fact]
         public void SetSigns()
         {
-            string id = (string)At(GameHost.Parse(GameHost.Call("get_signs", "{\"contains\":\"food\"}"))["signs"], 0)["id"];
+            string id = (string)At(L(Call("get_signs", "{\"contains\":\"food\"}"), "signs"), 0)["id"];
             var r = GameHost.Parse(GameHost.Call("set_signs",
                 "{\"signs\":[{\"id\":\"" + id + "\",\"text\":\"Meals\"},{\"id\":\"9:999\",\"text\":\"x\"}]}"));
             Assert.Equal(1.0, r["written"]);
-            Assert.Equal(false, At(r["results"], 1)["ok"]);
-            Assert.Equal("Meals", At(GameHost.Parse(GameHost.Call("get_signs", "{\"contains\":\"meals\"}"))["signs"], 0)["text"]);
+            Assert.Equal(false, At(L(r, "results"), 1)["ok"]);
+            Assert.Equal("Meals", At(L(Call("get_signs", "{\"contains\":\"meals\"}"), "signs"), 0)["text"]);
         }
 
         [Fact]
@@ -112,7 +110,7 @@ namespace ValheimMCP.Tests
         {
             var r = GameHost.Parse(GameHost.Call("consume_item", "{\"item\":\"CookedMeat\"}"));
             Assert.Equal(4.0, r["left"]);
-            Assert.Equal(30.0, At(r["foods"], 0)["health"]);
+            Assert.Equal(30.0, At(L(r, "foods"), 0)["health"]);
             Assert.Equal(55f, GameHost.OnMain(() => Player.m_localPlayer.GetMaxHealth()));
         }
 
@@ -121,7 +119,7 @@ namespace ValheimMCP.Tests
         {
             var r = GameHost.Parse(GameHost.Call("repair_status"));
             Assert.Equal(2.0, r["worn"]);
-            var axe = At(r["items"], 0);
+            var axe = At(L(r, "items"), 0);
             Assert.Equal(true, axe["repairable"]);
             Assert.Null(axe["here"]);
             Assert.Equal("Workbench", ((Dictionary<string, object>)axe["nearest"])["name"]);
@@ -131,7 +129,7 @@ namespace ValheimMCP.Tests
         public void ToolState()
         {
             var r = GameHost.Parse(GameHost.Call("tool_state"));
-            var uses = (Dictionary<string, object>)At(r["tools"], 1)["uses"];
+            var uses = (Dictionary<string, object>)At(L(r, "tools"), 1)["uses"];
             Assert.Equal(80.0, ((Dictionary<string, object>)uses["place"])["left"]);
             Assert.Equal("AxeStone", ((Dictionary<string, object>)r["lowest"])["prefab"]);
         }
@@ -163,7 +161,7 @@ namespace ValheimMCP.Tests
             Assert.Equal("not_found", Error("interact_target", "{\"id\":\"9:999\"}"));
             Assert.Equal("too_long", Error("set_portal_tag", "{\"point\":{\"x\":-2.5,\"y\":0,\"z\":1.5},\"tag\":\"elevenchars\"}"));
             // The player's reach: the door is 1.5 m from the start, not from 20 m away.
-            GameHost.OnMain(() => Player.m_localPlayer.transform.position = new Vector3(20f, 0f, 20f));
+            StandAt(20f, 20f);
             Assert.Equal("too_far", Error("interact_target", "{\"point\":{\"x\":0,\"y\":0,\"z\":-1.5}}"));
         }
     }
