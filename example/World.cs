@@ -10,7 +10,7 @@
  *   player "Ragnar" (id 1001)       (0, 0, 0), facing +z
  *   chest with sign "Building"      chest (1.5, 0, 1.5), sign (1.5, 1.5, 1.5): Wood x30, Stone x20
  *   chest with sign "Food"          chest (-4, 0, 4), sign (-4, 1.5, 4): Resin x10, CookedMeat x3
- *   chest with sign "Smelting"      chest (2.5, 0, 3.5), sign (2.5, 1.5, 3.5): CopperOre x10, Coal x10
+ *   chest with sign "Smelting"      chest (2.5, 0, 3.5), sign (2.5, 1.5, 3.5): CopperOre x10
  *   smelter (CopperOre to Copper)   (0, 0, 3.5); its ore, fuel and empty switches at eye height 2.35 m
  *                                   in front of the player, who aims at the ore switch
  *   workbench (AxeStone, Hammer)    (-3, 0, -2)
