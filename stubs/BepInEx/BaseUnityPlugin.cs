@@ -29,9 +29,9 @@ namespace BepInEx
         {
             var meta = GetType().GetCustomAttribute<BepInPlugin>();
             string guid = meta?.GUID ?? GetType().FullName;
-            Info = new PluginInfo { Instance = this, Metadata = meta };
+            Info = new PluginInfo { Instance = this };
             Logger = new ManualLogSource(meta?.Name ?? guid);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, guid + ".cfg"), true);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, guid + ".cfg"));
         }
 
         public PluginInfo Info { get; }
@@ -42,7 +42,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BaseUnityPlugin Instance { get; internal set; }
-        public BepInPlugin Metadata { get; internal set; }
     }
 
     public static class Paths

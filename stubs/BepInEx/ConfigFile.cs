@@ -14,7 +14,7 @@ namespace BepInEx.Configuration
         private readonly Dictionary<string, string> _values = new Dictionary<string, string>();
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             ConfigFilePath = configPath;
             if (!File.Exists(configPath)) return;

@@ -1,7 +1,5 @@
 // Stand-in for the engine (not the real engine): Component (a part of a GameObject), Behaviour (can be enabled) and
 // MonoBehaviour (a script whose Awake/OnEnable/Start/Update/OnDisable/OnDestroy the frame loop calls).
-using System;
-
 namespace UnityEngine
 {
     public class Component : Object
@@ -22,7 +20,6 @@ namespace UnityEngine
         public bool CompareTag(string tag) { return m_gameObject.CompareTag(tag); }
 
         public T GetComponent<T>() { return m_gameObject.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return m_gameObject.GetComponent(type); }
         public T[] GetComponents<T>() { return m_gameObject.GetComponents<T>(); }
         public T GetComponentInChildren<T>() { return m_gameObject.GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) { return m_gameObject.GetComponentInChildren<T>(includeInactive); }

@@ -7,9 +7,6 @@ namespace UnityEngine
     {
         private static readonly object s_lock = new object();
 
-        // Every logged line also goes here (level "Log", "Error" or "Exception"), for tests.
-        internal static event Action<string, string> Logged;
-
         public static void Log(object message) { Write("Log", message?.ToString() ?? "Null"); }
         public static void LogError(object message) { Write("Error", message?.ToString() ?? "Null"); }
         public static void LogException(Exception exception) { Write("Exception", exception?.ToString() ?? "Null"); }
@@ -21,7 +18,6 @@ namespace UnityEngine
                 if (level == "Log") Console.Out.WriteLine(text);
                 else Console.Error.WriteLine("[" + level + "] " + text);
             }
-            Logged?.Invoke(level, text);
         }
     }
 }

@@ -15,10 +15,6 @@ namespace UnityEngine
         private int m_layer;
         private string m_tag = "Untagged";
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             m_name = name ?? "";
@@ -39,7 +35,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
 
         public int layer
         {

@@ -41,9 +41,6 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
-        public bool hit { get; set; }
     }
 
     public class NavMeshPath
@@ -145,9 +142,9 @@ namespace UnityEngine.AI
             hit = default;
             NavMeshBuildSettings agent;
             if (!Agent(filter, out agent)) return false;
-            Vector3 p, n;
-            if (!Nearest(agent, sourcePosition, maxDistance, out p, out n)) return false;
-            hit = new NavMeshHit { position = p, normal = n, distance = Vector3.Distance(p, sourcePosition), hit = true };
+            Vector3 p;
+            if (!Nearest(agent, sourcePosition, maxDistance, out p)) return false;
+            hit = new NavMeshHit { position = p };
             return true;
         }
 
@@ -155,15 +152,14 @@ namespace UnityEngine.AI
         // the mesh stops it first (hit.position is then the last point reached).
         public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, NavMeshQueryFilter filter)
         {
-            hit = new NavMeshHit { position = sourcePosition, normal = Vector3.zero, distance = 0f, hit = true };
+            hit = new NavMeshHit { position = sourcePosition };
             NavMeshBuildSettings agent;
             if (!Agent(filter, out agent)) return true;
-            Vector3 start, n;
-            if (!Nearest(agent, sourcePosition, Math.Max(CellSize, agent.agentClimb), out start, out n)) return true;
+            Vector3 start;
+            if (!Nearest(agent, sourcePosition, Math.Max(CellSize, agent.agentClimb), out start)) return true;
             Vector3 end;
-            float travelled;
-            bool blocked = Walk(agent, start, targetPosition, out end, out travelled);
-            hit = new NavMeshHit { position = end, normal = blocked ? Vector3.zero : Vector3.up, distance = travelled, hit = blocked };
+            bool blocked = Walk(agent, start, targetPosition, out end);
+            hit = new NavMeshHit { position = end };
             return blocked;
         }
 
@@ -175,9 +171,9 @@ namespace UnityEngine.AI
             NavMeshBuildSettings agent;
             if (!Agent(filter, out agent)) return false;
             float extent = Math.Max(1f, agent.agentHeight);
-            Vector3 start, goal, n;
-            if (!Nearest(agent, sourcePosition, extent, out start, out n)) return false;
-            bool goalOnMesh = Nearest(agent, targetPosition, extent, out goal, out n);
+            Vector3 start, goal;
+            if (!Nearest(agent, sourcePosition, extent, out start)) return false;
+            bool goalOnMesh = Nearest(agent, targetPosition, extent, out goal);
             Node startNode, goalNode = default;
             if (!NodeAt(agent, start, out startNode)) return false;
             if (goalOnMesh && !NodeAt(agent, goal, out goalNode)) goalOnMesh = false;
@@ -221,7 +217,6 @@ namespace UnityEngine.AI
 
             public Vector3 Position => new Vector3((X + 0.5f) * CellSize, Y, (Z + 0.5f) * CellSize);
             public bool Equals(Node o) { return X == o.X && Z == o.Z && K == o.K; }
-            public override bool Equals(object o) { return o is Node n && Equals(n); }
             public override int GetHashCode() { return (X * 73856093) ^ (Z * 19349663) ^ (K * 83492791); }
         }
 
@@ -350,15 +345,13 @@ namespace UnityEngine.AI
         }
 
         // The nearest point of a walkable cell within maxDistance, its height read from the ground there.
-        private static bool Nearest(NavMeshBuildSettings agent, Vector3 p, float maxDistance, out Vector3 point, out Vector3 normal)
+        private static bool Nearest(NavMeshBuildSettings agent, Vector3 p, float maxDistance, out Vector3 point)
         {
             point = default;
-            normal = Vector3.up;
             if (maxDistance < 0f || float.IsNaN(maxDistance)) return false;
             int cx = Cell(p.x), cz = Cell(p.z);
             int rings = (int)Math.Ceiling(maxDistance / CellSize) + 1;
             float best = float.PositiveInfinity;
-            Surface bestSurface = default;
             Vector3 bestPoint = default;
             for (int ring = 0; ring <= rings; ring++)
             {
@@ -380,7 +373,6 @@ namespace UnityEngine.AI
                             if (d <= maxDistance && d < best)
                             {
                                 best = d;
-                                bestSurface = s;
                                 bestPoint = q;
                             }
                         }
@@ -388,7 +380,6 @@ namespace UnityEngine.AI
             }
             if (float.IsPositiveInfinity(best)) return false;
             point = bestPoint;
-            normal = bestSurface.Normal;
             return true;
         }
 
@@ -548,15 +539,13 @@ namespace UnityEngine.AI
         private static bool Clear(NavMeshBuildSettings agent, Vector3 a, Vector3 b)
         {
             Vector3 end;
-            float travelled;
-            return !Walk(agent, a, b, out end, out travelled);
+            return !Walk(agent, a, b, out end);
         }
 
         // Follows the grid along the straight line (seen from above) from start to target; true when blocked.
-        private static bool Walk(NavMeshBuildSettings agent, Vector3 start, Vector3 target, out Vector3 end, out float travelled)
+        private static bool Walk(NavMeshBuildSettings agent, Vector3 start, Vector3 target, out Vector3 end)
         {
             end = start;
-            travelled = 0f;
             Node cur;
             if (!NodeAt(agent, start, out cur)) return true;
             Vector2 d = new Vector2(target.x - start.x, target.z - start.z);
@@ -584,7 +573,6 @@ namespace UnityEngine.AI
                     cur = next;
                 }
                 last = new Vector3(px, cur.Y, pz);
-                travelled = length * t;
             }
             Surface s = WalkableOf(agent, cur.X, cur.Z)[cur.K];
             end = new Vector3(target.x, GroundAt(target.x, target.z, s), target.z);

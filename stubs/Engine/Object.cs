@@ -37,8 +37,6 @@ namespace UnityEngine
 
         public int GetInstanceID() { return m_instanceId; }
 
-        internal bool IsAlive => !m_destroyed;
-
         private static bool CompareBaseObjects(Object lhs, Object rhs)
         {
             bool lhsNull = (object)lhs == null;
@@ -62,8 +60,6 @@ namespace UnityEngine
 
         public override int GetHashCode() { return m_instanceId; }
 
-        public override string ToString() { return name + " (" + GetType().FullName + ")"; }
-
         // A new object from this one: a GameObject with its children and components, a component with its whole
         // GameObject, anything else a shallow copy.
         public static T Instantiate<T>(T original) where T : Object
@@ -74,11 +70,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             return (T)StandInHost.CloneObject(original, parent, false, false, default, default);
-        }
-
-        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
-        {
-            return (T)StandInHost.CloneObject(original, parent, instantiateInWorldSpace, false, default, default);
         }
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
@@ -112,12 +103,6 @@ namespace UnityEngine
             if (sortMode == FindObjectsSortMode.InstanceID)
                 found.Sort(delegate (T a, T b) { return a.m_instanceId.CompareTo(b.m_instanceId); });
             return found.ToArray();
-        }
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            List<T> found = StandInHost.FindAll<T>();
-            return found.Count > 0 ? found[0] : null;
         }
     }
 

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     public struct RaycastHit
     {
@@ -36,9 +36,6 @@ namespace UnityEngine
         private int m_Mask;
 
         public int value { get { return m_Mask; } set { m_Mask = value; } }
-
-        public static implicit operator int(LayerMask mask) { return mask.m_Mask; }
-        public static implicit operator LayerMask(int intVal) { LayerMask m; m.m_Mask = intVal; return m; }
 
         private static string[] BuildNames()
         {
@@ -83,7 +80,6 @@ namespace UnityEngine
         public const int AllLayers = ~0;
 
         private static readonly List<Collider> s_colliders = new List<Collider>();
-        private static readonly uint[] s_ignoreCollision = new uint[32];
 
         private static int s_stamp;
 
@@ -116,9 +112,6 @@ namespace UnityEngine
             return h;
         }
 
-        // Whether queries with QueryTriggerInteraction.UseGlobal hit triggers.
-        internal static bool queriesHitTriggers = true;
-
         internal static void Register(Collider c)
         {
             if (!s_colliders.Contains(c)) s_colliders.Add(c);
@@ -135,29 +128,13 @@ namespace UnityEngine
         {
             s_colliders.Clear();
             MarkShapesChanged();
-            Array.Clear(s_ignoreCollision, 0, s_ignoreCollision.Length);
-            queriesHitTriggers = true;
         }
 
-        // The layer collision matrix (all pairs collide unless set here).
-        internal static void IgnoreLayerCollision(int layer1, int layer2, bool ignore)
-        {
-            if (ignore)
-            {
-                s_ignoreCollision[layer1] |= 1u << layer2;
-                s_ignoreCollision[layer2] |= 1u << layer1;
-            }
-            else
-            {
-                s_ignoreCollision[layer1] &= ~(1u << layer2);
-                s_ignoreCollision[layer2] &= ~(1u << layer1);
-            }
-        }
-
+        // The stand-in world keeps the engine's default layer collision matrix, in which every pair collides.
         public static bool GetIgnoreLayerCollision(int layer1, int layer2)
         {
             if (layer1 < 0 || layer1 > 31 || layer2 < 0 || layer2 > 31) throw new ArgumentException("layer numbers must be between 0 and 31");
-            return (s_ignoreCollision[layer1] & (1u << layer2)) != 0;
+            return false;
         }
 
         // The colliders a query with this mask and trigger rule can see whose bounds, grown by inflate, meet the
@@ -186,12 +163,12 @@ namespace UnityEngine
 
         private static IEnumerable<Collider> Visible(int layerMask, QueryTriggerInteraction q)
         {
-            bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
             foreach (Collider c in s_colliders.ToArray())
             {
                 if (!c.InPhysics) continue;
                 if ((layerMask & (1 << c.gameObject.layer)) == 0) continue;
-                if (c.isTrigger && !triggers) continue;
+                // UseGlobal follows the engine's default setting, under which queries hit triggers.
+                if (c.isTrigger && q == QueryTriggerInteraction.Ignore) continue;
                 yield return c;
             }
         }

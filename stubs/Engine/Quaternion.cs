@@ -1,11 +1,10 @@
 // Stand-in for the engine (not the real engine): Quaternion, with Euler angles in the engine's order
 // (z first, then x, then y) and its left-handed, y-up conventions.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
-    public struct Quaternion : IEquatable<Quaternion>
+    public struct Quaternion
     {
         public const float kEpsilon = 1E-06f;
         public float x;
@@ -68,8 +67,6 @@ namespace UnityEngine
                 (float)(cy * cx * cz + sy * sx * sz));
         }
 
-        public static Quaternion Euler(Vector3 euler) { return Euler(euler.x, euler.y, euler.z); }
-
         // Each angle in degrees, in [0, 360) (a tiny negative stays as it is, as in the engine).
         public Vector3 eulerAngles
         {
@@ -101,7 +98,6 @@ namespace UnityEngine
                 const double r2d = 180.0 / Math.PI;
                 return new Vector3(MakePositive((float)(ex * r2d)), MakePositive((float)(ey * r2d)), MakePositive((float)(ez * r2d)));
             }
-            set { this = Euler(value); }
         }
 
         private static float MakePositive(float deg)
@@ -207,15 +203,6 @@ namespace UnityEngine
                 qz = 0.25 * s;
             }
             return Normalize(new Quaternion((float)qx, (float)qy, (float)qz, (float)qw));
-        }
-
-        public override bool Equals(object other) { return other is Quaternion q && Equals(q); }
-        public bool Equals(Quaternion other) { return x == other.x && y == other.y && z == other.z && w == other.w; }
-        public override int GetHashCode() { return x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1); }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
         }
     }
 }

@@ -56,8 +56,6 @@ namespace UnityEngine
             foreach (KeyValuePair<string, float> kv in source.m_floats) m_floats[kv.Key] = kv.Value;
         }
 
-        public Shader shader { get { return m_shader; } set { m_shader = value; } }
-
         // -1 means the shader's own queue.
         public int renderQueue { get { return m_renderQueue; } set { m_renderQueue = value; } }
 
@@ -120,7 +118,6 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 position) { m_positions[index] = position; }
-        internal Vector3 GetPosition(int index) { return m_positions[index]; }
 
         public bool useWorldSpace { get; set; } = true;
         public float startWidth { get; set; } = 1f;

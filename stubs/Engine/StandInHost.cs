@@ -29,16 +29,8 @@ namespace UnityEngine
         internal static void Frame()
         {
             double now = s_clock.Elapsed.TotalSeconds;
-            float dt = (float)Math.Min(0.1, now - s_lastFrameSeconds);
+            Time.Advance((float)Math.Min(0.1, now - s_lastFrameSeconds));
             s_lastFrameSeconds = now;
-            Frame(dt);
-        }
-
-        // One frame with a given time step (for tests that need repeatable timing).
-        internal static void Frame(float deltaTime)
-        {
-            if (deltaTime < 0f) deltaTime = 0f;
-            Time.Advance(deltaTime);
             MonoBehaviour[] snapshot = s_behaviours.ToArray();
             foreach (MonoBehaviour mb in snapshot)
             {

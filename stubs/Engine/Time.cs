@@ -6,13 +6,13 @@ namespace UnityEngine
     public static class Time
     {
         private static float s_time;
-        private static float s_unscaledTime;
         private static float s_deltaTime;
         private static int s_frameCount;
 
         // Seconds of game time since the start (or the last StandInHost.Reset).
         public static float time => Volatile.Read(ref s_time);
-        public static float unscaledTime => Volatile.Read(ref s_unscaledTime);
+        // Nothing scales time in the stand-in, so unscaled time is game time.
+        public static float unscaledTime => time;
         public static float deltaTime => Volatile.Read(ref s_deltaTime);
         public static int frameCount => Volatile.Read(ref s_frameCount);
 
@@ -20,14 +20,12 @@ namespace UnityEngine
         {
             Volatile.Write(ref s_deltaTime, dt);
             Volatile.Write(ref s_time, s_time + dt);
-            Volatile.Write(ref s_unscaledTime, s_unscaledTime + dt);
             Interlocked.Increment(ref s_frameCount);
         }
 
         internal static void Restart()
         {
             Volatile.Write(ref s_time, 0f);
-            Volatile.Write(ref s_unscaledTime, 0f);
             Volatile.Write(ref s_deltaTime, 0f);
             Volatile.Write(ref s_frameCount, 0);
         }

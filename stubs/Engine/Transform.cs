@@ -23,12 +23,6 @@ namespace UnityEngine
             set { m_localPosition = value; Physics.MarkChanged(); }
         }
 
-        public Quaternion localRotation
-        {
-            get { return m_localRotation; }
-            set { m_localRotation = Quaternion.Normalize(value); Physics.MarkChanged(); }
-        }
-
         public Vector3 localScale
         {
             get { return m_localScale; }
@@ -56,16 +50,9 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 eulerAngles
-        {
-            get { return rotation.eulerAngles; }
-            set { rotation = Quaternion.Euler(value); }
-        }
+        public Vector3 eulerAngles => rotation.eulerAngles;
 
         public Vector3 forward => rotation * Vector3.forward;
-
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         // The world scale, read as the diagonal of the world matrix with the world rotation taken out (exact
         // unless a parent is both rotated and scaled unevenly).

@@ -36,7 +36,7 @@ namespace UnityEngine
         private float m_alpha = 1f;
         // A running fade (see Graphic.CrossFadeAlpha), evaluated when the alpha is read.
         private float m_fadeFrom, m_fadeTo, m_fadeStart, m_fadeDuration;
-        private bool m_fadeUnscaled, m_fading;
+        private bool m_fading;
 
         public void SetAlpha(float alpha)
         {
@@ -48,15 +48,14 @@ namespace UnityEngine
         {
             if (m_fading)
             {
-                float now = m_fadeUnscaled ? Time.unscaledTime : Time.time;
-                float t = m_fadeDuration > 0f ? (now - m_fadeStart) / m_fadeDuration : 1f;
+                float t = (Time.time - m_fadeStart) / m_fadeDuration;
                 m_alpha = Mathf.Lerp(m_fadeFrom, m_fadeTo, t);
                 if (t >= 1f) m_fading = false;
             }
             return m_alpha;
         }
 
-        internal void Fade(float to, float duration, bool ignoreTimeScale)
+        internal void Fade(float to, float duration)
         {
             if (duration <= 0f)
             {
@@ -65,8 +64,7 @@ namespace UnityEngine
             }
             m_fadeFrom = GetAlpha();
             m_fadeTo = to;
-            m_fadeUnscaled = ignoreTimeScale;
-            m_fadeStart = ignoreTimeScale ? Time.unscaledTime : Time.time;
+            m_fadeStart = Time.time;
             m_fadeDuration = duration;
             m_fading = true;
         }
@@ -92,9 +90,10 @@ namespace UnityEngine.UI
             }
         }
 
+        // Time is never scaled in the stand-in, so ignoreTimeScale changes nothing.
         public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale)
         {
-            canvasRenderer.Fade(alpha, duration, ignoreTimeScale);
+            canvasRenderer.Fade(alpha, duration);
         }
     }
 }
