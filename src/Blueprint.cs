@@ -156,11 +156,12 @@ namespace ValheimMCP
             }
         }
 
-        public static void Cancel()
+        public static bool Cancel()
         {
             lock (Lock)
             {
                 if (_running != null) _cancel = true;
+                return _running != null;
             }
         }
 

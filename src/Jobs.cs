@@ -97,14 +97,15 @@ namespace ValheimMCP
         }
 
         /// <summary>
-        /// Only flags a running job; with nothing active the call has no effect.
+        /// Only flags a running job; with nothing active the call has no effect and answers false.
         /// </summary>
-        public static void Cancel()
+        public static bool Cancel()
         {
             lock (Lock)
             {
                 if (_active != null)
                     _cancel = true; // the runner checks between steps
+                return _active != null;
             }
         }
 

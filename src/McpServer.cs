@@ -233,13 +233,11 @@ namespace ValheimMCP
                 + code.ToString(CultureInfo.InvariantCulture) + ",\"message\":" + Json.Str(message) + "}}";
         }
 
-        // Stops what the agent started; notifications/cancelled and the cancel tool end here.
+        // Stops what the agent started; notifications/cancelled and the cancel tool end here. True
+        // when it stopped anything: each is asked, none skipped.
         private static bool Cancel()
         {
-            Jobs.Cancel();
-            Blueprint.Cancel();
-            TerrainLevel.Cancel();
-            return Actions.Cancel();
+            return Jobs.Cancel() | Blueprint.Cancel() | TerrainLevel.Cancel() | Actions.Cancel();
         }
 
         // ===== Arguments =====

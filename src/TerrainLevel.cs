@@ -85,9 +85,9 @@ namespace ValheimMCP
 
         /// <summary>
         /// Sets the flag only while a run is active. A Cancel sent between runs has no effect, and
-        /// LevelArea also clears the flag when a run starts and when it ends.
+        /// LevelArea also clears the flag when a run starts and when it ends. True when a run was flagged.
         /// </summary>
-        public static void Cancel()
+        public static bool Cancel()
         {
             lock (Lock)
             {
@@ -95,6 +95,7 @@ namespace ValheimMCP
                 {
                     _cancel = true;
                 }
+                return _running;
             }
         }
 

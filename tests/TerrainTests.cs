@@ -71,6 +71,7 @@ namespace ValheimMCP.Tests
             string second = GameHost.Call("level_area", Args);
             string cancel = GameHost.Call("cancel");
             Assert.True(first.Wait(30000), second + cancel);
+            Assert.True(true.Equals(GameHost.Parse(cancel)["cancelled"]), cancel);
             Assert.True("level_area is already running" == (string)GameHost.Parse(second)["error"], second + cancel + first.Result);
             Assert.True("cancelled" == (string)GameHost.Parse(first.Result)["stopped"], second + cancel + first.Result);
         }
