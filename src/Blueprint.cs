@@ -555,13 +555,15 @@ namespace ValheimMCP
         {
             // A piece tried in this call and not placed keeps its reason here and is not tried again.
             var failures = new Dictionary<string, string>(StringComparer.Ordinal);
+            // On a dry run, the pieces that would be placed: apart from the failures, and not tried again either.
+            var wouldPlace = new List<string>();
             var lastPass = new ResultState.LastPass<Dictionary<string, string>>();
             int placed = 0;
             string stopped, detail = null;
             while (true)
             {
                 var pass = new Pass();
-                stopped = RunSliced(PlanWork(plan, state, failures, support, maxDistance, pass), sw, timeoutMs, () => _cancel, out detail);
+                stopped = RunSliced(PlanWork(plan, state, failures, wouldPlace, support, maxDistance, pass), sw, timeoutMs, () => _cancel, out detail);
                 if (stopped != null) break;
                 // A plan the scene cannot pose, or a game left, answers as an error; what was
                 // placed before is in the state file.
@@ -604,6 +606,8 @@ namespace ValheimMCP
                         };
                         n++;
                     }
+                    else if (t.Result == "ok")
+                        wouldPlace.Add(batch[i].Piece.Id);
                     else if (t.Result != null && t.Result != "not_attempted")
                         failures[batch[i].Piece.Id] = t.Detail != null ? t.Result + ": " + t.Detail : t.Result;
                     if (t.Result == "missing_station") stopped = "missing_station";
@@ -616,7 +620,7 @@ namespace ValheimMCP
                 if (bstop != null) { stopped = bstop; detail = bdetail; break; }
                 if (stopped != null) break;
             }
-            return Reply(plan, state, dryRun, stopped, detail, failures, lastPass.Current, placed, sw);
+            return Reply(plan, state, dryRun, stopped, detail, failures, wouldPlace, lastPass.Current, placed, sw);
         }
 
         private static bool AllDone(Plan plan, State state)
@@ -637,8 +641,8 @@ namespace ValheimMCP
         /// Poses every piece not yet placed nor failed, one per frame: a piece snapped to a placed
         /// target goes at that target's snap point; one already standing there is taken as placed.
         /// </summary>
-        private static IEnumerator PlanWork(Plan plan, State state, Dictionary<string, string> failures, bool support,
-            float maxDistance, Pass pass)
+        private static IEnumerator PlanWork(Plan plan, State state, Dictionary<string, string> failures, List<string> wouldPlace,
+            bool support, float maxDistance, Pass pass)
         {
             try
             {
@@ -651,7 +655,7 @@ namespace ValheimMCP
                     foreach (object _ in snaps.Fill()) yield return _;
                 foreach (PlanPiece pc in plan.Pieces)
                 {
-                    if (state.Done.ContainsKey(pc.Id) || failures.ContainsKey(pc.Id)) continue;
+                    if (state.Done.ContainsKey(pc.Id) || failures.ContainsKey(pc.Id) || wouldPlace.Contains(pc.Id)) continue;
                     if (Player.m_localPlayer == null || ZNetScene.instance == null) { pass.Error = "not in game"; yield break; }
                     Resolved r = Resolve(pc, state, index);
                     Placed t;
@@ -701,7 +705,7 @@ namespace ValheimMCP
         }
 
         private static string Reply(Plan plan, State state, bool dryRun, string stopped, string detail,
-            Dictionary<string, string> failures, Dictionary<string, string> stuck, int placed, Stopwatch sw)
+            Dictionary<string, string> failures, List<string> wouldPlace, Dictionary<string, string> stuck, int placed, Stopwatch sw)
         {
             var counts = new ResultState.Counts();
             var rows = new StringBuilder();
@@ -709,7 +713,7 @@ namespace ValheimMCP
             {
                 bool done = state.Done.ContainsKey(pc.Id);
                 string failure, blocker = null;
-                failures.TryGetValue(pc.Id, out failure);
+                if (!failures.TryGetValue(pc.Id, out failure) && wouldPlace.Contains(pc.Id)) failure = "ok";
                 if (stuck != null) stuck.TryGetValue(pc.Id, out blocker);
                 ResultState.RowState row = ResultState.PlanPiece(done, failure, blocker);
                 counts.Add(row.State);
@@ -721,6 +725,7 @@ namespace ValheimMCP
             sb.Append("{\"ok\":true,\"plan\":").Append(Json.Str(plan.Name)).Append(",\"dryRun\":").Append(dryRun ? "true" : "false")
               .Append(",\"stopped\":").Append(Json.Str(stopped)).Append(ResultState.StopJson(ResultState.BuildPlan, stopped));
             if (detail != null) sb.Append(",\"detail\":").Append(Json.Str(detail));
+            if (dryRun) sb.Append(",\"wouldPlace\":[").Append(string.Join(",", wouldPlace.ConvertAll(Json.Str))).Append(']');
             sb.Append(",\"placed\":").Append(placed).Append(",\"done\":").Append(counts.Done).Append(",\"total\":").Append(plan.Pieces.Count)
               .Append(counts.Json()).Append(",\"pieces\":[").Append(rows).Append(']')
               .Append(",\"stateFile\":").Append(Json.Str(StatePath(plan.Name)))

@@ -18,7 +18,7 @@ namespace ValheimMCP
         {
             W("build_plan", "Builds a plan's pieces with a carried build tool: the plan file name (in " + Blueprint.PlansDir + ") or the plan itself as plan. "
                 + "Places the pieces that can go now, then those snapped to them, and keeps their placed poses in the plan's state file, so a later call goes on where this one stopped. "
-                + "dryRun checks without placing; maxPieces caps the pieces placed (0: no cap); support (default true) holds back a piece that would not stand; "
+                + "dryRun checks without placing and lists the pieces that would be placed as wouldPlace; maxPieces caps the pieces placed (0: no cap); support (default true) holds back a piece that would not stand; "
                 + "maxDistance (default " + PlanMaxDistance + " m) refuses pieces farther from the player; timeoutMs default " + Jobs.MaxTimeoutMs + ". One plan runs at a time.",
                 Schema("name:string", "plan:object", "dryRun:boolean", "maxPieces:integer", "support:boolean", "maxDistance:number",
                     "snapTolerance:number", "timeoutMs:integer"),

@@ -80,6 +80,7 @@ namespace ValheimMCP.Tests
             Assert.Equal("waiting_for: a", Row(r, 0)["result"]);
             Assert.Equal("target", Row(r, 0)["cause"]);
             Assert.Equal("ok", Row(r, 1)["result"]);
+            Assert.Equal(new List<object> { "a" }, r["wouldPlace"]);
             Assert.Empty(PiecesAt(2f, -4f));
             // One piece only: the target goes first, though b comes first in the plan.
             r = GameHost.Parse(GameHost.Call("build_plan", "{\"name\":\"floors\",\"maxPieces\":1}"));
