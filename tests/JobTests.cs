@@ -12,15 +12,7 @@ namespace ValheimMCP.Tests
 {
     public class JobTests : WorldTest
     {
-        public JobTests()
-        {
-            foreach (string dir in new[] { Jobs.JobsDir, Blueprint.PlansDir })
-            {
-                if (Directory.Exists(dir)) Directory.Delete(dir, true);
-                Directory.CreateDirectory(dir);
-            }
-            PlanTests.WritePlan("floors", PlanTests.Floors);
-        }
+        public JobTests() => PlanTests.NewPlans(Jobs.JobsDir);
 
         // A job named name whose phases are given as JSON.
         private static void WriteJob(string name, string phases) => File.WriteAllText(Path.Combine(Jobs.JobsDir, name + ".json"),

@@ -17,10 +17,17 @@ namespace ValheimMCP.Tests
         internal const string Floors = "{\"pieces\":[{\"id\":\"b\",\"prefab\":\"wood_floor\",\"target\":\"a\",\"targetSnap\":1,\"anchorSnap\":0},"
             + "{\"id\":\"a\",\"prefab\":\"wood_floor\",\"x\":2,\"z\":-4}]}";
 
-        public PlanTests()
+        public PlanTests() => NewPlans();
+
+        // Empties the plans folder and the other folders given, then writes the floors plan: each plan and job test starts so.
+        internal static void NewPlans(params string[] more)
         {
-            if (Directory.Exists(Blueprint.PlansDir)) Directory.Delete(Blueprint.PlansDir, true);
-            Directory.CreateDirectory(Blueprint.PlansDir);
+            foreach (string dir in new List<string>(more) { Blueprint.PlansDir })
+            {
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);
+                Directory.CreateDirectory(dir);
+            }
+            WritePlan("floors", Floors);
         }
 
         internal static void WritePlan(string name, string json) => File.WriteAllText(Path.Combine(Blueprint.PlansDir, name + ".json"), json);
@@ -30,7 +37,6 @@ namespace ValheimMCP.Tests
         [Fact]
         public void BuildPlan()
         {
-            WritePlan("floors", Floors);
             var r = GameHost.Parse(GameHost.Call("build_plan", "{\"name\":\"floors\"}"));
             Assert.Equal("completed", r["stopped"]);
             Assert.Equal(2.0, r["placed"]);
@@ -49,7 +55,6 @@ namespace ValheimMCP.Tests
         [Fact]
         public void PreviewPlanAndClear()
         {
-            WritePlan("floors", Floors);
             var r = GameHost.Parse(GameHost.Call("preview_plan", "{\"name\":\"floors\",\"color\":\"#ff0000\"}"));
             Assert.Equal(2.0, r["shown"]);
             Assert.Equal(2.0, r["ready"]);
@@ -75,7 +80,6 @@ namespace ValheimMCP.Tests
         [Fact]
         public void SnappedPieceWaitsForItsTarget()
         {
-            WritePlan("floors", Floors);
             var r = GameHost.Parse(GameHost.Call("build_plan", "{\"name\":\"floors\",\"dryRun\":true}"));
             Assert.Equal("waiting_for: a", Row(r, 0)["result"]);
             Assert.Equal("target", Row(r, 0)["cause"]);

@@ -30,24 +30,21 @@ namespace ValheimMCP.Tests
         [Fact]
         public void LevelAreaLowersTheMound()
         {
-            var r = Call("level_area", "{\"x1\":12,\"z1\":-2,\"x2\":16,\"z2\":2,\"y\":0,\"tolerance\":0.1}");
-            Assert.Equal("completed", r["stopped"]);
-            var ops = O(r, "ops");
-            Assert.True((double)ops["level"] > 0 && (double)ops["pickaxe"] > 0, GameHost.Call("agent_status"));
-            Assert.Equal(25.0, O(r, "after")["within"]);
-            // A second measure sees the ground where the job left it.
-            foreach (object h in Heights()) Assert.True((double)h <= 0.1, h.ToString());
-        }
-
-        [Fact]
-        public void ProtectedPointIsLeftAlone()
-        {
+            // With the mound's top protected, the hoe levels around it and leaves the top alone.
             var r = Call("level_area", "{\"x1\":16,\"z1\":2,\"x2\":12,\"z2\":-2,\"y\":0,\"tolerance\":0.1,\"pickaxe\":false,\"protect\":[[14,0,1.5]]}");
             Assert.Equal(0.0, O(r, "protected")["belowMin"]);
             Assert.True((double)O(r, "ops")["level"] > 0);
             List<object> h = Heights();
             Assert.Equal(1.5, h[12]);
             Assert.Equal(0.0, h[1]);
+            // Unprotected, the rest of the mound goes down too.
+            r = Call("level_area", "{\"x1\":12,\"z1\":-2,\"x2\":16,\"z2\":2,\"y\":0,\"tolerance\":0.1}");
+            Assert.Equal("completed", r["stopped"]);
+            var ops = O(r, "ops");
+            Assert.True((double)ops["level"] > 0 && (double)ops["pickaxe"] > 0, GameHost.Call("agent_status"));
+            Assert.Equal(25.0, O(r, "after")["within"]);
+            // A second measure sees the ground where the job left it.
+            foreach (object y in Heights()) Assert.True((double)y <= 0.1, y.ToString());
         }
 
         [Fact]
@@ -82,13 +79,9 @@ namespace ValheimMCP.Tests
             var r = Call("check_safe_spot");
             Assert.Equal("reachable", r["verdict"]);
             Assert.Equal("Humanoid", At(L(r, "reachers"), 0)["agent"]);
-        }
-
-        [Fact]
-        public void SpotWalledOffOnAllSidesIsSafe()
-        {
+            // Walled off on all sides, the spot reads safe.
             StandAt(20f, -20f);
-            var r = Call("check_safe_spot");
+            r = Call("check_safe_spot");
             Assert.Equal("safe", r["verdict"]);
             Assert.Equal("no_path", At(L(r, "agents"), 0)["status"]);
         }
