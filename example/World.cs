@@ -1,7 +1,7 @@
 /*
  * The example's small stand-in world, built the way the game's scene would hold it: flat ground, the
  * game's singletons, item and piece prefabs (each item with its icon in one atlas), the local player
- * with a few items, a worn axe and a guardian power, three chests with a sign above each, a workbench
+ * with a few items, a worn axe and a guardian power, four chests with a sign above each, a workbench
  * with two recipes, a smelter, a bit of floor and wall, a door, two portals, a tilled patch to sow,
  * raspberry bushes, a wolf, a stone to pick up, a mound to level, a walled shelter, the camera and the
  * HUD. The tests build the same world.
@@ -11,6 +11,9 @@
  *   chest with sign "Building"      chest (1.5, 0, 1.5), sign (1.5, 1.5, 1.5): Wood x30, Stone x20
  *   chest with sign "Food"          chest (-4, 0, 4), sign (-4, 1.5, 4): Resin x10, CookedMeat x3
  *   chest with sign "Smelting"      chest (2.5, 0, 3.5), sign (2.5, 1.5, 3.5): CopperOre x10
+ *   chest with sign "Neighbour"     chest (-6, 0, 2), sign (-6, 1.5, 2): Copper x5, Raspberry x8; owned by another
+ *                                   session (peer 2), which hands it over when asked unless it has it open
+ *                                   (the console command "neighbour open" or "neighbour close")
  *   smelter (CopperOre to Copper)   (0, 0, 3.5); its ore, fuel and empty switches at eye height 2.35 m
  *                                   in front of the player, who aims at the ore switch
  *   workbench (AxeStone, Hammer)    (-3, 0, -2)
@@ -173,6 +176,12 @@ public static class ExampleWorld
         PlaceChest(chest, sign, new Vector3(1.5f, 0f, 1.5f), "Building", (wood, 30), (stone, 20));
         PlaceChest(chest, sign, new Vector3(-4f, 0f, 4f), "Food", (resin, 10), (meat, 3));
         PlaceChest(chest, sign, new Vector3(2.5f, 0f, 3.5f), "Smelting", (ore, 10));
+        var peer = new ZNetPeer(2L);
+        ZNet.instance.m_peers.Add(peer);
+        Container neighbour = PlaceChest(chest, sign, new Vector3(-6f, 0f, 2f), "Neighbour", (copper, 5), (raspberry, 8));
+        neighbour.View().GetZDO().SetOwner(peer.m_uid);
+        new Terminal.ConsoleCommand("neighbour", "open or close: the other session's player opens or closes its chest",
+            args => peer.SetOpen(neighbour, args.Args.Length < 2 || args.Args[1] != "close"));
         Object.Instantiate(smelterPiece, new Vector3(0f, 0f, 3.5f), Quaternion.identity);
         Object.Instantiate(bench, new Vector3(-3f, 0f, -2f), Quaternion.identity);
         Object.Instantiate(floor, new Vector3(6f, 0f, 6f), Quaternion.identity);
@@ -325,10 +334,11 @@ public static class ExampleWorld
     }
 
     // A chest holding the items, with a sign 1.5 m above it.
-    private static void PlaceChest(GameObject chest, GameObject sign, Vector3 at, string label, params (GameObject item, int amount)[] items)
+    private static Container PlaceChest(GameObject chest, GameObject sign, Vector3 at, string label, params (GameObject item, int amount)[] items)
     {
-        Inventory inv = Object.Instantiate(chest, at, Quaternion.identity).GetComponent<Container>().GetInventory();
-        foreach (var (item, amount) in items) inv.AddItem(item, amount);
+        Container box = Object.Instantiate(chest, at, Quaternion.identity).GetComponent<Container>();
+        foreach (var (item, amount) in items) box.GetInventory().AddItem(item, amount);
         Object.Instantiate(sign, at + Vector3.up * 1.5f, Quaternion.identity).GetComponent<Sign>().SetText(label);
+        return box;
     }
 }

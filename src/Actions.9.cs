@@ -5,8 +5,9 @@
  * game's own controls: the prefix on the local player's SetControls notes whether the human gave
  * any input, then either injects a control job's keys or points the move direction at the walk's
  * steer point. Swing starts attacks one after another. TransferItems moves items between the
- * player's inventory and a container, or two containers: the first tick checks both sides and
- * holds each container in use, the next moves the stacks, and the end lets the holds go.
+ * player's inventory and a container, or two containers: the first tick checks both sides, a
+ * container another peer owns is asked of its owner and waited for, each container is held in use
+ * once this session owns it, the next tick moves the stacks, and the end lets the holds go.
  */
 using System;
 using System.Collections.Generic;
@@ -26,6 +27,8 @@ namespace ValheimMCP
         const int MaxReplans = 3;
         /// <summary>A waypoint closer than this on the ground plane is passed.</summary>
         const float WaypointReached = 0.5f;
+        /// <summary>How long a transfer waits for a container owner's answer to its open request.</summary>
+        const long OpenAnswerMs = 5000;
 
         // ------------------------------------------------------------ walking --
 
@@ -282,16 +285,17 @@ namespace ValheimMCP
                 t.PlayerId = Game.instance.GetPlayerProfile().GetPlayerID();
                 string error = Side(t, t.FromId, p, out t.From) ?? Side(t, t.ToId, p, out t.To);
                 if (error != null) { FailTransfer(t, error, t.Detail); return; }
-                // The containers are held in use until the move is done, so no one opens them
-                // meanwhile.
-                foreach (TransferSide s in new[] { t.From, t.To })
-                    if (!s.IsPlayer && !s.Container.IsInUse())
-                    {
-                        s.Container.SetInUse(true);
-                        s.Held = true;
-                        lock (Gate) TransferHeld.Add(s.Container);
-                    }
                 t.Validated = true;
+            }
+            // The stacks move a tick after this session owns and holds both sides.
+            if (!Owned(t, t.From) || !Owned(t, t.To)) return;
+            // What the last owner saved may reach the contents after the hand-over: contents that
+            // changed since ownership was taken are noted again, and move once they hold still.
+            foreach (TransferSide s in new[] { t.From, t.To })
+            {
+                if (s.IsPlayer || Revision(s.Container) == s.RevisionAtOwned) continue;
+                if (t.Clock.ElapsedMilliseconds - s.OwnedAtMs > OpenAnswerMs) { FailTransfer(t, "in_use", s.Id + " kept changing"); return; }
+                s.RevisionAtOwned = Revision(s.Container);
                 return;
             }
             // Stacks move in the source's inventory order until the amount is reached.
@@ -347,21 +351,104 @@ namespace ValheimMCP
                 t.Detail = id + " is " + N(distance) + " m away (max " + N(Containers.MaxTransferDistance) + ")";
                 return "too_far";
             }
-            if (!Containers.HasAccess(c, t.PlayerId) || !view.IsOwner())
+            if (!Containers.HasAccess(c, t.PlayerId))
             {
-                t.Detail = id + " is private, inside a ward this player has no access to, or held by another player";
+                t.Detail = id + " is private, or inside a ward this player has no access to";
                 return "no_ownership";
             }
             // In use by someone else: the player's own open window, or our own hold, does not count.
+            // Whether another peer's container is open is its owner's to answer.
             InventoryGui gui = InventoryGui.instance;
             bool ours = gui != null && GuiCurrentContainerField != null && ReferenceEquals(GuiCurrentContainerField.GetValue(gui), c);
-            if (Containers.InUse(c, view) && !ours && !TransferHeld.Contains(c))
+            if (view.IsOwner() && Containers.InUse(c, view) && !ours && !TransferHeld.Contains(c))
             {
                 t.Detail = id + " is open";
                 return "in_use";
             }
-            side = new TransferSide { Id = id, Container = c, View = view, Inventory = c.GetInventory() };
+            side = new TransferSide { Id = id, Container = c, View = view, Inventory = c.GetInventory(), WasOwner = view.IsOwner() };
             return null;
+        }
+
+        /// <summary>
+        /// Whether the side is this session's to change, from the tick after ownership was taken. A
+        /// container another peer owns is asked of its owner once, and the side waits for the
+        /// answer; a refusal, or no ownership within OpenAnswerMs, ends the transfer as in_use where
+        /// the owner has it open and as no_ownership otherwise. Once owned, the container is held in
+        /// use until the move is done, so no one opens it meanwhile.
+        /// </summary>
+        static bool Owned(TransferJob t, TransferSide s)
+        {
+            if (s.IsPlayer || s.OwnedAtMs >= 0) return true;
+            long now = t.Clock.ElapsedMilliseconds;
+            if (s.WasOwner || (s.Granted && s.View.IsOwner()))
+            {
+                s.OwnedAtMs = now;
+                s.RevisionAtOwned = Revision(s.Container);
+                if (!s.Container.IsInUse())
+                {
+                    s.Container.SetInUse(true);
+                    s.Held = true;
+                    lock (Gate) TransferHeld.Add(s.Container);
+                }
+                return false;
+            }
+            if (!s.Requested)
+            {
+                s.Requested = true;
+                s.RequestedAtMs = now;
+                var request = new OpenRequest { Job = t, Side = s, Peer = s.View.GetZDO().GetOwner(), SentAt = Time.time };
+                lock (Gate)
+                {
+                    if (!PendingOpens.TryGetValue(s.Container, out List<OpenRequest> pending)) PendingOpens[s.Container] = pending = new List<OpenRequest>();
+                    // A retired request whose answer never came is no longer kept for it.
+                    pending.RemoveAll(o => o.Retired && Time.time - o.SentAt > OpenAnswerMs / 1000f);
+                    pending.Add(request);
+                }
+                s.Container.RequestOpen();
+                return false;
+            }
+            if (!s.Refused && now - s.RequestedAtMs <= OpenAnswerMs) return false;
+            // An answer that comes after this is no longer awaited.
+            lock (Gate)
+            {
+                if (PendingOpens.TryGetValue(s.Container, out List<OpenRequest> pending))
+                    foreach (OpenRequest o in pending)
+                        if (o.Side == s) o.Retired = true;
+            }
+            bool open = Containers.InUse(s.Container, s.View);
+            FailTransfer(t, open ? "in_use" : "no_ownership",
+                s.Id + (open ? " is open" : s.Refused ? ": its owner refused to open it" : ": its owner did not hand it over in time"));
+            return false;
+        }
+
+        /// <summary>The ZDO revision the container's contents were last saved at.</summary>
+        static uint Revision(Container c) => ContainerLastRevisionField?.GetValue(c) is uint r ? r : 0u;
+
+        /// <summary>
+        /// The owner's answer to an open request. One a transfer sent is matched to its request
+        /// through PendingOpens by container and peer, and kept from the game, which would open the
+        /// window; a request whose transfer is no longer live is retired and its answer dropped. Any
+        /// other answer is the player's own and goes on to the game.
+        /// </summary>
+        [HarmonyPrefix]
+        [HarmonyPatch(typeof(Container), "OpenResponse")]
+        private static bool Container_OpenResponse_Prefix(Container __instance, long sender, bool granted)
+        {
+            lock (Gate)
+            {
+                if (!PendingOpens.TryGetValue(__instance, out List<OpenRequest> pending)) return true;
+                OpenRequest r = pending.Find(o => o.Peer == sender);
+                if (r == null) return true;
+                pending.Remove(r);
+                if (pending.Count == 0) PendingOpens.Remove(__instance);
+                if (!IsLiveTransfer(r.Job) && !IsStoreTransfer(r.Job)) r.Retired = true;
+                if (!r.Retired)
+                {
+                    r.Side.Granted = granted;
+                    r.Side.Refused = !granted;
+                }
+            }
+            return false;
         }
 
         static void FailTransfer(TransferJob t, string error, string detail)

@@ -1,8 +1,8 @@
 /*
  * Issue 4's agent jobs through tools/call on the example's world with the frame loop running: one
  * test per job, then the rules they rest on: busy while a job runs, a job the game never ticked
- * lets go of the agent, the human's own input stops a job that watches it, and a full container
- * stops a transfer.
+ * lets go of the agent, the human's own input stops a job that watches it, a full container stops
+ * a transfer, and a transfer asks another session for its chest first.
  */
 using System.Collections.Generic;
 using System.Threading;
@@ -16,11 +16,11 @@ namespace ValheimMCP.Tests
     {
         private static Vector3 PlayerAt() => GameHost.OnMain(() => Player.m_localPlayer.transform.position);
 
-        // The Building chest at (1.5, 0, 1.5), by the id get_containers gives it.
-        private static Container Building(out string id)
+        // The chest at x, z (the Building chest at 1.5, 1.5), by the id get_containers gives it.
+        private static Container ChestAt(float x, float z, out string id)
         {
             Container c = GameHost.OnMain(() => System.Array.Find(Object.FindObjectsByType<Container>(FindObjectsSortMode.None),
-                x => x.transform.position == new Vector3(1.5f, 0f, 1.5f)));
+                b => b.transform.position == new Vector3(x, 0f, z)));
             id = GameHost.OnMain(() => Containers.Id(Containers.NetView(c).GetZDO()));
             return c;
         }
@@ -68,13 +68,32 @@ namespace ValheimMCP.Tests
         [Fact]
         public void TransferItems()
         {
-            Container chest = Building(out string id);
+            Container chest = ChestAt(1.5f, 1.5f, out string id);
             var r = Call("transfer_items", "{\"from\":\"player\",\"to\":\"" + id + "\",\"items\":[\"wood\"],\"amount\":5}");
             Assert.Equal("completed", r["stopped"]);
             Assert.Equal(5.0, ((Dictionary<string, object>)((List<object>)r["moved"])[0])["amount"]);
             Assert.Equal(35, GameHost.OnMain(() => chest.GetInventory().CountItems("$item_wood")));
             Assert.Equal(15, Carried("Wood"));
             Assert.Equal("not_loaded", Call("transfer_items", "{\"from\":\"9:9\",\"to\":\"player\"}")["error"]);
+        }
+
+        [Fact]
+        public void TransferAsksAnotherSessionForItsChest()
+        {
+            // The Neighbour chest, which the second session hands over when asked.
+            Container chest = ChestAt(-6f, 2f, out string id);
+            var r = Call("transfer_items", "{\"from\":\"" + id + "\",\"to\":\"player\",\"items\":[\"Copper\"]}");
+            Assert.Equal("completed", r["stopped"]);
+            Assert.Equal(5, Carried("Copper"));
+            // Given back to that session, which now has it open and refuses.
+            GameHost.OnMain(() =>
+            {
+                Containers.NetView(chest).GetZDO().SetOwner(2L);
+                ZNet.instance.GetPeer(2L).SetOpen(chest, true);
+            });
+            r = Call("transfer_items", "{\"from\":\"" + id + "\",\"to\":\"player\"}");
+            Assert.Equal("in_use", r["error"]);
+            Assert.Equal(8, GameHost.OnMain(() => chest.GetInventory().CountItems("$item_raspberry")));
         }
 
         [Fact]
@@ -120,7 +139,7 @@ namespace ValheimMCP.Tests
         [Fact]
         public void TransferIntoAFullContainerStops()
         {
-            Container chest = Building(out string id);
+            Container chest = ChestAt(1.5f, 1.5f, out string id);
             GameHost.OnMain(() =>
             {
                 Inventory inv = chest.GetInventory();

@@ -1,5 +1,6 @@
 // Stand-in for the game (not the real game): a container (chest, cart box, tomb): its inventory, who may open it
-// (privacy and wards), whether it is in use, and the ZDO revision its contents were last saved at.
+// (privacy and wards), whether it is in use, the ZDO revision its contents were last saved at, and the request to
+// open one another session owns.
 using UnityEngine;
 
 public class Container : MonoBehaviour, Hoverable, Interactable
@@ -35,7 +36,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
                 GetInventory().AddItem(item.Clone());
     }
 
-    private ZNetView View()
+    internal ZNetView View()
     {
         if (m_nview == null)
             m_nview = m_rootObjectOverride != null ? m_rootObjectOverride : GetComponentInParent<ZNetView>();
@@ -112,6 +113,24 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         GetInventory();
         if (InventoryGui.instance != null) InventoryGui.instance.Show(this);
         return true;
+    }
+
+    // Asks the container's owner, another session, to open it for this one; the answer comes back through
+    // OpenResponse.
+    public void RequestOpen()
+    {
+        ZNetView view = View();
+        ZNetPeer owner = view != null && view.IsValid() && ZNet.instance != null ? ZNet.instance.GetPeer(view.GetZDO().GetOwner()) : null;
+        if (owner != null) owner.RequestOpen(this, ZDOMan.instance.GetSessionID());
+    }
+
+    // The owner's answer to an open request: granted, the window opens for the local player; refused, it is in use.
+    internal void OpenResponse(long sender, bool granted)
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null) return;
+        if (!granted) player.Message(MessageHud.MessageType.Center, "$msg_inuse");
+        else if (InventoryGui.instance != null) InventoryGui.instance.Show(this);
     }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)

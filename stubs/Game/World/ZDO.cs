@@ -75,6 +75,11 @@ public class ZDO
         return m_owner != 0L;
     }
 
+    public long GetOwner()
+    {
+        return m_owner;
+    }
+
     internal void SetOwner(long owner)
     {
         if (m_owner == owner) return;

@@ -1,6 +1,7 @@
-// Stand-in for the game (not the real game): the network session of a local single-player world: its session id,
-// the synced clock, the reference point objects load around and the simulation distance.
+// Stand-in for the game (not the real game): the network session of a local world: its session id, the other
+// sessions (peers), the synced clock, the reference point objects load around and the simulation distance.
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 public class ZNet : MonoBehaviour
@@ -26,6 +27,8 @@ public class ZNet : MonoBehaviour
     internal bool m_classicSimulation;
     // Used while there is no local player.
     internal Vector3 m_referencePosition;
+    // The other sessions in the world, each owning some objects.
+    internal readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
 
     private void Awake()
     {
@@ -36,6 +39,12 @@ public class ZNet : MonoBehaviour
     private void Update()
     {
         m_netTime += Time.deltaTime;
+        foreach (ZNetPeer peer in m_peers) peer.Update();
+    }
+
+    internal ZNetPeer GetPeer(long uid)
+    {
+        return m_peers.Find(p => p.m_uid == uid);
     }
 
     private void OnDestroy()
