@@ -259,6 +259,7 @@ namespace ValheimMCP
                 FromId = fromId, ToId = toId, Amount = Math.Max(0, amount), Mode = "items", TransferRadius = true,
                 Items = items != null ? new HashSet<string>(items, StringComparer.OrdinalIgnoreCase) : null,
             };
+            if (fromId == toId) return Json.Error("from and to are the same side: " + fromId);
             if (!Begin(job)) return Json.Error("busy");
             if (!Await(job, 10000)) return Json.Error("timed out waiting for the game to tick");
             return job.Body ?? Interaction.Err(job.Error ?? job.Stopped, job.Detail);

@@ -75,6 +75,7 @@ namespace ValheimMCP.Tests
             Assert.Equal(35, GameHost.OnMain(() => chest.GetInventory().CountItems("$item_wood")));
             Assert.Equal(15, Carried("Wood"));
             Assert.Equal("not_loaded", Call("transfer_items", "{\"from\":\"9:9\",\"to\":\"player\"}")["error"]);
+            Assert.StartsWith("from and to are the same side", (string)Call("transfer_items", "{\"from\":\"player\",\"to\":\"player\"}")["error"]);
         }
 
         [Fact]
