@@ -66,6 +66,9 @@ namespace ValheimMCP.Tests
             Assert.Equal(4.0, r["planted"]);
             Assert.Equal(16, Carried("CarrotSeeds"));
             Assert.Equal(new List<string> { "sapling_carrot" }, PiecesAt(3.745f, -4.255f));
+            // The cultivator's placement ghost, still over the last spot, is no neighbour of the saplings.
+            foreach (Dictionary<string, object> e in L(Call("get_nearby", "{\"name\":\"sapling\"}"), "entities"))
+                Assert.Equal("Healthy", e["plantStatus"]);
         }
 
         [Fact]

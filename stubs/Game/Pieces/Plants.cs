@@ -10,7 +10,8 @@ public class Plant : MonoBehaviour
 
     private static readonly List<Plant> s_all = new List<Plant>();
 
-    // The room it needs: no other plant nearer than this.
+    // The room it needs: no other plant nearer than this (a copy without a valid net view, such as the placement
+    // ghost, is no plant).
     public float m_growRadius = 0.5f;
     internal float m_growTime = 60f;
     internal GameObject m_grownPrefab;
@@ -44,7 +45,8 @@ public class Plant : MonoBehaviour
     {
         s_all.RemoveAll(delegate (Plant p) { return p == null; });
         foreach (Plant other in s_all)
-            if (other != this && other.gameObject.activeInHierarchy && Vector3.Distance(other.transform.position, transform.position) < m_growRadius)
+            if (other != this && other.gameObject.activeInHierarchy && StationSupport.Zdo(other, ref other.m_nview) != null
+                && Vector3.Distance(other.transform.position, transform.position) < m_growRadius)
                 return Status.NoSpace;
         int mask = LayerMask.GetMask("Default", "static_solid", "piece");
         RaycastHit hit;
