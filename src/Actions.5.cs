@@ -698,8 +698,9 @@ namespace ValheimMCP
                                     if (int.TryParse(slot, out var id) && id != 0) n++;
                             return n;
                         };
+                        // A take waits for a done item: pressed while all cook, the station puts raw food in.
                         if (job.Collect) action = new StationAction { Name = "take", Part = part, Level = levelOf,
-                                                                      Blocked = () => levelOf() <= 0 ? "nothing_ready" : null };
+                                                                      Blocked = () => CookingHaveDoneItem?.Invoke(cs, null) is true ? null : "nothing_ready" };
                         else if (job.Fuel)
                         {
                             // Fuel needs both m_useFuel and an add-fuel switch.
