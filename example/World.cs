@@ -1,19 +1,28 @@
 /*
  * The example's small stand-in world, built the way the game's scene would hold it: flat ground, the
  * game's singletons, item and piece prefabs (each item with its icon in one atlas), the local player
- * with a few items, a worn axe and a guardian power, three chests with a sign above each, a workbench
- * with two recipes, a smelter, a bit of floor and wall, a door, two portals, a tilled patch to sow,
+ * with a few items, a worn axe (with a secondary attack) and a guardian power, three chests with a sign
+ * above each, a workbench with two recipes and a fermenter in a roofed hut, a smelter, a fire, an oven, a
+ * beehive and a sap collector, a bit of floor and wall, a door, two portals, a tilled patch to sow,
  * raspberry bushes, a wolf, a stone to pick up, a mound to level, a walled shelter, the camera and the
  * HUD. The tests build the same world.
  *
  * Layout (y is up; the ground is flat at y = 0 from -64 to 64 in x and z, but for the mound):
- *   player "Ragnar" (id 1001)       (0, 0, 0), facing +z
+ *   player "Ragnar" (id 1001)       (0, 0, 0), facing +z; carries Wood, BreadDough x4 and MeadBase x2 among the rest
  *   chest with sign "Building"      chest (1.5, 0, 1.5), sign (1.5, 1.5, 1.5): Wood x30, Stone x20
  *   chest with sign "Food"          chest (-4, 0, 4), sign (-4, 1.5, 4): Resin x10, CookedMeat x3
- *   chest with sign "Smelting"      chest (2.5, 0, 3.5), sign (2.5, 1.5, 3.5): CopperOre x10
- *   smelter (CopperOre to Copper)   (0, 0, 3.5); its ore, fuel and empty switches at eye height 2.35 m
- *                                   in front of the player, who aims at the ore switch
- *   workbench (AxeStone, Hammer)    (-3, 0, -2)
+ *   chest with sign "Smelting"      chest (2.5, 0, 3.5), sign (2.5, 1.5, 3.5): CopperOre x10, Coal x10
+ *   smelter (CopperOre to Copper)   (0, 0, 3.5), a bar every 3 s on Coal; its ore, fuel and empty switches at eye
+ *                                   height 2.35 m in front of the player, who aims at the ore switch
+ *   workbench (AxeStone, Hammer)    (-3, 0, -2), its roof check point 1.2 m up; crafts under the hut's roof
+ *   fermenter (MeadBase to Mead)    (-4.6, 0, -2), ready 5 s after it is filled; in reach from (-3, 0, -0.8)
+ *   hut                             walls (-5.6, 0, -2) turned 90 degrees, (-4.5, 0, -3.4) and (-2.5, 0, -3.4);
+ *                                   on them a roof (-3.5, 2, -2.2), 4.6 by 2.6 m, over the bench and fermenter
+ *   campfire (burns Wood)           (-6.5, 0, 1)
+ *   stone oven                      (-8, 0, 2.6), BreadDough to Bread in 3 s on Wood of its own; its food and fuel
+ *                                   switches at eye height on its south face, at x -8.3 and -7.7
+ *   beehive, sap collector          (-8, 0, -0.6) and (-9.5, 0, 1): a unit of Honey or Sap every 3 s; the
+ *                                   fire, oven, beehive and sap collector are all in reach from (-8, 0, 1)
  *   door (closed)                   (0, 0, -1.5), behind the player, within reach open or shut
  *   floor and wall                  floors (6, 0, 6) and (8, 0, 6) with a snap point at each corner, the second
  *                                   worn to 40 %; wall (6, 0.2, 6.9) standing on the first floor,
@@ -71,6 +80,7 @@ public static class ExampleWorld
         ItemDrop.ItemData.SharedData axeData = axe.GetComponent<ItemDrop>().m_itemData.m_shared;
         axeData.m_useDurability = true;
         axeData.m_attack.m_attackAnimation = "swing_axe";
+        axeData.m_secondaryAttack.m_attackAnimation = "swing_axe_secondary";
         GameObject hammer = ItemPrefab("Hammer", "Hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f);
         hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_useDurability = true;
         GameObject seeds = ItemPrefab("CarrotSeeds", "Carrot seeds", ItemDrop.ItemData.ItemType.Material, 100, 0.1f);
@@ -79,6 +89,12 @@ public static class ExampleWorld
         GameObject coal = ItemPrefab("Coal", "Coal", ItemDrop.ItemData.ItemType.Material, 50, 2f);
         GameObject copper = ItemPrefab("Copper", "Copper", ItemDrop.ItemData.ItemType.Material, 30, 10f);
         GameObject raspberry = ItemPrefab("Raspberry", "Raspberries", ItemDrop.ItemData.ItemType.Consumable, 50, 0.1f);
+        GameObject dough = ItemPrefab("BreadDough", "Bread dough", ItemDrop.ItemData.ItemType.Material, 20, 1f);
+        GameObject bread = ItemPrefab("Bread", "Bread", ItemDrop.ItemData.ItemType.Consumable, 20, 0.5f);
+        GameObject meadBase = ItemPrefab("MeadBase", "Mead base", ItemDrop.ItemData.ItemType.Material, 10, 1f);
+        GameObject mead = ItemPrefab("Mead", "Mead", ItemDrop.ItemData.ItemType.Consumable, 10, 1f);
+        GameObject honey = ItemPrefab("Honey", "Honey", ItemDrop.ItemData.ItemType.Consumable, 50, 0.2f);
+        GameObject sap = ItemPrefab("Sap", "Sap", ItemDrop.ItemData.ItemType.Material, 50, 0.5f);
 
         // Pieces: what the hammer builds, and the rest of what stands in the world.
         GameObject floor = PiecePrefab("wood_floor", "Wood floor", new Vector3(2f, 0.2f, 2f), wood, 2);
@@ -95,6 +111,7 @@ public static class ExampleWorld
         CraftingStation station = bench.AddComponent<CraftingStation>();
         station.m_name = "$piece_workbench";
         station.m_hasCraftTab = true;
+        station.m_roofCheckPoint = PointOn(bench, new Vector3(0f, 1.2f, 0f));
         Localization.instance.AddWord("piece_workbench", "Workbench");
         GameObject chest = PiecePrefab("piece_chest_wood", "Chest", new Vector3(1f, 0.8f, 0.6f), wood, 10);
         Container box = chest.AddComponent<Container>();
@@ -114,6 +131,7 @@ public static class ExampleWorld
         Localization.instance.AddWord("piece_smelter", "Smelter");
         smelter.m_fuelItem = coal.GetComponent<ItemDrop>();
         smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ore.GetComponent<ItemDrop>(), m_to = copper.GetComponent<ItemDrop>() });
+        smelter.m_secPerProduct = 3f;
         smelter.m_addOreSwitch = SwitchOn(smelterPiece, new Vector3(0f, 1.6f, -0.95f));
         smelter.m_addWoodSwitch = SwitchOn(smelterPiece, new Vector3(0.45f, 1.6f, -0.95f));
         smelter.m_emptyOreSwitch = SwitchOn(smelterPiece, new Vector3(-0.45f, 1.6f, -0.95f));
@@ -167,14 +185,18 @@ public static class ExampleWorld
         inv.AddItem(hammer, 1).m_durability = 80f;
         inv.AddItem(seeds, 20);
         inv.AddItem(cultivator, 1);
+        inv.AddItem(dough, 4);
+        inv.AddItem(meadBase, 2);
         player.SetGuardianPower(new StatusEffect { name = "GP_Swift", m_name = "$se_swift", m_cooldown = 600f });
         Localization.instance.AddWord("se_swift", "Swift");
 
         PlaceChest(chest, sign, new Vector3(1.5f, 0f, 1.5f), "Building", (wood, 30), (stone, 20));
         PlaceChest(chest, sign, new Vector3(-4f, 0f, 4f), "Food", (resin, 10), (meat, 3));
-        PlaceChest(chest, sign, new Vector3(2.5f, 0f, 3.5f), "Smelting", (ore, 10));
+        PlaceChest(chest, sign, new Vector3(2.5f, 0f, 3.5f), "Smelting", (ore, 10), (coal, 10));
         Object.Instantiate(smelterPiece, new Vector3(0f, 0f, 3.5f), Quaternion.identity);
         Object.Instantiate(bench, new Vector3(-3f, 0f, -2f), Quaternion.identity);
+        Hut(wall, wood, meadBase, mead);
+        Kitchen(wood, stone, dough, bread, honey, sap);
         Object.Instantiate(floor, new Vector3(6f, 0f, 6f), Quaternion.identity);
         Object.Instantiate(floor, new Vector3(8f, 0f, 6f), Quaternion.identity).GetComponent<WearNTear>().ApplyDamage(60f);
         Object.Instantiate(wall, new Vector3(6f, 0.2f, 6.9f), Quaternion.identity);
@@ -201,6 +223,59 @@ public static class ExampleWorld
         eye.transform.position = new Vector3(0f, 2f, -4f);
         eye.AddComponent<Camera>();
         Groundwork(inv, wall);
+    }
+
+    // The workbench's hut: a roof on a wall to the west and two to the south, over the bench and a fermenter
+    // beside it that turns mead base into mead in a few seconds; both check their roof and cover.
+    private static void Hut(GameObject wall, GameObject wood, GameObject meadBase, GameObject mead)
+    {
+        Object.Instantiate(wall, new Vector3(-5.6f, 0f, -2f), Quaternion.Euler(0f, 90f, 0f));
+        Object.Instantiate(wall, new Vector3(-4.5f, 0f, -3.4f), Quaternion.identity);
+        Object.Instantiate(wall, new Vector3(-2.5f, 0f, -3.4f), Quaternion.identity);
+        Object.Instantiate(PiecePrefab("wood_roof", "Wood roof", new Vector3(4.6f, 0.2f, 2.6f), wood, 8), new Vector3(-3.5f, 2f, -2.2f), Quaternion.identity);
+
+        GameObject vat = PiecePrefab("fermenter", "Fermenter", new Vector3(0.9f, 1f, 0.9f), wood, 30);
+        Fermenter fermenter = vat.AddComponent<Fermenter>();
+        fermenter.m_fermentationDuration = 5f;
+        fermenter.m_roofCheckPoint = PointOn(vat, new Vector3(0f, 1.2f, 0f));
+        fermenter.m_conversion.Add(new Fermenter.ItemConversion { m_from = meadBase.GetComponent<ItemDrop>(), m_to = mead.GetComponent<ItemDrop>() });
+        Object.Instantiate(vat, new Vector3(-4.6f, 0f, -2f), Quaternion.identity);
+    }
+
+    // The stations in the open west of the player, all within reach of (-8, 0, 1): a fire that burns wood, an
+    // oven that bakes bread dough in a few seconds on wood of its own, a beehive and a sap collector that fill a
+    // unit every few seconds.
+    private static void Kitchen(GameObject wood, GameObject stone, GameObject dough, GameObject bread, GameObject honey, GameObject sap)
+    {
+        GameObject firePit = PiecePrefab("fire_pit", "Campfire", new Vector3(1f, 0.4f, 1f), stone, 5);
+        Fireplace fire = firePit.AddComponent<Fireplace>();
+        fire.m_name = "Campfire";
+        fire.m_fuelItem = wood.GetComponent<ItemDrop>();
+        Object.Instantiate(firePit, new Vector3(-6.5f, 0f, 1f), Quaternion.identity);
+
+        GameObject ovenPiece = PiecePrefab("piece_oven", "Stone oven", new Vector3(1.2f, 1f, 1f), stone, 15);
+        CookingStation oven = ovenPiece.AddComponent<CookingStation>();
+        oven.m_name = "Stone oven";
+        oven.m_useFuel = true;
+        oven.m_fuelItem = wood.GetComponent<ItemDrop>();
+        oven.m_conversion.Add(new CookingStation.ItemConversion { m_from = dough.GetComponent<ItemDrop>(), m_to = bread.GetComponent<ItemDrop>(), m_cookTime = 3f });
+        oven.m_slots = new[] { PointOn(ovenPiece, new Vector3(-0.3f, 0.6f, 0f)), PointOn(ovenPiece, new Vector3(0.3f, 0.6f, 0f)) };
+        oven.m_addFoodSwitch = SwitchOn(ovenPiece, new Vector3(-0.3f, 1.6f, -0.6f));
+        oven.m_addFuelSwitch = SwitchOn(ovenPiece, new Vector3(0.3f, 1.6f, -0.6f));
+        Object.Instantiate(ovenPiece, new Vector3(-8f, 0f, 2.6f), Quaternion.identity);
+
+        GameObject hivePiece = PiecePrefab("piece_beehive", "Beehive", new Vector3(0.8f, 1f, 0.8f), wood, 10);
+        Beehive hive = hivePiece.AddComponent<Beehive>();
+        hive.m_honeyItem = honey.GetComponent<ItemDrop>();
+        hive.m_secPerUnit = 3f;
+        hive.m_coverPoint = PointOn(hivePiece, new Vector3(0f, 1.2f, 0f));
+        Object.Instantiate(hivePiece, new Vector3(-8f, 0f, -0.6f), Quaternion.identity);
+
+        GameObject tap = PiecePrefab("piece_sapcollector", "Sap collector", new Vector3(0.6f, 1f, 0.6f), wood, 5);
+        SapCollector collector = tap.AddComponent<SapCollector>();
+        collector.m_spawnItem = sap.GetComponent<ItemDrop>();
+        collector.m_secPerUnit = 3f;
+        Object.Instantiate(tap, new Vector3(-9.5f, 0f, 1f), Quaternion.identity);
     }
 
     // The generated ground: flat at 0 but for a round mound 1.5 m high and 3 m in radius about (14, 0).
@@ -254,7 +329,7 @@ public static class ExampleWorld
     }
 
     // The item icons: one cell of a single colour per item, side by side in one atlas.
-    private const int IconCells = 16, IconSize = 8;
+    private const int IconCells = 24, IconSize = 8;
     private static Texture2D s_icons;
 
     // A networked prefab, registered with the scene by name.
@@ -302,12 +377,19 @@ public static class ExampleWorld
         return go;
     }
 
+    // A bare point under a prefab, at the local point: where a station checks its roof, or holds an item.
+    private static Transform PointOn(GameObject prefab, Vector3 at)
+    {
+        var go = new GameObject("point");
+        go.transform.SetParent(prefab.transform, false);
+        go.transform.localPosition = at;
+        return go.transform;
+    }
+
     // A switch of a station: a small box at the local point, under the station's prefab.
     private static Switch SwitchOn(GameObject station, Vector3 at)
     {
-        var go = new GameObject("switch");
-        go.transform.SetParent(station.transform, false);
-        go.transform.localPosition = at;
+        GameObject go = PointOn(station, at).gameObject;
         go.layer = LayerMask.NameToLayer("piece");
         go.AddComponent<BoxCollider>().size = new Vector3(0.4f, 0.4f, 0.4f);
         return go.AddComponent<Switch>();

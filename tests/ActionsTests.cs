@@ -54,6 +54,7 @@ namespace ValheimMCP.Tests
             Assert.Equal(2.0, r["started"]);
             // Each swing costs the axe's attack stamina, read from the player as the last one starts.
             Assert.True((double)r["stamina"] < 50.0, r["stamina"].ToString());
+            Assert.Equal(1.0, Call("swing", "{\"secondary\":true}")["started"]);
         }
 
         [Fact]

@@ -109,7 +109,7 @@ namespace ValheimMCP.Tests
         }
 
         // Polls until done, for 30 s at the most.
-        private static void Until(Func<bool> done, string failure)
+        public static void Until(Func<bool> done, string failure)
         {
             for (var watch = Stopwatch.StartNew(); !done(); Thread.Sleep(2))
                 if (watch.ElapsedMilliseconds > 30000) throw new TimeoutException(failure);

@@ -3,6 +3,7 @@
  * one test per job, then the rules and error paths the jobs rest on.
  */
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -29,12 +30,24 @@ namespace ValheimMCP.Tests
         }
 
         [Fact]
-        public void CoverOfTheOpenWorkbench()
+        public void CoverOfTheWorkbenchFollowsItsRoof()
         {
-            var piece = At(L(GameHost.Parse(GameHost.Call("check_cover", "{\"x\":-3,\"z\":-2}")), "pieces"), 0);
-            Assert.Equal("piece_workbench", piece["prefab"]);
-            var check = At(L(piece, "checks"), 0);
-            Assert.Equal(false, check["ok"]);
+            Dictionary<string, object> Bench()
+            {
+                var piece = At(L(GameHost.Parse(GameHost.Call("check_cover", "{\"x\":-3,\"z\":-2}")), "pieces"), 0);
+                Assert.Equal("piece_workbench", piece["prefab"]);
+                return At(L(piece, "checks"), 0);
+            }
+            var check = Bench();
+            Assert.Equal(true, check["ok"]);
+            Assert.Equal(true, check["underRoof"]);
+            Assert.StartsWith("wood_roof", (string)check["roofBy"]);
+            // Without its roof the bench stands in the open.
+            GameHost.OnMain(() => ZNetScene.instance.Destroy(Object.FindObjectsByType<Piece>(FindObjectsSortMode.None)
+                .First(p => p.m_name == "Wood roof").gameObject));
+            check = Bench();
+            Assert.Equal(false, check["underRoof"]);
+            Assert.Contains("no roof straight above", L(check, "problems"));
             Assert.True((double)check["blocked"] < 12);
         }
 

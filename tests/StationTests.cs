@@ -29,8 +29,12 @@ namespace ValheimMCP.Tests
             return null;
         });
 
-        private static void Carry(string item, int amount) =>
-            GameHost.OnMain(() => Player.m_localPlayer.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), amount));
+        // Coal from the world's Smelting chest, taken as a user would take it.
+        private static void TakeCoal(int amount)
+        {
+            string chest = (string)At(L(Call("get_containers", "{\"item\":\"Coal\"}"), "containers"), 0)["id"];
+            Call("transfer_items", "{\"from\":\"" + chest + "\",\"to\":\"player\",\"items\":[\"Coal\"],\"amount\":" + amount + "}");
+        }
 
         [Fact]
         public void LoadStation()
@@ -59,12 +63,16 @@ namespace ValheimMCP.Tests
         [Fact]
         public void FeedStation()
         {
-            Carry("Coal", 5);
+            TakeCoal(5);
             var r = GameHost.Parse(GameHost.Call("feed_station", "{" + AtSmelter + ",\"fuel\":true,\"amount\":3}"));
             Assert.Equal("completed", r["stopped"]);
             Assert.Equal(3.0, r["done"]);
             Assert.Equal(3f, GameHost.OnMain(() => Smelter().GetFuel()));
             Assert.Equal(2, Carried("Coal"));
+            // With fuel and ore the smelter makes a bar, which drops out in front of it.
+            GameHost.Call("load_station", "{\"item\":\"CopperOre\"}");
+            GameHost.Until(() => L(Call("get_nearby", "{\"name\":\"Copper\"}"), "entities").Exists(e => ((Dictionary<string, object>)e)["name"] as string == "Copper"),
+                "no copper bar came out");
         }
 
         [Fact]
@@ -74,7 +82,7 @@ namespace ValheimMCP.Tests
             Assert.Equal("out_of_items", Stopped("\"fuel\":true"));
             ZDO zdo = SmelterZdo();
             GameHost.OnMain(() => zdo.Set(ZDOVars.s_fuel, 10f));
-            Carry("Coal", 1);
+            TakeCoal(1);
             Assert.Equal("full", Stopped("\"fuel\":true"));
             Assert.Equal("bad_item", GameHost.Parse(GameHost.Call("feed_station", "{" + AtSmelter + ",\"fuel\":true,\"item\":\"Coal\"}"))["error"]);
             // The workbench is used, but takes nothing in and gives nothing back.
@@ -91,6 +99,52 @@ namespace ValheimMCP.Tests
             Assert.Equal("completed", r["stopped"]);
             Assert.Equal(2, Carried("CopperOre"));
             Assert.Equal("nothing_ready", GameHost.Parse(GameHost.Call("collect_station", "{" + AtSmelter + "}"))["stopped"]);
+        }
+
+        // The stations beside the smelter: the fermenter in the workbench's hut, and the oven, fire, beehive and
+        // sap collector in the open west.
+        private const string Fermenter = "\"point\":{\"x\":-4.6,\"y\":0,\"z\":-2}";
+        private const string Oven = "\"point\":{\"x\":-8,\"y\":0.8,\"z\":2}";
+        private const string Fire = "\"point\":{\"x\":-6.5,\"y\":0,\"z\":1}";
+        private const string Hive = "\"point\":{\"x\":-8,\"y\":0,\"z\":-0.6}";
+        private const string Tap = "\"point\":{\"x\":-9.5,\"y\":0,\"z\":1}";
+
+        private static Dictionary<string, object> Feed(string args) => Call("feed_station", "{" + args + "}");
+
+        // Collects once the station has made something, asking every 0.1 s.
+        private static void CollectWhenReady(string at)
+        {
+            GameHost.Until(() =>
+            {
+                System.Threading.Thread.Sleep(100);
+                return (string)Call("collect_station", "{" + at + "}")["stopped"] != "nothing_ready";
+            }, "nothing came out of " + at);
+        }
+
+        [Fact]
+        public void FeedAndCollectTheOtherStations()
+        {
+            StandAt(-3f, -0.8f);
+            Assert.Equal("completed", Feed(Fermenter)["stopped"]);
+            StandAt(-8f, 1f);
+            Assert.Equal("completed", Feed(Oven + ",\"fuel\":true")["stopped"]);
+            Assert.Equal("completed", Feed(Oven)["stopped"]);
+            // While the dough bakes, a take waits instead of putting in more dough.
+            Assert.Equal("nothing_ready", Call("collect_station", "{" + Oven + "}")["stopped"]);
+            Assert.Equal(3, Carried("BreadDough"));
+            Assert.Equal("completed", Feed(Fire + ",\"fuel\":true")["stopped"]);
+            Assert.Equal("unsupported", Call("collect_station", "{" + Fire + "}")["error"]);
+            Assert.Equal("unsupported", Feed(Hive)["error"]);
+            Assert.Equal("unsupported", Feed(Tap)["error"]);
+
+            CollectWhenReady(Oven);
+            Assert.Equal(1, Carried("Bread"));
+            CollectWhenReady(Hive);
+            CollectWhenReady(Tap);
+            Assert.True(Carried("Honey") > 0 && Carried("Sap") > 0);
+            StandAt(-3f, -0.8f);
+            CollectWhenReady(Fermenter);
+            Assert.Equal(4, Carried("Mead"));
         }
 
         [Fact]

@@ -17,7 +17,7 @@ namespace ValheimMCP.Tests
         {
             var p = GameHost.Parse(GameHost.Call("get_player"));
             Assert.Equal("Ragnar", p["name"]);
-            Assert.Equal(77.0, p["carryWeight"]);
+            Assert.Equal(83.0, p["carryWeight"]);
             Assert.Equal("AxeStone", At(L(p, "equipped"), 0)["prefab"]);
         }
 
@@ -25,7 +25,7 @@ namespace ValheimMCP.Tests
         public void GetInventory()
         {
             var inv = GameHost.Parse(GameHost.Call("get_inventory"));
-            Assert.Equal(9.0, inv["slotsUsed"]);
+            Assert.Equal(11.0, inv["slotsUsed"]);
             var axe = At(L(inv, "items"), 3);
             Assert.Equal("AxeStone", axe["prefab"]);
             Assert.Equal(60.0, axe["durability"]);
