@@ -1,8 +1,8 @@
 /*
  * Stations and storage through tools/call on the example's world: loading, feeding and emptying the
- * smelter, storing carried items, and the reads beside them (counts, load options, store targets,
- * item icons); then the rules and error paths they rest on (the wrong station or input, a full
- * input, nothing to feed or collect, a station that takes nothing, a full container).
+ * smelter and the other station kinds, storing carried items, and the reads beside them (counts, load
+ * options, store targets, item icons); then the rules and error paths they rest on (the wrong station
+ * or input, a full input, nothing to feed or collect, a station that takes nothing, a full container).
  */
 using System;
 using System.Collections.Generic;
@@ -71,8 +71,8 @@ namespace ValheimMCP.Tests
             Assert.Equal(2, Carried("Coal"));
             // With fuel and ore the smelter makes a bar, which drops out in front of it.
             GameHost.Call("load_station", "{\"item\":\"CopperOre\"}");
-            GameHost.Until(() => L(Call("get_nearby", "{\"name\":\"Copper\"}"), "entities").Exists(e => ((Dictionary<string, object>)e)["name"] as string == "Copper"),
-                "no copper bar came out");
+            UntilMade(() => L(Call("get_nearby", "{\"name\":\"Copper\"}"), "entities").Exists(e => ((Dictionary<string, object>)e)["name"] as string == "Copper"),
+                "copper bar");
         }
 
         [Fact]
@@ -111,15 +111,13 @@ namespace ValheimMCP.Tests
 
         private static Dictionary<string, object> Feed(string args) => Call("feed_station", "{" + args + "}");
 
-        // Collects once the station has made something, asking every 0.1 s.
-        private static void CollectWhenReady(string at)
-        {
-            GameHost.Until(() =>
-            {
-                System.Threading.Thread.Sleep(100);
-                return (string)Call("collect_station", "{" + at + "}")["stopped"] != "nothing_ready";
-            }, "nothing came out of " + at);
-        }
+        // Waits for what a station makes, asking every 0.1 s.
+        private static void UntilMade(Func<bool> made, string what) =>
+            GameHost.Until(() => { System.Threading.Thread.Sleep(100); return made(); }, "no " + what + " came out");
+
+        // Collects once the station has made something.
+        private static void CollectWhenReady(string at) =>
+            UntilMade(() => (string)Call("collect_station", "{" + at + "}")["stopped"] != "nothing_ready", "product at " + at);
 
         [Fact]
         public void FeedAndCollectTheOtherStations()
