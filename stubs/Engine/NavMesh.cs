@@ -77,6 +77,9 @@ namespace UnityEngine.AI
         // The search gives up after this many cells and answers the partial path toward the target, so an
         // unreachable target costs a bounded time on the main thread.
         private const int MaxExpanded = 16384;
+        // A failed query numbers at most this many nodes of a part, so a large grid is numbered over several queries
+        // rather than on one frame.
+        private const int FloodStep = 4096;
 
         private static readonly Dictionary<int, NavMeshBuildSettings> s_settings = new Dictionary<int, NavMeshBuildSettings>();
         // Raw surfaces per column, walkable surfaces per agent and column, and the part of its grid each node of an agent
@@ -84,6 +87,8 @@ namespace UnityEngine.AI
         private static readonly Dictionary<long, Surface[]> s_surfaces = new Dictionary<long, Surface[]>();
         private static readonly Dictionary<int, Dictionary<long, Surface[]>> s_walkable = new Dictionary<int, Dictionary<long, Surface[]>>();
         private static readonly Dictionary<int, Dictionary<Node, int>> s_parts = new Dictionary<int, Dictionary<Node, int>>();
+        // Each agent's flood under way: the nodes it has still to visit.
+        private static readonly Dictionary<int, Queue<Node>> s_floods = new Dictionary<int, Queue<Node>>();
         private static int s_cacheStamp = -1, s_nextPart;
         private static long s_cacheShape;
         private static readonly RaycastHit[] s_hits = new RaycastHit[64];
@@ -109,6 +114,7 @@ namespace UnityEngine.AI
             s_surfaces.Clear();
             s_walkable.Clear();
             s_parts.Clear();
+            s_floods.Clear();
             s_cacheStamp = -1;
         }
 
@@ -129,6 +135,7 @@ namespace UnityEngine.AI
             s_settings[settings.agentTypeID] = settings;
             s_walkable.Remove(settings.agentTypeID);
             s_parts.Remove(settings.agentTypeID);
+            s_floods.Remove(settings.agentTypeID);
         }
 
         // The layers that carry and block walking.
@@ -179,9 +186,9 @@ namespace UnityEngine.AI
             if (goalOnMesh && !NodeAt(agent, goal, out goalNode)) goalOnMesh = false;
             // Once the part of the grid the start lies in is known, a goal off the mesh or outside that part is out of
             // reach at once: the path goes to the node of the part nearest the target. Otherwise the search finds out,
-            // and a search that fails numbers the start's part for the queries after it.
+            // and each search that fails numbers more of the start's part for the queries after it.
             Dictionary<Node, int> parts = Parts(agent);
-            bool known = parts.TryGetValue(startNode, out int part);
+            bool known = parts.TryGetValue(startNode, out int part) && part != Flooding(agent, parts);
             bool toGoal = goalOnMesh;
             Vector3 aim = goalOnMesh ? goal : targetPosition;
             if (known && !(goalOnMesh && parts.TryGetValue(goalNode, out int goalPart) && goalPart == part))
@@ -241,6 +248,7 @@ namespace UnityEngine.AI
             s_surfaces.Clear();
             s_walkable.Clear();
             s_parts.Clear();
+            s_floods.Clear();
         }
 
         // Every upward-facing surface a ray straight down through the column's centre meets, highest first.
@@ -428,20 +436,29 @@ namespace UnityEngine.AI
             return parts;
         }
 
-        // Numbers the connected part of the grid that holds the node, flooding it.
+        // The part the agent's flood is still numbering (0 when none is under way).
+        private static int Flooding(NavMeshBuildSettings agent, Dictionary<Node, int> parts)
+        {
+            return s_floods.TryGetValue(agent.agentTypeID, out Queue<Node> queue) && queue.Count > 0 ? parts[queue.Peek()] : 0;
+        }
+
+        // Numbers the connected part of the grid that holds the node, flooding it FloodStep nodes a call; a flood under
+        // way goes on first.
         private static void Number(NavMeshBuildSettings agent, Node node, Dictionary<Node, int> parts)
         {
-            int part = ++s_nextPart;
-            Queue<Node> queue = new Queue<Node>();
-            parts[node] = part;
-            queue.Enqueue(node);
-            while (queue.Count > 0)
+            if (Flooding(agent, parts) == 0)
+            {
+                parts[node] = ++s_nextPart;
+                s_floods[agent.agentTypeID] = new Queue<Node>(new[] { node });
+            }
+            Queue<Node> queue = s_floods[agent.agentTypeID];
+            for (int visited = 0; queue.Count > 0 && visited < FloodStep; visited++)
             {
                 Node n = queue.Dequeue();
                 for (int dir = 0; dir < 8; dir++)
                 {
                     if (!Move(agent, n, dir, out Node m) || parts.ContainsKey(m)) continue;
-                    parts[m] = part;
+                    parts[m] = parts[n];
                     queue.Enqueue(m);
                 }
             }
