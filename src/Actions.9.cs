@@ -65,9 +65,10 @@ namespace ValheimMCP
             {
                 job.Started = true;
                 job.LastProgressPos = pos;
-                job.LastProgressMs = now;
                 // A walk that came with its own route keeps it.
                 if (job.Waypoints == null) Plan(job, pos, now);
+                // The time spent planning is not standing still.
+                job.LastProgressMs = job.Clock.ElapsedMilliseconds;
             }
             float d = DistanceXZ(pos, job.Target);
             // Nested walks keep NaN, which the status leaves out.
@@ -137,7 +138,7 @@ namespace ValheimMCP
             float before = job.ReplanDistance;
             Plan(job, pos, now);
             job.LastProgressPos = pos;
-            job.LastProgressMs = now;
+            job.LastProgressMs = job.Clock.ElapsedMilliseconds;
             return job.Path == null || job.Path.Full || job.ReplanDistance < before - ProgressStep;
         }
 
@@ -163,6 +164,8 @@ namespace ValheimMCP
             Player p = Player.m_localPlayer;
             if (p == null) { Finish(job, "not_in_game"); return; }
             if (p.IsDead()) { Finish(job, "dead"); return; }
+            // Every reply tells the stamina, the ones that stop before a swing too.
+            job.Stamina = p.GetStamina();
             if (job.Clock.ElapsedMilliseconds > job.TimeoutMs) { Finish(job, "timeout"); return; }
             ItemDrop.ItemData weapon = p.GetCurrentWeapon();
             if (weapon == null || !(job.Secondary ? weapon.HaveSecondaryAttack() : weapon.HavePrimaryAttack()))

@@ -47,6 +47,16 @@ namespace ValheimMCP.Tests
         }
 
         [Fact]
+        public void FirstWalkToTheShelterIsBlockedAtItsWall()
+        {
+            // A fresh world's first path toward the walled shelter is the navmesh's first failed search.
+            var r = Call("move_to", "{\"x\":20,\"z\":-20}");
+            Assert.Equal("blocked", r["stopped"]);
+            Assert.Equal("wood_wall", O(r, "blocker")["name"]);
+            Assert.True(PlayerAt().z < -14f, PlayerAt().ToString());
+        }
+
+        [Fact]
         public void Swing()
         {
             var r = Call("swing", "{\"count\":2}");
