@@ -287,12 +287,25 @@ namespace ValheimMCP
 
         // ------------------------------------------------------------ station status words --
         // The Blocked checks of a station job read these words; "Full" comes from the room InputRoom
-        // reckons, the fermenter's word from its own status.
+        // reckons, the smelter's other words from its fuel and what the player carries, the fermenter's
+        // word from its own status.
 
         static class SmelterAdd
         {
-            internal static string StatusOf(Smelter smelter, ZDO zdo, bool fuel) =>
-                InputRoom(smelter, zdo, fuel ? "fuel" : "ore") <= 0 ? "Full" : null;
+            // An ore queue that is full and has no fuel to burn will not go down: it needs more fuel. The ore
+            // input misses its requirements when the player carries nothing the smelter takes as ore. StatusOf
+            // is not told which item the job feeds, so that is all the state tells: beside ore it takes, a wrong
+            // item is still pressed (and refused with $msg_wrongitem), and with none, ore the player lacks reads
+            // as missing requirements rather than out_of_items.
+            internal static string StatusOf(Smelter smelter, ZDO zdo, bool fuel)
+            {
+                if (InputRoom(smelter, zdo, fuel ? "fuel" : "ore") <= 0)
+                    return !fuel && smelter.m_fuelItem != null && zdo.GetFloat(ZDOVars.s_fuel, 0f) <= 0f ? "Need more fuel" : "Full";
+                if (fuel) return null;
+                foreach (ItemDrop.ItemData item in Player.m_localPlayer.GetInventory().GetAllItems())
+                    if (TakesAsOre(smelter, Consume.PrefabName(item))) return null;
+                return "Missing requirements";
+            }
         }
 
         static class FermenterStation
