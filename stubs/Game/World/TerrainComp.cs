@@ -69,6 +69,10 @@ public class TerrainComp : MonoBehaviour
     {
         if (m_hmap == null) return;
         Heightmap hm = m_hmap;
+        // The operation is centred on the vertex nearest its position, as the level planner reads a strike.
+        hm.WorldToVertex(pos, out int vx, out int vz);
+        Vector3 vertex = hm.VertexPosition(vx, vz);
+        pos = new Vector3(vertex.x, pos.y, vertex.z);
         // Each step reads the surface the previous one left.
         if (settings.m_level)
         {
@@ -85,8 +89,9 @@ public class TerrainComp : MonoBehaviour
                 float cur = Height(x, z);
                 float target = pos.y + delta * w;
                 float step = delta * w;
-                // Towards the bump's height, by at most the bump's weight, never against its sign.
-                float next = delta >= 0f ? Math.Max(cur, Math.Min(target, cur + step)) : Math.Min(cur, Math.Max(target, cur + step));
+                // A raise goes towards the bump's height by at most the bump's weight; a dig (a negative delta) cuts
+                // down to its height whatever lies above it.
+                float next = delta >= 0f ? Math.Max(cur, Math.Min(target, cur + step)) : Math.Min(cur, target);
                 if (next != cur) SetHeight(i, x, z, next);
             });
             hm.Rebuild();
