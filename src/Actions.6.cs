@@ -474,6 +474,11 @@ namespace ValheimMCP
         #region Backpack transfer
 
         static readonly object Gate = new object();
+        /// <summary>
+        /// The top-level job, read and written under Gate because Begin and Await run on request
+        /// threads while Tick and Finish run on the game thread.
+        /// </summary>
+        static Job _current;
 
         /// <summary>
         /// A gui_open error built once and shared by every caller.
@@ -569,6 +574,14 @@ namespace ValheimMCP
         static Vector3 _aimDir = Vector3.down;
         static float _yaw = float.NaN;
         static int _anchorSnap = -1;
+        // The aim, snap and click values the placement hooks read; ClearPlantHooks resets them.
+        static Vector3 _aim, _snapTargetCenter, _preSnap, _placedPos;
+        static Quaternion _placedRot;
+        static Piece _snapTargetPiece;
+        static int _savedPlaceRotation, _savedManualSnapPoint;
+        static float _savedPlaceRotationDegrees;
+        static bool _hasAim, _noSnap, _hasSnapTarget, _pendingClick, _clickConsumed, _preSnapSet, _placedSet,
+            _inUpdatePlacement, _inPlacementGhost, _ghostYawSet, _ghostAnchorSet;
         /// <summary>
         /// A preallocated hit buffer shared by callers. Any query that uses it can hold at most 64
         /// hits.

@@ -5,8 +5,9 @@
  * Done last so the waiter reads a finished job. Tick runs once per frame after the main-thread
  * queue: a pending cancel first, then the human's own input for a job that watches it, then the
  * job's own tick by its type. StatusLine gives the HUD the running job's wording and, once, the
- * line that tells why it ended. Also here: the constants, text helpers and shared aim, snap and
- * click fields the job files read, the build report, the repair loop and the station status words.
+ * line that tells why it ended. Also here: the constants and text helpers the job files read, the
+ * build report, the repair loop and the station status words. The job, aim and snap state they all
+ * share is declared with the other shared statics in Actions.6.cs.
  */
 using System;
 using System.Collections.Generic;
@@ -19,6 +20,8 @@ namespace ValheimMCP
 {
     internal static partial class Actions
     {
+        #region Constants and helpers
+
         const string GuiOpenDetail = "close the inventory window first";
         const string NotLoadable = "This station is not loaded by load_station";
         /// <summary>The longest a walk toward a portal may take.</summary>
@@ -42,23 +45,9 @@ namespace ValheimMCP
         /// <summary>The most repair clicks one repair_items call makes.</summary>
         const int RepairClickLimit = 50;
 
-        /// <summary>
-        /// The top-level job, read and written under Gate because Begin and Await run on request
-        /// threads while Tick and Finish run on the game thread.
-        /// </summary>
-        static Job _current;
         static bool _cancelPending;
         static bool _humanInput;
         static string _endLine;
-
-        // The aim, snap and click values the placement hooks read; ClearPlantHooks resets them.
-        static Vector3 _aim, _snapTargetCenter, _preSnap, _placedPos;
-        static Quaternion _placedRot;
-        static Piece _snapTargetPiece;
-        static int _savedPlaceRotation, _savedManualSnapPoint;
-        static float _savedPlaceRotationDegrees;
-        static bool _hasAim, _noSnap, _hasSnapTarget, _pendingClick, _clickConsumed, _preSnapSet, _placedSet,
-            _inUpdatePlacement, _inPlacementGhost, _ghostYawSet, _ghostAnchorSet;
 
         static string Of => Lang.T(" of ", " de ");
         static string N(float v) => Containers.N(v);
@@ -66,7 +55,9 @@ namespace ValheimMCP
         static float DistanceXZ(Vector3 a, Vector3 b) => Utils.DistanceXZ(a, b);
         static string V(Vector3? v) => v.HasValue ? Containers.Vec(v.Value) : "null";
 
-        // ------------------------------------------------------------ lifecycle --
+        #endregion Constants and helpers
+
+        #region Lifecycle
 
         /// <summary>
         /// Makes the job the current one, unless another is running. A cancel or human input left
@@ -210,7 +201,9 @@ namespace ValheimMCP
             return walk != null && walk.Stopped == null ? walk : job;
         }
 
-        // ------------------------------------------------------------ helpers --
+        #endregion Lifecycle
+
+        #region Helpers
 
         /// <summary>
         /// Turns the player toward a point: on the ground plane, or with pitch straight from the eye
@@ -285,7 +278,9 @@ namespace ValheimMCP
             }
         }
 
-        // ------------------------------------------------------------ station status words --
+        #endregion Helpers
+
+        #region Station status words
         // The Blocked checks of a station job read these words; "Full" comes from the room InputRoom
         // reckons, the smelter's other words from its fuel and what the player carries, the fermenter's
         // word from its own status.
@@ -325,5 +320,7 @@ namespace ValheimMCP
             internal static string StatusOf(Fireplace fire, ZDO zdo, bool fuel) =>
                 InputRoom(fire, zdo, "fuel") <= 0 ? "Full" : null;
         }
+
+        #endregion Station status words
     }
 }

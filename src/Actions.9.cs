@@ -20,6 +20,8 @@ namespace ValheimMCP
 {
     internal static partial class Actions
     {
+        #region Walking
+
         /// <summary>Moving less than this on the ground plane does not count as progress.</summary>
         const float ProgressStep = 0.5f;
         /// <summary>Without progress for this long the walk counts as stuck; it jumps, then replans.</summary>
@@ -27,10 +29,6 @@ namespace ValheimMCP
         const int MaxReplans = 3;
         /// <summary>A waypoint closer than this on the ground plane is passed.</summary>
         const float WaypointReached = 0.5f;
-        /// <summary>How long a transfer waits for a container owner's answer to its open request.</summary>
-        const long OpenAnswerMs = 5000;
-
-        // ------------------------------------------------------------ walking --
 
         /// <summary>
         /// Walks the player to x, z. A given y is the height to arrive at, for a walk onto a raised
@@ -145,7 +143,9 @@ namespace ValheimMCP
             return job.Path == null || job.Path.Full || job.ReplanDistance < before - ProgressStep;
         }
 
-        // ------------------------------------------------------------ swinging --
+        #endregion Walking
+
+        #region Swinging
 
         /// <summary>
         /// Swings the weapon in hand count times, the secondary attack when asked. A yaw in degrees
@@ -186,7 +186,9 @@ namespace ValheimMCP
             if (job.Started >= job.Requested) Finish(job, "completed");
         }
 
-        // ------------------------------------------------------------ control input --
+        #endregion Swinging
+
+        #region Control input
 
         /// <summary>
         /// Holds attack, secondary or block for holdMs, or presses jump, crouch or dodge once;
@@ -249,7 +251,12 @@ namespace ValheimMCP
             }
         }
 
-        // ------------------------------------------------------------ item transfer --
+        #endregion Control input
+
+        #region Item transfer
+
+        /// <summary>How long a transfer waits for a container owner's answer to its open request.</summary>
+        const long OpenAnswerMs = 5000;
 
         /// <summary>
         /// Moves items from one side to the other: "player" or a container id from get_containers.
@@ -472,5 +479,7 @@ namespace ValheimMCP
                 TransferHeld.Clear();
             }
         }
+
+        #endregion Item transfer
     }
 }
