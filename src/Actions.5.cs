@@ -628,8 +628,8 @@ namespace ValheimMCP
                     action = new StationAction
                     {
                         Name = "empty", Part = smelter.m_emptyOreSwitch,
-                        Level = () => smelter.GetQueueSize(),
-                        Blocked = () => smelter.m_queued <= 0 ? "nothing_ready" : null
+                        Level = () => smelter.GetQueueSize() + zdo.GetInt(ZDOVars.s_spawnAmount),
+                        Blocked = () => smelter.m_queued <= 0 && zdo.GetInt(ZDOVars.s_spawnAmount) <= 0 ? "nothing_ready" : null
                     };
                 else if (job.Fuel)
                     action = new StationAction

@@ -32,8 +32,8 @@ namespace ValheimMCP
             if (item == null) return Json.Error("no item matching '" + query + "' in the inventory");
             if (!item.IsEquipable()) return Json.Error(Consume.PrefabName(item) + " cannot be equipped");
 
-            // Already where it should be: say so, do not toggle it again.
-            if (p.IsItemEquiped(item) == equip && !p.IsEquipActionQueued(item))
+            // Already where it should be, or a queued equip on its way there: say so, do not toggle it again.
+            if ((p.IsItemEquiped(item) || p.IsEquipActionQueued(item)) == equip)
                 return Body(p, item, true);
 
             if (p.InAttack() || p.InDodge()) return Json.Error("the player is attacking or dodging; try again");

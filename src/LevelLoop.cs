@@ -184,10 +184,10 @@ namespace ValheimMCP
                 foreach (var s in samples) if (s.Target) open++;
                 if (open == 0)
                 {
-                    // No terrain op left to plan: "completed", except when a blocked
+                    // No terrain op left to plan: "completed", except when a judged blocked
                     // sample is left outside the tolerance, which is not convergence.
                     bool blockedOpen = samples.Exists(
-                        s => s.Blocked != null && !(Math.Abs(s.H - s.Ty) <= s.Tol));
+                        s => !s.NoGoal && s.Blocked != null && !(Math.Abs(s.H - s.Ty) <= s.Tol));
                     stopped = blockedOpen ? "no_progress" : "completed";
                     if (blockedOpen) detail = "every sample left outside the tolerance is blocked (see notReached)";
                     break;

@@ -47,6 +47,10 @@ namespace ValheimMCP.Tests
             Assert.Equal(true, GameHost.Parse(GameHost.Call("equip_item", "{\"item\":\"Hammer\"}"))["equipped"]);
             Assert.Equal(false, GameHost.Parse(GameHost.Call("equip_item", "{\"item\":\"Hammer\",\"equip\":false}"))["equipped"]);
             Assert.Equal("Wood cannot be equipped", Error(GameHost.Call("equip_item", "{\"item\":\"Wood\"}")));
+            // An equip that takes time is pending; asking again keeps it pending instead of calling it off.
+            GameHost.OnMain(() => Player.m_localPlayer.GetInventory().GetAllItems().Find(i => i.m_shared.m_name == "$item_hammer").m_shared.m_equipDuration = 5f);
+            Assert.Equal(true, GameHost.Parse(GameHost.Call("equip_item", "{\"item\":\"Hammer\"}"))["pending"]);
+            Assert.Equal(true, GameHost.Parse(GameHost.Call("equip_item", "{\"item\":\"Hammer\"}"))["pending"]);
         }
 
         [Fact]

@@ -99,6 +99,10 @@ namespace ValheimMCP.Tests
             Assert.Equal("completed", r["stopped"]);
             Assert.Equal(2, Carried("CopperOre"));
             Assert.Equal("nothing_ready", GameHost.Parse(GameHost.Call("collect_station", "{" + AtSmelter + "}"))["stopped"]);
+            // Two bars ready with no ore queued: the empty switch hands them out.
+            GameHost.OnMain(() => { zdo.Set(ZDOVars.s_spawnOre, "Copper"); zdo.Set(ZDOVars.s_spawnAmount, 2); });
+            Assert.Equal("completed", GameHost.Parse(GameHost.Call("collect_station", "{" + AtSmelter + "}"))["stopped"]);
+            Assert.Equal(2, Carried("Copper"));
         }
 
         // The stations beside the smelter: the fermenter in the workbench's hut, and the oven, fire, beehive and

@@ -45,6 +45,8 @@ namespace ValheimMCP.Tests
             Assert.Equal(25.0, O(r, "after")["within"]);
             // A second measure sees the ground where the job left it.
             foreach (object y in Heights()) Assert.True((double)y <= 0.1, y.ToString());
+            // With a goal, only its vertex is judged: no ground past the world's edge at x 64 stops nothing.
+            Assert.Equal("completed", Call("level_area", "{\"x1\":60,\"z1\":-2,\"x2\":66,\"z2\":2,\"y\":0,\"goals\":[[61,0,0]]}")["stopped"]);
         }
 
         [Fact]
