@@ -4,7 +4,7 @@
  * thread through MainThreadDispatcher.RunBlocking; a tool that waits for game ticks itself runs on
  * the request thread, since wrapping it would have Pump wait for Pump. The reply goes out through an
  * IMcpTransport: one JSON body, a 202 for notifications, or a server-sent event stream when the
- * client accepts one. The tool catalogue is split over McpServer.2.cs and the files after it.
+ * client accepts one. The tool catalogue is split over the McpServer.*Tools.cs files.
  */
 using System;
 using System.Collections.Generic;

@@ -7,7 +7,7 @@
  * job's own tick by its type. StatusLine gives the HUD the running job's wording and, once, the
  * line that tells why it ended. Also here: the constants and text helpers the job files read, the
  * build report, the repair loop and the station status words. The job, aim and snap state they all
- * share is declared with the other shared statics in Actions.6.cs.
+ * share is declared with the other shared statics in Actions.StoreAndShared.cs.
  */
 using System;
 using System.Collections.Generic;
