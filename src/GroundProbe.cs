@@ -450,7 +450,7 @@ namespace ValheimMCP
                 // start a body height above the given y (or the player's), never below the column
                 Vector3 center = new Vector3(x, guessY + body.Height, z);
                 // with a column, reach 100 m below it; without one, 100 m
-                float castRange = hasColumn ? center.y - column + 100f : 100f;
+                float castRange = hasColumn ? center.y - column + GroundCastRange : GroundCastRange;
 
                 RaycastHit hit;
                 Vector3 at;
@@ -490,12 +490,12 @@ namespace ValheimMCP
                 float water = WaterDepth(reading);
                 // tar counts where it stands above both the water and the ground
                 float surface = Floating.GetLiquidLevel(reading, 1f, LiquidType.Water);
-                float liquid = Floating.GetLiquidLevel(reading, 1f, LiquidType.Tar);
+                float tarLevel = Floating.GetLiquidLevel(reading, 1f, LiquidType.Tar);
                 // Reasons are tested in order and the first one wins: tar, then water deeper than
                 // the swim depth less 0.4 m, then a slope over SlideDeg, then no room for the
                 // body. With a swim depth of 1.5, water over 1.1 m is unstandable.
                 string reason = null;
-                if (liquid > surface && liquid > ground)
+                if (tarLevel > surface && tarLevel > ground)
                     reason = "tar";
                 else if (water > Mathf.Max(0f, body.SwimDepth - 0.4f))
                     reason = "water";
@@ -623,14 +623,14 @@ namespace ValheimMCP
             if (col.GetComponentInParent<MineRock5>() != null || col.GetComponentInParent<MineRock>() != null) return "rock";
 
             // by what damages it: what the axe cannot touch but the pickaxe can is rock
-            Destructible piece = col.GetComponentInParent<Destructible>();
-            if (piece != null)
+            Destructible destructible = col.GetComponentInParent<Destructible>();
+            if (destructible != null)
             {
                 // a Destructible of the tree type is a tree
-                if (piece.m_destructibleType == DestructibleType.Tree) return "tree";
+                if (destructible.m_destructibleType == DestructibleType.Tree) return "tree";
                 // Rock by damage: the axe is immune or ignored, but the pickaxe is neither. Any
                 // other Destructible falls through to the terrain test.
-                HitData.DamageModifier chop = piece.m_damages.m_chop, pick = piece.m_damages.m_pickaxe;
+                HitData.DamageModifier chop = destructible.m_damages.m_chop, pick = destructible.m_damages.m_pickaxe;
                 if ((chop == HitData.DamageModifier.Immune || chop == HitData.DamageModifier.Ignore) &&
                     pick != HitData.DamageModifier.Immune && pick != HitData.DamageModifier.Ignore) return "rock";
             }

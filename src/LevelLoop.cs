@@ -15,7 +15,7 @@ using System.Collections.Generic;
 
 namespace ValheimMCP
 {
-    // Phase 4 convergence loop (level-area-spec.md "The convergence loop"): repeat
+    // The convergence loop: repeat
     // *sense -> plan -> effect* until every open vertex is within tolerance of y or
     // untouchable, bounded by ops/timeout. The sensor and the inventory hooks go through
     // ILevelWorld so CLI mode can fake the game.
@@ -120,7 +120,7 @@ namespace ValheimMCP
             // Baseline for Track, which adds each later measurement's rise or fall to Up and Down.
             _prevH = (float[])_g.H.Clone();
 
-            // One LevelSample per inner vertex (spec Phase 1.3: the border ring is
+            // One LevelSample per inner vertex (the border ring is
             // context, never part of the work domain).
             var samples = _o.Samples;
             for (int i = _g.InnerI0; i <= _g.InnerI1; i++)
@@ -137,7 +137,7 @@ namespace ValheimMCP
                     else if (!float.IsNaN(_g.Base[k]) &&
                              (_req.Y < _g.Base[k] - ClampDepth - _req.Tolerance ||
                               _req.Y > _g.Base[k] + ClampDepth + _req.Tolerance))
-                        s.Blocked = "clamp_8m"; // spec Phase 3, per-vertex clamp
+                        s.Blocked = "clamp_8m"; // per-vertex clamp
                     samples.Add(s);
                 }
 
@@ -147,7 +147,7 @@ namespace ValheimMCP
             // The seed gate: a vertex counts as at the target within this many metres.
             _seedEps = Math.Max(_eps, _req.Tolerance * 0.4f);
 
-            // goals[] (spec Phase 3): only the open vertex nearest each supplied goal
+            // goals[]: only the open vertex nearest each supplied goal
             // is judged.
             if (_req.Goals.Count > 0)
             {
@@ -193,7 +193,7 @@ namespace ValheimMCP
                     break;
                 }
                 // Progress means the area's total deviation from the target falls
-                // (spec Phase 4.6) -- not merely that some cell's residual changed.
+                // -- not merely that some cell's residual changed.
                 float left = 0f;
                 foreach (var s in samples)
                     if (s.Target) left += Math.Abs(s.H - s.Ty) - s.Tol;
@@ -309,7 +309,7 @@ namespace ValheimMCP
                 // A measurement error while settling is reported as not_in_game.
                 if (serr != null) { stopped = "not_in_game"; detail = serr; break; }
 
-                // Stalemate accounting for the accepted placements (spec Phase 4.6).
+                // Stalemate accounting for the accepted placements.
                 foreach (var o in ops)
                 {
                     // Only placed ops whose vertex lay inside 0.67 of the brush radius carry a
@@ -343,7 +343,7 @@ namespace ValheimMCP
             return _o;
         }
 
-        // spec Phase 3 step 5: border vertices above the tolerance band and explicit
+        // Border vertices above the tolerance band and explicit
         // protects get a minimum height; explicit protects snap to the nearest vertex.
         private void Protect(List<LevelSample> samples)
         {
@@ -385,16 +385,16 @@ namespace ValheimMCP
 
             // Pit mode: the pickaxe is asked for only, or most judged vertices start
             // more than 1 m above the target.
-            int macReadings = 0, natural = 0;
+            int judged = 0, wellAbove = 0;
             foreach (var s in samples)
             {
                 if (float.IsNaN(s.H0) || s.NoGoal) continue;
-                macReadings++;
-                if (s.H0 - _req.Y > 1f) natural++;
+                judged++;
+                if (s.H0 - _req.Y > 1f) wellAbove++;
             }
             // Pit mode always needs digging enabled, even when PickaxeOnly is set.
             _o.PitFloor = DigEnabled && (_req.PickaxeOnly ||
-                (macReadings > 0 && natural > macReadings * PitFloorShare));
+                (judged > 0 && wellAbove > judged * PitFloorShare));
 
             // A protected vertex above the target is graded against its own minimum
             // and never hoed.
@@ -462,12 +462,12 @@ namespace ValheimMCP
                     // the rim. With r 2, d 1, h 10.5 and seed 10 the result is 10.25, which bans
                     // the op if that cell's floor is 10.3.
                     float nh = h + (seedY - h) * (1f - d / r);
-                    if (nh < g.MinY[k] - MinProgressTotal) return true;
+                    if (nh < g.MinY[k] - 0.001f) return true;
                 }
             return false;
         }
 
-        // Phase 4.8 "measure after each pass".
+        // Measure after each pass.
         private string Remeasure()
         {
             // On error the tracking arrays and sample heights are left unchanged.
@@ -477,7 +477,7 @@ namespace ValheimMCP
             return null;
         }
 
-        // Spec Phase 4.7: net/down/up per vertex from *every* measurement; exported
+        // Net/down/up per vertex from *every* measurement; exported
         // samples are rounded from the unrounded track.
         private void Track()
         {
@@ -498,7 +498,7 @@ namespace ValheimMCP
         }
 
         // Reversal, protected, and trim accounting over the whole buffer (called once,
-        // after the final measurement); labels per spec Phase 3/4.7.
+        // after the final measurement).
         private void CountReversals()
         {
             for (int k = 0; k < _g.H.Length; k++)
@@ -519,7 +519,7 @@ namespace ValheimMCP
             }
         }
 
-        // Settle waiting (spec Phase 4.6): poll every 200 ms until two measurements
+        // Settle waiting: poll every 200 ms until two measurements
         // match, at least 400 ms have passed and, when anything was placed, a change
         // has been seen; gives up after 3000 ms.
         private string Settle(bool anyPlaced)
@@ -561,7 +561,7 @@ namespace ValheimMCP
             return true;
         }
 
-        // Target set (spec Phase 4.4): a vertex is actionable only while its own
+        // Target set: a vertex is actionable only while its own
         // |H - Ty| exceeds its tolerance; lowerOnly skips vertices that started below
         // the band and need filling, raiseOnly those that started above it and need cutting.
         public static void MarkTargets(List<LevelSample> samples, LevelAreaRequest req)
@@ -581,10 +581,10 @@ namespace ValheimMCP
             }
         }
 
-        // One plan()/effect() round (spec Phase 4.5): at most `budget` operations,
+        // One plan()/effect() round: at most `budget` operations,
         // worst error first, spacing >= 2*max(brush radii) + 0.5 between any two
-        // chosen positions. Level targets get a level op on a seed (spec Phase 4.2);
-        // deep fills get a raise op on a low spot (Phase 4.3). Vertices no op can serve
+        // chosen positions. Level targets get a level op on a seed;
+        // deep fills get a raise op on a low spot. Vertices no op can serve
         // are marked blocked with the reason.
         private List<LevelOp> ChooseOps(List<LevelSample> samples, int budget)
         {
@@ -596,7 +596,7 @@ namespace ValheimMCP
             float spacing = 2f * Math.Max(tools.LevelRadius, tools.RaiseRadius) + 0.5f;
 
             var open = samples.FindAll(s => s.Target);
-            // Planning order (spec Phase 4.5: worst error first).
+            // Planning order: worst error first.
             open.Sort((a, b) => Math.Abs(b.H - req.Y).CompareTo(Math.Abs(a.H - req.Y)));
             // Is there any ground at or above the target to seed a fill from?
             bool hasHigh = false;
@@ -622,7 +622,7 @@ namespace ValheimMCP
                     {
                         // The vertex stays a target with no op, which the summed-deviation check
                         // will eventually read as no progress.
-                        if (req.Mode == "lowerOnly") continue; // Phase 4.3
+                        if (req.Mode == "lowerOnly") continue;
                         if (!tools.RaiseCarried)
                         {
                             s.Blocked = "fill_needs_raise: no carried hoe offers raise_v2";
@@ -639,7 +639,7 @@ namespace ValheimMCP
                 }
                 else if (s.Stalls >= 2)
                 {
-                    // Spec Phase 4.6: two accepted cuts did not cover the vertex --
+                    // Two accepted cuts did not cover the vertex --
                     // blocked as "cut", never another seed.
                     s.Blocked = "cut_limit";
                     continue;
@@ -683,7 +683,7 @@ namespace ValheimMCP
             }
 
             // Nearest-neighbour walk order for the batch: minimises stand-to-stand
-            // travel (spec Phase 4.5). Order only; which ops are chosen is worst-first above.
+            // travel. Order only; which ops are chosen is worst-first above.
             if (ops.Count > 1 && _w.PlayerPos(out float hx, out _, out float hz))
             {
                 // Repeatedly takes the op nearest the previous stop. If the player's position is
@@ -741,7 +741,7 @@ namespace ValheimMCP
             {
                 int ci = c / _g.Nj, cj = c % _g.Nj;
                 float h = _g.H[c];
-                bool cons = false, illegal = false;
+                bool liftsVertex = false, illegal = false;
                 for (int i = Math.Max(0, ci - span); i <= Math.Min(_g.Ni - 1, ci + span); i++)
                     for (int j = Math.Max(0, cj - span); j <= Math.Min(_g.Nj - 1, cj + span); j++)
                     {
@@ -760,18 +760,18 @@ namespace ValheimMCP
                         // h 9.5, delta 0.5 and w 0.5, the bump reaches 9.75, so a cell at 9.6
                         // gains 0.15 and counts.
                         if (Math.Min(raised, before + _tools.RaiseDelta * w) - before < 0.01f) continue;
-                        if (k == _g.K(s.I, s.J)) cons = true;
+                        if (k == _g.K(s.I, s.J)) liftsVertex = true;
                         // Any lifted cell that started above y + tolerance makes the candidate
                         // unusable, even when it would also lift the vertex.
                         if (_g.H0[k] > want + _req.Tolerance) illegal = true;
                     }
                 if (illegal) reason = "raise_reversal: every raise point near it would lift ground that started above y";
-                else if (cons) { p = new P2(_g.X(ci), _g.Z(cj)); return true; }
+                else if (liftsVertex) { p = new P2(_g.X(ci), _g.Z(cj)); return true; }
             }
             return false;
         }
 
-        // Phase 4.2: the nearest grid cell at y (within the seed tolerance) or on the
+        // The nearest grid cell at y (within the seed tolerance) or on the
         // other side of y, skipping seeds that already failed; a cell across y is
         // refined by bisection toward the vertex.
         private bool FindSeed(LevelSample s, out P2 q, out float qy)
@@ -809,7 +809,7 @@ namespace ValheimMCP
             if (ok)
             {
                 q = new P2(ox, oz);
-                qy = g.H[bi * g.Nj + bj]; // at-y works at its own height (Phase 4.2)
+                qy = g.H[bi * g.Nj + bj]; // at-y works at its own height
                 return true;
             }
             float qx, qz, qh;
@@ -823,7 +823,7 @@ namespace ValheimMCP
             return Math.Abs(qy - y) <= _eps;
         }
 
-        // Spec Phase 4.2 bisection: at most 30 evaluations, stopping once the result
+        // Bisection: at most 30 evaluations, stopping once the result
         // is within a quarter of eps of y. Writes the best point found.
         public static void Bisect(Func<float, float, float> ground, float ax, float az,
             float bx, float bz, float y, float eps,
@@ -856,7 +856,7 @@ namespace ValheimMCP
         }
 
         // ------------------------------------------------------------------
-        // The pickaxe convergence loop (spec Phase 4.3/4.5).
+        // The pickaxe convergence loop.
         // ------------------------------------------------------------------
 
         // Which vertices the pickaxe owns this round: protected floor vertices above
@@ -926,8 +926,8 @@ namespace ValheimMCP
             foreach (var s in open)
             {
                 // A seed within 2 m counts, with 0.001 of float slack.
-                bool served = seeds.Exists(g =>
-                    Dist(_g.X(g / _g.Nj), _g.Z(g % _g.Nj), s.X, s.Z) <= 2.001f);
+                bool served = seeds.Exists(seed =>
+                    Dist(_g.X(seed / _g.Nj), _g.Z(seed % _g.Nj), s.X, s.Z) <= 2.001f);
                 if (served) continue;
                 int k = _g.K(s.I, s.J);
                 // A vertex that already had a goal is not counted twice.
@@ -974,9 +974,9 @@ namespace ValheimMCP
                     // The planner fills Collect with candidate plans, PitOrder chooses among them,
                     // and Collect is cleared afterwards.
                     q.Collect = new List<SwingPlan>();
-                    q.MaxAims = 12; // distinct stands probed per swing, not just the nearest
+                    q.MaxAims = PitOrder.MaxAims; // distinct stands probed per swing, not just the nearest
                     var greedy = _w.PlanSwing(q);
-                    plan = PitOrder.Pick(q, q.Collect, 750000) ?? greedy;
+                    plan = PitOrder.Pick(q, q.Collect, PitOrder.NodeBudget) ?? greedy;
                     q.Collect = null;
                     Log?.Invoke("  pit order: " + (plan == null ? "none" : (ReferenceEquals(plan, greedy) ? "greedy" : "searched")));
                 }
@@ -1020,7 +1020,7 @@ namespace ValheimMCP
                     {
                         q.Collect = new List<SwingPlan>();
                         var greedy = _w.PlanSwing(q);
-                        again = PitOrder.Pick(q, q.Collect, 750000) ?? greedy;
+                        again = PitOrder.Pick(q, q.Collect, PitOrder.NodeBudget) ?? greedy;
                         q.Collect = null;
                     }
                     else again = _w.PlanSwing(q);
@@ -1048,13 +1048,13 @@ namespace ValheimMCP
 
                 if (!Lowered(before, plan))
                 {
-                    // Miss accounting (spec Phase 4.3): mark the stand bad and retry;
+                    // Miss accounting: mark the stand bad and retry;
                     // repeated misses in a row stop the dig.
                     _o.Misses++;
                     noLow++;
                     // The stand recorded is the player's position at the time of the swing.
                     _badStands.Add(new[] { fromX, fromZ, plan.Yaw });
-                    if (noLow < MaxMisses) continue; // the spec's back-off-and-retry
+                    if (noLow < MaxMisses) continue; // back off and retry
                     detail = MaxMisses + " swings in a row changed no terrain near the planned hit (last: stand " +
                              fromX.ToString("0.##") + ", " + fromZ.ToString("0.##") + " yaw " + plan.Yaw.ToString("0") +
                              ", planned hit " + plan.HitX.ToString("0.##") + ", " + plan.HitY.ToString("0.##") + ", " + plan.HitZ.ToString("0.##") +

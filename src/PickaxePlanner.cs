@@ -89,7 +89,7 @@ namespace ValheimMCP
                 // rounding. An index of 0 is already at the front and -1 means none, so only a
                 // later index is moved.
                 int sk = order.FindIndex(k => q.Goals[k] <= q.Y + 0.0001f);
-                if (sk > 0) { int sb = order[sk]; order.RemoveAt(sk); order.Insert(0, sb); }
+                if (sk > 0) { int seed = order[sk]; order.RemoveAt(sk); order.Insert(0, seed); }
             }
 
             // A ring cell is aimed at through its non-ring neighbours.
@@ -98,7 +98,7 @@ namespace ValheimMCP
             {
                 // Cells are stored row-major with Nj per row, so k = i*Nj + j; with Nj 10, k 23 is
                 // row 2, column 3.
-                int hi = k / g.Nj, ki = k % g.Nj;
+                int ri = k / g.Nj, rj = k % g.Nj;
                 if (g.Ring == null || !g.Ring[k])
                 {
                     if (!scored.Contains(k)) scored.Add(k);
@@ -106,8 +106,8 @@ namespace ValheimMCP
                 }
                 // The 3x3 neighbourhood is clamped to the grid, so an edge ring cell yields fewer
                 // aims. Neighbours with no height are skipped.
-                for (int i = Math.Max(0, hi - 1); i <= Math.Min(g.Ni - 1, hi + 1); i++)
-                    for (int j = Math.Max(0, ki - 1); j <= Math.Min(g.Nj - 1, ki + 1); j++)
+                for (int i = Math.Max(0, ri - 1); i <= Math.Min(g.Ni - 1, ri + 1); i++)
+                    for (int j = Math.Max(0, rj - 1); j <= Math.Min(g.Nj - 1, rj + 1); j++)
                     {
                         int a = g.K(i, j);
                         if (!g.Ring[a] && !float.IsNaN(g.H[a]) && !scored.Contains(a)) scored.Add(a);
@@ -247,21 +247,21 @@ namespace ValheimMCP
         {
             TerrainGrid g = q.Grid;
             SwingSpec s = q.Spec;
-            int ci, ck;
-            g.Nearest(hx, hz, out ci, out ck);
+            int ci, cj;
+            g.Nearest(hx, hz, out ci, out cj);
             // R is the dig radius in cells; a 1.5 m radius on 0.5 m cells gives R 3, so cells up
             // to 3 cells away are tested.
             float R = s.DigRadius / g.Scale;
             int rc = (int)Math.Ceiling(R);
-            float match = 0f, out0 = 0f;
+            float match = 0f, penalty = 0f;
             bool seeds = false;
             var after = new Dictionary<int, float>();
             for (int i = ci - rc; i <= ci + rc; i++)
-                for (int j = ck - rc; j <= ck + rc; j++)
+                for (int j = cj - rc; j <= cj + rc; j++)
                 {
                     // dig() never lifts ground.
                     if (i < 0 || j < 0 || i >= g.Ni || j >= g.Nj) continue;
-                    float d = (float)Math.Sqrt((i - ci) * (i - ci) + (j - ck) * (j - ck));
+                    float d = (float)Math.Sqrt((i - ci) * (i - ci) + (j - cj) * (j - cj));
                     if (d > R) continue;
                     int k = g.K(i, j);
                     float cur = g.H[k];
@@ -273,7 +273,7 @@ namespace ValheimMCP
                     // A cell already at or below the new level is left as it is.
                     if (after0 >= cur) continue;
                     // A cell with a known Base is never dug more than 8 m below it.
-                    if (!float.IsNaN(g.Base[k])) after0 = Math.Max(after0, g.Base[k] - 8f);
+                    if (!float.IsNaN(g.Base[k])) after0 = Math.Max(after0, g.Base[k] - LevelLoop.ClampDepth);
                     // Changes under 5 mm are treated as no change.
                     if (cur - after0 < 0.005f) continue;
                     // Touching any cell whose original height H0 is already under the floor
@@ -290,17 +290,17 @@ namespace ValheimMCP
                     if (!float.IsNaN(tgt)) match += (Math.Max(0f, cur - tgt) - Math.Max(0f, after0 - tgt))
                         * (g.Ring != null && g.Ring[k] ? RingWeight : 1f);
                     else if (Overburden(g, q, i, j, cur)) match += (cur - Math.Max(after0, q.Y)) * OverburdenWeight;
-                    else if (!g.Inner(i, j)) out0 += (cur - after0) * OutsideWeight;
+                    else if (!g.Inner(i, j)) penalty += (cur - after0) * OutsideWeight;
                     // Inside the inner region only depth newly cut below Y - Tol is charged. A
                     // cell 0.2 above that line and cut to 0.3 below it is charged 0.3.
-                    if (g.Inner(i, j)) out0 += Math.Max(0f, q.Y - q.Tol - after0) - Math.Max(0f, q.Y - q.Tol - cur);
+                    if (g.Inner(i, j)) penalty += Math.Max(0f, q.Y - q.Tol - after0) - Math.Max(0f, q.Y - q.Tol - cur);
                     // Any changed cell reaching within Eps of the floor Y earns the seed bonus
                     // once.
                     if (q.SeedNeeded && after0 <= q.Y + q.Eps) seeds = true;
                 }
             // A swing that leaves an unfinished ring cell with nothing to stand on beside it is refused.
             if (g.Ring != null && StrandsRing(q, after)) return float.MinValue;
-            return match - out0 + (seeds ? SeedBonus : 0f);
+            return match - penalty + (seeds ? SeedBonus : 0f);
         }
 
         /// <summary>
@@ -316,9 +316,9 @@ namespace ValheimMCP
             var done = new HashSet<int>();
             foreach (KeyValuePair<int, float> kv in after)
             {
-                int ni = kv.Key / g.Nj, nk = kv.Key % g.Nj;
+                int ni = kv.Key / g.Nj, nj = kv.Key % g.Nj;
                 for (int i = Math.Max(0, ni - 1); i <= Math.Min(g.Ni - 1, ni + 1); i++)
-                    for (int j = Math.Max(0, nk - 1); j <= Math.Min(g.Nj - 1, nk + 1); j++)
+                    for (int j = Math.Max(0, nj - 1); j <= Math.Min(g.Nj - 1, nj + 1); j++)
                     {
                         int a = g.K(i, j);
                         if (!g.Ring[a] || float.IsNaN(q.Goals[a]) || !done.Add(a)) continue;
@@ -381,24 +381,24 @@ namespace ValheimMCP
             TerrainGrid g = q.Grid;
             if (g.MinY == null) return true;
             SwingSpec s = q.Spec;
-            int ci, ck;
-            g.Nearest(hx, hz, out ci, out ck);
+            int ci, cj;
+            g.Nearest(hx, hz, out ci, out cj);
             float half = 0.5f * g.Scale + 0.05f;
             float R = s.DigRadius / g.Scale;
             int rc = (int)Math.Ceiling(R);
             // Every cell the strike may be read as, not only the nearest one.
             for (int di = ci - 1; di <= ci + 1; di++)
-                for (int dk = ck - 1; dk <= ck + 1; dk++)
+                for (int dj = cj - 1; dj <= cj + 1; dj++)
                 {
-                    if (Math.Abs(hx - g.X(di)) > half || Math.Abs(hz - g.Z(dk)) > half) continue;
-                    if (di < 0 || dk < 0 || di >= g.Ni || dk >= g.Nj) return false;
+                    if (Math.Abs(hx - g.X(di)) > half || Math.Abs(hz - g.Z(dj)) > half) continue;
+                    if (di < 0 || dj < 0 || di >= g.Ni || dj >= g.Nj) return false;
                     for (int i = di - rc; i <= di + rc; i++)
-                        for (int j = dk - rc; j <= dk + rc; j++)
+                        for (int j = dj - rc; j <= dj + rc; j++)
                         {
                             if (i < 0 || j < 0 || i >= g.Ni || j >= g.Nj) continue;
                             int k = g.K(i, j);
                             if (float.IsNaN(g.MinY[k]) || float.IsNaN(g.H[k])) continue;
-                            float d = (float)Math.Sqrt((i - di) * (i - di) + (j - dk) * (j - dk));
+                            float d = (float)Math.Sqrt((i - di) * (i - di) + (j - dj) * (j - dj));
                             if (d > R) continue;
                             float fall = s.DigPower > 0f ? (float)Math.Pow(1.0 - d / R, s.DigPower) : 1f;
                             float after = hy + s.DigDelta * fall;
@@ -417,7 +417,7 @@ namespace ValheimMCP
         {
             // The search square is clamped to the grid and then trimmed to a 2 m circle; with 0.5
             // m cells, rc is 4.
-            int rc = (int)Math.Ceiling(2f / g.Scale);
+            int rc = (int)Math.Ceiling(OverburdenReach / g.Scale);
             for (int i2 = Math.Max(0, i - rc); i2 <= Math.Min(g.Ni - 1, i + rc); i2++)
                 for (int j2 = Math.Max(0, j - rc); j2 <= Math.Min(g.Nj - 1, j + rc); j2++)
                 {
@@ -425,7 +425,7 @@ namespace ValheimMCP
                     if (float.IsNaN(q.Goals[k]) || g.H[k] <= q.Goals[k]) continue;
                     float dist = (float)Math.Sqrt((i2 - i) * (i2 - i) + (j2 - j) * (j2 - j)) * g.Scale;
                     if (dist > OverburdenReach) continue;
-                    if (h > g.H[k] + OverburdenWeight) return true;
+                    if (h > g.H[k] + 0.3f) return true;
                 }
             return false;
         }
@@ -436,15 +436,15 @@ namespace ValheimMCP
             // Unlike Score and Dig, this sets every cell in reach to its dig level, including
             // cells the dig would raise and cells with no height. The setter receives these values
             // unfiltered.
-            int ci, ck;
-            g.Nearest(hx, hz, out ci, out ck);
+            int ci, cj;
+            g.Nearest(hx, hz, out ci, out cj);
             float R = spec.DigRadius / g.Scale;
             int rc = (int)Math.Ceiling(R);
             for (int i = ci - rc; i <= ci + rc; i++)
-                for (int j = ck - rc; j <= ck + rc; j++)
+                for (int j = cj - rc; j <= cj + rc; j++)
                 {
                     if (i < 0 || j < 0 || i >= g.Ni || j >= g.Nj) continue;
-                    float d = (float)Math.Sqrt((i - ci) * (i - ci) + (j - ck) * (j - ck));
+                    float d = (float)Math.Sqrt((i - ci) * (i - ci) + (j - cj) * (j - cj));
                     if (d > R) continue;
                     float fall = spec.DigPower > 0f ? (float)Math.Pow(1.0 - d / R, spec.DigPower) : 1f;
                     set(g.K(i, j), hy + spec.DigDelta * fall);

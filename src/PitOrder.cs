@@ -38,19 +38,19 @@ namespace ValheimMCP
                 if (float.IsNaN(goal) || h[k] <= goal + 0.0001f) continue;
                 v += h[k] - goal;
                 int i = k / g.Nj, j = k % g.Nj;
-                bool t = false;
+                bool reachable = false;
                 // The 3x3 search includes the cell itself but only inner-region cells. A neighbour
                 // counts if it stands at least PlanMargin above MinHitY and a dig from its own
                 // height changes something. Two cells each 0.4 m over goal, one of them stranded,
                 // give a value of 1000.8.
-                for (int a = Math.Max(g.InnerI0, i - 1); a <= Math.Min(g.InnerI1, i + 1) && !t; a++)
-                    for (int b = Math.Max(g.InnerJ0, j - 1); b <= Math.Min(g.InnerJ1, j + 1) && !t; b++)
+                for (int a = Math.Max(g.InnerI0, i - 1); a <= Math.Min(g.InnerI1, i + 1) && !reachable; a++)
+                    for (int b = Math.Max(g.InnerJ0, j - 1); b <= Math.Min(g.InnerJ1, j + 1) && !reachable; b++)
                     {
                         int o = g.K(a, b);
                         if (float.IsNaN(h[o]) || h[o] < q.MinHitY + PlanMargin) continue;
-                        if (Dig(q, h, o, h[o]) != null) t = true;
+                        if (Dig(q, h, o, h[o]) != null) reachable = true;
                     }
-                if (!t) v += DeadCost;
+                if (!reachable) v += DeadCost;
             }
             return v;
         }
@@ -76,9 +76,9 @@ namespace ValheimMCP
             candidates.Sort((a, b) => b.Score.CompareTo(a.Score));
             foreach (SwingPlan p in candidates)
             {
-                int ci, ck;
-                g.Nearest(p.HitX, p.HitZ, out ci, out ck);
-                int k = g.K(ci, ck);
+                int ci, cj;
+                g.Nearest(p.HitX, p.HitZ, out ci, out cj);
+                int k = g.K(ci, cj);
                 bool repeat = false;
                 for (int i = 0; i < order.Count; i++)
                     if (aim[i] == k && Math.Abs(struck[i] - p.HitY) < 0.03f) { repeat = true; break; }
@@ -96,11 +96,11 @@ namespace ValheimMCP
                 if (h0 == null) continue;
                 int left = nodeBudget - spent;
                 if (left <= 0) break;
-                int b;
+                int used;
                 // The remaining budget is split over the remaining swings: 750000 over 10 swings
                 // gives the first one 75000, and anything it leaves unspent flows to later swings.
-                float v = SearchFrom(q, h0, Math.Max(1, left / (order.Count - i)), out b);
-                spent += b;
+                float v = SearchFrom(q, h0, Math.Max(1, left / (order.Count - i)), out used);
+                spent += used;
                 // Ties keep the earlier, higher-scoring swing.
                 if (v < bestVal - 0.0001f) { bestVal = v; best = p; }
             }
@@ -108,10 +108,10 @@ namespace ValheimMCP
                           ", best leads to " + (best == null ? "none" : bestVal.ToString("0.00")) +
                           " in " + sw.ElapsedMilliseconds + " ms, " + spent + " digs");
             // A swing is taken only where it leaves less stone standing, and no more dead stone.
-            double bigDead = Math.Floor(v0 / DeadCost);
+            double deadBefore = Math.Floor(v0 / DeadCost);
             // The dead-cell count is read as Floor(value / DeadCost), so v0 1002.4 counts one.
             // bestVal must be at least 1 cm below v0 and must not count more dead cells.
-            if (best == null || !(bestVal < v0 - 0.01f) || Math.Floor(bestVal / DeadCost) > bigDead) return null;
+            if (best == null || !(bestVal < v0 - 0.01f) || Math.Floor(bestVal / DeadCost) > deadBefore) return null;
             return best;
         }
 
@@ -183,11 +183,11 @@ namespace ValheimMCP
         public static bool Legal(SwingQuery q, float hx, float hy, float hz)
         {
             TerrainGrid g = q.Grid;
-            int ci, ck;
-            g.Nearest(hx, hz, out ci, out ck);
+            int ci, cj;
+            g.Nearest(hx, hz, out ci, out cj);
             // The nearest cell to an off-grid strike can lie outside the grid.
-            if (ci < 0 || ck < 0 || ci >= g.Ni || ck >= g.Nj) return false;
-            return Dig(q, g.H, g.K(ci, ck), hy) != null;
+            if (ci < 0 || cj < 0 || ci >= g.Ni || cj >= g.Nj) return false;
+            return Dig(q, g.H, g.K(ci, cj), hy) != null;
         }
 
         /// <summary>
@@ -229,15 +229,15 @@ namespace ValheimMCP
                     int k = g.K(i2, j2);
                     if (float.IsNaN(h[k])) continue;
                     float fall = spec.DigPower > 0f ? (float)Math.Pow(1.0 - d / R, spec.DigPower) : 1f;
-                    float na = hy + spec.DigDelta * fall;
-                    if (!float.IsNaN(g.Base[k])) na = Math.Max(na, g.Base[k] - 8f);
-                    if (h[k] - na < 0.005f) continue;
-                    if (g.MinY != null && !float.IsNaN(g.MinY[k]) && na < g.MinY[k] - 0.001f) return null;
+                    float after = hy + spec.DigDelta * fall;
+                    if (!float.IsNaN(g.Base[k])) after = Math.Max(after, g.Base[k] - LevelLoop.ClampDepth);
+                    if (h[k] - after < 0.005f) continue;
+                    if (g.MinY != null && !float.IsNaN(g.MinY[k]) && after < g.MinY[k] - 0.001f) return null;
                     if (g.H0 != null && g.H0[k] < q.Y - q.Tol) return null;
                     // The copy is made on the first change, so null means nothing changed and h
                     // itself is never written.
                     if (o == null) o = (float[])h.Clone();
-                    o[k] = na;
+                    o[k] = after;
                 }
             return o;
         }

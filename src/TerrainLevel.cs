@@ -21,8 +21,7 @@ namespace ValheimMCP
     internal static class TerrainLevel
     {
         /// <summary>
-        /// Public limits for callers; within this class only MaxOpsCap is read, and Place uses it
-        /// as the floor of a build timeout in milliseconds.
+        /// Public limits for callers; none of them is read within this class.
         /// </summary>
         public const int MaxTimeoutMs = 600000;
         public const int DefaultMaxOps = 100;
@@ -381,16 +380,16 @@ namespace ValheimMCP
                     // shifts it by half the width into array space. For width 64, a point 3.4
                     // units east of the centre at scale 1 becomes vi = 3 + 32 = 35.
                     int vi = Mathf.FloorToInt((wp.x - compPos.x) / g.Scale + 0.5f) + width / 2;
-                    int k = Mathf.FloorToInt((wp.z - compPos.z) / g.Scale + 0.5f) + width / 2;
+                    int vj = Mathf.FloorToInt((wp.z - compPos.z) / g.Scale + 0.5f) + width / 2;
                     // The edit arrays hold (width + 1) vertices per row, so indices from 0 up to
                     // width inclusive are valid.
-                    if (vi < 0 || k < 0 || vi > width || k > width)
+                    if (vi < 0 || vj < 0 || vi > width || vj > width)
                     {
                         continue;
                     }
                     // Row-major index with a stride of width + 1. The extra length check still
                     // guards against a shorter array.
-                    int idx = k * (width + 1) + vi;
+                    int idx = vj * (width + 1) + vi;
                     if (idx >= level.Length)
                     {
                         continue;
@@ -400,7 +399,7 @@ namespace ValheimMCP
                     g.Smooth[p] = smooth[idx];
                     g.Level[p] = level[idx];
                     // The generated height: the measured one less the clamped edits.
-                    g.Base[p] = h - Mathf.Clamp(level[idx] + smooth[idx], -8f, 8f);
+                    g.Base[p] = h - Mathf.Clamp(level[idx] + smooth[idx], -LevelLoop.ClampDepth, LevelLoop.ClampDepth);
                 }
             }
             return true;
@@ -518,8 +517,8 @@ namespace ValheimMCP
                         }
                     }
                 }
-                GameObject something = it.m_shared.m_spawnOnHitTerrain;
-                TerrainOp hit = something != null ? something.GetComponentInChildren<TerrainOp>() : null;
+                GameObject hitSpawn = it.m_shared.m_spawnOnHitTerrain;
+                TerrainOp hit = hitSpawn != null ? hitSpawn.GetComponentInChildren<TerrainOp>() : null;
                 if (hit == null
                     || !hit.m_settings.m_raise
                     || hit.m_settings.m_raiseDelta >= 0f
@@ -679,7 +678,7 @@ namespace ValheimMCP
             float b = grid.Base[grid.K(s.I, s.J)];
             // Edits can move the ground at most 8 from the generated height. With Base 38 and a
             // goal of 25 the reachable floor is 30, and with a goal above 38 the ceiling is 46.
-            return y < b ? b - 8f : b + 8f;
+            return y < b ? b - LevelLoop.ClampDepth : b + LevelLoop.ClampDepth;
         }
 
         private static string Result(LevelAreaRequest req, TerrainGrid grid, LevelOutcome o, string before, string after,
@@ -715,7 +714,7 @@ namespace ValheimMCP
             sb.Append(",\"pitFloor\":").Append(o.PitFloor ? "true" : "false");
             // A pit floor is reported with a tolerance of at least 0.3, so a request tolerance of
             // 0.1 shows as 0.3 and 0.5 stays 0.5.
-            sb.Append(",\"floorTolerance\":").Append(o.PitFloor ? Containers.N(Math.Max(req.Tolerance, 0.3f)) : "null");
+            sb.Append(",\"floorTolerance\":").Append(o.PitFloor ? Containers.N(Math.Max(req.Tolerance, LevelLoop.FloorTolerance)) : "null");
             sb.Append(",\"protected\":{\"vertices\":").Append(Containers.N(o.ProtectedCount));
             sb.Append(",\"belowMin\":").Append(Containers.N(o.ProtectedLowered)).Append('}');
             sb.Append(",\"reversals\":").Append(Containers.N(o.Reversals));
@@ -969,7 +968,7 @@ namespace ValheimMCP
                     req.Targets.Add(new BuildTarget { X = op.X, Z = op.Z });
                 }
                 // Time for every op plus one stamina stall, within the caller's timeout.
-                req.TimeoutMs = Math.Max(MaxOpsCap, Math.Min(batch.Count * 8000 + StaminaStallMs, timeoutMs));
+                req.TimeoutMs = Math.Max(1000, Math.Min(batch.Count * 8000 + StaminaStallMs, timeoutMs));
                 // For 3 ops and a 60000 ms caller limit the timeout set above is 3 × 8000 + 15000
                 // = 39000 ms. A caller limit below 1000 ms is raised to 1000.
                 string body = Actions.Build(req);
@@ -1225,7 +1224,7 @@ namespace ValheimMCP
                 // The swing starts at the stand point raised by the attack height and shifted
                 // sideways by the attack offset, both in the yawed frame.
                 Vector3 pos = new Vector3(sx, feetY, sz) + Vector3.up * _s.Height + right * _s.Offset;
-                float num = _s.Angle / 2f;
+                float half = _s.Angle / 2f;
                 float range = _s.Range;
                 List<GameObject> hitList = new List<GameObject>();
                 List<Vector3> positions = new List<Vector3>();
@@ -1235,7 +1234,7 @@ namespace ValheimMCP
                 // Steps across the attack angle centred on the facing direction. A vertical sweep
                 // tilts the pitch, a horizontal one turns the yaw, and each step casts one ray or
                 // sphere.
-                for (float x = -num; x <= num; x += _s.StepDeg)
+                for (float x = -half; x <= half; x += _s.StepDeg)
                 {
                     Quaternion r = _s.Vertical ? Quaternion.Euler(x, 0f, 0f) : Quaternion.Euler(0f, -x, 0f);
                     Vector3 d = q * (r * Vector3.forward);
