@@ -32,20 +32,20 @@ namespace ValheimMCP
         /// </summary>
         private static void TickControl(ControlJob job)
         {
-            Player g = Player.m_localPlayer;
-            if (g == null) { Finish(job, "not_in_game"); return; }
-            if (g.IsDead()) { Finish(job, "dead"); return; }
+            Player p = Player.m_localPlayer;
+            if (p == null) { Finish(job, "not_in_game"); return; }
+            if (p.IsDead()) { Finish(job, "dead"); return; }
 
             // Overwritten on every tick, so the finished job carries the player's latest stamina
             // and crouch state.
-            job.Stamina = g.GetStamina();
-            job.Crouching = g.IsCrouching();
-            if (g.InAttack()) job.SawAttack = true;
-            if (g.InDodge()) job.SawDodge = true;
-            if (g.IsBlocking()) job.SawBlock = true;
+            job.Stamina = p.GetStamina();
+            job.Crouching = p.IsCrouching();
+            if (p.InAttack()) job.SawAttack = true;
+            if (p.InDodge()) job.SawDodge = true;
+            if (p.IsBlocking()) job.SawBlock = true;
             // Requires Frames above zero, so a player who was already in the air before any input
             // was injected is not counted as a jump.
-            if (!g.IsOnGround() && job.Frames > 0) job.SawJump = true;
+            if (!p.IsOnGround() && job.Frames > 0) job.SawJump = true;
 
             // The limit is the hold plus 2500 ms, so a 1000 ms hold gives up after 3500 ms. It is
             // checked after the observations, so this tick's state is still recorded.
@@ -125,12 +125,12 @@ namespace ValheimMCP
         {
             // Nothing is attempted unless a power is chosen and its cooldown has run out. Each
             // refusal returns its own error shape.
-            Player g = Player.m_localPlayer;
-            if (g == null) return Json.Error("not_in_game");
+            Player p = Player.m_localPlayer;
+            if (p == null) return Json.Error("not_in_game");
             StatusEffect effect; float cooldown;
             // Reports the selected power and its remaining cooldown. A null effect means no power
             // has been chosen.
-            g.GetGuardianPowerHUD(out effect, out cooldown);
+            p.GetGuardianPowerHUD(out effect, out cooldown);
             if (effect == null) return Json.Error("no guardian power chosen (pick one at a guardian stone with interact)");
             // The not_ready reply is a JSON object built by hand, so it can carry the power name
             // and the remaining cooldown beside the error.
@@ -138,7 +138,7 @@ namespace ValheimMCP
             // Game messages raised while the power starts are captured. EndCapture's result is
             // spliced in as-is, as the value of the messages field.
             Interaction.BeginCapture();
-            bool used = g.StartGuardianPower();
+            bool used = p.StartGuardianPower();
             string msgs = Interaction.EndCapture();
             // ok mirrors StartGuardianPower's return value, and the refused error is added only
             // when that value is false.
@@ -180,15 +180,15 @@ namespace ValheimMCP
         /// </summary>
         private static void TickCraft(CraftJob job)
         {
-            Player g = Player.m_localPlayer;
-            if (g == null) { FailCraft(job, "not_in_game", null); return; }
-            if (g.IsDead()) { FinishCraft(job, "dead"); return; }
+            Player p = Player.m_localPlayer;
+            if (p == null) { FailCraft(job, "not_in_game", null); return; }
+            if (p.IsDead()) { FinishCraft(job, "dead"); return; }
             if (job.Clock.ElapsedMilliseconds > job.TimeoutMs) { FinishCraft(job, "timeout"); return; }
 
             // The conflict is a visible inventory window with no station, or with a station other
             // than the resolved one. An open window at a station is allowed before the resolve,
             // because ResolveCraft then adopts it or checks it against the requested station.
-            CraftingStation win = CraftOptions.WindowStation(g);
+            CraftingStation win = CraftOptions.WindowStation(p);
             if (InventoryGui.IsVisible() && (win == null || (job.Resolved && win != job.Station))) {
                 // The player's window took our place.
                 if (!job.Resolved) { FailCraft(job, "gui_open", GuiOpenDetail); return; }
@@ -200,7 +200,7 @@ namespace ValheimMCP
                 // Set before ResolveCraft runs, so the resolve is tried only once even when it
                 // fails.
                 job.Resolved = true;
-                string rerr = ResolveCraft(job, g, win);
+                string rerr = ResolveCraft(job, p, win);
                 if (rerr != null) { job.Error = rerr;
                     // When ResolveCraft returns GuiOpenError, the job stops with gui_open. Any
                     // other resolve failure stops with error.
@@ -209,7 +209,7 @@ namespace ValheimMCP
             string busy;
             // Checked every tick, since the player can walk away mid-queue. Once something has
             // been crafted, this becomes a stop with a partial report rather than an error.
-            if (job.Station != null && !StationUsable(job.Station, g, out busy))
+            if (job.Station != null && !StationUsable(job.Station, p, out busy))
             {
                 if (job.Crafted == 0) FailCraft(job, "station_unusable", busy);
                 else FinishCraft(job, "station_unusable");
@@ -218,7 +218,7 @@ namespace ValheimMCP
 
             // TickPull returns false while moves are still planned or running, so no precheck or
             // craft starts until the pulls are done.
-            if (job.Pull && !TickPull(job, g)) return;
+            if (job.Pull && !TickPull(job, p)) return;
 
             // A negative WaitUntil means the next round has not been scheduled. The precheck
             // passes, the craft time is set, and the tick returns, so the craft happens on a later
@@ -228,7 +228,7 @@ namespace ValheimMCP
             {
                 // Re-checked every time: the queue runs against the inventory as it is now.
                 string fail; ItemDrop.ItemData copy;
-                fail = CraftPrecheck(job, g, out copy);
+                fail = CraftPrecheck(job, p, out copy);
                 if (fail != null) {
                     if (job.Crafted == 0) job.Error = fail;
                     // A failure before any craft is the job's error. A failure after at least one
@@ -241,7 +241,7 @@ namespace ValheimMCP
             // Reset so that the next round prechecks and waits again.
             job.WaitUntil = -1;
 
-            DoOneCraft(job, g);
+            DoOneCraft(job, p);
             // DoOneCraft may already have stopped the job. An upgrade is always a single round,
             // while crafting repeats until Crafted reaches Count.
             if (job.Stopped != null) return;
@@ -687,21 +687,21 @@ namespace ValheimMCP
             if (!st.m_canRepair) return Interaction.Err("unsupported", Interaction.PrefabOf(obj) + " cannot repair");
             string busy;
             if (!StationUsable(st, p, out busy)) return Interaction.Err("station_unusable", busy);
-            job.gui = InventoryGui.instance;
+            job.Gui = InventoryGui.instance;
             // Durability is snapshotted per item object, and only for items that use durability,
             // so the changes can be reported.
             var before = new Dictionary<ItemDrop.ItemData, float>();
             foreach (ItemDrop.ItemData it in p.GetInventory().GetAllItems())
                 if (it.m_shared.m_useDurability) before[it] = it.m_durability;
-            job.messages = new List<string>();
-            job.clicks = 0;
-            job.limited = false;
+            job.Messages = new List<string>();
+            job.Clicks = 0;
+            job.Limited = false;
             // The repair runs with the station swapped in. Afterwards, a set limited flag reports
             // click_limit instead of completed, and its messages list fills the messages array.
-            WithStation(p, st, job.go);
+            WithStation(p, st, job.Run);
             StringBuilder sb = new StringBuilder();
             sb.Append("{\"ok\":true,\"station\":").Append(Json.Str(Interaction.PrefabOf(obj)))
-              .Append(ResultState.StopJson("repair_items", job.limited ? "click_limit" : "completed")).Append(",\"repaired\":[");
+              .Append(ResultState.StopJson("repair_items", job.Limited ? "click_limit" : "completed")).Append(",\"repaired\":[");
             bool first = true;
             foreach (KeyValuePair<ItemDrop.ItemData, float> pair in before)
             {
@@ -726,7 +726,7 @@ namespace ValheimMCP
                 sb.Append(Json.Str(Consume.PrefabName(it)));
             }
             sb.Append("],\"messages\":[");
-            for (int i = 0; i < job.messages.Count; i++) { if (i > 0) sb.Append(','); sb.Append(Json.Str(job.messages[i])); }
+            for (int i = 0; i < job.Messages.Count; i++) { if (i > 0) sb.Append(','); sb.Append(Json.Str(job.Messages[i])); }
             return sb.Append("]}").ToString();
         }
 

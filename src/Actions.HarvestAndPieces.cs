@@ -163,7 +163,7 @@ namespace ValheimMCP
             else
             {
                 // the centre of the radius: the given origin, or else the player's position
-                Vector3 playerPos = float.IsNaN(req.X) ? p.transform.position : new Vector3(req.X, 0f, req.Z);
+                Vector3 center = float.IsNaN(req.X) ? p.transform.position : new Vector3(req.X, 0f, req.Z);
                 foreach (Pickable pk in UnityEngine.Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None))
                 {
                     ZNetView view = pk.GetComponentInParent<ZNetView>();
@@ -171,7 +171,7 @@ namespace ValheimMCP
                     // Pickables that are already picked are left out.
                     if (view == null || !view.IsValid() || pk.GetPicked()) continue;
                     Vector3 pos = pk.transform.position;
-                    if (DistanceXZ(pos, playerPos) > req.Radius) continue;
+                    if (DistanceXZ(pos, center) > req.Radius) continue;
                     string prefab = Interaction.PrefabOf(view.gameObject);
                     // Name matches as a case-insensitive substring of the prefab name, so "ab"
                     // matches a prefab named "xaby".
@@ -468,15 +468,15 @@ namespace ValheimMCP
                     if (PlayerGetBuildStamina.Invoke(p, null) is float cost) p.UseStamina(cost);
                     // The debt counter is raised only while it is below 20, and only for a build
                     // menu that has a skill.
-                    if (PlayerBuildPieces.GetValue(p) is PieceTable table2 && table2.m_skill != Skills.SkillType.None && BuildRemoveDebtRef(p) < 20)
+                    if (PlayerBuildPieces.GetValue(p) is PieceTable buildMenu && buildMenu.m_skill != Skills.SkillType.None && BuildRemoveDebtRef(p) < 20)
                     {
                         BuildRemoveDebtRef(p)++;
-                        if (table2.m_skill == Skills.SkillType.Crafting) Game.instance.IncrementPlayerStat((PlayerStatType)170, 1f);
+                        if (buildMenu.m_skill == Skills.SkillType.Crafting) Game.instance.IncrementPlayerStat((PlayerStatType)170, 1f);
                     }
                     // Durability drops by the tool's place durability times the game's durability
                     // rate, and only for tools that use durability.
-                    if (tool.m_shared.m_useDurability && PlayerGetPlaceDurability.Invoke(p, new object[] { tool }) is float wear2)
-                        tool.m_durability -= wear2 * Game.m_durabilityRate;
+                    if (tool.m_shared.m_useDurability && PlayerGetPlaceDurability.Invoke(p, new object[] { tool }) is float durabilityCost)
+                        tool.m_durability -= durabilityCost * Game.m_durabilityRate;
                     tool.m_shared.m_destroyEffect.Create(piecePos, Quaternion.identity, null, 1f, -1, p.GetZDOID());
                     if (job.Pickup)
                     {

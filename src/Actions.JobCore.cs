@@ -24,7 +24,7 @@ namespace ValheimMCP
 
         const string GuiOpenDetail = "close the inventory window first";
         const string NotLoadable = "This station is not loaded by load_station";
-        /// <summary>The longest a walk toward a portal may take.</summary>
+        /// <summary>The longest a level walk may take; the walk toward a portal takes it too.</summary>
         const int LevelWalkTimeoutMs = 30000;
         /// <summary>
         /// How close move_to stops when not told, and how far back along the aim the placement ray
@@ -260,20 +260,20 @@ namespace ValheimMCP
         /// </summary>
         sealed class RepairJob
         {
-            public InventoryGui gui;
-            public List<string> messages;
-            public int clicks;
-            public bool limited;
+            public InventoryGui Gui;
+            public List<string> Messages;
+            public int Clicks;
+            public bool Limited;
 
-            public void go()
+            public void Run()
             {
-                while (GuiHaveRepairableItems.Invoke(gui, null) is bool more && more)
+                while (GuiHaveRepairableItems.Invoke(Gui, null) is bool more && more)
                 {
-                    if (clicks >= RepairClickLimit) { limited = true; return; }
+                    if (Clicks >= RepairClickLimit) { Limited = true; return; }
                     Interaction.BeginCapture();
-                    try { GuiRepairOneItem.Invoke(gui, null); }
-                    finally { messages.AddRange(MiniJsonStrings(Interaction.EndCapture())); }
-                    clicks++;
+                    try { GuiRepairOneItem.Invoke(Gui, null); }
+                    finally { Messages.AddRange(MiniJsonStrings(Interaction.EndCapture())); }
+                    Clicks++;
                 }
             }
         }

@@ -289,7 +289,7 @@ namespace ValheimMCP
         static void TickTransfer(TransferJob t)
         {
             Player p = Player.m_localPlayer;
-            if (p == null || (UnityEngine.Object)Game.instance == null) { FailTransfer(t, "not_in_game", null); return; }
+            if (p == null || Game.instance == null) { FailTransfer(t, "not_in_game", null); return; }
             if (p.IsTeleporting()) { FailTransfer(t, "teleporting", "the player is teleporting"); return; }
             if (!t.Validated)
             {

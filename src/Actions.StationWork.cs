@@ -159,15 +159,15 @@ namespace ValheimMCP
 
             // A non-null result is the error code for the aim, and its message and detail go
             // straight into the failure reply.
-            string resolved = AimedInput(p, out var station, out var station_view, out var input, out string message, out string detail);
+            string resolved = AimedInput(p, out var station, out var stationView, out var input, out string message, out string detail);
             if (resolved != null)
                 return LoadError(resolved, message, detail);
             job.Station = station;
             // The id, prefab and name saved here are what AppendStation writes into every later
             // reply, error replies included.
-            job.Zdo = station_view.GetZDO();
-            job.StationId = Interaction.IdOf(station_view.gameObject);
-            job.StationPrefab = Interaction.PrefabOf(station_view.gameObject);
+            job.Zdo = stationView.GetZDO();
+            job.StationId = Interaction.IdOf(stationView.gameObject);
+            job.StationPrefab = Interaction.PrefabOf(stationView.gameObject);
             job.StationName = StationLoad.Localize(StationName(station));
             job.Input = input;
 
@@ -219,7 +219,7 @@ namespace ValheimMCP
             message = "Aim at a station input"; detail = null;
 
             // The character's hover object is what the crosshair is on.
-            GameObject hover = ((Humanoid)p).GetHoverObject();
+            GameObject hover = p.GetHoverObject();
             if (hover == null) { detail = "nothing under the crosshair"; return "not_aiming"; }
 
             // A smelter wins over a cooking station, and both win over a fire.
@@ -549,7 +549,7 @@ namespace ValheimMCP
             ItemDrop.ItemData hand = null;
             // A fixed fuel item wins. A collect job uses no item. Otherwise the requested item is
             // used, and when it is null the press is a plain use.
-            string item = step.FixedItem ?? (job.Collect ? (string)null : job.Item);
+            string item = step.FixedItem ?? (job.Collect ? null : job.Item);
             if (item != null)
             {
                 foreach (ItemDrop.ItemData data in p.GetInventory().GetAllItems())
@@ -580,8 +580,8 @@ namespace ValheimMCP
             finally
             {
                 // Messages the press produced are kept with the job, each once.
-                foreach (string stuck in MiniJsonStrings(Interaction.EndCapture()))
-                    if (!job.Messages.Contains(stuck)) job.Messages.Add(stuck);
+                foreach (string line in MiniJsonStrings(Interaction.EndCapture()))
+                    if (!job.Messages.Contains(line)) job.Messages.Add(line);
             }
             job.LastPress = Time.time;
 
@@ -596,7 +596,7 @@ namespace ValheimMCP
                     // Used is before minus after for each item. 5 wood before and 4 after records
                     // 1. An item that is gone counts as 0 after, and items gained are never
                     // recorded.
-                    int took = entry.Value - (after.TryGetValue(entry.Key, out int now2) ? now2 : 0);
+                    int took = entry.Value - (after.TryGetValue(entry.Key, out int remaining) ? remaining : 0);
                     if (took > 0) job.Used[entry.Key] = (job.Used.TryGetValue(entry.Key, out int old) ? old : 0) + took;
                 }
             }

@@ -22,7 +22,7 @@ namespace ValheimMCP
 {
     static partial class Actions
     {
-        #region Stations (crafting_stations.png)
+        #region Stations
 
         /// <summary>
         /// Renders a station job as one JSON object. When the job's Root object still exists, the
@@ -85,7 +85,7 @@ namespace ValheimMCP
 
         #endregion Stations
 
-        #region Store (storage.cs)
+        #region Store
 
         /// <summary>
         /// Entry point for storing. It queues a StoreJob and waits up to 60 s for it. If Begin
@@ -116,7 +116,7 @@ namespace ValheimMCP
         {
             // The error is set before Finish, so StoreItems returns this error instead of a body.
             Player p = Player.m_localPlayer;
-            if (p == null || (UnityEngine.Object)Game.instance == null)
+            if (p == null || Game.instance == null)
             {
                 job.Error = StoreError("not_in_game", "Not in game", null);
                 Finish(job, "not_in_game");
@@ -297,11 +297,11 @@ namespace ValheimMCP
             job.Plans = new List<StorePlan>();
             foreach (KeyValuePair<string, List<ItemDrop.ItemData>> pair in Storage.Carried(p.GetInventory(), names))
             {
-                string english = Storage.NameOf(pair.Value[0]);
+                string name = Storage.NameOf(pair.Value[0]);
                 job.Plans.Add(new StorePlan
                 {
-                    Item = pair.Key, Name = english,
-                    Targets = Storage.TargetsFor(cand, pair.Key, english)
+                    Item = pair.Key, Name = name,
+                    Targets = Storage.TargetsFor(cand, pair.Key, name)
                 });
             }
             // Null tells TickStore that resolving succeeded and the plans are ready.
@@ -535,7 +535,7 @@ namespace ValheimMCP
 
         #endregion Craft
 
-        #region Build & repair (building_repair.png)
+        #region Build & repair
 
         /// <summary>
         /// Handles to private Player and Character build state, bound once by name.
@@ -588,9 +588,9 @@ namespace ValheimMCP
         /// </summary>
         static readonly RaycastHit[] RayHits = new RaycastHit[64];
 
-        #endregion Build & repair (building_repair.png)
+        #endregion Build & repair
 
-        #region Portal (exploration.png)
+        #region Portal
 
         /// <summary>
         /// A reflection handle to TeleportWorld's private TargetFound method.
@@ -600,7 +600,7 @@ namespace ValheimMCP
 
         #endregion Portal
 
-        #region Station take-out & feed (crafting_stations.png)
+        #region Station take-out & feed
 
         /// <summary>
         /// Reflection handles to the private level and status queries of the cooking station,
@@ -616,7 +616,7 @@ namespace ValheimMCP
         static readonly MethodInfo FermenterGetStatus =
             AccessTools.Method(typeof(Fermenter), "GetStatus");
 
-        #endregion Station take-out & feed (crafting_stations.png)
+        #endregion Station take-out & feed
 
         #region Jobs
 

@@ -804,7 +804,7 @@ namespace ValheimMCP
                 job.Walk.Waypoints = lp.Waypoints;
                 job.Walk.Path = lp;
                 job.Walk.Levels = true;
-                job.Walk.TimeoutMs = (int)Math.Min(30000, budget);
+                job.Walk.TimeoutMs = (int)Math.Min(LevelWalkTimeoutMs, budget);
                 job.LevelWalk = true;
             }
             // Stamping the step start gives the walk its own start time in the job's timers.

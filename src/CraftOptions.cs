@@ -87,17 +87,17 @@ namespace ValheimMCP {
             CraftingStation st, List<Container> sources, Dictionary<string, int> stored) {
             var list = new List<CraftNeed>();
             Inventory inv = p.GetInventory();
-            foreach (Piece.Requirement claim in recipe.m_resources) {
-                if (claim.m_resItem == null) continue;
+            foreach (Piece.Requirement req in recipe.m_resources) {
+                if (req.m_resItem == null) continue;
                 // With a station, only requirements whose upgrader flag matches the station's
                 // m_upgrader are kept. With no station, only the non-upgrader ones.
-                if (st != null ? st.m_upgrader != claim.m_upgraderResource : claim.m_upgraderResource) continue;
-                ItemDrop.ItemData.SharedData shared = claim.m_resItem.m_itemData.m_shared;
+                if (st != null ? st.m_upgrader != req.m_upgraderResource : req.m_upgraderResource) continue;
+                ItemDrop.ItemData.SharedData shared = req.m_resItem.m_itemData.m_shared;
                 int inventory = 0;
                 // This is the largest count at any single quality, not the sum. For example, 3 at
                 // quality 1 and 2 at quality 2 gives 3.
                 for (int q = 1; q <= shared.m_maxQuality; ++q) inventory = Math.Max(inventory, inv.CountItems(shared.m_name, q, true));
-                string item = claim.m_resItem.gameObject.name;
+                string item = req.m_resItem.gameObject.name;
                 int value;
                 // stored is keyed by prefab name and shared across all recipes in one Rows call,
                 // so each ingredient's containers are counted once. Null containers and containers
@@ -108,7 +108,7 @@ namespace ValheimMCP {
                         if (c != null && c.GetInventory() != null) value += StationLoad.CountOf(c.GetInventory(), item);
                     stored[item] = value;
                 }
-                list.Add(new CraftNeed { Item = item, PerCraft = claim.GetAmount(quality), Inventory = inventory, Containers = value });
+                list.Add(new CraftNeed { Item = item, PerCraft = req.GetAmount(quality), Inventory = inventory, Containers = value });
             }
             return list;
         }
@@ -130,7 +130,7 @@ namespace ValheimMCP {
             var stored = new Dictionary<string, int>(StringComparer.Ordinal);
             // When crafting is free, no needs are computed: every recipe gets Unbounded crafts and
             // multi is true.
-            bool buildFree = NoCost(p);
+            bool craftFree = NoCost(p);
             // Read separately because WindowCanCraft must honour only the world key, not the
             // no-cost cheat.
             bool noCraftCost = ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoCraftCost);
@@ -142,8 +142,8 @@ namespace ValheimMCP {
                 if (recipe.m_noCraftOnlyUpgrade) continue;
                 // Recipes that fail the player's station requirement at quality 1 are dropped.
                 if (!p.RequiredCraftingStation(recipe, 1, true)) continue;
-                List<CraftNeed> needs = buildFree ? null : Needs(p, recipe, 1, st, sources, stored);
-                int craftable = buildFree ? CraftOptionsCore.Unbounded : CraftOptionsCore.MaxCrafts(needs, recipe.m_requireOnlyOneIngredient);
+                List<CraftNeed> needs = craftFree ? null : Needs(p, recipe, 1, st, sources, stored);
+                int craftable = craftFree ? CraftOptionsCore.Unbounded : CraftOptionsCore.MaxCrafts(needs, recipe.m_requireOnlyOneIngredient);
                 // Unlike the window, recipes that cannot be made even once are left out.
                 if (craftable < 1) continue;
                 // Index keeps the original position for the final tie-break. WindowCanCraft uses
@@ -151,7 +151,7 @@ namespace ValheimMCP {
                 // cover the cost, and that changes the sort.
                 rows.Add(new Row {
                     Recipe = recipe, Craftable = craftable, Index = i,
-                    Multi = buildFree || CraftOptionsCore.MultiAffordable(needs, recipe.m_requireOnlyOneIngredient, factor),
+                    Multi = craftFree || CraftOptionsCore.MultiAffordable(needs, recipe.m_requireOnlyOneIngredient, factor),
                     WindowCanCraft = p.HaveRequirements(recipe, false, 1, 1) || noCraftCost
                 });
             }
@@ -263,7 +263,7 @@ namespace ValheimMCP {
                 // In anyOne mode, earlier ingredients take as many crafts as they can cover. For
                 // example, with 4 crafts and A at 1 per craft, 1 held and 2 stored, A fills 3
                 // crafts and pulls 2, and the next ingredient covers the last one.
-                int fill = (int)Math.Min((long)left, ((long)need.Inventory + need.Containers) / need.PerCraft);
+                int fill = (int)Math.Min(left, ((long)need.Inventory + need.Containers) / need.PerCraft);
                 pulls[i] = Missing(need, fill);
                 left -= fill;
             }
@@ -294,8 +294,8 @@ namespace ValheimMCP {
             if (n.PerCraft <= 0 || crafts <= 0) return 0;
             // Shortfall after the inventory, clamped between 0 and what the containers hold. For
             // example, 3 per craft × 4 crafts − 5 held = 7, but with 6 stored it returns 6.
-            long stock = (long)n.PerCraft * crafts - n.Inventory;
-            return (int)Math.Max(0L, Math.Min(stock, n.Containers));
+            long shortfall = (long)n.PerCraft * crafts - n.Inventory;
+            return (int)Math.Max(0L, Math.Min(shortfall, n.Containers));
         }
     }
 }

@@ -67,7 +67,7 @@ namespace ValheimMCP
                 Vector3 tp = target.transform.position;
                 // Example: reach 2 puts the item 2 × 0.6 = 1.2 units from the creature. With the
                 // creature at (0,0) and the player at (10,0), the spot is (1.2,0).
-                float consumeRange = target.GetComponent<MonsterAI>()?.m_consumeRange ?? 2f;
+                float consumeRange = target.GetComponent<MonsterAI>()?.m_consumeRange ?? DefaultConsumeRange;
                 Vector3 toPlayer = p.transform.position - tp;
                 toPlayer.y = 0f;
                 // When the player stands on the creature's spot there is no direction to use, so
@@ -138,12 +138,12 @@ namespace ValheimMCP
         private static string FindCreature(string id, out Character c)
         {
             c = null;
-            string[] p = id.Split(':');
+            string[] parts = id.Split(':');
             long userID; uint zid;
             // Example: "123:456" gives userID 123 and id 456. NumberStyles.None rejects a sign or
             // spaces in the second part.
-            if (p.Length != 2 || !long.TryParse(p[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out userID)
-                || !uint.TryParse(p[1], NumberStyles.None, CultureInfo.InvariantCulture, out zid))
+            if (parts.Length != 2 || !long.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out userID)
+                || !uint.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out zid))
                 return "target must look like '<userID>:<id>', as in get_nearby";
             ZDO zdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(new ZDOID(userID, zid)) : null;
             // Only objects that currently exist in the scene and carry a Character are found.

@@ -111,10 +111,10 @@ namespace ValheimMCP
 
             Vector3 pos = p.transform.position;
             CraftingStation here = null, near = null;
-            // The starting values of bestD, nearD, heldOk and nearOk are never compared, because
+            // The starting values of bestD, nearD, hereOk and nearOk are never compared, because
             // Better takes the first candidate whenever here or near is still null.
             float bestD = float.MaxValue, nearD = float.MaxValue;
-            bool heldOk = false, nearOk = false;
+            bool hereOk = false, nearOk = false;
 
             foreach (CraftingStation st in stations)
             {
@@ -127,8 +127,8 @@ namespace ValheimMCP
                 // Ranked by level rather than distance: a level-1 stone cutter
                 // 2 m away would otherwise hide the level-2 forge 10 m away,
                 // which is the one the agent can act on.
-                if (st.InUseDistance(p) && Better(ok, d, heldOk, bestD, here != null))
-                    { here = st; bestD = d; heldOk = ok; }
+                if (st.InUseDistance(p) && Better(ok, d, hereOk, bestD, here != null))
+                    { here = st; bestD = d; hereOk = ok; }
                 // Near uses only distance and ranking, not InUseDistance, so it can name a station
                 // the player still has to walk to.
                 if (d <= NearestRange && Better(ok, d, nearOk, nearD, near != null))

@@ -184,11 +184,11 @@ namespace ValheimMCP
             {
                 // Only whole uses count. Durability 50 with PerUse 0.5 gives 100, 50 with 3 gives
                 // 16, and a negative durability counts as 0 and gives 0.
-                int left1 = UnityEngine.Mathf.FloorToInt(UnityEngine.Mathf.Max(0, durability) / use.PerUse);
-                left = Containers.N(left1);
-                if (lowLeft < 0 || left1 < lowLeft)
+                int usesLeft = UnityEngine.Mathf.FloorToInt(UnityEngine.Mathf.Max(0, durability) / use.PerUse);
+                left = Containers.N(usesLeft);
+                if (lowLeft < 0 || usesLeft < lowLeft)
                 {
-                    lowLeft = left1;
+                    lowLeft = usesLeft;
                     lowPrefab = prefab;
                     lowKind = kind;
                 }
