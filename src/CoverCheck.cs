@@ -176,8 +176,8 @@ namespace ValheimMCP {
             };
             var sides = new List<(int count, string json)>();
             foreach (var (label, fwd) in ring) {
-                var step = new StringBuilder();
-                int at = 0;
+                var points = new StringBuilder();
+                int count = 0;
                 for (int i = 0; i < Rays.Length; i++) {
                     if (hits[i]) continue;
                     // Normalizing makes each dot product the cosine between the ray and a side's
@@ -194,19 +194,18 @@ namespace ValheimMCP {
                     // it. Ties go to all the tied sides: NE is listed under both E and N, and
                     // NE-up under E, N and roof. The closes counts can therefore add up to more
                     // than the open rays.
-                    bool beyond = true;
+                    bool mostAligned = true;
                     foreach (var (_, f) in ring) {
-                        float v = Vector3.Dot(d, f);
-                        if (f != fwd && v > dot + 0.001f) beyond = false;
+                        if (f != fwd && Vector3.Dot(d, f) > dot + 0.001f) mostAligned = false;
                     }
-                    if (!beyond) continue;
-                    if (at++ > 0) step.Append(',');
-                    step.Append("{\"ray\":").Append(Json.Str(Label(Rays[i])))
+                    if (!mostAligned) continue;
+                    if (count++ > 0) points.Append(',');
+                    points.Append("{\"ray\":").Append(Json.Str(Label(Rays[i])))
                         .Append(",\"at\":").Append(V(p + d * dist)).Append('}');
                 }
-                if (at == 0) continue;
-                sides.Add((at, "{\"side\":" + Json.Str(label) + ",\"closes\":" + at
-                    + ",\"points\":[" + step + "]}"));
+                if (count == 0) continue;
+                sides.Add((count, "{\"side\":" + Json.Str(label) + ",\"closes\":" + count
+                    + ",\"points\":[" + points + "]}"));
             }
             // Largest count first.
             sides.Sort((a, b) => b.count.CompareTo(a.count));

@@ -506,12 +506,12 @@ namespace ValheimMCP
             sb.Append("{\"ok\":true,\"radius\":").Append(N(radius));
             // What the client is actually streaming, measured in the
             // horizontal plane.
-            var netScene = ZNet.instance;
+            var znet = ZNet.instance;
             // When ZNet.instance is absent, loadedRadius is left out of the object entirely.
-            if (netScene != null)
+            if (znet != null)
             {
-                var simulation = netScene.GetSyncedSimulationDistance();
-                var refPos = netScene.GetReferencePosition();
+                var simulation = znet.GetSyncedSimulationDistance();
+                var refPos = znet.GetReferencePosition();
                 // Passes the horizontal x and z of the player and of the reference position, the
                 // near simulation distance, the classic flag and the requested radius.
                 sb.Append(",\"loadedRadius\":").Append(N(

@@ -5,7 +5,7 @@
  */
 namespace ValheimMCP
 {
-    // Reach for Interactable.Interact/UseItem (#279): the eye to the nearest enabled collider
+    // Reach for Interactable.Interact/UseItem: the eye to the nearest enabled collider
     // against Player.m_maxInteractDistance plus the Hoverable's own offset — a piece declares
     // a different access distance through it.
     //

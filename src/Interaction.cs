@@ -17,7 +17,7 @@ using HarmonyLib;
 
 namespace ValheimMCP
 {
-    // Driving the world item by item (#265). The five-operation vocabulary #256 settled: hover
+    // Driving the world item by item. The five-operation vocabulary: hover
     // and interact with objects, open and transfer between containers, use items, operate
     // custom interfaces, inspect each item's numbers. This file is the first of them:
     // objects, by id or at a point.
@@ -199,12 +199,12 @@ namespace ValheimMCP
             if (err != null) return err;
             err = PickInteractable(go, part, out var target);
             if (err != null) return err;
-            var u = ((MonoBehaviour)target).gameObject;
+            var targetObject = ((MonoBehaviour)target).gameObject;
             // Refused runs before Guard, so an object with its own tool gets the pointer to that
             // tool even when it is out of reach or the player is busy.
             var refused = Refused(target, alt);
             if (refused != null) return Err("use_other_tool", refused);
-            err = Guard(p, u);
+            err = Guard(p, targetObject);
             if (err != null) return err;
 
             // With useItem set, the first inventory item for which Consume.Matches holds is used,
@@ -250,7 +250,7 @@ namespace ValheimMCP
                 .Append(",\"item\":").Append(Json.Str(candidate != null ? Consume.PrefabName(candidate) : null))
                 .Append(",\"accepted\":").Append(accepted ? "true" : "false")
                 .Append(",\"messages\":").Append(captured)
-                .Append(",\"hover\":").Append(Json.Str(go != null ? NearbyState.Hover(u) : null))
+                .Append(",\"hover\":").Append(Json.Str(go != null ? NearbyState.Hover(targetObject) : null))
                 .Append('}');
             return sb.ToString();
         }
@@ -361,7 +361,7 @@ namespace ValheimMCP
             }
         }
 
-        // Write a portal's display text (#208): the game's own text path —
+        // Write a portal's display text: the game's own text path —
         // TeleportWorld.SetText stores the name and RPC_UpdateText applies it to the map of
         // every client near the portal. Constraints mirror the portal's own dialog: inside
         // someone's ward only that Ward's allowed users change it.

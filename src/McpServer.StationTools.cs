@@ -67,8 +67,7 @@ namespace ValheimMCP
                 a =>
                 {
                     bool all = Bool(a, "all", false);
-                    List<string> items = Strings(a, "items", !all);
-                    return Actions.StoreItems(items, all);
+                    return Actions.StoreItems(Strings(a, "items", !all), all);
                 });
             M("store_targets", "For each storable item carried: how many, and the nearby container store_items would put it in, with its room.",
                 Schema(), a => Storage.StoreTargets());

@@ -123,17 +123,17 @@ namespace ValheimMCP
             results.Append("{\"ok\":true,\"results\":[");
             for (int i = 0; i < edits.Count; i++)
             {
-                string first = Apply(edits[i], player);
+                string reply = Apply(edits[i], player);
                 // Success is read from the prefix of the reply Apply builds after a write, so
                 // every other reply counts as failed.
-                if (first.StartsWith("{\"ok\":true"))
+                if (reply.StartsWith("{\"ok\":true"))
                     written++;
                 if (i > 0)
                     results.Append(',');
                 results.Append("{\"index\":").Append(Containers.N(i));
                 // Drops the leading brace of the entry's reply so its fields follow index inside
                 // one object. At i = 2, {"ok":false,...} becomes {"index":2,"ok":false,...}.
-                results.Append(',').Append(first, 1, first.Length - 1);
+                results.Append(',').Append(reply, 1, reply.Length - 1);
             }
             results.Append("],\"written\":").Append(Containers.N(written))
                 .Append(",\"failed\":").Append(Containers.N(edits.Count - written)).Append('}');

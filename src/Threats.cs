@@ -102,7 +102,7 @@ namespace ValheimMCP
             rows.Sort((a, b) => a.Distance.CompareTo(b.Distance));
 
             float now = Time.time;
-            bool hitByMe = _hitPlayer == player;
+            bool hitRecorded = _hitPlayer == player;
             bool targeted = player.IsTargeted();
             // Example: a creature hit at 100 s counts as under attack at 105 s but not at 111 s,
             // unless the player is still targeted.
@@ -120,7 +120,7 @@ namespace ValheimMCP
                 .Append(",\"nearestDistance\":").Append(rows.Count > 0 ? Containers.N(rows[0].Distance) : "null")
                 .Append(",\"lastDamage\":");
             // lastDamage is null until a hit has been recorded on the current player object.
-            if (!hitByMe)
+            if (!hitRecorded)
                 sb.Append("null");
             else
                 sb.Append("{\"secondsAgo\":").Append(Containers.N(now - _hitTime))
