@@ -69,7 +69,7 @@ namespace ValheimMCP
     }
 
     /// <summary>
-    /// Pure rules of modify_navmesh_cuts. Kept free of Unity types.
+    /// Pure rules of the safe-spot wall cut. Kept free of Unity types.
     /// </summary>
     internal static class CutRules
     {
@@ -170,7 +170,7 @@ namespace ValheimMCP
     }
 
     /// <summary>
-    /// Pure geometry for modify_navmesh_cuts' checks, in world XZ meters (Y is height).
+    /// Pure geometry for the safe-spot wall cut's checks, in world XZ meters (Y is height).
     /// Unity-free.
     /// </summary>
     internal static class CutGuard

@@ -607,15 +607,15 @@ namespace ValheimMCP
             // reached, or when re-walking a chosen leg fails.
             List<LadderLinks> ladders = FindLadders(r.From, r.To);
             // Maps a node index to its position; it reads ladders only for indices 2 and up.
-            Vector3 Pt(int ax)
+            Vector3 Pt(int node)
             {
-                switch (ax)
+                switch (node)
                 {
                     case 1: return r.To;
                     case 0: return r.From;
                 }
-                if (ax % 2 != 0) return ladders[(ax - 2) / 2].Top;
-                return ladders[(ax - 2) / 2].Foot;
+                if (node % 2 != 0) return ladders[(node - 2) / 2].Top;
+                return ladders[(node - 2) / 2].Foot;
             }
             if (ladders.Count == 0) return false;
             // Nodes: 0 = start, 1 = goal, 2k+2/2k+3 = ladder k's foot and top

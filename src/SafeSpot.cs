@@ -1359,8 +1359,8 @@ namespace ValheimMCP
         /// </summary>
         private static void ShowRoute(CheckContext ctx, bool hold)
         {
-            var route = ctx.Agents.Find(a => a.Reachable && a.Route.Count >= 2);
-            if (route == null)
+            var agent = ctx.Agents.Find(a => a.Reachable && a.Route.Count >= 2);
+            if (agent == null)
             {
                 HideRoute();
                 return;
@@ -1368,7 +1368,7 @@ namespace ValheimMCP
 
             const float RouteLift = 0.35f;
             var points = new List<Vector3>();
-            foreach (var point in route.Route)
+            foreach (var point in agent.Route)
             {
                 points.Add(point + Vector3.up * RouteLift);
             }
@@ -1385,7 +1385,7 @@ namespace ValheimMCP
             _routeLine.Show(points);
 
             const float RouteMarkHeight = 2.5f;
-            _routeMark.Show(new List<Vector3> { route.Route[0], route.Route[0] + Vector3.up * RouteMarkHeight });
+            _routeMark.Show(new List<Vector3> { agent.Route[0], agent.Route[0] + Vector3.up * RouteMarkHeight });
             // hold keeps the route until it is turned off or replaced; otherwise Tick removes it
             // after ShowSeconds.
             _routeUntil = hold ? float.PositiveInfinity : Time.unscaledTime + ShowSeconds;

@@ -190,7 +190,7 @@ namespace ValheimMCP
                 Ctx = ctx,
                 Agents = agents,
                 Feet = ctx.Feet,
-                R = Mathf.CeilToInt(40f),
+                R = Mathf.CeilToInt(SafeSpot.RingMax),
                 StartedAt = Time.unscaledTime,
                 Mask = nav.m_layers.value,
                 WaterMask = nav.m_waterLayers.value,
@@ -208,7 +208,7 @@ namespace ValheimMCP
             for (int dz = -b.R; dz <= b.R; dz++)
             {
                 b.ColumnAt[dx + b.R, dz + b.R] = -1;
-                if ((dx * dx + dz * dz) * Cell * Cell > 40f * 40f) continue;
+                if ((dx * dx + dz * dz) * Cell * Cell > SafeSpot.RingMax * SafeSpot.RingMax) continue;
                 // A column's index is its position in both Columns and ColumnNodes, which always
                 // grow together.
                 b.ColumnAt[dx + b.R, dz + b.R] = b.Columns.Count;
@@ -320,7 +320,7 @@ namespace ValheimMCP
                 if (b.Phase == Phase.Tiles)
                 {
                     if (ready) b.Phase = Phase.Sample;
-                    else if (now - b.StartedAt >= 10f)
+                    else if (now - b.StartedAt >= SafeSpot.BudgetSeconds)
                     {
                         Cancel();
                         Publish("unknown", "navmesh_not_ready", null, null, b.Agents);
@@ -593,7 +593,7 @@ namespace ValheimMCP
             CutGraph graph = b.Graph;
             Vector3 feet = b.Feet;
             var sources = new List<int>();
-            float ringBand = 40f - Cell;
+            float ringBand = SafeSpot.RingMax - Cell;
             // Columns in the outer band are sources.
             for (int c = 0; c < b.Columns.Count; c++)
             {
@@ -699,7 +699,7 @@ namespace ValheimMCP
             List<Wall> walls = MinCut.MergeWalls(pieces, HeightMerge);
             // The cut is accepted only if every real path to the spot is
             // broken by these segments as drawn.
-            if (!CutGuard.AllPathsBlocked(b.RealPaths, WallSegments(b, walls), 2d))
+            if (!CutGuard.AllPathsBlocked(b.RealPaths, WallSegments(b, walls), CutGuard.VerticalTolerance))
             {
                 Publish("unknown", "model_missed_path", null, null, b.Agents);
                 return;
@@ -835,20 +835,20 @@ namespace ValheimMCP
                     break;
                 case "already_safe":
                     _labelLine = () => Colored(MutedColor, Lang.T("CUT - ALREADY SAFE", "CORTE - YA ES SEGURO"));
-                    _labelUntil = Time.unscaledTime + 4f;
+                    _labelUntil = Time.unscaledTime + SafeSpot.ShowSeconds;
                     break;
                 case "no_cut":
                     _labelLine = () => Colored(MutedColor,
                         reason == "level_ground" ? Lang.T("CUT - LEVEL GROUND, NO CUT", "CORTE - TERRENO PLANO, SIN CORTE")
                         : Lang.T("CUT - OVER ", "CORTE - MÁS DE ") + N0(MaxWall) + " m");
-                    _labelUntil = Time.unscaledTime + 4f;
+                    _labelUntil = Time.unscaledTime + SafeSpot.ShowSeconds;
                     break;
                 default:
                     _labelLine = () => Colored(MutedColor, reason == "computing"
                         ? Lang.T("CUT - COMPUTING", "CORTE - CALCULANDO")
                         : Lang.T("CUT - UNKNOWN - ", "CORTE - DESCONOCIDO - ") + Lang.Reason(reason));
                     _labelUntil = reason == "computing" ? float.PositiveInfinity
-                        : Time.unscaledTime + 4f;
+                        : Time.unscaledTime + SafeSpot.ShowSeconds;
                     break;
             }
         }
