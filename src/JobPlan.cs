@@ -224,19 +224,19 @@ namespace ValheimMCP
                     var msg = bObj as string;
                     if (msg == null || msg.Trim().Length == 0)
                         return "job " + name + ": phase " + phase + " 'owner_before' must be a non-empty string";
-                    var bs = new Step { Id = OwnerId(phase), Kind = OwnerKind, Phase = phase, PhaseTitle = title, Message = msg,
+                    var ownerStep = new Step { Id = OwnerId(phase), Kind = OwnerKind, Phase = phase, PhaseTitle = title, Message = msg,
                                         Hash = Hash(Canon(new Dictionary<string, object> { { "owner_before", msg } })) };
-                    j.Steps.Add(bs); j.ById[bs.Id] = bs;
+                    j.Steps.Add(ownerStep); j.ById[ownerStep.Id] = ownerStep;
                 }
-                object sstepv;
-                var sstep = phd.TryGetValue("steps", out sstepv) ? sstepv as List<object> : null;
+                object stepsv;
+                var steps = phd.TryGetValue("steps", out stepsv) ? stepsv as List<object> : null;
                 // A phase with owner_before but no steps array still fails here; the partly built
                 // local job is discarded because job stays null.
-                if (sstep == null) return "job " + name + ": phase " + phase + " needs a 'steps' array";
-                for (int i = 0; i < sstep.Count; i++)
+                if (steps == null) return "job " + name + ": phase " + phase + " needs a 'steps' array";
+                for (int i = 0; i < steps.Count; i++)
                 {
                     string prefix = "job " + name + ": phase " + phase + " steps[" + i + "]";
-                    var s = sstep[i] as Dictionary<string, object>;
+                    var s = steps[i] as Dictionary<string, object>;
                     if (s == null) return prefix + " must be an object";
                     Step step;
                     // ParseStep returns a partly filled step with its error, so the message can
@@ -536,7 +536,7 @@ namespace ValheimMCP
                     // Each footprint is widened by 3 m on every side, so a pair is skipped only
                     // when the rectangles are more than 6 m apart on x or z; on x, [0,10] and
                     // [15,20] are 5 m apart and still count, while [0,10] and [17,20] do not.
-                    if (a.X1 - 3 > b.X2 + 3 || b.X1 - 3 > a.X2 + 3 || a.Z1 - 3 > b.Z2 + 3 || b.Z1 - 3 > a.Z2 + 3) continue;
+                    if (a.X1 - TerrainSpill > b.X2 + TerrainSpill || b.X1 - TerrainSpill > a.X2 + TerrainSpill || a.Z1 - TerrainSpill > b.Z2 + TerrainSpill || b.Z1 - TerrainSpill > a.Z2 + TerrainSpill) continue;
                     result.Add(new Overlap { A = a, B = b });
                 }
             return result;

@@ -351,15 +351,15 @@ namespace ValheimMCP
         {
             // Items holds one done flag per sign, indexed like step.Signs; flags set here survive
             // in the state file, so a resumed call skips those signs.
-            var states = JobPlan.For(state, step);
+            var stepState = JobPlan.For(state, step);
             for (int i = 0; i < step.Signs.Count; i++)
             {
-                if (states.Items[i]) continue; // done in an earlier call
+                if (stepState.Items[i]) continue; // done in an earlier call
                 // Cancel is checked before each sign, so a cancel stops mid-step with Item
                 // pointing at the first unwritten sign.
                 if (_cancel) return new Outcome { Stopped = "cancelled", Item = i };
                 var it = step.Signs[i];
-                var item = new JobPlan.Pose { X = it.X, Y = it.Y, Z = it.Z, Source = "job" };
+                var pose = new JobPlan.Pose { X = it.X, Y = it.Y, Z = it.Z, Source = "job" };
                 var edit = new Signs.Edit
                 {
                     Pos = new Vector3((float)it.X, (float)it.Y, (float)it.Z),
@@ -370,18 +370,18 @@ namespace ValheimMCP
                 // SetOne runs on the game thread; a false return means the game did not run the
                 // work within MainThreadMs.
                 if (!MainThreadDispatcher.RunBlocking(() => Signs.SetOne(edit), MainThreadMs, out json, out dispatched))
-                    return new Outcome { Stopped = "not_in_game", Detail = "the game did not tick (paused or quit)", Item = i, Pose = item };
+                    return new Outcome { Stopped = "not_in_game", Detail = "the game did not tick (paused or quit)", Item = i, Pose = pose };
                 if (dispatched != null)
-                    return new Outcome { Stopped = "error", Detail = dispatched.Message, Item = i, Pose = item };
+                    return new Outcome { Stopped = "error", Detail = dispatched.Message, Item = i, Pose = pose };
                 string detail;
                 // A sign answer with ok false stops the step, using the worker's error name as the
                 // reason.
                 var localStop = ItemError(json, out detail);
                 if (localStop != null)
-                    return new Outcome { Stopped = localStop, Detail = detail, Result = json, Item = i, Pose = item };
+                    return new Outcome { Stopped = localStop, Detail = detail, Result = json, Item = i, Pose = pose };
                 // Marking and saving per sign means a stop after this point does not repeat this
                 // sign.
-                states.Items[i] = true;
+                stepState.Items[i] = true;
                 Save(job, state, null);
             }
             return new Outcome { Done = true };
@@ -396,11 +396,11 @@ namespace ValheimMCP
         {
             // The stopwatch measures only this step, and the time check runs before each piece, so
             // a piece already under way is allowed to finish.
-            var states = JobPlan.For(state, step);
+            var stepState = JobPlan.For(state, step);
             var start = Stopwatch.StartNew();
             for (int i = 0; i < step.Removes.Count; i++)
             {
-                if (states.Items[i]) continue;
+                if (stepState.Items[i]) continue;
                 if (_cancel) return new Outcome { Stopped = "cancelled", Item = i };
                 // Example: with leftMs 5000 and 5200 ms spent, the step stops with timeout at the
                 // next undone entry.
@@ -424,11 +424,11 @@ namespace ValheimMCP
                 int ci;
                 // ci indexes both cands and ids; NotFound stops the job with not_found and keeps
                 // the pose for the answer.
-                var action = JobPlan.DecideRemove(rem, states.Items[i], pose, cands, out ci);
+                var action = JobPlan.DecideRemove(rem, stepState.Items[i], pose, cands, out ci);
                 if (action == JobPlan.RemoveAction.NotFound)
                     return new Outcome { Stopped = "not_found", Item = i, Pose = pose,
-                        Detail = "no loaded " + rem.Prefab + " within " + 0.1f
-                        + " m and " + 1f + " degree of the pose (" + rem.Plan
+                        Detail = "no loaded " + rem.Prefab + " within " + JobPlan.MatchDistance
+                        + " m and " + JobPlan.MatchYawDegrees + " degree of the pose (" + rem.Plan
                         + "/" + rem.Id + "), and the job state does not mark it removed" };
                 // The piece is addressed by the zone id collected above.
                 var result = Actions.PieceAction(ids[ci], null, false, false);
@@ -436,7 +436,7 @@ namespace ValheimMCP
                 var localStop = ItemError(result, out detail);
                 if (localStop != null)
                     return new Outcome { Stopped = localStop, Detail = detail, Result = result, Item = i, Pose = pose };
-                states.Items[i] = true;
+                stepState.Items[i] = true;
                 Save(job, state, null);
             }
             return new Outcome { Done = true };
@@ -518,12 +518,12 @@ namespace ValheimMCP
             // callback; a missing plan arrives as null.
             string err = JobPlan.Load(name, text, p => ReadOrNull(Path.Combine(Blueprint.PlansDir, p + ".json")), out job);
             if (err != null) return err;
-            string json;
-            // A missing state file is passed as null. Any message LoadState returns through json
+            string warning;
+            // A missing state file is passed as null. Any message LoadState returns through warning
             // is only logged, and loading still succeeds.
-            state = JobPlan.LoadState(job, ReadOrNull(StatePath(name)), out json);
-            if (json != null)
-                Plugin.Log?.LogWarning("[ValheimMCP] job " + name + ": " + json);
+            state = JobPlan.LoadState(job, ReadOrNull(StatePath(name)), out warning);
+            if (warning != null)
+                Plugin.Log?.LogWarning("[ValheimMCP] job " + name + ": " + warning);
             return null;
         }
 
@@ -688,20 +688,20 @@ namespace ValheimMCP
                 sb.Append(",\"waitingOwner\":").Append(Json.Str(first.Message))
                     .Append(",\"confirmWouldMarkDone\":").Append(Json.Str(first.Id));
             sb.Append(",\"wouldRun\":[");
-            bool first1 = false;
+            bool any = false;
             foreach (var step in job.Steps)
             {
                 // Done steps are skipped, and all remaining steps are listed, including those
                 // after the next owner step.
                 if (JobPlan.IsDone(state, step)) continue;
-                if (first1) sb.Append(',');
-                first1 = true;
+                if (any) sb.Append(',');
+                any = true;
                 StepJson(sb, step, state);
                 // per remove_pieces step its exact poses, prefabs and undone-ness
                 if (step.Kind == "remove_pieces")
                 {
                     JobPlan.StepState ss;
-                    var states = state.Steps.TryGetValue(step.Id, out ss) ? ss : null;
+                    var stepState = state.Steps.TryGetValue(step.Id, out ss) ? ss : null;
                     // Drops the closing brace StepJson just wrote so the poses array joins the
                     // same step object; the ]} below closes the array and the object again.
                     sb.Length--; // back inside the object
@@ -716,7 +716,7 @@ namespace ValheimMCP
                         sb.Append("{\"plan\":").Append(Json.Str(rem.Plan))
                             .Append(",\"id\":").Append(Json.Str(rem.Id))
                             .Append(",\"prefab\":").Append(Json.Str(rem.Prefab))
-                            .Append(",\"done\":").Append(states != null && states.Items != null && states.Items[i] ? "true" : "false")
+                            .Append(",\"done\":").Append(stepState != null && stepState.Items != null && stepState.Items[i] ? "true" : "false")
                             .Append(",\"pose\":").Append(PoseJson(pose))
                             .Append('}');
                     }
@@ -763,7 +763,7 @@ namespace ValheimMCP
                 // list all jobs in jobsDir
                 var sb = new StringBuilder();
                 sb.Append("{\"ok\":true,\"running\":false,\"jobsDir\":").Append(Json.Str(JobsDir)).Append(",\"jobs\":[");
-                bool first = false;
+                bool any = false;
                 if (Directory.Exists(JobsDir))
                 {
                     var files = Directory.GetFiles(JobsDir, "*.json");
@@ -775,8 +775,8 @@ namespace ValheimMCP
                         // stripped, so it is skipped here, as are names the pattern rejects.
                         if (n.EndsWith(".state", StringComparison.Ordinal)) continue;
                         if (!JobPlan.NamePattern.IsMatch(n)) continue;
-                        if (first) sb.Append(',');
-                        first = true;
+                        if (any) sb.Append(',');
+                        any = true;
                         JobPlan.Job j;
                         JobPlan.State s;
                         // Each listed job is fully loaded; a bad job shows its error in place of

@@ -103,8 +103,7 @@ namespace ValheimMCP
             for (int i = 0; i < ordered.Count && i < limit; i++)
             {
                 if (i > 0) sb.Append(',');
-                Piece p = ordered[i].Value;
-                AppendPiece(sb, p, ordered[i].Key, snaps);
+                AppendPiece(sb, ordered[i].Value, ordered[i].Key, snaps);
             }
             sb.Append("]}");
             return sb.ToString();
@@ -268,12 +267,12 @@ namespace ValheimMCP
             public string StaticName;
             public bool OutsideActiveArea;
 
-            // The two bridging pieces; BridgeL/BridgeM are the contact indices they came from.
+            // The two bridging pieces; BridgeLeft/BridgeRight are the contact indices they came from.
             public WearNTear BridgeA, BridgeB;
             /// <summary>
             /// Both start at -1 and receive the out values of SupportCascade.Pass.
             /// </summary>
-            public int BridgeL = -1, BridgeM = -1;
+            public int BridgeLeft = -1, BridgeRight = -1;
 
             public readonly List<SupportNeighbour> Neighbours = new List<SupportNeighbour>();
 
@@ -405,9 +404,9 @@ namespace ValheimMCP
             SupportGeometry g = info.Geometry;
             info.ContactValues = new float[g.Contacts.Count];
             // Pass fills one value per contact and hands back two contact indices for a bridge;
-            // BridgeL is tested against zero below to tell whether one was used.
+            // BridgeLeft is tested against zero below to tell whether one was used.
             float sup = SupportCascade.Pass(g, supports, info.ContactValues,
-                out info.BridgeL, out info.BridgeM);
+                out info.BridgeLeft, out info.BridgeRight);
 
             // Folds the contacts into one SupportNeighbour per piece, where the contact with the
             // highest value sets Distance and Value. For example, contacts worth 3 and 7 on one
@@ -447,13 +446,13 @@ namespace ValheimMCP
             // is the source taken from the cascade.
             if (info.Source == null)
             {
-                if (info.BridgeL >= 0)
+                if (info.BridgeLeft >= 0)
                 {
                     info.Source = "bridge";
-                    info.BridgeA = others[g.Contacts[info.BridgeL].Piece];
+                    info.BridgeA = others[g.Contacts[info.BridgeLeft].Piece];
                     // Contacts carry piece indices, so the two bridge contacts are mapped back to
                     // pieces through others.
-                    info.BridgeB = others[g.Contacts[info.BridgeM].Piece];
+                    info.BridgeB = others[g.Contacts[info.BridgeRight].Piece];
                 }
                 else
                 {
@@ -996,7 +995,7 @@ namespace ValheimMCP
             List<int> taken = new List<int>();
             // TakenFrom fills taken with piece indices, or with -1, which is written as ground.
             SupportCascade.TakenFrom(info.Geometry, support, info.ContactValues,
-                info.BridgeL, info.BridgeM, taken);
+                info.BridgeLeft, info.BridgeRight, taken);
             // With no sources and a live support that meets the minimum there is nothing to
             // report, so the result is null; with too little support an empty array is written
             // instead.
@@ -1006,7 +1005,7 @@ namespace ValheimMCP
             for (int i = 0; i < taken.Count; i++)
             {
                 if (i > 0) sb.Append(',');
-                sb.Append(Json.Str(taken[i] == -1 ? "ground" : IdOf(info.Pieces[taken[i]])));
+                sb.Append(Json.Str(taken[i] == SupportCascade.Ground ? "ground" : IdOf(info.Pieces[taken[i]])));
             }
             return sb.Append(']').ToString();
         }
@@ -1077,15 +1076,15 @@ namespace ValheimMCP
             List<WearNTear> nodes = new List<WearNTear>();
             Dictionary<WearNTear, int> index = new Dictionary<WearNTear, int>();
             // Every piece gets an index the first time it is seen; contact pieces outside the pool
-            // get indices from task onward and no geometry of their own.
+            // get indices from poolCount onward and no geometry of their own.
             Func<WearNTear, int> indexOf = delegate(WearNTear w) {
                 int at;
                 if (!index.TryGetValue(w, out at)) { at = nodes.Count; index[w] = at; nodes.Add(w); }
                 return at;
             };
             foreach (KeyValuePair<WearNTear, float> pair in pool) indexOf(pair.Key);
-            // task counts the pool pieces, whose indices match their places in the sorted pool.
-            int task = nodes.Count;
+            // poolCount counts the pool pieces, whose indices match their places in the sorted pool.
+            int poolCount = nodes.Count;
 
             HashSet<WearNTear> removed = new HashSet<WearNTear>(sources);
 
@@ -1093,7 +1092,7 @@ namespace ValheimMCP
             List<SupportGeometry> geometry = new List<SupportGeometry>();
             // Contacts are gathered only for pool pieces; removed sources and pieces the engine
             // would not update get null geometry.
-            for (int i = 0; i < task; i++)
+            for (int i = 0; i < poolCount; i++)
             {
                 WearNTear w = nodes[i];
                 Transform tr = w.transform;
@@ -1105,11 +1104,11 @@ namespace ValheimMCP
                     geometry.Add(null);
                     continue;
                 }
-                SupportPrediction unused = new SupportPrediction();
+                SupportPrediction gathered = new SupportPrediction();
                 // indexOf is shared, so contact indices point into nodes and may append new pieces
-                // while this loop runs; the loop bound stays task.
-                Gather(w, InstanceBounds(w), tr.position, tr.rotation, w.gameObject, unused, indexOf);
-                geometry.Add(unused.Geometry);
+                // while this loop runs; the loop bound stays poolCount.
+                Gather(w, InstanceBounds(w), tr.position, tr.rotation, w.gameObject, gathered, indexOf);
+                geometry.Add(gathered.Geometry);
             }
             while (geometry.Count < nodes.Count) geometry.Add(null);
 
@@ -1134,19 +1133,19 @@ namespace ValheimMCP
             }
 
             SupportCascade.Result res = SupportCascade.Predict(geometry, supportOf, removedFlags,
-                standing, RemovalMaxRounds, task);
+                standing, RemovalMaxRounds, poolCount);
 
             // The rows: standing pieces among the volume the reporting radius vouches for.
-            float[] dist = new float[task];
+            float[] dist = new float[poolCount];
             // dist[i] is the pool distance of node i, since nodes were filled in pool order.
-            for (int i = 0; i < task; i++) dist[i] = pool[i].Value;
+            for (int i = 0; i < poolCount; i++) dist[i] = pool[i].Value;
             bool truncated = SupportCascade.Truncated(res, dist, clipped, RemovalRadius,
                 RemovalEdgeMargin);
 
             // A row needs a round above zero and the Reached flag, and only pool pieces are
             // considered.
             List<int> ordered = new List<int>();
-            for (int i = 0; i < task; i++)
+            for (int i = 0; i < poolCount; i++)
                 if (res.Round[i] > 0 && res.Reached[i]) ordered.Add(i);
             // Rows are ordered by collapse round, then nearest first within a round.
             ordered.Sort(delegate(int a, int b) {
@@ -1164,17 +1163,17 @@ namespace ValheimMCP
             sb.Append("],\"wouldFall\":[");
             for (int k = 0; k < ordered.Count; k++)
             {
-                int id = ordered[k];
-                WearNTear w = nodes[id];
+                int node = ordered[k];
+                WearNTear w = nodes[node];
                 if (k > 0) sb.Append(',');
                 // support is the value FellAt holds for the piece, and minSupport comes from its
                 // gathered geometry.
                 sb.Append("{\"id\":").Append(Json.Str(IdOf(w)))
                   .Append(",\"prefab\":").Append(Json.Str(Utils.GetPrefabName(w.gameObject)))
                   .Append(",\"position\":").Append(Exact(w.transform.position))
-                  .Append(",\"support\":").Append(Containers.N(res.FellAt[id]))
-                  .Append(",\"minSupport\":").Append(Containers.N(geometry[id].MinSupport))
-                  .Append(",\"round\":").Append(Containers.N(res.Round[id])).Append('}');
+                  .Append(",\"support\":").Append(Containers.N(res.FellAt[node]))
+                  .Append(",\"minSupport\":").Append(Containers.N(geometry[node].MinSupport))
+                  .Append(",\"round\":").Append(Containers.N(res.Round[node])).Append('}');
             }
             // count is the number of rows written.
             return sb.Append("],\"count\":").Append(Containers.N(ordered.Count))

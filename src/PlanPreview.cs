@@ -382,7 +382,7 @@ namespace ValheimMCP
                 var sw = Stopwatch.StartNew();
                 var items = new List<Item>();
                 bool capped = false;
-                string out0; Exception exc;
+                string reply; Exception exc;
                 // The dry run and all scene changes happen in one delegate on the update frame;
                 // RunBlocking returns false when it was not run within MainThreadMs.
                 if (!MainThreadDispatcher.RunBlocking(delegate
@@ -411,11 +411,11 @@ namespace ValheimMCP
                         _kind = "sow";
                     }
                     return json;
-                }, MainThreadMs, out out0, out exc))
+                }, MainThreadMs, out reply, out exc))
                     return Json.Error("the game did not tick (paused or quit)");
                 // An exception thrown inside the delegate comes back through exc.
                 if (exc != null) return Json.Error(exc.Message);
-                if (!out0.StartsWith("{\"ok\":true")) return out0; // a rejected request is already an error object
+                if (!reply.StartsWith("{\"ok\":true")) return reply; // a rejected request is already an error object
 
                 var counts = new SpawnCounts();
                 string stop, detail;
@@ -431,7 +431,7 @@ namespace ValheimMCP
                 // Splices a preview block in by dropping the reply's final '}': {"ok":true,...}
                 // becomes {"ok":true,...,"preview":{"shown":N,"capped":false}}. capped is the dry
                 // run's own flag, not the MaxGhosts cap.
-                return out0.Substring(0, out0.Length - 1) + ",\"preview\":{\"shown\":" + (items.Count - counts.Failed) +
+                return reply.Substring(0, reply.Length - 1) + ",\"preview\":{\"shown\":" + (items.Count - counts.Failed) +
                        ",\"capped\":" + (capped ? "true" : "false") + "}}";
             }
             finally { Monitor.Exit(BuildLock); }
@@ -619,8 +619,8 @@ namespace ValheimMCP
             {
                 // true keeps the world pose given to Instantiate.
                 copy.transform.SetParent(parent, true);
-                ItemDrop set = copy.GetComponent<ItemDrop>();
-                if (set != null) set.MakePiece(false);
+                ItemDrop itemDrop = copy.GetComponent<ItemDrop>();
+                if (itemDrop != null) itemDrop.MakePiece(false);
             }
             finally
             {

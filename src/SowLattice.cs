@@ -137,7 +137,7 @@ namespace ValheimMCP
             // neighbours calls the ground callback only once.
             var seen = new Dictionary<long, SowGround>();
             // One ground query per cell, cached.
-            SowGround HeightOf(int r, int c, out float x, out float z)
+            SowGround GroundOf(int r, int c, out float x, out float z)
             {
                 Point(cx, cz, angle, spacing, r, c, out x, out z);
                 long k = Key(r, c);
@@ -145,7 +145,7 @@ namespace ValheimMCP
                 return seen.TryGetValue(k, out SowGround g) ? g : seen[k] = ground(x, z);
             }
 
-            SowGround anchor = HeightOf(0, 0, out float ax, out float az);
+            SowGround anchor = GroundOf(0, 0, out float ax, out float az);
             // AnchorCultivated is recorded before the Fits check, so it is set even when the
             // centre is too steep and the returned area is empty.
             area.AnchorCultivated = anchor.Ok && anchor.Cultivated;
@@ -175,7 +175,7 @@ namespace ValheimMCP
                     if (x * x + z * z > radius * radius) continue;
                     long k = Key(r, c);
                     if (visited.Contains(k)) continue;
-                    SowGround g = HeightOf(r, c, out float px, out float pz);
+                    SowGround g = GroundOf(r, c, out float px, out float pz);
                     if (!Fits(g)) continue;
                     // The step is measured against the cell it is reached from, not the anchor, so
                     // a gentle slope can be followed through a large total rise. A cell rejected

@@ -82,12 +82,12 @@ namespace ValheimMCP
             return enabled && noSupportWear && !outsideActiveArea;
         }
 
-        // One piece's support from the current support of its contacts. bridgeL and bridgeM name
+        // One piece's support from the current support of its contacts. bridgeLeft and bridgeRight name
         // the contact pair that bridged, or -1.
-        public static float Pass(SupportGeometry g, IList<float> support, float[] contactValues, out int bridgeL, out int bridgeM)
+        public static float Pass(SupportGeometry g, IList<float> support, float[] contactValues, out int bridgeLeft, out int bridgeRight)
         {
             // -1 lets a caller tell "no bridge" apart from a bridge between contacts 0 and 1.
-            bridgeL = bridgeM = -1;
+            bridgeLeft = bridgeRight = -1;
             var vertical = _vertical ?? (_vertical = new List<float>());
             vertical.Clear();
             float best = 0f;
@@ -161,8 +161,8 @@ namespace ValheimMCP
                 if (!(bridge <= best))
                 {
                     best = bridge;
-                    bridgeL = left;
-                    bridgeM = right;
+                    bridgeLeft = left;
+                    bridgeRight = right;
                 }
             }
 
@@ -173,7 +173,7 @@ namespace ValheimMCP
 
         // The pieces a support value was taken from: the ground, the bridging pair, and every
         // contact that gives as much.
-        public static void TakenFrom(SupportGeometry g, float value, float[] contactValues, int bridgeL, int bridgeM, List<int> into)
+        public static void TakenFrom(SupportGeometry g, float value, float[] contactValues, int bridgeLeft, int bridgeRight, List<int> into)
         {
             // contactValues, value and the bridge indices must all come from one Pass on this same
             // geometry.
@@ -190,10 +190,10 @@ namespace ValheimMCP
                 return;
             }
 
-            if (bridgeL >= 0)
+            if (bridgeLeft >= 0)
             {
-                AddOnce(into, g.Contacts[bridgeL].Piece);
-                AddOnce(into, g.Contacts[bridgeM].Piece);
+                AddOnce(into, g.Contacts[bridgeLeft].Piece);
+                AddOnce(into, g.Contacts[bridgeRight].Piece);
             }
 
             for (int i = 0; i < g.Contacts.Count; i++)
