@@ -268,7 +268,7 @@ namespace ValheimMCP
             bool ok = st.CheckUsable(p, true);
             // The captured game messages are read as strings and joined with "; ". A generic
             // reason is used only when the game said nothing.
-            string say = string.Join("; ", new List<string>(MiniJsonStrings(Interaction.EndCapture())).ToArray());
+            string say = string.Join("; ", MiniJsonStrings(Interaction.EndCapture()));
             if (!ok) why = say.Length > 0 ? say : "the station is not usable";
             return ok;
         }
@@ -332,7 +332,7 @@ namespace ValheimMCP
                     if (job.Recipe == null && RecipeMatches(r, job.Item)) job.Recipe = r;
                 }
                 if (job.Recipe == null) return Interaction.Err("unknown_recipe",
-                    "'" + job.Item + "' is not craftable " + (job.Station != null ? "at " + Interaction.PrefabOf(job.Station.gameObject) : "without a station") +
+                    "'" + job.Item + "' is not craftable " + where +
                     " for this character (available: " + string.Join(", ", names) + ")");
             }
             return null;
@@ -463,7 +463,7 @@ namespace ValheimMCP
                     job.Transfer = new TransferJob {
                         FromId = Containers.Id(view.GetZDO()), ToId = PlayerSideId,
                         Items = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { id },
-                        Amount = Math.Min(need, have), Mode = "items", TransferRadius = true };
+                        Amount = Math.Min(need, have), Mode = "items", LimitDistance = true };
                     return false;
                 }
                 // Reached when the need is met or the sources run out. Anything still short is
@@ -492,10 +492,9 @@ namespace ValheimMCP
             List<CraftNeed> all = CraftOptions.Needs(p, job.Recipe, quality, job.Station, StationLoad.Sources(p, null), new Dictionary<string, int>(StringComparer.Ordinal));
             // A multi craft scales every need by the multi-craft amount.
             if (job.Multi) all = CraftOptionsCore.Multiplied(all, MultiTimes(job));
-            int deficit;
             // Pulls gives one amount per need, and only positive amounts enter the queue, in the
             // order of the needs list.
-            int[] pull = CraftOptionsCore.Pulls(all, job.Recipe.m_requireOnlyOneIngredient, times, out deficit);
+            int[] pull = CraftOptionsCore.Pulls(all, job.Recipe.m_requireOnlyOneIngredient, times, out _);
             for (int i = 0; i < all.Count; i++)
                 if (pull[i] > 0) job.PullQueue.Add(new KeyValuePair<string, int>(all[i].Item, pull[i]));
         }

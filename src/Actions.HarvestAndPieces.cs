@@ -58,10 +58,9 @@ namespace ValheimMCP
                     Pickable pickable = FindPickable(target);
                     if (pickable == null) { SkipHarvest(job, "gone"); return; }
                     if (pickable.GetPicked()) { SkipHarvest(job, "already_picked"); return; }
-                    float eye, surface;
                     // If the pickable is already within interaction reach, the walk is skipped and
                     // the next tick picks it.
-                    if (InteractReach.InRange(p, pickable.gameObject, out eye, out surface)) Enter(job, HarvestStep.Pick);
+                    if (InteractReach.InRange(p, pickable.gameObject, out _, out _)) Enter(job, HarvestStep.Pick);
                     else
                     {
                         // walk up to the pickable; the reach is measured again on arrival
@@ -85,7 +84,7 @@ namespace ValheimMCP
                     // walk that timed out next to the pickable still picks it.
                     if (wstop == "dead" || wstop == "not_in_game") { FinishHarvest(job, wstop); return; }
                     Pickable arrived = FindPickable(job.Targets[job.Index]);
-                    if (arrived != null && InteractReach.InRange(p, arrived.gameObject, out eye, out surface))
+                    if (arrived != null && InteractReach.InRange(p, arrived.gameObject, out _, out _))
                     {
                         Enter(job, HarvestStep.Pick);
                     }

@@ -71,7 +71,7 @@ namespace ValheimMCP
                 _current = job;
                 _cancelPending = false;
                 _humanInput = false;
-                if (job.UsesPlacementHooks) ClearPlantHooks();
+                if (job.UsesPlacementHooks) ClearPlacementHooks();
             }
             return true;
         }
@@ -89,7 +89,7 @@ namespace ValheimMCP
                 {
                     if (job.Stopped == null) job.Stopped = "timeout";
                     _current = null;
-                    if (job.UsesPlacementHooks) ClearPlantHooks();
+                    if (job.UsesPlacementHooks) ClearPlacementHooks();
                 }
             }
             return false;
@@ -108,7 +108,7 @@ namespace ValheimMCP
                 {
                     _current = null;
                     _endLine = Ended(job);
-                    if (job.UsesPlacementHooks) ClearPlantHooks();
+                    if (job.UsesPlacementHooks) ClearPlacementHooks();
                     ReleaseHeld();
                 }
             }

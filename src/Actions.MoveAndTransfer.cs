@@ -266,7 +266,7 @@ namespace ValheimMCP
         {
             TransferJob job = new TransferJob
             {
-                FromId = fromId, ToId = toId, Amount = Math.Max(0, amount), Mode = "items", TransferRadius = true,
+                FromId = fromId, ToId = toId, Amount = Math.Max(0, amount), Mode = "items", LimitDistance = true,
                 Items = items != null ? new HashSet<string>(items, StringComparer.OrdinalIgnoreCase) : null,
             };
             if (fromId == toId) return Json.Error("from and to are the same side: " + fromId);
@@ -357,7 +357,7 @@ namespace ValheimMCP
             if (c == null) { t.Detail = "no loaded container with id " + id + " (ids come from get_containers)"; return "not_loaded"; }
             ZNetView view = Containers.NetView(c);
             float distance = Vector3.Distance(p.transform.position, c.transform.position);
-            if (t.TransferRadius && distance > Containers.MaxTransferDistance)
+            if (t.LimitDistance && distance > Containers.MaxTransferDistance)
             {
                 t.Detail = id + " is " + N(distance) + " m away (max " + N(Containers.MaxTransferDistance) + ")";
                 return "too_far";

@@ -4,7 +4,7 @@
  * ghost, walking through a linked portal, and loading a station from nearby chests. Planting works
  * through shared state (_aim, _hasAim, _yaw, _anchorSnap, _noSnap, _pendingClick, _clickConsumed)
  * that the Harmony patches on Player and ZInput read under Gate while the game updates its ghost
- * and placement; ClearPlantHooks resets all of it. Portal use and station loading hand walking,
+ * and placement; ClearPlacementHooks resets all of it. Portal use and station loading hand walking,
  * item transfers and feeding to sub-jobs (MoveJob, TransferJob, StationJob). They tick these
  * themselves and read the outcome from each sub-job's Stopped.
  */
@@ -276,7 +276,7 @@ namespace ValheimMCP {
     /// A NaN yaw and an anchor of -1 mean no override, and the aim direction goes back to straight
     /// down. With _hasAim false, the patches let the game's own aiming and input through.
     /// </summary>
-    private static void ClearPlantHooks() {
+    private static void ClearPlacementHooks() {
       _hasAim = false;
       _noSnap = false;
       _yaw = float.NaN;
@@ -713,7 +713,7 @@ namespace ValheimMCP {
             Items = new HashSet<string>(new[] { job.Item }, StringComparer.OrdinalIgnoreCase),
             Amount = Math.Min(want - have, there),
             Mode = "items",
-            TransferRadius = true,
+            LimitDistance = true,
           };
           return;
         }

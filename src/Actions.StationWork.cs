@@ -344,7 +344,7 @@ namespace ValheimMCP
         /// <summary>A group that finished, stopped short, or was rejected - same ending, different reason.</summary>
         private static void StopLoad(LoadJob job, string stopped)
         {
-            // A group still being pulled must not be dropped when something else stops the job.
+            // A group still being fed must not be dropped when something else stops the job.
             if (job.Feed != null) { job.Loaded += job.Feed.Presses; job.Feed = null; }
             job.Stopped = stopped;
 

@@ -205,7 +205,7 @@ namespace ValheimMCP
                 {
                     FromId = PlayerSideId, ToId = target.Id,
                     Items = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { plan.Item },
-                    Amount = 0, Mode = "items", TransferRadius = true
+                    Amount = 0, Mode = "items", LimitDistance = true
                 };
                 return;
             }
@@ -458,7 +458,7 @@ namespace ValheimMCP
 
         #endregion Store
 
-        #region Catch-up limiter
+        #region Ground normals
 
         /// <summary>
         /// Harmony field references to private Character fields, bound once when the class
@@ -469,9 +469,9 @@ namespace ValheimMCP
         static readonly AccessTools.FieldRef<Character, Vector3> GroundTiltNormalRef =
             AccessTools.FieldRefAccess<Character, Vector3>("m_groundTiltNormal");
 
-        #endregion Catch-up limiter
+        #endregion Ground normals
 
-        #region Backpack transfer
+        #region Shared job state and reflection handles
 
         static readonly object Gate = new object();
         /// <summary>
@@ -483,7 +483,7 @@ namespace ValheimMCP
         /// <summary>
         /// A gui_open error built once and shared by every caller.
         /// </summary>
-        static readonly string GuiOpenError = Interaction.Err("gui_open", "close the inventory window first");
+        static readonly string GuiOpenError = Interaction.Err("gui_open", GuiOpenDetail);
 
         static readonly AccessTools.FieldRef<Player, int> PlaceRotationRef =
             AccessTools.FieldRefAccess<Player, int>("m_placeRotation");
@@ -522,9 +522,9 @@ namespace ValheimMCP
         static readonly FieldInfo GuiCraftVariant = AccessTools.Field(typeof(InventoryGui), "m_craftVariant");
         static readonly FieldInfo GuiMultiCrafting = AccessTools.Field(typeof(InventoryGui), "m_multiCrafting");
 
-        #endregion Backpack transfer
+        #endregion Shared job state and reflection handles
 
-        #region Craft
+        #region Item drops
 
         /// <summary>
         /// A static field reference to ItemDrop's private instance list, read without going through
@@ -533,7 +533,7 @@ namespace ValheimMCP
         static readonly AccessTools.FieldRef<List<ItemDrop>> ItemDropInstancesRef =
             AccessTools.StaticFieldRefAccess<List<ItemDrop>>(AccessTools.Field(typeof(ItemDrop), "s_instances"));
 
-        #endregion Craft
+        #endregion Item drops
 
         #region Build & repair
 
@@ -574,7 +574,7 @@ namespace ValheimMCP
         static Vector3 _aimDir = Vector3.down;
         static float _yaw = float.NaN;
         static int _anchorSnap = -1;
-        // The aim, snap and click values the placement hooks read; ClearPlantHooks resets them.
+        // The aim, snap and click values the placement hooks read; ClearPlacementHooks resets them.
         static Vector3 _aim, _snapTargetCenter, _preSnap, _placedPos;
         static Quaternion _placedRot;
         static Piece _snapTargetPiece;
@@ -782,7 +782,7 @@ namespace ValheimMCP
             public HashSet<string> Items;
             public int Amount;
             public string Mode;
-            public bool TransferRadius;
+            public bool LimitDistance;
             public bool Validated;
             public long PlayerId;
             public TransferSide From;
@@ -956,8 +956,8 @@ namespace ValheimMCP
         }
 
         /// <summary>
-        /// The portal record. It exposes its walk, and watches input only while Step's numeric
-        /// value is below 3, so it stops watching input from the fourth step on.
+        /// The portal record. It exposes its walk, and watches input only before the WaitStart step,
+        /// so it stops watching input from the fourth step on.
         /// </summary>
         sealed class PortalJob : Job
         {
@@ -973,7 +973,7 @@ namespace ValheimMCP
             public long StepSinceMs;
             public string Error;
             public override MoveJob NestedWalk { get { return Walk; } }
-            public override bool WatchesInput { get { return (int)Step < 3; } }
+            public override bool WatchesInput { get { return Step < PortalStep.WaitStart; } }
         }
 
         #endregion Jobs

@@ -743,11 +743,11 @@ namespace ValheimMCP
             // Indoors never counts as a raised floor.
             if (p.InInterior()) return float.NaN;
             if (!ZoneSystem.instance.GetGroundHeight(target, out float ground)) return float.NaN;
-            const float rise = 6.5f;
+            const float castDepth = 6.5f;
             // The ray starts half a metre above the target and searches 6.5 m down on the piece
             // layer, ignoring triggers. With ground at 30, a hit at 33 returns 33, while a hit at
             // 30.5 is too low and gives NaN.
-            if (Physics.Raycast(target + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, rise,
+            if (Physics.Raycast(target + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, castDepth,
                     LayerMask.GetMask("piece"), QueryTriggerInteraction.Ignore)
                 && hit.point.y > ground + 1f)
                 return hit.point.y;

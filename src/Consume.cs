@@ -121,10 +121,9 @@ namespace ValheimMCP
             return null;
         }
 
-        // Seconds until the remaining time drops to half the food's burn time.
         private const int MaxFoodSlots = 3;
         /// <summary>
-        /// Example: a burn time of 1200 with 900 s left gives 900 - 600 = 300 s; with under 600 s
+        /// Seconds until the remaining time drops to half the food's burn time. Example: a burn time of 1200 with 900 s left gives 900 - 600 = 300 s; with under 600 s
         /// left, the result is clamped to 0.
         /// </summary>
         private static float EatAgainIn(Player.Food f)

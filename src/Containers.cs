@@ -291,7 +291,7 @@ namespace ValheimMCP
                 float horizontal = Mathf.Sqrt(dx * dx + dz * dz);
                 if (horizontal > SignMaxHorizontal) continue;
                 // Horizontal distance first, with a small weight on the rise.
-                float score = horizontal + SignMinRise * Mathf.Abs(rise);
+                float score = horizontal + 0.25f * Mathf.Abs(rise);
                 // Strict less-than keeps the earlier of two signs with equal scores.
                 if (score < best) { best = score; found = entry.Value; }
             }

@@ -15,7 +15,7 @@ namespace ValheimMCP
 {
     // Durability of every tool in the inventory (motive: a screen reader cannot see the small bar on each tool's
     // icon): what one use drains, computed from the engine's own values, and how many uses are left:
-    //   - a swing: Game.m_durabilityRate * item.m_useDurabilityDrain;
+    //   - a swing: Game.m_durabilityRate * item.m_shared.m_useDurabilityDrain;
     //   - an area attack: one full point per swing, times the rate;
     //   - a shot: the same drain per shot fired, hit or miss;
     //   - placing: the build piece's own cost (Player.GetPlaceDurability);
