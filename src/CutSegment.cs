@@ -1,9 +1,9 @@
 /*
- * Plain data for one terrain cut: two x/z end points and a YLow-to-YHigh height range.
+ * Plain data for one wall segment of the safe-spot cut: two x/z end points and a YLow-to-YHigh height range.
  */
 namespace ValheimMCP
 {
-    // A cut through the terrain: its footprint in x/z and the height band it spans.
+    // A merged wall's segment: its footprint in x/z and the height band it spans.
     internal struct CutSegment
     {
         public double X1;

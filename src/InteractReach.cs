@@ -1,6 +1,6 @@
 /*
  * Measures how far an object is from the player's eye and whether it is within interaction reach.
- * This serves both the guards before a use and the distance get_nearby reports. Both paths share
+ * This serves both the guards before a use and the distances a piece action reports. Both paths share
  * one collider-based distance, and only InRange adds the reach limit and the Hoverable offset.
  */
 namespace ValheimMCP
@@ -29,7 +29,7 @@ namespace ValheimMCP
             return distance < reach;
         }
 
-        // The nearest-collider distance get_nearby keeps for "distance": no reach, no offset.
+        // The nearest-collider distance from the eye that a piece action reports: no reach, no offset.
         public static float FromEye(Player p, UnityEngine.GameObject target) =>
             Distance(p.m_eye != null ? p.m_eye.position : p.transform.position, target);
 

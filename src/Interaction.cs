@@ -17,10 +17,8 @@ using HarmonyLib;
 
 namespace ValheimMCP
 {
-    // Driving the world item by item. The five-operation vocabulary: hover
-    // and interact with objects, open and transfer between containers, use items, operate
-    // custom interfaces, inspect each item's numbers. This file is the first of them:
-    // objects, by id or at a point.
+    // Driving the world item by item: hovering and interacting with objects, by id or at a
+    // point.
     [HarmonyPatch]
     internal static class Interaction
     {

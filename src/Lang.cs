@@ -55,7 +55,7 @@ namespace ValheimMCP
                 case "model_missed_path":   return T("model missed path", "el modelo no vio un camino");
                 case "arrived":             return T("arrived", "llegó");
 
-                // ── roam / objective terminal reasons ──
+                // ── job end reasons ──
                 case "done":                return T("done", "listo");
                 case "completed":           return T("completed", "completado");
                 case "dead":                return T("dead", "muerto");
@@ -68,10 +68,10 @@ namespace ValheimMCP
                 case "load_timeout":        return T("load timeout", "tiempo de carga agotado");
                 case "input_blocked":       return T("input blocked", "entrada bloqueada");
                 case "not_found":           return T("not found", "no encontrado");
-                // Codes not listed reach the default branch, which only replaces underscores. For
-                // example, "low_health" would display as "low health" in either language.
                 case "confirmed":           return T("confirmed", "confirmado");
 
+                // Codes not listed reach the default branch, which only replaces underscores. For
+                // example, "low_health" would display as "low health" in either language.
                 // Fall through: unknown reasons are just humanised so they
                 // stay readable in any language without needing a dictionary entry.
                 default:                    return reason.Replace('_', ' ');

@@ -416,8 +416,8 @@ namespace ValheimMCP
             // tile 0 and x = 32 in tile 1.
             int Tile(float v) { return Mathf.FloorToInt((v + size / 2f) / size); }
             // The one-tile pad means even a short query touches a 3 by 3 box of 9 tiles.
-            int x0 = Math.Min(Tile(from.x), Tile(to.x)) - 1, x1 = Math.Max(Tile(from.x), Tile(to.x)) + 1;
-            int z0 = Math.Min(Tile(from.z), Tile(to.z)) - 1, z1 = Math.Max(Tile(from.z), Tile(to.z)) + 1;
+            int x0 = Math.Min(Tile(from.x), Tile(to.x)) - CorridorMarginTiles, x1 = Math.Max(Tile(from.x), Tile(to.x)) + CorridorMarginTiles;
+            int z0 = Math.Min(Tile(from.z), Tile(to.z)) - CorridorMarginTiles, z1 = Math.Max(Tile(from.z), Tile(to.z)) + CorridorMarginTiles;
             int count = (x1 - x0 + 1) * (z1 - z0 + 1);
             // Nothing is touched when the box is too large, for example 13 by 12 = 156 tiles.
             if (count > MaxCorridorTiles) return 0;
@@ -441,8 +441,8 @@ namespace ValheimMCP
             if (tiles == null) return false;
             float size = nav.m_tileSize;
             int Tile(float v) { return Mathf.FloorToInt((v + size / 2f) / size); }
-            int x0 = Math.Min(Tile(from.x), Tile(to.x)) - 1, x1 = Math.Max(Tile(from.x), Tile(to.x)) + 1;
-            int z0 = Math.Min(Tile(from.z), Tile(to.z)) - 1, z1 = Math.Max(Tile(from.z), Tile(to.z)) + 1;
+            int x0 = Math.Min(Tile(from.x), Tile(to.x)) - CorridorMarginTiles, x1 = Math.Max(Tile(from.x), Tile(to.x)) + CorridorMarginTiles;
+            int z0 = Math.Min(Tile(from.z), Tile(to.z)) - CorridorMarginTiles, z1 = Math.Max(Tile(from.z), Tile(to.z)) + CorridorMarginTiles;
             // Too large a span is not checked
             if ((long)(x1 - x0 + 1) * (z1 - z0 + 1) > MaxReachableTiles) return false;
             // A missing key yields no slot and ends the check with false, as does a tile whose

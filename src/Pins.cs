@@ -181,7 +181,7 @@ namespace ValheimMCP
             return "{\"ok\":true,\"x\":" + N(x) + ",\"z\":" + N(z) + "}";
         }
 
-        // Resolve a pin name for the location routes. Returns null when unique, otherwise the reason.
+        // Resolves a pin name to its position. Returns null when unique, otherwise the reason.
         public static string Resolve(string name, out Vector3 pos)
         {
             // pos stays zero on every failure path, so callers must check the returned reason

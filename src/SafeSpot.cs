@@ -32,7 +32,7 @@ namespace ValheimMCP
         /// agent type; odd rings are turned half a step so their points fall between those of their
         /// neighbours.
         /// </summary>
-        private static readonly float[] RingRadii = { 20f, 30f, 40f };
+        private static readonly float[] RingRadii = { RingMin, 30f, RingMax };
         internal const float RingMax = 40f;
         /// <summary>
         /// Enemies farther than this from the player are not considered for the main check.
@@ -1338,8 +1338,7 @@ namespace ValheimMCP
         }
 
         /// <summary>
-        /// Size of the HUD copy relative to the game's centre text; WorldLine also uses it as its
-        /// outline alpha.
+        /// Size of the HUD copy relative to the game's centre text.
         /// </summary>
         private const float FontScale = 0.6f;
 
@@ -1495,7 +1494,7 @@ namespace ValheimMCP
                     _frontMaterial = new Material(shader) { renderQueue = 4000 };
                 }
 
-                _back = NewLine(_name + "_outline", _backMaterial, new Color(0f, 0f, 0f, FontScale), _width * 2f);
+                _back = NewLine(_name + "_outline", _backMaterial, new Color(0f, 0f, 0f, 0.6f), _width * 2f);
                 _front = NewLine(_name, _frontMaterial, _color, _width);
                 return true;
             }

@@ -75,10 +75,10 @@ namespace ValheimMCP
         /// </summary>
         private const float SampleReach = 0.75f;
         /// <summary>
-        /// Largest rise that Connected accepts for a straight NavMesh raycast. It is also the
-        /// height tolerance for matching ring goals to nodes.
+        /// Largest rise that Connected accepts for a straight NavMesh raycast.
         /// </summary>
         private const float FastRise = 1.5f;
+        /// <summary>Height tolerance for matching ring goals to nodes.</summary>
         private const float RingSnap = 1.5f;
         /// <summary>
         /// Milliseconds of sampling, linking or path collection allowed per Tick.
@@ -584,7 +584,7 @@ namespace ValheimMCP
         /// <summary>
         /// Chooses sources and sinks, moves the build to Solve and queues MinCut.Solve on the
         /// thread pool. Sources are every node in columns more than 39 m from the feet (offset (39,
-        /// 10) gives 1621 &gt; 1521), plus the node under each ring goal within FastRise. Sinks
+        /// 10) gives 1621 &gt; 1521), plus the node under each ring goal within RingSnap. Sinks
         /// come from MinCut.Flood, seeded with the node under the feet and limited to nodes within
         /// Cell of the feet's height.
         /// </summary>
@@ -605,7 +605,7 @@ namespace ValheimMCP
             foreach (SafeSpot.AgentCheck a in b.Agents)
                 foreach (Vector3 goal in a.Ring)
                 {
-                    int n = NodeNear(b, goal, FastRise);
+                    int n = NodeNear(b, goal, RingSnap);
                     if (n >= 0) sources.Add(n);
                 }
             int start = NodeNear(b, feet, Cell);
