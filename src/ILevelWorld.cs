@@ -1,5 +1,5 @@
 /*
- * Declares the world operations that levelArea calls. An implementation supplies measuring,
+ * Declares the world operations that LevelLoop calls. An implementation supplies measuring,
  * reading the player's position, bisection between two x/z points, batched placing, waiting,
  * walking, swing planning and swinging. It also reports cancellation and elapsed time, which
  * callers can check between steps.
@@ -8,7 +8,7 @@ using System.Collections.Generic;
 
 namespace ValheimMCP
 {
-    // Everything levelArea needs the world to do: measuring, reading the player back, placing, walking and swinging.
+    // Everything LevelLoop needs the world to do: measuring, reading the player back, placing, walking and swinging.
     internal interface ILevelWorld
     {
         bool Cancelled { get; }

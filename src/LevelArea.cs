@@ -18,7 +18,7 @@ namespace ValheimMCP
     {
         public float X1, Z1, X2, Z2, Y;
         public float Tolerance = 0.05f;
-        public int MaxOps = 100;
+        public int MaxOps = TerrainLevel.DefaultMaxOps;
         /// <summary>
         /// 600000 ms is ten minutes.
         /// </summary>
@@ -29,7 +29,7 @@ namespace ValheimMCP
         /// Pickaxe defaults to true while PickaxeOnly defaults to false.
         /// </summary>
         public bool Pickaxe = true;
-        public int MaxSwings = 300;
+        public int MaxSwings = LevelLoop.DefaultMaxSwings;
         public string Mode = "level";
         // Terrain that must survive untouched: {x, z, minY}, the vertex nearest x, z kept at or above minY.
         public readonly List<float[]> Protect = new List<float[]>();
@@ -62,10 +62,10 @@ namespace ValheimMCP
         public int InnerI0, InnerI1, InnerJ0, InnerJ1;
         /// <summary>
         /// Every array is indexed by K(i, j) and holds Ni * Nj entries once set. Alloc creates only
-        /// H, Smooth, Base and Level, so the other arrays here stay null until something assigns
+        /// H, SmoothDelta, Base and LevelDelta, so the other arrays here stay null until something assigns
         /// them.
         /// </summary>
-        public float[] H, Smooth, Base, Level, H0, Down, Up, Low, MinY;
+        public float[] H, SmoothDelta, Base, LevelDelta, H0, Down, Up, Low, MinY;
         /// <summary>
         /// Alloc does not create these flags.
         /// </summary>
@@ -90,7 +90,7 @@ namespace ValheimMCP
         public void Alloc()
         {
             int n = Ni * Nj;
-            H = new float[n]; Smooth = new float[n]; Base = new float[n]; Level = new float[n];
+            H = new float[n]; SmoothDelta = new float[n]; Base = new float[n]; LevelDelta = new float[n];
         }
 
         // Nearest cell to a world coordinate, not clamped (callers bound).
@@ -203,7 +203,7 @@ namespace ValheimMCP
         public float Yaw;              // facing, degrees
         public float HitX, HitY, HitZ; // target point
         public float Score;
-        public float Cost;
+        public float NetScore;
         public bool FromHere;
         /// <summary>
         /// -1 means the plan is not tied to any goal column.
@@ -227,9 +227,9 @@ namespace ValheimMCP
         /// </summary>
         public float FromX, FromZ, FromFeet = float.NaN;
         public bool HereOnly;
-        public List<float[]> Bad = new List<float[]>(); // {x,z,r} protected discs
+        public List<float[]> Bad = new List<float[]>(); // {x,z,yaw} of stands already refused
         public List<SwingPlan> Collect;
-        public int MaxAims;            // cap aims per target; 0 unlimited
+        public int MaxAims;            // cap on aims; 0 or less falls back to MaxTargets
         public int AimFrom, AimCount;
         public int AimsFound;
         /// <summary>

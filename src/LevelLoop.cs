@@ -18,7 +18,7 @@ namespace ValheimMCP
     // The convergence loop: repeat
     // *sense -> plan -> effect* until every open vertex is within tolerance of y or
     // untouchable, bounded by ops/timeout. The sensor and the inventory hooks go through
-    // ILevelWorld so CLI mode can fake the game.
+    // ILevelWorld.
     internal sealed class LevelLoop
     {
         public const int MaxTimeoutMs = 600000;
@@ -133,7 +133,7 @@ namespace ValheimMCP
                         H0 = _g.H[k], H = _g.H[k],
                         Tol = _req.Tolerance, Ty = _req.Y,
                     };
-                    if (float.IsNaN(s.H)) s.Blocked = "no_ground"; // level() never brings land up
+                    if (float.IsNaN(s.H)) s.Blocked = "no_ground"; // levelling never brings land up
                     else if (!float.IsNaN(_g.Base[k]) &&
                              (_req.Y < _g.Base[k] - ClampDepth - _req.Tolerance ||
                               _req.Y > _g.Base[k] + ClampDepth + _req.Tolerance))
@@ -467,7 +467,7 @@ namespace ValheimMCP
             return false;
         }
 
-        // Measure after each pass.
+        // The final measurement, after the last pass.
         private string Remeasure()
         {
             // On error the tracking arrays and sample heights are left unchanged.
@@ -581,7 +581,7 @@ namespace ValheimMCP
             }
         }
 
-        // One plan()/effect() round: at most `budget` operations,
+        // One plan-and-act round: at most `budget` operations,
         // worst error first, spacing >= 2*max(brush radii) + 0.5 between any two
         // chosen positions. Level targets get a level op on a seed;
         // deep fills get a raise op on a low spot. Vertices no op can serve
@@ -640,7 +640,7 @@ namespace ValheimMCP
                 else if (s.Stalls >= 2)
                 {
                     // Two accepted cuts did not cover the vertex --
-                    // blocked as "cut", never another seed.
+                    // blocked as "cut_limit", never another seed.
                     s.Blocked = "cut_limit";
                     continue;
                 }
@@ -908,7 +908,7 @@ namespace ValheimMCP
                 open.Add(s);
 
                 // Well above the smoothed ground nearby, or stalled, goes straight down.
-                float refSmooth = float.IsNaN(_g.Smooth[k]) ? 0f : _g.Smooth[k];
+                float refSmooth = float.IsNaN(_g.SmoothDelta[k]) ? 0f : _g.SmoothDelta[k];
                 float mild = s.H - refSmooth - 1f;
                 if (_req.Y < mild - 0.05f || s.Stalls >= 2)
                 {

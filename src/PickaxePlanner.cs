@@ -53,9 +53,9 @@ namespace ValheimMCP
         /// </summary>
         public static SwingPlan Choose(SwingQuery q, ISwingProbe probe)
         {
-            // bestCost starts at float.MinValue, so the first candidate that clears MinScore
+            // bestNet starts at float.MinValue, so the first candidate that clears MinScore
             // always becomes best.
-            SwingPlan best = null; float bestCost = float.MinValue;
+            SwingPlan best = null; float bestNet = float.MinValue;
             TerrainGrid g = q.Grid;
 
             // Swinging from where the player stands, turning on the spot.
@@ -69,7 +69,7 @@ namespace ValheimMCP
                 // otherwise 5° gives 72 yaws.
                 float step = q.HereOnly ? 3f : 5f;
                 for (float yawHere = 0; yawHere < 360f; yawHere += step)
-                    Consider(q, probe, q.FromX, q.FromZ, here, yawHere, 0f, true, -1, ref best, ref bestCost);
+                    Consider(q, probe, q.FromX, q.FromZ, here, yawHere, 0f, true, -1, ref best, ref bestNet);
             }
             if (q.HereOnly) return best;
 
@@ -139,15 +139,15 @@ namespace ValheimMCP
             // When collecting for the sequence search, only the fine pass runs, so PitOrder sees
             // the widest set of legal swings. Otherwise the coarse pass runs first and the fine
             // pass runs only when it found nothing.
-            if (q.Collect != null) Search(q, probe, found, FineYaws, FineDistances, ref best, ref bestCost);
-            else { Search(q, probe, found, Yaws, Distances, ref best, ref bestCost);
-                   if (best == null) Search(q, probe, found, FineYaws, FineDistances, ref best, ref bestCost); }
+            if (q.Collect != null) Search(q, probe, found, FineYaws, FineDistances, ref best, ref bestNet);
+            else { Search(q, probe, found, Yaws, Distances, ref best, ref bestNet);
+                   if (best == null) Search(q, probe, found, FineYaws, FineDistances, ref best, ref bestNet); }
             return best;
         }
 
         /// <summary>Every standing place from which a swing aims at a picked cell.</summary>
         private static void Search(SwingQuery q, ISwingProbe probe, List<int> picked,
-                                   int yaws, float[] distances, ref SwingPlan best, ref float bestCost)
+                                   int yaws, float[] distances, ref SwingPlan best, ref float bestNet)
         {
             TerrainGrid g = q.Grid;
             foreach (int pk in picked)
@@ -172,7 +172,7 @@ namespace ValheimMCP
                         // Walk is the straight-line X/Z distance from the player and is charged in
                         // the cost. pk records which aim produced this stand.
                         Consider(q, probe, sx, sz, feet, yawTo, Dist(sx, sz, q.FromX, q.FromZ),
-                                 false, pk, ref best, ref bestCost);
+                                 false, pk, ref best, ref bestNet);
                     }
                 }
             }
@@ -180,11 +180,11 @@ namespace ValheimMCP
 
         /// <summary>
         /// Tests one stand and yaw, collects the swing when it is legal, and replaces best when its
-        /// cost beats bestCost. Rejects indices are: 0 no predicted hit, 1 below MinHitY, 2 not
+        /// net score beats bestNet. Rejects indices are: 0 no predicted hit, 1 below MinHitY, 2 not
         /// allowed, 3 below MinScore, 4 against a wall (from Search), 5 already refused.
         /// </summary>
         private static void Consider(SwingQuery q, ISwingProbe probe, float sx, float sz, float feet,
-                                     float yaw, float walk, bool here, int target, ref SwingPlan best, ref float bestCost)
+                                     float yaw, float walk, bool here, int target, ref SwingPlan best, ref float bestNet)
         {
             TerrainGrid g = q.Grid;
             // A stand and yaw already refused is not tried again.
@@ -227,13 +227,13 @@ namespace ValheimMCP
 
             // Walking costs 0.02 per metre, so a swing 5 m away must score 0.1 more than one swung
             // from where the player stands.
-            float cost = score - WalkWeight * walk;
+            float net = score - WalkWeight * walk;
             // Ties keep the earlier candidate, so on-the-spot swings, which are tried first, win
             // ties.
-            if (cost <= bestCost) return;
-            bestCost = cost;
+            if (net <= bestNet) return;
+            bestNet = net;
             best = new SwingPlan { StandX = sx, StandZ = sz, FeetY = feet, Yaw = yaw,
-                                   HitX = hx, HitY = hy, HitZ = hz, Score = score, Cost = cost,
+                                   HitX = hx, HitY = hy, HitZ = hz, Score = score, NetScore = net,
                                    FromHere = here, TargetK = target };
         }
 
@@ -259,7 +259,7 @@ namespace ValheimMCP
             for (int i = ci - rc; i <= ci + rc; i++)
                 for (int j = cj - rc; j <= cj + rc; j++)
                 {
-                    // dig() never lifts ground.
+                    // A dig never lifts ground.
                     if (i < 0 || j < 0 || i >= g.Ni || j >= g.Nj) continue;
                     float d = (float)Math.Sqrt((i - ci) * (i - ci) + (j - cj) * (j - cj));
                     if (d > R) continue;

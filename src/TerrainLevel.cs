@@ -356,8 +356,8 @@ namespace ValheimMCP
                     float gh;
                     float h = zs != null && zs.GetGroundHeight(wp, out gh) ? gh : float.NaN;
                     g.H[p] = h;
-                    g.Smooth[p] = 0f;
-                    g.Level[p] = 0f;
+                    g.SmoothDelta[p] = 0f;
+                    g.LevelDelta[p] = 0f;
                     g.Base[p] = h;
                     if (float.IsNaN(h))
                     {
@@ -396,8 +396,8 @@ namespace ValheimMCP
                     }
                     // Worked example for the Base formula: with h 30, level -3 and smooth -6, the
                     // edits sum to -9, which clamps to -8, so Base is 38.
-                    g.Smooth[p] = smooth[idx];
-                    g.Level[p] = level[idx];
+                    g.SmoothDelta[p] = smooth[idx];
+                    g.LevelDelta[p] = level[idx];
                     // The generated height: the measured one less the clamped edits.
                     g.Base[p] = h - Mathf.Clamp(level[idx] + smooth[idx], -LevelLoop.ClampDepth, LevelLoop.ClampDepth);
                 }
@@ -1016,7 +1016,7 @@ namespace ValheimMCP
                         ? PickaxePlanner.Choose(q, new PhysicsProbe(q.Spec, Player.m_localPlayer))
                         : null, out one, out err) ? one : null;
                 }
-                // Try the aims one at a time and keep the plan with the highest cost.
+                // Try the aims one at a time and keep the plan with the highest net score.
                 SwingPlan best = null;
                 string failure;
                 // Each call checks one aim, starting at AimFrom. The loop ends once AimFrom + 1
@@ -1033,7 +1033,7 @@ namespace ValheimMCP
                     {
                         break;
                     }
-                    if (plan != null && (best == null || plan.Cost > best.Cost))
+                    if (plan != null && (best == null || plan.NetScore > best.NetScore))
                     {
                         best = plan;
                     }

@@ -25,7 +25,7 @@ namespace ValheimMCP
         /// </summary>
         public const float MaxSide = 64;            // per side, in meters
         public const float DefaultSize = 4;         // meters per side around x/z
-        private const float Cap = 8f;               // meters a cell may move from its base, either way
+        private const float Cap = LevelLoop.ClampDepth; // meters a cell may move from its base, either way
         private const float LevelBand = 1f;         // meters around the level that still count as level
 
         public static string Read(Dictionary<string, object> args)
@@ -42,7 +42,7 @@ namespace ValheimMCP
             TerrainGrid g = TerrainLevel.BuildGrid(req);
             if (g == null)
                 return Json.Error("the area's terrain is not loaded (go closer)");
-            // MeasureGrid must run before the loop, because the loop reads Base and Level for
+            // MeasureGrid must run before the loop, because the loop reads Base and LevelDelta for
             // every known cell.
             TerrainLevel.MeasureGrid(g);
 
@@ -79,11 +79,11 @@ namespace ValheimMCP
                     min = Math.Min(min, h);
                     max = Math.Max(max, h);
                     height.Add(Num(h));
-                    // Level is added to the base, so it is an offset from the base, not a world
+                    // LevelDelta is added to the base, so it is an offset from the base, not a world
                     // height. Example: b = 10, lv = 2, h = 12 gives levelLow 11 and levelHigh 13,
                     // so lowerLeft 10 (12 - 2), raiseLeft 6 (18 - 12), levelDownLeft 1 and
                     // levelUpLeft 1.
-                    float b = g.Base[k], lv = g.Level[k];
+                    float b = g.Base[k], lv = g.LevelDelta[k];
                     // A cell lowers only to the cap below its base and raises only to the cap above it; the level
                     // band (the level +/- 1 m) is clamped into that same cap.
                     float levelLow = Mathf.Clamp(b + lv - LevelBand, b - Cap, b + Cap);
