@@ -38,7 +38,7 @@ namespace ValheimMCP
         /// </summary>
         public const string OwnerKind = "owner";
         public const int SignTextLimit = 50;    // Valheim's sign character limit.
-        public const float LevelMaxSide = 32f;  // The levelArea perimeter rule.
+        public const float LevelMaxSide = 32f;  // The level_area side limit.
         public const float TerrainSpill = 3f;   // A modification footprint's limit around the area.
         public const float MatchDistance = 0.1f;   // Remove-piece drift matching.
         /// <summary>
@@ -144,7 +144,7 @@ namespace ValheimMCP
         }
 
         /// <summary>Load and validate a job document: format and name, site shape, the optional
-        /// simulated block, phase numbers and step ids, the level-area perimeter rule, the sign
+        /// simulated block, phase numbers and step ids, the level_area side limit, the sign
         /// limit of 50 and the remove-piece fields. <paramref name="planText"/> reads the named plan
         /// file; hashing the plan in with the build_plan step fingerprints exactly the build it will
         /// build. Returns an error text, or null on success.</summary>

@@ -294,7 +294,7 @@ namespace ValheimMCP
                     // build_plan is also capped at MaxTimeoutMs, so with leftMs 900000 it gets
                     // 600000.
                     return FromTool(Blueprint.BuildPlan(step.Plan, null, false, 0, true,
-                        30f, 0.05f, Math.Min(leftMs, MaxTimeoutMs)));
+                        McpServer.PlanMaxDistance, McpServer.BuildSnapTolerance, Math.Min(leftMs, MaxTimeoutMs)));
 
                 case "set_signs":
                     return RunSigns(job, state, step);
@@ -344,7 +344,7 @@ namespace ValheimMCP
         }
 
         /// <summary>
-        /// setSign in the game thread, one sign per entry, noting the
+        /// set_sign in the game thread, one sign per entry, noting the
         /// done-ness in the job state.
         /// </summary>
         private static Outcome RunSigns(JobPlan.Job job, JobPlan.State state, JobPlan.Step step)
@@ -388,8 +388,8 @@ namespace ValheimMCP
         }
 
         /// <summary>
-        /// removePiece per entry: find the loaded piece of the prefab with
-        /// zone stats near the pose, destroy it, note the done-ness in the
+        /// remove_piece per entry: find the loaded piece of the prefab
+        /// near the pose, destroy it, note the done-ness in the
         /// job state.
         /// </summary>
         private static Outcome RunRemoves(JobPlan.Job job, JobPlan.State state, JobPlan.Step step, int leftMs)
@@ -442,8 +442,8 @@ namespace ValheimMCP
             return new Outcome { Done = true };
         }
 
-        /// Game-thread look: loaded zone pieces near the pose, with the
-        /// zone-stat id and the pose they have right now. No zone creation,
+        /// Game-thread look: loaded pieces near the pose, with their
+        /// ZDO id and the pose they have right now. No zone creation,
         /// no writing.
         private static List<JobPlan.Candidate> Candidates(JobPlan.Pose pose, List<string> ids)
         {

@@ -12,7 +12,7 @@ namespace ValheimMCP
 {
     internal static partial class McpServer
     {
-        private const int PlanMaxDistance = 30;
+        internal const int PlanMaxDistance = 30;
 
         private static void AddPlanTools()
         {

@@ -14,7 +14,7 @@ namespace ValheimMCP
     {
         private const int WorkDefaultTimeoutMs = 120000, WorkMaxTimeoutMs = 600000;
         // How far the game's snapping may move a build target before it counts as snapped away.
-        private const float BuildSnapTolerance = 0.05f;
+        internal const float BuildSnapTolerance = 0.05f;
 
         private static int WorkTimeout(Dictionary<string, object> a)
         {

@@ -238,7 +238,7 @@ namespace ValheimMCP
             Blueprint.Resolved r = Blueprint.Resolve(pc, state, index);
             if (r.Blocker == null)
             {
-                // Blueprint.Pose fills r.Pos and r.Rot in place before they are copied.
+                // Blueprint.Pose fills r.Pos in place before it is copied; Resolve has set r.Rot.
                 Blueprint.Pose(r, snaps);
                 result.Ok = true;
                 result.Pos = r.Pos;

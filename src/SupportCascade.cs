@@ -44,12 +44,11 @@ namespace ValheimMCP
         public float HorizontalLoss;
         public float VerticalLoss;
         public bool Grounded;
-        /// <summary>
-        /// Opposite is read two entries at a time as indices into Contacts; an odd trailing entry
-        /// is ignored.
-        /// </summary>
         public readonly List<SupportContact> Contacts = new List<SupportContact>();
-        // Pairs of contact indices on opposite sides, which can bridge between them.
+        /// <summary>
+        /// Pairs of contact indices on opposite sides, which can bridge between them. Opposite is
+        /// read two entries at a time as indices into Contacts; an odd trailing entry is ignored.
+        /// </summary>
         public readonly List<int> Opposite = new List<int>();
     }
 
